@@ -1,0 +1,371 @@
+using System;
+using BepInEx.Logging;
+using UnityEngine;
+using UnityEngine.UI;
+using SharePermissions.Core;
+using SharePermissions.UI.Kit;
+using Object = UnityEngine.Object;
+namespace SharePermissions.UI
+{
+  /// <summary>The winter-season frills (<see cref="ModConfig.WinterLook"/>): drifting snow across a panel, a snowflake ornament in a page title's free space, and a little tune when a snowflake is clicked.</summary>
+  internal static class WinterDecor
+  {
+    private const string SnowName = "SP Winter Snowfall";
+    private const string OrnamentName = "SP Winter Ornament";
+    private const string TitleName = "SP Winter Title";
+    /// <summary>What a removed decoration is renamed to, so a lookup by its own name stops finding it before the deferred destroy runs.</summary>
+    private const string GoneName = "SP Winter (removed)";
+    /// <summary>The panel inside every popup page.</summary>
+    private const string PanelPath = "Page Content/Panel";
+    private const float SnowInset = 3f;
+    private static bool failureLogged;
+    private static uint pagesDecorated;
+    private static Texture2D flakeTexture;
+    private static bool flakeTextureFailed;
+
+    /// <summary>Whether the look should be on right now.</summary>
+    internal static bool Wanted()
+    {
+      try
+      {
+        // Any exception from the setting or the season check leaves the look off.
+        return WinterSeason.IsActive(ModConfig.WinterLook.Value, DateTime.Now);
+      }
+      catch (Exception ex)
+      {
+        LogFailure("the season check", ex);
+        return false;
+      }
+    }
+
+    /// <summary>Called as a popup page's content builds: turns its decorations on or off to match, and builds them the first time a page asks for them.</summary>
+    internal static void Attach(KitPopupPage page)
+    {
+      try
+      {
+        Apply(page, Wanted());
+      }
+      catch (Exception ex)
+      {
+        LogFailure("a page's decoration", ex);
+      }
+    }
+
+    /// <summary>Settles every currently open page after the setting is flipped, so the look goes the moment it is switched off.</summary>
+    internal static void Refresh()
+    {
+      try
+      {
+        bool want = Wanted();
+        // Recorded here too, so Tick does not run a second refresh for the same state.
+        lastRefreshed = want;
+        foreach (KitPopupPage page in MenuKit.Pages.Values)
+        {
+          // Pages that Unity has destroyed but that are still listed compare equal to null and are
+          // skipped.
+          if ((Object)page == (Object)null)
+            continue;
+          // Each page gets its own try, so one failing page does not stop the rest.
+          try
+          {
+            Apply(page, want);
+          }
+          catch (Exception ex)
+          {
+            LogFailure("a page's decoration", ex);
+          }
+        }
+      }
+      catch (Exception ex)
+      {
+        LogFailure("the open pages' decoration", ex);
+      }
+    }
+
+    /// <summary>How often the mod checks whether the season has started or ended while a page happens to be open.</summary>
+    private const float SeasonCheckSeconds = 30f;
+    /// <summary>The season as of the last check, so <see cref="Refresh"/> runs once when the day rolls over rather than every interval.</summary>
+    private static bool? lastRefreshed;
+    private static float nextSeasonCheck;
+
+    /// <summary>Re-checks the season on a timer; the check itself only reads the clock, so it is cheap.</summary>
+    internal static void Tick()
+    {
+      float now = Time.unscaledTime;
+      // Uses unscaled time, so the check still runs while the game is paused. It runs at most once
+      // every 30 seconds.
+      if (now < nextSeasonCheck)
+        return;
+      nextSeasonCheck = now + SeasonCheckSeconds;
+      bool want = Wanted();
+      if (lastRefreshed == want)
+        return;
+      // The first tick only records the state: pages are already decorated to match when they
+      // build.
+      bool first = !lastRefreshed.HasValue;
+      lastRefreshed = want;
+      if (!first)
+        Refresh();
+    }
+
+    /// <summary>Logs a decoration failure once; the mod still has everything else to do.</summary>
+    internal static void LogFailure(string what, Exception ex)
+    {
+      // Only the first failure of any decoration is logged; every later one is silent.
+      if (failureLogged)
+        return;
+      failureLogged = true;
+      // A failure while logging is swallowed, so it never reaches the caller.
+      try
+      {
+        Plugin.Logger.LogWarning((object) ("[SharePermissions] Winter look: " + what + " failed, so that decoration is left off (logged once): " + ex.Message));
+      }
+      catch
+      {
+      }
+    }
+
+    private static void Apply(KitPopupPage page, bool on)
+    {
+      RectTransform transform = ((Component) page).transform.Find(PanelPath) as RectTransform;
+      // Snow lives under the panel, while the ornament and title hang directly under the page.
+      Transform child1 = (Object)transform != (Object)null ? ((Transform) transform).Find(SnowName) : (Transform) null;
+      Transform child2 = ((Component) page).transform.Find(OrnamentName);
+      Transform child3 = ((Component) page).transform.Find(TitleName);
+      if (!on)
+      {
+        Remove(child1);
+        Remove(child2);
+        Remove(child3);
+        return;
+      }
+      // The title is built only on pages tagged by MarkTitle, and only when it is missing. Each
+      // build has its own try, so one failure leaves the other decorations alone.
+      if ((Object) child3 == (Object) null && (Object) ((Component) page).GetComponent<WinterTitleMark>() != (Object) null)
+      {
+        try
+        {
+          BuildTitle(page);
+        }
+        catch (Exception ex)
+        {
+          LogFailure("building the title's snow and lights", ex);
+        }
+      }
+      if ((Object) child1 == (Object) null && (Object) transform != (Object) null)
+      {
+        try
+        {
+          BuildSnow(page, transform);
+        }
+        catch (Exception ex)
+        {
+          LogFailure("building the snowfall", ex);
+        }
+      }
+      if (!((Object) child2 == (Object) null))
+        return;
+      try
+      {
+        BuildOrnament(page);
+      }
+      catch (Exception ex)
+      {
+        LogFailure("building the title's snowflake", ex);
+      }
+    }
+
+    private static void Remove(Transform decoration)
+    {
+      // Null means that decoration was never built. Otherwise it is renamed and hidden at once,
+      // because Destroy only takes effect at the end of the frame and Apply may look it up again
+      // before then.
+      if ((Object) decoration == (Object) null)
+        return;
+      ((Object) decoration).name = GoneName;
+      ((Component) decoration).gameObject.SetActive(false);
+      Object.Destroy((Object) ((Component) decoration).gameObject);
+    }
+
+    private static void BuildSnow(KitPopupPage page, RectTransform panel)
+    {
+      GameObject go = new GameObject(SnowName, new System.Type[1]
+      {
+        typeof (RectTransform)
+      });
+      try
+      {
+        // Takes the panel's layer so the same camera and canvas draw it.
+        go.layer = ((Component) panel).gameObject.layer;
+        RectTransform component = (RectTransform) go.transform;
+        component.SetParent((Transform) panel, false);
+        component.anchorMin = Vector2.zero;
+        component.anchorMax = Vector2.one;
+        component.pivot = new Vector2(0.5f, 0.5f);
+        // Insets the snow by SnowInset on every side: a 200 × 100 panel gets a 194 × 94 snow area.
+        component.offsetMin = new Vector2(3f, 3f);
+        component.offsetMax = new Vector2(-3f, -3f);
+        component.localScale = Vector3.one;
+        // Last sibling, so the snow draws over the panel's contents.
+        component.SetAsLastSibling();
+        SnowfallGraphic snowfallGraphic = go.AddComponent<SnowfallGraphic>();
+        snowfallGraphic.raycastTarget = false;
+        ((Graphic) snowfallGraphic).color = ModStyle.WinterSnow;
+        // The counter goes up before use, so two pages decorated in the same tick get seeds 40503
+        // apart. The uint arithmetic wraps rather than throwing.
+        uint seed = (uint) (Environment.TickCount * -1640531535) + (pagesDecorated = pagesDecorated + 1U) * 40503U;
+        snowfallGraphic.Bind(((Component) page).GetComponent<CanvasGroup>(), seed);
+      }
+      catch
+      {
+        // The half-built object is destroyed and the exception rethrown, so Apply logs it and
+        // nothing partial stays behind.
+        Object.Destroy((Object) go);
+        throw;
+      }
+    }
+
+    /// <summary>Tags a page as having a season title whose free space the ornament and lights may use, so the tag itself survives a "doesn't want the look", and decorates the page now.</summary>
+    internal static void MarkTitle(KitPopupPage page)
+    {
+      try
+      {
+        if ((Object) ((Component) page).GetComponent<WinterTitleMark>() == (Object) null)
+          ((Component) page).gameObject.AddComponent<WinterTitleMark>();
+        Apply(page, Wanted());
+      }
+      catch (Exception ex)
+      {
+        LogFailure("a title's decoration", ex);
+      }
+    }
+
+    /// <summary>Records where the page title's lights hang and rebuilds the title's decoration to show them.</summary>
+    internal static void HangLights(KitPopupPage page, float y, float left, float right)
+    {
+      try
+      {
+        WinterTitleMark winterTitleMark = ((Component) page).GetComponent<WinterTitleMark>();
+        if ((Object) winterTitleMark == (Object) null)
+          return;
+        winterTitleMark.HasLights = true;
+        winterTitleMark.LightsY = y;
+        winterTitleMark.LightsLeft = left;
+        winterTitleMark.LightsRight = right;
+        // The old title decoration is removed first, and its rename makes Apply's lookup miss it,
+        // so Apply builds a fresh one with the new lights.
+        Remove(((Component) page).transform.Find(TitleName));
+        Apply(page, Wanted());
+      }
+      catch (Exception ex)
+      {
+        LogFailure("a page's lights", ex);
+      }
+    }
+
+    /// <summary>Lays the title's snow and lights over the page, on top of what is already there.</summary>
+    private static void BuildTitle(KitPopupPage page)
+    {
+      GameObject gameObject = new GameObject(TitleName, new System.Type[1]
+      {
+        typeof (RectTransform)
+      });
+      try
+      {
+        gameObject.layer = ((Component) page).gameObject.layer;
+        RectTransform transform1 = (RectTransform) gameObject.transform;
+        transform1.SetParent(((Component) page).transform, false);
+        transform1.anchorMin = transform1.anchorMax = Vector2.zero;
+        transform1.pivot = Vector2.zero;
+        transform1.sizeDelta = Vector2.zero;
+        transform1.localScale = Vector3.one;
+        transform1.SetAsLastSibling();
+        WinterTitleGraphic winterTitleGraphic = gameObject.AddComponent<WinterTitleGraphic>();
+        winterTitleGraphic.raycastTarget = false;
+        winterTitleGraphic.Bind(page);
+      }
+      catch
+      {
+        Object.Destroy((Object) gameObject);
+        throw;
+      }
+    }
+
+    private static void BuildOrnament(KitPopupPage page)
+    {
+      Texture2D flakeTexture = FlakeTexture();
+      // With no texture there is no ornament. Apply asks again on later calls, but FlakeTexture
+      // returns null at once after a failure.
+      if ((Object) flakeTexture == (Object) null)
+        return;
+      GameObject go = new GameObject(OrnamentName, new System.Type[2]
+      {
+        typeof (RectTransform),
+        typeof (RawImage)
+      });
+      try
+      {
+        go.layer = ((Component) page).gameObject.layer;
+        RectTransform component1 = (RectTransform) go.transform;
+        component1.SetParent(((Component) page).transform, false);
+        component1.anchorMin = component1.anchorMax = Vector2.zero;
+        component1.pivot = new Vector2(0.5f, 0.5f);
+        component1.localScale = Vector3.one;
+        RawImage component2 = go.GetComponent<RawImage>();
+        component2.texture = (Texture) flakeTexture;
+        ((Graphic) component2).color = ModStyle.WinterOrnament;
+        ((Graphic) component2).raycastTarget = false;
+        ((Behaviour) component2).enabled = false;
+        // The image stays disabled until WinterOrnament has found a place for it.
+        go.AddComponent<WinterOrnament>().Bind(page, component2);
+      }
+      catch
+      {
+        Object.Destroy((Object) go);
+        throw;
+      }
+    }
+
+    private static Texture2D FlakeTexture()
+    {
+      if ((Object) flakeTexture != (Object) null)
+        return flakeTexture;
+      if (flakeTextureFailed)
+        return (Texture2D) null;
+      Texture2D texture2D = (Texture2D) null;
+      try
+      {
+        texture2D = new Texture2D(64, 64, TextureFormat.RGBA32, true);
+        // Only level 0 is supplied here. Apply(true, …) below generates the other mip levels,
+        // unlike the microphone texture.
+        texture2D.SetPixelData<byte>(SnowflakeGlyph.Rgba32(), 0);
+        ((Object) texture2D).name = "SP Snowflake";
+        ((Texture) texture2D).filterMode = FilterMode.Trilinear;
+        ((Texture) texture2D).wrapMode = TextureWrapMode.Clamp;
+        ((Texture) texture2D).mipMapBias = -0.5f;
+        ((Object) texture2D).hideFlags = HideFlags.HideAndDontSave;
+        texture2D.Apply(true, true);
+        flakeTexture = texture2D;
+        return texture2D;
+      }
+      catch (Exception ex)
+      {
+        // The failure is remembered, so no page retries the texture.
+        flakeTextureFailed = true;
+        if ((Object)texture2D != (Object)null)
+          Object.Destroy((Object) texture2D);
+        LogFailure("building the snowflake's texture", ex);
+        return (Texture2D) null;
+      }
+    }
+  }
+
+  /// <summary>Marks a page whose title may carry the winter decoration, and where the title's lights hang.</summary>
+  internal sealed class WinterTitleMark : MonoBehaviour
+  {
+    internal bool HasLights;
+    internal float LightsY;
+    internal float LightsLeft;
+    internal float LightsRight;
+  }
+}

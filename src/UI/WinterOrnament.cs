@@ -1,0 +1,189 @@
+using UnityEngine;
+using UnityEngine.UI;
+using SharePermissions.Core;
+using SharePermissions.UI.Kit;
+namespace SharePermissions.UI
+{
+  /// <summary>Sits a snowflake beside a popup page's title, in free space clear of the page's own buttons; clicking it plays a tune, and it turns while the tune plays.</summary>
+  internal sealed class WinterOrnament : MonoBehaviour
+  {
+    private const float InkShare = 0.62f;
+    private const float MinSide = 7f;
+    private const float MaxSide = 15f;
+    private const float Gap = 5f;
+    private const float Clearance = 2f;
+    private const int MaxHops = 4;
+    private static readonly Vector3[] Corners = new Vector3[4];
+    private static readonly System.Collections.Generic.List<Rect> Obstacles = new System.Collections.Generic.List<Rect>();
+    private KitPopupPage page;
+    private RawImage image;
+    private CanvasGroup pageGroup;
+    private bool tried;
+    private bool placed;
+    private bool failed;
+
+    internal void Bind(KitPopupPage owner, RawImage raw)
+    {
+      page = owner;
+      image = raw;
+      pageGroup = ((Component) owner).GetComponent<CanvasGroup>();
+    }
+
+    private void LateUpdate()
+    {
+      if ((Object) page == (Object) null || (Object) image == (Object) null || failed)
+      {
+        ((Behaviour) this).enabled = false;
+      }
+      else
+      {
+        // While the page is faded out, nothing is placed, hovered or clicked.
+        if ((Object) pageGroup != (Object) null && (double) pageGroup.alpha <= 0.0)
+          return;
+        try
+        {
+          // Placement is tried only once. If it fails, the component disables itself and the
+          // snowflake never shows on that page.
+          if (!tried)
+          {
+            tried = true;
+            placed = Place(page, image);
+            if (placed)
+              ((Behaviour) image).enabled = true;
+          }
+          if (!placed)
+          {
+            ((Behaviour) this).enabled = false;
+          }
+          else
+          {
+            RectTransform rectTransform = image.rectTransform;
+            bool hovered = (Object) page.menuPage != (Object) null && SemiFunc.UIMouseHover(page.menuPage, rectTransform, (string) null, HoverPad, HoverPad, (MenuScrollBox) null, (ScrollRect) null);
+            if (hovered && Input.GetMouseButtonDown(0))
+              WinterJingle.Play();
+            // Hovering enlarges the snowflake by HoverScale.
+            float num = hovered ? 1.18f : 1f;
+            if ((double) ((Transform) rectTransform).localScale.x != (double) num)
+              ((Transform) rectTransform).localScale = new Vector3(num, num, 1f);
+            // While a tune plays the snowflake turns 140 degrees a second, clockwise. Once the
+            // tune stops it snaps back upright.
+            if (WinterJingle.Playing)
+              ((Transform) rectTransform).Rotate(0.0f, 0.0f, -140f * Time.unscaledDeltaTime);
+            else if (((Transform) rectTransform).localRotation != Quaternion.identity)
+              ((Transform) rectTransform).localRotation = Quaternion.identity;
+          }
+        }
+        catch (System.Exception ex)
+        {
+          failed = true;
+          WinterDecor.LogFailure("the title's snowflake", ex);
+        }
+      }
+    }
+
+    private static bool Place(KitPopupPage page, RawImage image)
+    {
+      if (!ModPanel.MeasureTitle(page, out float leftReach, out float rightReach, out float titleY, out float _, out float titleHeight))
+        return false;
+      // The side is 62% of the title height, clamped to 7–15. For example, a title 20 high gives
+      // 12.4, centred 3.8 above titleY; a title 30 high gives 18.6, clamped to 15.
+      float num1 = Mathf.Clamp(titleHeight * 0.62f, 7f, 15f);
+      float num2 = titleY + (titleHeight - num1) * 0.5f;
+      RectTransform rectTransform = image.rectTransform;
+      CollectButtons(page, rectTransform);
+      // The order of tries is: right, then left, each flush against the title; then right and left
+      // again, allowing up to four hops past blocking buttons.
+      bool flag = TrySide(page, 1, rightReach, num2, num1, 0, out float x) || TrySide(page, -1, leftReach, num2, num1, 0, out x) || TrySide(page, 1, rightReach, num2, num1, 4, out x) || TrySide(page, -1, leftReach, num2, num1, 4, out x);
+      // Obstacles is a shared static list and is emptied once the placement is done.
+      Obstacles.Clear();
+      if (!flag)
+        return false;
+      // The image is drawn at 14/12 of the side, so the glyph's ink fills the tested square: a
+      // side of 12 gives 14.
+      float num3 = num1 * 14f / 12f;
+      rectTransform.sizeDelta = new Vector2(num3, num3);
+      ((Transform) rectTransform).localPosition = new Vector3(x + num1 * 0.5f, num2 + num1 * 0.5f, 0.0f);
+      return true;
+    }
+
+    private static bool TrySide(KitPopupPage page, int direction, float edge, float y, float side, int hops, out float x)
+    {
+      // Sits Gap away from the title's edge. On the left side the side length is subtracted as
+      // well, so the flake's right edge ends 5 short of the edge.
+      x = direction > 0 ? edge + 5f : edge - 5f - side;
+      for (int index = 0; index <= hops; ++index)
+      {
+        // Leaving the page's band ends this side's attempt.
+        if ((double) x < page.bandLeft || (double) x + (double) side > page.bandRight)
+          return false;
+        if (!Blocked(x, y, side, out Rect by))
+          return true;
+        // Hops past the far edge of the blocking button plus Gap. With hops 0 only one spot is
+        // tested; with 4, up to five.
+        x = direction > 0 ? by.xMax + 5f : by.xMin - 5f - side;
+      }
+      return false;
+    }
+
+    private static void CollectButtons(KitPopupPage page, RectTransform self)
+    {
+      Obstacles.Clear();
+      Transform transform = ((Component) page).transform;
+      for (int index = 0; index < transform.childCount; ++index)
+      {
+        Transform child = transform.GetChild(index);
+        // Only active KitButton children directly under the page count, and the ornament itself
+        // never does.
+        if (!((Object) child == (Object) self) && ((Component) child).gameObject.activeInHierarchy && !((Object) ((Component) child).GetComponent<KitButton>() == (Object) null))
+        {
+          RectTransform rectTransform = child as RectTransform;
+          if (rectTransform != null)
+          {
+            rectTransform.GetWorldCorners(Corners);
+            float num1 = float.PositiveInfinity;
+            float num2 = float.PositiveInfinity;
+            float num3 = float.NegativeInfinity;
+            float num4 = float.NegativeInfinity;
+            for (int index1 = 0; index1 < 4; ++index1)
+            {
+              // Corners are taken into page-local space and boxed, so a rotated or scaled button
+              // still gives an axis-aligned rectangle.
+              Vector3 vector3 = transform.InverseTransformPoint(Corners[index1]);
+              if ((double) vector3.x < (double) num1)
+                num1 = vector3.x;
+              if ((double) vector3.x > (double) num3)
+                num3 = vector3.x;
+              if ((double) vector3.y < (double) num2)
+                num2 = vector3.y;
+              if ((double) vector3.y > (double) num4)
+                num4 = vector3.y;
+            }
+            Obstacles.Add(Rect.MinMaxRect(num1, num2, num3, num4));
+          }
+        }
+      }
+    }
+
+    private static bool Blocked(float x, float y, float side, out Rect by)
+    {
+      Rect rect;
+      foreach (Rect obstacle in Obstacles)
+      {
+        rect = obstacle;
+        // Keeps Clearance on every side. The comparisons are strict, so a gap of exactly 2 counts
+        // as free.
+        if ((double) x - 2.0 < rect.xMax && (double) x + (double) side + 2.0 > rect.xMin && (double) y - 2.0 < rect.yMax && (double) y + (double) side + 2.0 > rect.yMin)
+        {
+          by = rect;
+          return true;
+        }
+      }
+      by = new Rect();
+      return false;
+    }
+
+    private const float HoverPad = 2f;
+    private const float HoverScale = 1.18f;
+    private const float TurnPerSecond = 140f;
+  }
+}
