@@ -272,11 +272,11 @@ internal sealed class ModHeartbeat : MonoBehaviour
     private void OnApplicationQuit()
     {
         // Put any pending notes write on disk before the process ends.
-        try { NotesStore.FlushPendingSave(flushRecents: true); }
+        try { NotesStore.FlushPendingSave(immediate: true); }
         catch (System.Exception ex) { Plugin.Logger.LogError($"Notes save on quit failed: {ex}"); }
 
         // The per-frame flush may still owe its coalesced write; push it now.
-        try { RecentPlayers.Flush(force: true); }
+        try { RecentPlayers.Flush(immediate: true); }
         catch (System.Exception ex) { Plugin.Logger.LogError($"Recent players save on quit failed: {ex}"); }
     }
 }

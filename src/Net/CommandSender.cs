@@ -27,7 +27,7 @@ namespace SharePermissions.Net
         }
 
         // An empty actor list means there is nobody to send to and the send is moot.
-        internal static bool SendToActors(string command, object[] args, int[] actors)
+        internal static bool SendToActors(string command, object[] args, params int[] actors)
         {
             // Returns true without sending, so callers do not treat an empty audience as a
             // failure.

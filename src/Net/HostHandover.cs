@@ -322,8 +322,8 @@ internal static class HostHandover
     /// </summary>
     private static void DropStrayLobbyScope()
     {
-        SteamLobbyOwnerKind kind = LobbyScope.Role;
-        if (kind == SteamLobbyOwnerKind.None) return;
+        LobbyRole kind = LobbyScope.Role;
+        if (kind == LobbyRole.Own) return;
         if (!PhotonNetwork.InRoom)
         {
             Plugin.Logger.LogInfo(

@@ -48,7 +48,7 @@ namespace SharePermissions.Net
         internal string HeadOverridesCsv()
             => Csv(HeadOverrides);
 
-        internal static Dictionary<string, string> ParseOverridesCsv(string csv, bool heads)
+        internal static Dictionary<string, string> ParseOverridesCsv(string csv, bool headMode)
         {
             var map = new Dictionary<string, string>(StringComparer.Ordinal);
             if (string.IsNullOrWhiteSpace(csv)) return map;
@@ -59,7 +59,7 @@ namespace SharePermissions.Net
                 string steamId = pair.Substring(0, colon).Trim();
                 string value = pair.Substring(colon + 1).Trim();
                 if (!SteamIdText.IsWellFormed(steamId)) continue;
-                string cleaned = heads ? LobbyCopyWire.CleanHead(value) : LobbyCopyWire.CleanColor(value);
+                string cleaned = headMode ? LobbyCopyWire.CleanHead(value, true) : LobbyCopyWire.CleanColor(value, false);
                 if (cleaned == null) continue;
                 if (map.Count >= 64 && !map.ContainsKey(steamId)) break;
                 map[steamId] = cleaned;

@@ -32,4 +32,14 @@ internal static class AvatarOwnership
 	// Ownership updates are taken only from the master client.
 	internal static bool AcceptsOwnershipUpdate(int sender, int masterActor)
 		=> masterActor > 0 && sender == masterActor;
+
+	// A destroy is taken from the trusted host, or from the actor that owns the object by this
+	// file's rule (owner and creator alike).
+	internal static bool AcceptsDestroy(int sender, int masterActor, bool trustsHost, int ownerActorNr, int creatorActorNr)
+		=> sender > 0 && ((trustsHost && sender == masterActor) || ActorOf(ownerActorNr, creatorActorNr) == sender);
+
+	// A destroy-player is taken from the trusted host, or from an actor naming only itself; a
+	// negative target (every object in the room) only from the host.
+	internal static bool AcceptsDestroyPlayer(int sender, int masterActor, bool trustsHost, int targetActor)
+		=> sender > 0 && ((trustsHost && sender == masterActor) || targetActor == sender);
 }

@@ -76,7 +76,7 @@ internal static class AvatarSlots
 		{
 			// && binds tighter than ||, so any overlay flipbook counts regardless of its target,
 			// while a frame flipbook counts only on the topper.
-			if (track.Kind == AnimKind.FrameFlipbook && track.Target == HeadArt.Part.Topper || track.Kind == AnimKind.OverlayFlipbook)
+			if (track.Kind == AnimKind.FrameFlipbook && track.Target == FrameTarget.Topper || track.Kind == AnimKind.OverlayFlipbook)
 			{
 				return true;
 			}

@@ -191,6 +191,24 @@ namespace SharePermissions.Players
         private static readonly HashSet<int> liveActors = new HashSet<int>();
     }
 
+    // The presence rule: a valid avatar makes a member PRESENT; without a
+    // stable epoch the verdict is LOADING; otherwise missing or invalid
+    // evidence becomes GHOST once its settle window has passed, and reads
+    // LOADING until then.
+    internal enum GhostReason
+    {
+        None,
+
+        // No avatar evidence across the whole load grace.
+        NeverArrived,
+
+        // An avatar is there, but it never validated.
+        Unidentified,
+
+        // Was proven present, and the avatar is gone past the settle window.
+        AvatarLost,
+    }
+
     internal sealed class MemberPresenceCore
     {
         /// <summary>

@@ -3,24 +3,6 @@ using System.Collections.Generic;
 
 namespace SharePermissions.Players
 {
-    // The presence rule: a valid avatar makes a member PRESENT; without a
-    // stable epoch the verdict is LOADING; otherwise missing or invalid
-    // evidence becomes GHOST once its settle window has passed, and reads
-    // LOADING until then.
-    internal enum GhostReason
-    {
-        None,
-
-        // No avatar evidence across the whole load grace.
-        NeverArrived,
-
-        // An avatar is there, but it never validated.
-        Unidentified,
-
-        // Was proven present, and the avatar is gone past the settle window.
-        AvatarLost,
-    }
-
     internal sealed class MemberPresenceCore
     {
         // Settle windows: LoadGraceSeconds for a member that never arrived,

@@ -6,6 +6,40 @@ using SharePermissions.Core;
 namespace SharePermissions.Players
 {
     /// <summary>
+    /// What a moderator may do, one bit each, twelve bits in all (the wire and the token file
+    /// carry them as hex, see <see cref="ModeratorCapsText"/>). The bits follow the order of
+    /// <see cref="ModeratorCapsText.Words"/>, so Kick|Ban formats as "3". A stored bit must keep
+    /// its number: append new caps, never renumber.
+    /// </summary>
+    [Flags]
+    internal enum ModeratorCaps
+    {
+        None = 0,
+        Kick = 1 << 0,
+        Ban = 1 << 1,
+        PersistentBan = 1 << 2,
+        AdminMenu = 1 << 3,
+        Notes = 1 << 4,
+        RunControl = 1 << 5,
+        Voice1on1 = 1 << 6,
+        ReviveHeal = 1 << 7,
+        Spectate = 1 << 8,
+        Punish = 1 << 9,
+        Banish = 1 << 10,
+        VoiceVolume = 1 << 11,
+
+        /// <summary>Every cap there is: the twelve bits Format and Parse keep (0xFFF).</summary>
+        All = 0xFFF,
+
+        /// <summary>
+        /// The full set of the one-byte form (0xFF: Kick to Revive &amp; heal), which is what a
+        /// bare token, a blank or unreadable cap line, or a host that sends none still means.
+        /// Caps added after it are given only by an explicit grant.
+        /// </summary>
+        LegacyAll = 0xFF,
+    }
+
+    /// <summary>
     /// The text form of the moderator capability set. The bits are
     /// <see cref="ModeratorCaps"/>; this file is only the hex and the words, so
     /// that the two travel as one and can be swapped in one edit.

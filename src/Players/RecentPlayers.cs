@@ -261,7 +261,7 @@ namespace SharePermissions.Players
             {
                 if (player == null || player.IsLocal) continue;
                 // Only members present right now.
-                if (MemberPresence.StateOf(player.ActorNumber) != MemberPresence.Presence.Here) continue;
+                if (MemberPresence.StateOf(player.ActorNumber) != MemberPresenceState.Present) continue;
                 changed |= Snapshot(player.ActorNumber, withState: true);
             }
             if (changed) MarkChanged();
@@ -332,7 +332,7 @@ namespace SharePermissions.Players
             {
                 if (player == null || player.IsLocal) continue;
                 // Time counts only for members present.
-                if (MemberPresence.StateOf(player.ActorNumber) != MemberPresence.Presence.Here) continue;
+                if (MemberPresence.StateOf(player.ActorNumber) != MemberPresenceState.Present) continue;
                 string steamId = PlayerRegistry.Instance.TryGetSteamId(player.ActorNumber);
                 // Minutes accrue only for ids whose session was counted this room. Unresolved
                 // actors give a null id and are skipped.

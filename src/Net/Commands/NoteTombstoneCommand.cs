@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using SharePermissions.Core;
 using SharePermissions.Players;
+using SharePermissions.UI;
 using UnityEngine;
 
 namespace SharePermissions.Net.Commands

@@ -673,7 +673,7 @@ namespace SharePermissions.Net.Commands
         }
 
         /// <summary>One localized line per outcome.</summary>
-        internal static void Toast(PunishOutcome outcome, PlayerAvatar target, int figure)
+        internal static void Toast(PunishOutcome outcome, PlayerAvatar target, int figure = 0)
         {
             string name = MenuUiHelpers.SanitizePlayerName(
                 target != null ? SemiFunc.PlayerGetName(target) : null, "Unknown");

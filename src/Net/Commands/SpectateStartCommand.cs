@@ -53,7 +53,7 @@ internal sealed class SpectateStartCommand : ICommandHandler
         SpectateProtection.Add(actor, target);
         // The audit record is written only when the history core reports the watch as due now;
         // deferred ones are written later by TickHistory.
-        if (SpectateHistoryCore.Report(actor, target, firstWatcher: first, HistoryNow))
+        if (SpectateHistoryCore.Report(actor, target, startsSpectate: first, HistoryNow))
             Record(target, PlayerRegistry.Instance.AvatarForActor(target), ctx.SenderName, ctx.SenderSteamId, actor);
     }
 
@@ -68,7 +68,7 @@ internal sealed class SpectateStartCommand : ICommandHandler
         if (actor <= 0 || targetActor <= 0) return;
         var first = !SpectateProtection.Contains(actor);
         SpectateProtection.Add(actor, targetActor);
-        if (SpectateHistoryCore.Report(actor, targetActor, firstWatcher: first, HistoryNow))
+        if (SpectateHistoryCore.Report(actor, targetActor, startsSpectate: first, HistoryNow))
             Record(targetActor, watched, null, null, 0);
     }
 

@@ -1,0 +1,100 @@
+// Stand-in for UnityEngine.Object: the base of every engine object. Holds the live objects of this
+// game instance (all state is static per assembly copy), the ==/bool rules for destroyed objects,
+// Destroy (at the end of the frame), DestroyImmediate, Instantiate (see ObjectCopier.cs),
+// DontDestroyOnLoad and the FindObject* searches over live objects.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsInactive { Exclude, Include }
+
+    public class Object
+    {
+        internal static readonly Dictionary<int, Object> Live = new();
+        static int nextId;
+
+        int id;
+        string objectName = "";
+        internal bool destroyed;
+        internal bool dontDestroyOnLoad;
+
+        public Object() { id = ++nextId; Live[id] = this; }
+
+        public virtual string name { get => objectName; set => objectName = value ?? ""; }
+        public HideFlags hideFlags { get; set; }
+        public int GetInstanceID() => id;
+
+        static bool Dead(Object o) => o is null || o.destroyed;
+        public static bool operator ==(Object a, Object b) => Dead(a) ? Dead(b) : !Dead(b) && ReferenceEquals(a, b);
+        public static bool operator !=(Object a, Object b) => !(a == b);
+        public static implicit operator bool(Object o) => !Dead(o);
+        public override bool Equals(object other) => other is Object o ? this == o : other is null && destroyed;
+        public override int GetHashCode() => id;
+        public override string ToString() => Dead(this) ? "null" : $"{name} ({GetType().FullName})";
+
+        public static void Destroy(Object obj) => Destroy(obj, 0f);
+        public static void Destroy(Object obj, float t) { if (!Dead(obj)) Frames.QueueDestroy(obj, t); }
+        public static void DestroyImmediate(Object obj) { if (!Dead(obj)) Frames.DestroyNow(obj); }
+        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => DestroyImmediate(obj);
+
+        public static void DontDestroyOnLoad(Object target)
+        {
+            var go = target as GameObject ?? (target as Component)?.gameObject;
+            if (go != null) go.transform.root.gameObject.dontDestroyOnLoad = true;
+            else if (target != null) target.dontDestroyOnLoad = true;
+        }
+
+        // For Instantiate of an asset: a field-for-field twin with an id of its own.
+        internal Object CloneRaw() { var c = (Object)MemberwiseClone(); c.id = ++nextId; c.destroyed = false; Live[c.id] = c; return c; }
+
+        // Marks the object dead and drops it from the live set (the engine side of a destroy).
+        internal void MarkDestroyed() { destroyed = true; Live.Remove(id); }
+
+        public static T Instantiate<T>(T original) where T : Object => ObjectCopier.Copy(original, null, false);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => ObjectCopier.Copy(original, parent, false);
+        public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object =>
+            ObjectCopier.Copy(original, parent, instantiateInWorldSpace);
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Instantiate(original, position, rotation, null);
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
+        {
+            var copy = ObjectCopier.Copy(original, parent, false);
+            var tr = (copy as GameObject)?.transform ?? (copy as Component)?.transform;
+            if (tr != null) { tr.position = position; tr.rotation = rotation; }
+            return copy;
+        }
+        public static Object Instantiate(Object original) => ObjectCopier.Copy(original, null, false);
+        public static Object Instantiate(Object original, Transform parent) => ObjectCopier.Copy(original, parent, false);
+
+        // Live objects of type T; components only when their GameObject is active (unless inactive ones are asked for).
+        internal static IEnumerable<T> LiveOfType<T>(bool includeInactive) where T : class
+        {
+            foreach (var o in Live.Values.ToArray())
+            {
+                if (o.destroyed || o is not T t) continue;
+                if (!includeInactive && o is Component c && (c.gameObject == null || !c.gameObject.activeInHierarchy)) continue;
+                if (!includeInactive && o is GameObject g && !g.activeInHierarchy) continue;
+                yield return t;
+            }
+        }
+
+        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object =>
+            FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode);
+        public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode sortMode) where T : Object
+        {
+            var all = LiveOfType<T>(inactive == FindObjectsInactive.Include).ToArray();
+            if (sortMode == FindObjectsSortMode.InstanceID) Array.Sort(all, (a, b) => a.id.CompareTo(b.id));
+            return all;
+        }
+        public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None);
+        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object =>
+            FindObjectsByType<T>(includeInactive ? FindObjectsInactive.Include : FindObjectsInactive.Exclude, FindObjectsSortMode.None);
+        public static T FindObjectOfType<T>() where T : Object => LiveOfType<T>(false).FirstOrDefault();
+        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => LiveOfType<T>(includeInactive).FirstOrDefault();
+        public static T FindAnyObjectByType<T>() where T : Object => LiveOfType<T>(false).FirstOrDefault();
+        public static T FindFirstObjectByType<T>() where T : Object => LiveOfType<T>(false).FirstOrDefault();
+    }
+}
