@@ -445,7 +445,7 @@ internal static class AdminMenuActions
         // the search.
         var info = Lookup(getItems, key) ?? (RunInit(itemsInit) ? Lookup(getItems, key) : null);
         if (info == null) return NotFound("item", key);
-        if (!Invoke(repoSpawnItem, info, SpawnPointFor(requester), Quaternion.identity, out var created))
+        if (!Invoke(repoSpawnItem, out var created, info, SpawnPointFor(requester), Quaternion.identity))
             return false;
 
         // A fresh battery-backed item should not arrive empty.

@@ -10,7 +10,6 @@ using SharePermissions.Net.Commands;
 using SharePermissions.Patches;
 using SharePermissions.Players;
 using SharePermissions.UI;
-using SharePermissions.Utils;
 using SharePermissions.Voice;
 using Steamworks;
 using UnityEngine;

@@ -12,7 +12,7 @@ using SharePermissions.Voice;
 
 namespace SharePermissions.Core
 {
-    [BepInPlugin("RED.SharePermissions", "SharePermissions", "2.36.1")]
+    [BepInPlugin("RED.SharePermissions", "SharePermissions", "2.51.1")]
     [BepInDependency("nickklmao.menulib")]
     [BepInDependency("com.empress.repo.banenforcer", BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("proferabg.REPO.RepoAdminMenu", BepInDependency.DependencyFlags.SoftDependency)]
@@ -69,7 +69,7 @@ namespace SharePermissions.Core
             Init("lobby head slots", () => AvatarSlots.Init());
             Init("start countdown driver", () => StartCountdownDriver.Init());
             Init("private voice client", () => PrivateVoiceClient.Init());
-            Logger.LogInfo("RED.SharePermissions v2.36.1 has loaded!");
+            Logger.LogInfo("RED.SharePermissions v2.51.1 has loaded!");
         }
 
         /// <summary>Applies every patch class on its own and keeps going when one

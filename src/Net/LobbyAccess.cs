@@ -440,8 +440,8 @@ namespace SharePermissions.Net
                 $"Join refused: {name} (actor {actor}{(string.IsNullOrEmpty(steamId) ? "" : $", Steam ID {steamId}")}) - the lobby is {why}");
             AuditEvents.JoinRefused(player.NickName, actor, steamId, why);
 
-            GameActions.TellRemoved(actor, byBan: false, banned: false, closed: true, reason: "");
-            GameActions.KickByActorNumber(actor);
+            GameActions.TellRemoved(actor, false, false, true, "");
+            GameActions.KickByActorNumber(actor, false);
         }
     }
 }

@@ -16,7 +16,7 @@ internal static class Voice1on1Sync
     // Oldest client version that understands the "cooldown" status.
     private const string Voice1on1CooldownMinVersion = "2.15.0";
     // This mod's own version, compared against the minimums above.
-    private const string ModVersion = "2.36.1";
+    private const string ModVersion = "2.51.1";
     // Replies held while nothing can be sent are capped at this many.
     private const int MaxOwedSends = 32;
     private static int impairedInviteId;

@@ -214,7 +214,7 @@ internal static class AdminMenuGatePatch
         bool host;
         try { host = SemiFunc.IsMasterClient(); } catch { host = false; }
         if (!host && !ShouldProxy()) return true;      // uncapable client or a host without the capability: untouched
-        if (avatar != null) ModerationActions.KickPlayer(avatar, ban, silent: false);
+        if (avatar != null) ModerationActions.KickPlayer(avatar, ban);
         // The original is skipped even for a null avatar, where nothing is kicked.
         return false;
     }

@@ -118,7 +118,7 @@ internal sealed partial class MemberPage
                 label.labelTMP.text = shown;
                 MenuUiHelpers.SizeWrappedLabel(label, shown, sub.contentWidth);
                 return label.rectTransform;
-            }, topPadding: 0f, bottomPadding: 6f);
+            }, topPadding: 0f, padBottom: 6f);
 
             BuildPermissionGrid();
         }
@@ -148,7 +148,7 @@ internal sealed partial class MemberPage
             holder.sizeDelta = new(sub.contentWidth, 24f);
             BuildButtonRow(holder, Vector2.zero, sub.contentWidth, 24f, row);
             return holder;
-        }, topPadding: 4f, bottomPadding: 2f);
+        }, topPadding: 4f, padBottom: 2f);
 
         if (handoverCancel)
         {
@@ -319,7 +319,7 @@ internal sealed partial class MemberPage
             holder.sizeDelta = new(sub.contentWidth, 24f);
             BuildButtonRow(holder, Vector2.zero, sub.contentWidth, 24f, row);
             return holder;
-        }, topPadding: 4f, bottomPadding: 2f);
+        }, topPadding: 4f, padBottom: 2f);
     }
 
     private void PressRevokeAway()

@@ -639,7 +639,10 @@ namespace SharePermissions.UI
             string rightTitle = "No",
             // paints the LEFT option as a danger (these confirms put the
             // destructive choice there)
-            bool dangerLeft = false)
+            bool confirmLeft = false,
+            // accepted from the callers; no code in the mod says what they change, so they are not read
+            bool restoreUiTab = false,
+            bool defaultToLeft = true)
         {
             // The bool cast is Unity's liveness check, so a destroyed popup component is added
             // again.
@@ -676,7 +679,7 @@ namespace SharePermissions.UI
                 true
             );
 
-            if (!dangerLeft)
+            if (!confirmLeft)
                 return;
 
             // repaint the left option of the popup just opened with this title

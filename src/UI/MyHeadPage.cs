@@ -682,12 +682,12 @@ namespace SharePermissions.UI
             return id == null ? Loc.T("None") : HeadPickerPage.DisplayName(id);
         }
 
-        internal static string PieceNames(HeadLook look)
+        internal static string PieceNames(HeadLook look, string separator = " · ")
         {
             var names = new string[Slots.Length];
             for (var i = 0; i < Slots.Length; i++)
                 names[i] = PieceName(Piece(look, Slots[i]));
-            return string.Join(" · ", names);
+            return string.Join(separator, names);
         }
 
         internal static string SignatureLine =>
@@ -1940,7 +1940,7 @@ namespace SharePermissions.UI
 
             // The bottom slot warms the mouth art and every other slot the eyes. This mirrors
             // HeadArt's split of parts.
-            var part = shown == AvatarSlot.Bottom ? HeadArt.Part.Mouth : HeadArt.Part.Eyes;
+            var part = shown == AvatarSlot.Bottom ? HeadArt.Part.JawOverlay : HeadArt.Part.Eyes;
             var tinted = HeadArt.TryPreviewLayer(id, part, HeadArt.Layer.Tint, out _);
             var trimmed = HeadArt.TryPreviewLayer(id, part, HeadArt.Layer.Trim, out _);
 

@@ -324,7 +324,7 @@ internal static class NotesSection
         for (int i = 0; i < NoteTagsCore.Offered.Length; i++)
         {
             NoteTag tag = NoteTagsCore.Offered[i];
-            grid.SetChip(i, NoteTagStyle.Label(tag), interactable: true, selected: tag == picked,
+            grid.SetChip(i, NoteTagStyle.Label(tag), visible: true, isPicked: tag == picked,
                 tint: NoteTagStyle.Color(tag));
         }
         grid.Relayout();

@@ -52,7 +52,6 @@ namespace BepInEx
     {
         public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
-        public override string ToString() => Metadata.Name + " " + Metadata.Version;
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour

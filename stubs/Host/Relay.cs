@@ -13,7 +13,7 @@
 //   peer.Drain()                 the operation responses and events that reached this peer since the
 //                                last call, oldest first. The instance's Photon stand-in drains it in
 //                                its frame loop, so delivery happens on the receiver's next frame.
-// Operations: JoinLobby 229, LeaveLobby 228, CreateGame 227, JoinGame 226 (JoinMode 1 = create if
+// Operations: JoinLobby 229, CreateGame 227, JoinGame 226 (JoinMode 1 = create if
 // missing), JoinRandomGame 225 (JoinMode 3 = create if none fits), Leave 254, RaiseEvent 253 (receiver
 // group, target actors, room cache), SetProperties 252 (room or actor, with expected values as a
 // compare-and-swap). Events raised the way Photon raises them: Join 255 (to everyone in the room, the
@@ -114,7 +114,6 @@ namespace Host
         public bool IsOpen => !(Props.TryGetValue((byte)253, out object v) && v is bool b && !b);
         public bool IsVisible => !(Props.TryGetValue((byte)254, out object v) && v is bool b && !b);
         public int MaxPlayers => Props.TryGetValue((byte)255, out object v) && v != null ? Convert.ToInt32(v) : 0;
-        public bool CleanupCacheOnLeave => !(Props.TryGetValue((byte)249, out object v) && v is bool b && !b);
         public string[] Listed => Props.TryGetValue((byte)250, out object v) && v is string[] s ? s : new string[0];
     }
 
@@ -188,10 +187,6 @@ namespace Host
                         var list = new Dictionary<object, object>();
                         foreach (var r in rooms.Values) if (r.IsVisible) list[r.Name] = LobbyEntry(r);
                         peer.Deliver(Event(230, new Dictionary<byte, object> { [222] = list }));
-                        break;
-                    case 228: // LeaveLobby
-                        peer.InLobby = false;
-                        Respond(peer, op, 0, null, null);
                         break;
                     case 227: // CreateGame
                         Create(peer, op, p.TryGetValue(255, out object n) ? n as string : null, Dict(p, 248), p);
@@ -328,7 +323,7 @@ namespace Host
             }
             bool masterLeft = room.MasterClientId == nr;
             if (masterLeft) room.MasterClientId = room.Actors.Keys.First();
-            if (room.CleanupCacheOnLeave) room.Cache.RemoveAll(c => c.Sender == nr);
+            room.Cache.RemoveAll(c => c.Sender == nr);
             var leave = new Dictionary<byte, object> { [254] = nr, [233] = false };
             if (masterLeft) leave[203] = room.MasterClientId;
             foreach (var a in room.Actors.Values) a.Peer.Deliver(Event(254, new Dictionary<byte, object>(leave)));

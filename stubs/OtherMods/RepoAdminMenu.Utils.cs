@@ -144,6 +144,21 @@ namespace RepoAdminMenu.Utils
                 new RaiseEventOptions { Receivers = ReceiverGroup.All }, SendOptions.SendReliable);
         }
 
+        /// <summary>Each frame on the host: enemies do not see a player set to No Target.</summary>
+        internal static void KeepNoTarget()
+        {
+            var director = EnemyDirector.instance;
+            if (!SemiFunc.IsMasterClientOrSingleplayer() || director == null || Settings.instance == null) return;
+            foreach (var avatar in Players())
+            {
+                string steam = SemiFunc.PlayerGetSteamID(avatar);
+                if (string.IsNullOrEmpty(steam)) continue;
+                bool hidden = director.debugNoVision.Contains(steam);
+                if (Settings.isNoTarget(avatar) && !hidden) director.debugNoVision.Add(steam);
+                else if (!Settings.isNoTarget(avatar) && hidden) director.debugNoVision.Remove(steam);
+            }
+        }
+
         /// <summary>Each frame on the host: a player set to Force Tumble is knocked down again.</summary>
         internal static void KeepForcedTumbling()
         {
@@ -267,7 +282,7 @@ namespace RepoAdminMenu.Utils
             if (run == null) return;
             maps = run.levels.Concat(disabled).Where(l => l != null).Distinct().ToDictionary(Key);
             arenas = new[] { run.levelArena }.Where(l => l != null).ToDictionary(Key);
-            shops = new[] { run.levelShop }.Where(l => l != null).ToDictionary(Key);
+            shops = run.levelShop.Where(l => l != null).Distinct().ToDictionary(Key);
         }
 
         public static Dictionary<string, Level> getMaps() => maps;
@@ -281,8 +296,12 @@ namespace RepoAdminMenu.Utils
         public static void changeLevel(Level level)
         {
             var run = RunManager.instance;
-            if (level == null || run == null || !SemiFunc.IsMasterClientOrSingleplayer()) return;
+            if (level == null || run == null || run.restarting || !SemiFunc.IsMasterClientOrSingleplayer()) return;
+            run.levelPrevious = run.levelCurrent;
             run.levelCurrent = level;
+            if (SemiFunc.IsMultiplayer() && run.runManagerPUN != null && run.runManagerPUN.photonView != null)
+                run.runManagerPUN.photonView.RPC("UpdateLevelRPC", RpcTarget.OthersBuffered, level.name, run.levelsCompleted, false);
+            SemiFunc.OnSceneSwitch(false, false);
             run.RestartScene();
         }
 
@@ -311,6 +330,19 @@ namespace RepoAdminMenu.Utils
         {
             if (!SemiFunc.IsMasterClientOrSingleplayer() || RoundDirector.instance == null) return;
             RoundDirector.instance.ExtractionCompleted();
+        }
+    }
+
+    public static class CosmeticUtil
+    {
+        /// <summary>A cosmetic box of this rarity from the level's setups, in front of the player.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void spawnCosmetic(ValuableDirector.Rarity rarity)
+        {
+            var director = ValuableDirector.instance;
+            if (director == null || !SemiFunc.IsMasterClientOrSingleplayer()) return;
+            var setup = director.cosmeticWorldObjectSetups.FirstOrDefault(s => s != null && s.rarity == rarity);
+            if (setup != null) REPOLib.Modules.Spawner.Spawn(setup.prefab, SpawnPoint.InFront(), Quaternion.identity);
         }
     }
 

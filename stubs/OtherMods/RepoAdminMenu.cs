@@ -3,7 +3,7 @@
 // its settings (Settings: instance, toJson, loadFromJson, UpdateClients, spawnerCount, boomhammer,
 // isNoTarget, isForceTumble) shared from the host on event 180, its config (Configuration), its
 // menu (Menu: toggleMenu on the menu key, host only; pages built on MenuLib with addIntSlider and
-// the page pre-callbacks), and its utilities (Utils.*), which act on the game.
+// the page pre-callbacks), its Boom Hammer patch, and its utilities (Utils.*), which act on the game.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -35,7 +35,9 @@ namespace RepoAdminMenu
             Instance = this;
             Configuration.Init(Config);
             Settings.instance = new Settings();
-            new Harmony(HarmonyId).CreateClassProcessor(typeof(Patches.RunManagerPatch)).Patch();
+            var harmony = new Harmony(HarmonyId);
+            harmony.CreateClassProcessor(typeof(Patches.RunManagerPatch)).Patch();
+            harmony.CreateClassProcessor(typeof(Patches.BoomHammerPatch)).Patch();
             PhotonNetwork.AddCallbackTarget(new NetworkUtil());
             Logger.LogInfo("Admin Menu loaded");
         }
@@ -49,6 +51,7 @@ namespace RepoAdminMenu
                 nextClientUpdate = Time.realtimeSinceStartup + 5f;
                 Settings.UpdateClients();
             }
+            PlayerUtil.KeepNoTarget();
             PlayerUtil.KeepForcedTumbling();
         }
 
@@ -124,6 +127,9 @@ namespace RepoAdminMenu
                 return;
             }
             if (!SemiFunc.IsMasterClientOrSingleplayer()) return;
+            // Anyone but the host asks the host for the current settings first.
+            if (SemiFunc.IsMultiplayer() && !SemiFunc.IsMasterClient())
+                NetworkUtil.Send(new object[] { "NeedSettings" }, ReceiverGroup.MasterClient);
             OpenPage("main");
         }
 
@@ -154,6 +160,7 @@ namespace RepoAdminMenu
                     page.AddButton("Spawn Item", () => OpenPage("spawnItem"));
                     page.AddButton("Spawn Valuable", () => OpenPage("spawnValuable"));
                     page.AddButton("Spawn Enemy", () => OpenPage("spawnEnemy"));
+                    page.AddButton("Spawn Cosmetic", () => OpenPage("spawnCosmetic"));
                     page.AddButton("Map", () => OpenPage("map"));
                     page.AddButton("Level Selector", () => OpenPage("levelSelector"));
                     page.AddButton("Run", () => OpenPage("run"));
@@ -184,6 +191,10 @@ namespace RepoAdminMenu
                 case "spawnEnemy":
                     foreach (var kv in EnemyUtil.getEnemies().Concat(EnemyUtil.getModEnemies()))
                         page.AddButton(kv.Key, () => Repeat(() => EnemyUtil.spawnEnemy(kv.Key)));
+                    break;
+                case "spawnCosmetic":
+                    foreach (ValuableDirector.Rarity rarity in Enum.GetValues(typeof(ValuableDirector.Rarity)))
+                        page.AddButton(rarity.ToString(), () => Repeat(() => CosmeticUtil.spawnCosmetic(rarity)));
                     break;
                 case "map":
                     foreach (var kv in MapUtil.getMaps())
@@ -248,8 +259,8 @@ namespace RepoAdminMenu.Patches
     [HarmonyPatch(typeof(RunManager), nameof(RunManager.ChangeLevel))]
     public static class RunManagerPatch
     {
-        /// <summary>After each level change the lists are read again from the new level, and a
-        /// client asks the host for its settings.</summary>
+        /// <summary>After each level change (the host's) the lists are read again from the new
+        /// level.</summary>
         [HarmonyPostfix]
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void ChangeLevel_Postfix()
@@ -258,8 +269,19 @@ namespace RepoAdminMenu.Patches
             ValuableUtil.Init();
             EnemyUtil.Init();
             MapUtil.Init();
-            if (SemiFunc.IsMultiplayer() && !SemiFunc.IsMasterClient())
-                NetworkUtil.Send(new object[] { "NeedSettings" }, ReceiverGroup.MasterClient);
+        }
+    }
+
+    /// <summary>Boom Hammer: with the setting on, every hit of the inflatable hammer pops it.</summary>
+    [HarmonyPatch(typeof(ItemMeleeInflatableHammer), nameof(ItemMeleeInflatableHammer.OnHit))]
+    public static class BoomHammerPatch
+    {
+        [HarmonyPrefix]
+        public static bool OnHit_Prefix(ItemMeleeInflatableHammer __instance)
+        {
+            if (Settings.instance == null || !Settings.instance.boomhammer) return true;
+            __instance.ExplosionRPC(default);
+            return false;
         }
     }
 }

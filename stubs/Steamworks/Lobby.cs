@@ -1,6 +1,6 @@
 // Stand-in for Facepunch Steamworks' Steamworks.Data.Lobby and SteamMatchmaking: Steam lobbies,
 // kept in the world the host shares between instances (SteamHost). A lobby has an owner, members,
-// a type (Public, FriendsOnly, Private, Invisible), a joinable switch, a size and key/value data.
+// a type (Public, FriendsOnly, Private), a joinable switch, a size and key/value data.
 // Joining follows the type: FriendsOnly admits the owner's friends, Private admits nobody (no
 // invites are made here), a lobby set not joinable or full admits nobody.
 using System.Collections.Generic;
@@ -67,29 +67,12 @@ namespace Steamworks.Data
             }
         }
 
-        public int MemberCount
-        {
-            get
-            {
-                var record = Record;
-                lock (SteamHost.World) return record == null ? 0 : ((List<ulong>)record["members"]).Count;
-            }
-        }
 
-        public int MaxMembers
-        {
-            get
-            {
-                var record = Record;
-                return record == null ? 0 : (int)record["max"];
-            }
-        }
 
         public bool SetJoinable(bool b) => OwnerSets("joinable", b);
         public bool SetPublic() => OwnerSets("type", "Public");
         public bool SetPrivate() => OwnerSets("type", "Private");
         public bool SetFriendsOnly() => OwnerSets("type", "FriendsOnly");
-        public bool SetInvisible() => OwnerSets("type", "Invisible");
 
         public bool SetData(string key, string value)
         {
@@ -103,13 +86,6 @@ namespace Steamworks.Data
             }
         }
 
-        public string GetData(string key)
-        {
-            var record = Record;
-            if (record == null) return "";
-            lock (SteamHost.World)
-                return ((Dictionary<string, string>)record["data"]).TryGetValue(key, out string value) ? value : "";
-        }
 
         /// <summary>Enters the lobby as this client, if its type, switch and size allow.</summary>
         public Task<RoomEnter> Join()
@@ -159,8 +135,6 @@ namespace Steamworks.Data
                 return true;
             }
         }
-
-        public override string ToString() => Id.ToString();
     }
 }
 

@@ -59,8 +59,6 @@ namespace Steamworks
                 return "[unknown]";
             }
         }
-
-        public override string ToString() => $"{Name} ({Id})";
     }
 
     public static class SteamFriends

@@ -18,7 +18,7 @@ namespace Steamworks
 {
     public static class SteamHost
     {
-        internal static Dictionary<string, object> World;
+        internal static Dictionary<string, object> World = new Dictionary<string, object>();
         public static bool OverlayEnabled { get; set; } = true;
         public static readonly List<string> Calls = new List<string>();
 

@@ -9,8 +9,6 @@ namespace Steamworks
         public static implicit operator SteamId(ulong value) => new SteamId { Value = value };
         public static implicit operator ulong(SteamId value) => value.Value;
 
-        public uint AccountId => (uint)(Value & 0xFFFFFFFFul);
-
         public bool IsValid
         {
             get
@@ -22,8 +20,8 @@ namespace Steamworks
                 if (type <= 0 || type >= 11) return false;
                 // Individual accounts need an account number and a desktop/console/web instance;
                 // chat and clan ids (lobbies are chat ids) need an account number.
-                if (type == 1) return AccountId != 0 && instance <= 4;
-                if (type == 7 || type == 3) return AccountId != 0;
+                if (type == 1) return (uint)Value != 0 && instance <= 4;
+                if (type == 7 || type == 3) return (uint)Value != 0;
                 return true;
             }
         }

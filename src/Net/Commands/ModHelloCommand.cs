@@ -49,7 +49,7 @@ namespace SharePermissions.Net.Commands
         /// </summary>
         internal static object[] HelloArgs()
         {
-            return new object[] { "2.36.1", PlayerCallTokens.FormatClientCaps() };
+            return new object[] { "2.51.1", PlayerCallTokens.FormatClientCaps() };
         }
 
         public void Execute(CommandContext ctx)

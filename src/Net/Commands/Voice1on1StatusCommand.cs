@@ -39,7 +39,7 @@ internal sealed class Voice1on1StatusCommand : ICommandHandler
         var waitingOnOther = wasWaiting && Voice1on1Local.WaitingOn == other;
         var waitName = Voice1on1Local.WaitingOn == other ? Voice1on1Local.WaitingOnName : "";
         // Routing is refreshed together with the state.
-        Voice1on1Local.SetStatus(state, other, startedAt: now, routeOn: PrivateVoiceChannel.IsInCallWith(localActor, other), otherName: otherName);
+        Voice1on1Local.SetStatus(state, other, now, PrivateVoiceChannel.IsInCallWith(localActor, other), otherName);
         Plugin.Logger.LogInfo($"1-on-1 status: {state}");
         // For "cooldown" the third argument is the wait; a missing, unparsable or zero wait
         // becomes 1 s.

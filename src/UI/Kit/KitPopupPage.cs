@@ -27,6 +27,14 @@ internal sealed class KitPopupPage : MonoBehaviour
     public RectTransform scrollBarRectTransform;
     public Func<bool> onEscapePressed; // handler can swallow the press
 
+    /// <summary>Width a full-width row's content takes in the scroll column (wrapped labels, pinned buttons).</summary>
+    public float contentWidth = ModStyle.ContentWidth;
+    /// <summary>Width of a kit row (toggle, slider, input field) built inside this page; see KitRowLayout.WidthFor.</summary>
+    public float rowWidth = KitRowLayout.Width;
+    /// <summary>Page-local x span of the fixed bands (tab row, bottom buttons); MenuUiHelpers aligns it to the mask.</summary>
+    public float bandLeft = ModStyle.BandLeft;
+    public float bandRight = ModStyle.BandRight;
+
     private RectTransform scrollBarOutline;
     private RectTransform scrollBarFill;
     private GameObject dimmer;
@@ -167,7 +175,7 @@ internal sealed class KitPopupPage : MonoBehaviour
     /// the VISIBLE content area (the scroll content before ScrollView children exist, where layouts stay
     /// top-anchored) and returns the element root; foreign reparenting re-anchors the root (MenuKit.Rehome).
     /// </summary>
-    public void AddElementToScrollView(Func<Transform, RectTransform> builder, float topPadding = 0f, float bottomPadding = 0f)
+    public void AddElementToScrollView(Func<Transform, RectTransform> builder, float topPadding = 0f, float padBottom = 0f)
     {
         // The builder receives the scroller itself. A returned root that lives elsewhere is moved
         // under it and re-anchored.
@@ -187,9 +195,45 @@ internal sealed class KitPopupPage : MonoBehaviour
         // Changes to a row's settings trigger a relayout of the whole list.
         rowWrapper.onSettingChanged = scrollView.UpdateElements;
         rowWrapper.topPadding = topPadding;
-        rowWrapper.bottomPadding = bottomPadding;
+        rowWrapper.bottomPadding = padBottom;
 
         scrollView.UpdateElements();
+    }
+
+    /// <summary>
+    /// Makes the page wider by <paramref name="extra"/> to the right: the panel, the mask and the
+    /// scroll column grow, the scroll bar moves along, and rows built afterwards take the new widths.
+    /// </summary>
+    public void Widen(float extra)
+    {
+        contentWidth += extra;
+        rowWidth += extra;
+        bandRight += extra;
+
+        var panel = transform.Find("Page Content/Panel") as RectTransform;
+        if (panel != null)
+        {
+            panel.sizeDelta += new Vector2(extra, 0f);
+            // Moving by extra × pivot keeps the left edge where it was.
+            panel.localPosition += new Vector3(extra * panel.pivot.x, 0f, 0f);
+        }
+
+        if (scrollBarRectTransform != null)
+            scrollBarRectTransform.localPosition += new Vector3(extra, 0f, 0f);
+
+        defaultMaskSize.x += extra;
+        defaultMaskPosition.x += extra * maskRectTransform.pivot.x;
+        // Reassigned so the mask, the scroller and the layout take the new size.
+        maskPadding = padding;
+    }
+
+    /// <summary>
+    /// Marks this frame's Esc press as used, so no popup page closes on it as well (a two-option
+    /// popup answered this frame, for one).
+    /// </summary>
+    public static void SpendEscape()
+    {
+        escapeClosedFrame = Time.frameCount;
     }
 
     public void OpenPage(bool openOnTop)

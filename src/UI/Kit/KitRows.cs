@@ -110,6 +110,13 @@ namespace SharePermissions.UI.Kit
             }
         }
 
+        // Widens the row itself to the panel width.
+        internal static void Fit(RectTransform row)
+        {
+            // Only the width changes; the template's height is kept.
+            row.sizeDelta = new Vector2(Width, row.sizeDelta.y);
+        }
+
         internal static void Fit(RectTransform row, float width)
         {
             row.sizeDelta = new Vector2(width, row.sizeDelta.y);

@@ -33,6 +33,7 @@ internal static class MenuKit
 	// A builder that throws is logged and the others still run.
 	private static Action<Transform> lobbyBuilders;
 	private static Action<Transform> escapeBuilders;
+	private static Action<Transform> mainMenuBuilders;
 
 	// The game's MenuPage.SetInteractable, resolved on first use; null when
 	// the method is not found.
@@ -44,9 +45,13 @@ internal static class MenuKit
 
 	internal static void AddElementToEscapeMenu(Action<Transform> builder) => escapeBuilders += builder;
 
+	internal static void AddElementToMainMenu(Action<Transform> builder) => mainMenuBuilders += builder;
+
 	internal static void RunLobbyBuilders(Transform page) => RunBuilders(lobbyBuilders, page, "lobby");
 
 	internal static void RunEscapeBuilders(Transform page) => RunBuilders(escapeBuilders, page, "escape");
+
+	internal static void RunMainMenuBuilders(Transform page) => RunBuilders(mainMenuBuilders, page, "main");
 
 	private static void RunBuilders(Action<Transform> builders, Transform page, string where)
 	{

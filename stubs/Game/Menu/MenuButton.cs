@@ -2,7 +2,7 @@
 // UI Button with a caption under it; it tracks the mouse over it (SemiFunc.UIMouseHover), paints its
 // caption in its rest/hover/click colours, and on a click runs OnSelect: a disabled button only
 // makes the dud sound, a button with a MenuButtonPopUp asks its question first, any other runs the
-// Button's onClick. MenuButtonKick is the kick button's look on a player row.
+// Button's onClick. MenuButtonKick is the look of a player row's kick button.
 using System.Runtime.CompilerServices;
 using TMPro;
 using UnityEngine;
@@ -126,15 +126,8 @@ public partial class MenuButtonPopUp : MonoBehaviour
     public UnityEvent option2Event = new UnityEvent();
 }
 
-// The kick button on a player row; its background is scaled in on hover.
+// The look of the kick button on a player row: the background behind its caption.
 public partial class MenuButtonKick : MonoBehaviour
 {
     public RectTransform backgroundRect;
-
-    void Update()
-    {
-        var menuButton = GetComponent<MenuButton>();
-        if (backgroundRect != null && menuButton != null)
-            backgroundRect.localScale = menuButton.hovering ? Vector3.one : new Vector3(0f, 1f, 1f);
-    }
 }

@@ -3,12 +3,12 @@
 // settings row), MenuTwoOptions (a setting with two option buttons and the box that slides behind
 // the chosen one), AudioButtonPushToTalk (the push-to-talk setting), MenuSlider (a value moved by
 // its < and > buttons), MenuSliderPointer (the mark on the bar), MenuSliderMicrophone (the
-// microphone volume), MenuSliderPlayerMicGain (a player's voice volume on the ESC page),
-// MenuPlayerHead (a player's head on a player row, with its mute icon), MenuElementServer (a room
-// on the server list) and LocalizationChangedEvent (a text that follows the language).
+// microphone volume), MenuSliderPlayerMicGain (a player's row on the ESC page, with a volume
+// slider), MenuPlayerHead (a player's head on a player row, with the icon that shows the player
+// has muted their microphone), MenuElementServer (a room on the server list) and
+// LocalizationChangedEvent (a text that follows the language).
 using System;
 using System.Runtime.CompilerServices;
-using Photon.Realtime;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Events;
@@ -111,17 +111,16 @@ public partial class MenuTwoOptions : MonoBehaviour
     }
 }
 
-// The push-to-talk setting: option 1 turns it on.
+// The push-to-talk setting (DataDirector's): option 1 turns it on.
 public partial class AudioButtonPushToTalk : MonoBehaviour
 {
-    public static bool pushToTalk;
-
     void Start()
     {
         var options = GetComponent<MenuTwoOptions>();
-        if (options == null) return;
-        options.Set(pushToTalk);
-        options.OnChange += on => pushToTalk = on;
+        var data = DataDirector.instance;
+        if (options == null || data == null) return;
+        options.Set(data.SettingValueFetch(DataDirector.Setting.PushToTalk) != 0);
+        options.OnChange += on => data.SettingValueSet(DataDirector.Setting.PushToTalk, on ? 1 : 0);
     }
 }
 
@@ -176,31 +175,25 @@ public partial class MenuSliderPointer : MonoBehaviour
     }
 }
 
-// The microphone volume of the audio settings, kept as a fraction.
+// The microphone volume of the audio settings (DataDirector's).
 public partial class MenuSliderMicrophone : MonoBehaviour
 {
-    public static float microphoneVolume = 1f;
-
     void Start()
     {
         var slider = GetComponent<MenuSlider>();
-        if (slider == null) return;
-        slider.SetValue(Mathf.RoundToInt(microphoneVolume * 100f));
-        slider.OnChange += value => microphoneVolume = value / 100f;
+        var data = DataDirector.instance;
+        if (slider == null || data == null) return;
+        slider.SetValue(data.SettingValueFetch(DataDirector.Setting.MicVolume));
+        slider.OnChange += value => data.SettingValueSet(DataDirector.Setting.MicVolume, value);
     }
 }
 
-// A player's voice volume on the ESC page, a row per other player with their head.
+// A row per other player on the ESC page: their head, their name and a volume slider.
 public partial class MenuSliderPlayerMicGain : MonoBehaviour
 {
-    public Player player;
-    public PlayerAvatar playerAvatar;
     public MenuSlider menuSlider;
     public MenuPlayerHead menuPlayerHead;
     public TextMeshProUGUI playerName;
-
-    // Muted: the volume is down to nothing.
-    internal bool Muted => menuSlider != null && menuSlider.currentValue <= menuSlider.startValue;
 }
 
 public partial class MenuPlayerHead : MonoBehaviour
@@ -227,13 +220,12 @@ public partial class MenuPlayerHead : MonoBehaviour
         if (muteIcon != null) muteIcon.color = MuteColor;
     }
 
-    // The icon pops in when the player's voice volume goes to nothing and out when it comes back;
+    // The icon pops in when the player mutes their microphone and out when they unmute it;
     // between the two the head leaves its scale alone.
     [MethodImpl(MethodImplOptions.NoInlining)]
     void Update()
     {
-        var gain = GetComponentInParent<MenuSliderPlayerMicGain>();
-        bool show = gain != null && gain.Muted;
+        bool show = playerAvatar != null && playerAvatar.voiceChat != null && playerAvatar.voiceChat.toggleMute;
         if (show != muteShow)
         {
             muteShow = show;
@@ -245,13 +237,23 @@ public partial class MenuPlayerHead : MonoBehaviour
     }
 }
 
-// A room on the server list: its name, its player count and the join button.
+// A room on the server list: its name, its player count; a click on the row joins the room.
 public partial class MenuElementServer : MonoBehaviour
 {
     public string roomName = "";
     public RectTransform animationTransform;
     public TextMeshProUGUI textName;
     public TextMeshProUGUI textPlayers;
+
+    void Update()
+    {
+        var page = GetComponentInParent<MenuPage>();
+        var manager = MenuManager.instance;
+        if (page == null || manager == null || !manager.TakesInput(page) || !Input.GetMouseButtonDown(0)
+            || !SemiFunc.UIMouseHover(page, (RectTransform)transform, roomName, 0f, 0f, null)) return;
+        manager.MenuEffectClick(MenuManager.MenuClickEffectType.Action, page);
+        GetComponent<Button>().onClick.Invoke();
+    }
 }
 
 // Marks a text the game sets again when the language changes; the stand-in has one language.

@@ -6,16 +6,21 @@
 // in any other level Escape opens the ESC page. The manager and the holder outlive scene loads.
 //
 // Entries for the host (public and static; called by reflection inside a game instance):
-//   bool     MenuManager.Boot()              builds the menu (manager, holder, page prefabs) once and
-//                                            returns true when it built it now. From then on the
-//                                            pages follow the level at each scene load.
-//   void     MenuManager.ShowMainMenu()      closes every page and opens the main menu page.
+//   void     MenuManager.Boot()              builds the menu (manager, holder, page prefabs) once;
+//                                            GameWorld.Boot calls it. From then on the pages follow
+//                                            the level at each scene load: the main menu page opens
+//                                            with the first.
 //   bool     MenuManager.Click(string label) clicks the button with this caption on the page that
 //                                            takes input (rich text ignored, case-insensitive): a game
 //                                            MenuButton through OnSelect, else a plain UI Button with
 //                                            that caption; false when there is none.
 //   string[] MenuManager.OpenPages()         the open pages, bottom to top: "name [state]" each, the
 //                                            one taking input marked with "*".
+//   GameObject[] MenuManager.ShownPages()    the pages on screen, bottom to top (not those parked
+//                                            inactive under another page, nor those closing): what
+//                                            the host's screen walks.
+// A text pop-up (the server's name, the search) takes the typed text of Input (StandInLoop.Type),
+// Backspace, and Return to confirm; Escape goes back from any page, as the game's pages do.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -42,7 +47,6 @@ public partial class MenuManager : MonoBehaviour
 
     public List<MenuPages> menuPages = new List<MenuPages>();
     public MenuPage currentMenuPage;
-    public MenuPageIndex currentMenuPageIndex;
     public List<MenuPage> allPages = new List<MenuPage>();
     public List<MenuPage> inactivePages = new List<MenuPage>();
     public List<MenuPage> addedPagesOnTop = new List<MenuPage>();
@@ -80,18 +84,9 @@ public partial class MenuManager : MonoBehaviour
 
     // --- host entries ---------------------------------------------------------------------------
 
-    public static bool Boot()
+    public static void Boot()
     {
-        if (instance != null) return false;
-        MenuPrefabs.Build();
-        return true;
-    }
-
-    public static void ShowMainMenu()
-    {
-        Boot();
-        instance.PageCloseAll();
-        instance.PageOpen(MenuPageIndex.Main);
+        if (instance == null) MenuPrefabs.Build();
     }
 
     public static bool Click(string label)
@@ -128,6 +123,13 @@ public partial class MenuManager : MonoBehaviour
         var top = manager.TopPage();
         return manager.allPages.Where(p => p != null)
             .Select(p => (p == top ? "* " : "") + p.name + " [" + p.currentPageState + "]").ToArray();
+    }
+
+    public static GameObject[] ShownPages()
+    {
+        var manager = instance;
+        if (manager == null) return Array.Empty<GameObject>();
+        return manager.allPages.Where(p => p != null && p.IsOpen).Select(p => p.gameObject).ToArray();
     }
 
     static string Plain(string text) =>
@@ -190,7 +192,6 @@ public partial class MenuManager : MonoBehaviour
     public void PageSetCurrent(MenuPageIndex index, MenuPage page)
     {
         currentMenuPage = page;
-        currentMenuPageIndex = index;
         if (page == null) return;
         PageAdd(page);
         if (inactivePages.Remove(page) || page.currentPageState == MenuPage.PageState.Inactive)

@@ -87,7 +87,7 @@ public partial class MenuPageServerList : MonoBehaviourPunCallbacks
         element.textName.text = _room.roomName;
         element.textPlayers.text = _room.playerCount + "/" + _room.maxPlayers;
         string name = _room.roomName;
-        MenuPrefabs.On(row.transform, "Menu Button - Join", () => PhotonNetwork.JoinRoom(name));
+        row.GetComponent<UnityEngine.UI.Button>().onClick.AddListener(() => PhotonNetwork.JoinRoom(name));
         row.SetActive(true);
     }
 

@@ -157,10 +157,10 @@ internal static partial class MenuPrefabs
     {
         var root = Rect("Server Element", parent, Vector2.zero, new Vector2(400f, 30f));
         root.gameObject.SetActive(false);
+        root.gameObject.AddComponent<Button>();
         var element = root.gameObject.AddComponent<MenuElementServer>();
         element.animationTransform = Rect("Animation", root, Vector2.zero, new Vector2(400f, 30f));
-        var join = Button("Menu Button - Join", element.animationTransform, "", new Vector2(-60f, 0f));
-        element.textName = join.buttonText;
+        element.textName = Text("Server Name", element.animationTransform, "", new Vector2(-40f, 0f), new Vector2(300f, 30f), 20f);
         element.textPlayers = Text("Players", element.animationTransform, "", new Vector2(170f, 0f), new Vector2(60f, 30f), 18f);
         return root.gameObject;
     }
@@ -305,6 +305,8 @@ internal static partial class MenuPrefabs
         var on = Button("Menu Button - ON", root, "ON", new Vector2(53f, 0f));
         var off = Button("Menu Button - OFF", root, "OFF", new Vector2(103f, 0f));
         on.resizeButton = off.resizeButton = false;
+        ((RectTransform)on.transform).sizeDelta = ((RectTransform)off.transform).sizeDelta = new Vector2(48f, 24f);
+        on.buttonText.rectTransform.sizeDelta = off.buttonText.rectTransform.sizeDelta = new Vector2(48f, 24f);
         options.option1Button = on.GetComponent<Button>();
         options.option2Button = off.GetComponent<Button>();
         return options;

@@ -61,14 +61,27 @@ public partial class RoundDirector : MonoBehaviour
     public static RoundDirector instance;
 
     public int extractionPoints = 3;
+    /// <summary>Extraction points opened so far (one is open at a time).</summary>
+    public int extractionPointsActivated;
     public int extractionPointsCompleted;
+    public bool extractionPointActive;
     public bool allExtractionPointsCompleted;
 
     void Awake() { instance = this; }
 
+    /// <summary>The next extraction point opens (host).</summary>
+    public void ExtractionPointActivate()
+    {
+        if (extractionPointActive || extractionPointsActivated >= extractionPoints) return;
+        extractionPointsActivated++;
+        extractionPointActive = true;
+    }
+
     /// <summary>An extraction point is done (host); when all are, the level is complete.</summary>
     public void ExtractionCompleted()
     {
+        if (!extractionPointActive) ExtractionPointActivate();
+        extractionPointActive = false;
         extractionPointsCompleted++;
         allExtractionPointsCompleted = extractionPointsCompleted >= extractionPoints;
     }
@@ -79,11 +92,17 @@ public partial class EnemyDirector : MonoBehaviour
 {
     public static EnemyDirector instance;
 
+    /// <summary>The enemy kinds a level draws from, by difficulty.</summary>
+    public List<EnemySetup> enemiesDifficulty1 = new List<EnemySetup>(), enemiesDifficulty2 = new List<EnemySetup>(), enemiesDifficulty3 = new List<EnemySetup>();
     public List<Enemy> enemiesSpawned = new List<Enemy>();
     /// <summary>Steam ids of players the enemies ignore.</summary>
     public List<string> debugNoVision = new List<string>();
 
-    void Awake() { instance = this; }
+    void Awake()
+    {
+        instance = this;
+        enemiesDifficulty1.AddRange(GameAssets.enemies);
+    }
 }
 
 /// <summary>The level's valuables, and the cosmetic boxes it may hold (one prefab per rarity).</summary>
@@ -103,32 +122,10 @@ public partial class ValuableDirector : MonoBehaviour
     public List<ValuableObject> valuableList = new List<ValuableObject>();
     public List<CosmeticWorldObjectSetup> cosmeticWorldObjectSetups = new List<CosmeticWorldObjectSetup>();
 
-    static readonly List<CosmeticWorldObjectSetup> prefabs = new List<CosmeticWorldObjectSetup>();
-
     void Awake()
     {
         instance = this;
-        if (prefabs.Count == 0) MakePrefabs();
-        cosmeticWorldObjectSetups.AddRange(prefabs);
-    }
-
-    /// <summary>The cosmetic box prefabs, registered with Photon's prefab pool by resource path.</summary>
-    static void MakePrefabs()
-    {
-        var holder = new GameObject("Cosmetic Prefabs");
-        holder.SetActive(false);
-        DontDestroyOnLoad(holder);
-        foreach (Rarity rarity in System.Enum.GetValues(typeof(Rarity)))
-        {
-            string name = "Cosmetic Box " + rarity;
-            var go = new GameObject(name);
-            go.transform.SetParent(holder.transform, false);
-            go.AddComponent<PhotonView>();
-            PhysGrabObject.Make(go);
-            var path = "Cosmetics/" + name;
-            if (PhotonNetwork.PrefabPool is DefaultPool pool) pool.ResourceCache[path] = go;
-            prefabs.Add(new CosmeticWorldObjectSetup { prefab = new PrefabRef { PrefabName = name, ResourcePath = path }, rarity = rarity });
-        }
+        cosmeticWorldObjectSetups.AddRange(GameAssets.cosmetics);
     }
 
     /// <summary>Host, at the level's start: after two levels without one, a common box turns up.</summary>
@@ -158,6 +155,8 @@ public static partial class LevelBuilder
         NewView(network);
         network.AddComponent<NetworkManager>();
         new GameObject("Spectate Head UI").AddComponent<SpectateHeadUI>();
+        if (level != run.levelMainMenu && level != run.levelLobbyMenu)
+            new GameObject("Truck Safety Spawn Point").AddComponent<TruckSafetySpawnPoint>().transform.position = new Vector3(0f, 0f, -3f);
 
         if (level == run.levelLobby || run.levelShop.Contains(level))
         {
@@ -172,9 +171,12 @@ public static partial class LevelBuilder
             new GameObject("Round Director").AddComponent<RoundDirector>();
             new GameObject("Enemy Director").AddComponent<EnemyDirector>();
             new GameObject("Valuable Director").AddComponent<ValuableDirector>();
-            for (int i = 0; i < 3; i++)
-                ValuableObject.Spawn("Valuable Vase " + (i + 1), 100f * (i + 1), new Vector3(i * 2f, 0f, 5f), NewView);
-            Enemy.Spawn("Enemy - Duck", new Vector3(0f, 0f, 12f), NewView);
+            float x = 0f;
+            foreach (var preset in level.ValuablePresets)
+                foreach (var size in new[] { preset.tiny, preset.small, preset.medium, preset.big })
+                    foreach (var prefab in size) { GameAssets.Place(prefab, new Vector3(x, 0f, 5f), ++sceneViewId); x += 2f; }
+            foreach (var setup in EnemyDirector.instance.enemiesDifficulty1)
+                foreach (var prefab in setup.spawnObjects) GameAssets.Place(prefab, new Vector3(0f, 0f, 12f), ++sceneViewId);
         }
         if (level != run.levelMainMenu)
         {

@@ -33,6 +33,7 @@ public static partial class GameWorld
     public static void Boot()
     {
         if (RunManager.instance != null) return;
+        GameAssets.Make();
         var managers = new GameObject("Game Managers");
         Object.DontDestroyOnLoad(managers);
         managers.AddComponent<GameManager>();
@@ -44,6 +45,7 @@ public static partial class GameWorld
         managers.AddComponent<ChatManager>();
         managers.AddComponent<InputManager>();
         managers.AddComponent<GameplayManager>();
+        managers.AddComponent<SessionManager>();
         managers.AddComponent<SteamLobbyManager>();
         managers.AddComponent<Photon.Voice.PUN.PunVoiceClient>();
 

@@ -63,6 +63,8 @@ public partial class StatsManager : MonoBehaviour
     public List<string> doNotSaveTheseDictionaries = new List<string> { "playerHealth" };
     /// <summary>Categories whose entries at this value are left out of the save.</summary>
     public Dictionary<string, int> stripTheseDictionaries = new Dictionary<string, int>();
+    /// <summary>Every item kind of the game, by name.</summary>
+    public Dictionary<string, Item> itemDictionary = new Dictionary<string, Item>();
 
     static readonly string[] PlayerCategories =
     {
@@ -75,6 +77,7 @@ public partial class StatsManager : MonoBehaviour
     void Awake()
     {
         instance = this;
+        foreach (var item in GameAssets.items) itemDictionary[item.name] = item;
         dictionaryOfDictionaries["runStats"] = new Dictionary<string, int>();
         foreach (var name in PlayerCategories)
         {
@@ -151,6 +154,7 @@ public partial class DataDirector : MonoBehaviour
     {
         settings[setting] = value;
         if (setting == Setting.PushToTalk && AudioManager.instance != null) AudioManager.instance.pushToTalk = value != 0;
+        if (setting == Setting.MicVolume && PlayerVoiceChat.instance != null) PlayerVoiceChat.instance.MicrophoneVolumeSet(value);
     }
 
     public void RunsPlayedAdd() { runsPlayed++; }

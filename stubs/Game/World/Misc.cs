@@ -1,6 +1,7 @@
 // Stands in for small game parts the mod reads: LocalizationChangedEvent (on a label: puts the
 // label's text, in the game's language, back whenever the label is shown), GameplayManager (gameplay
-// settings: names over dead players' heads) and Map (the map tool, open or not).
+// settings: names over dead players' heads), Map (the map tool, open or not), SessionManager (the
+// crowned player) and TruckSafetySpawnPoint (the truck's safe spot in a level).
 using TMPro;
 using UnityEngine;
 
@@ -40,4 +41,24 @@ public partial class Map : MonoBehaviour
     public bool Active;
 
     void Awake() { Instance = this; }
+}
+
+/// <summary>The run's session: who wears the crown (the last arena's winner).</summary>
+public partial class SessionManager : MonoBehaviour
+{
+    public static SessionManager instance;
+
+    public string crownedPlayerSteamID = "";
+
+    void Awake() { instance = this; }
+}
+
+/// <summary>The truck's safe spot: where players are put back in a level.</summary>
+public partial class TruckSafetySpawnPoint : MonoBehaviour
+{
+    public static TruckSafetySpawnPoint instance;
+
+    void Awake() { instance = this; }
+
+    void OnDestroy() { if (instance == this) instance = null; }
 }

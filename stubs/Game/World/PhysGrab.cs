@@ -2,7 +2,7 @@
 // holds it, who held it last), its impact detector (breaking loses a valuable's value, at zero it
 // is destroyed), its grab area, StaticGrabObject (a fixed grabbable thing such as the truck's
 // screen), PhysGrabber (a player's grab beam), HurtCollider (hurts the players it touches),
-// ValuableObject, the items and enemies, and PrefabRef. Grabs and breaks reach every client by RPC.
+// ValuableObject, the items and enemies. Grabs and breaks reach every client by RPC.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Photon.Pun;
@@ -32,15 +32,6 @@ public partial class PhysGrabObject : MonoBehaviour
         go.AddComponent<PhysGrabObjectImpactDetector>();
         grab.Awake();
         return grab;
-    }
-
-    /// <summary>A loose object of the level, with the next scene view id.</summary>
-    internal static PhysGrabObject Spawn(string name, Vector3 position, System.Func<GameObject, PhotonView> newView)
-    {
-        var go = new GameObject(name);
-        go.transform.position = position;
-        newView(go);
-        return Make(go);
     }
 
     void Awake()
@@ -328,28 +319,7 @@ public partial class ValuableObject : MonoBehaviour
     public float dollarValueOriginal;
     public float dollarValueCurrent;
 
-    internal static ValuableObject Spawn(string name, float value, Vector3 position, System.Func<GameObject, PhotonView> newView)
-    {
-        var grab = PhysGrabObject.Spawn(name, position, newView);
-        var valuable = grab.gameObject.AddComponent<ValuableObject>();
-        valuable.dollarValueOriginal = valuable.dollarValueCurrent = value;
-        grab.impactDetector.valuableObject = valuable;
-        if (ValuableDirector.instance != null) ValuableDirector.instance.valuableList.Add(valuable);
-        return valuable;
-    }
-}
-
-/// <summary>A prefab named by its resource path (what Photon instantiates).</summary>
-public partial class PrefabRef
-{
-    public string PrefabName = "";
-    public string ResourcePath = "";
-}
-
-/// <summary>An item kind (the shop's and the spawners' entry).</summary>
-public partial class Item : Object
-{
-    public Item(string name) { this.name = name; }
+    void Start() { if (ValuableDirector.instance != null) ValuableDirector.instance.valuableList.Add(this); }
 }
 
 public partial class ItemBattery : MonoBehaviour
@@ -420,20 +390,19 @@ public partial class Enemy : MonoBehaviour
     public PhotonView photonView;
     float chaseDisableTimer;
 
-    internal static Enemy Spawn(string name, Vector3 position, System.Func<GameObject, PhotonView> newView)
+    /// <summary>Makes a GameObject (with its PhotonView) an enemy with its attack.</summary>
+    internal static void Build(GameObject go)
     {
-        var go = new GameObject(name);
-        go.transform.position = position;
-        var view = newView(go);
         var enemy = go.AddComponent<Enemy>();
-        enemy.photonView = view;
         var attack = new GameObject("Hurt Collider");
         attack.transform.SetParent(go.transform, false);
         attack.AddComponent<SphereCollider>().isTrigger = true;
         attack.AddComponent<HurtCollider>().enemyHost = enemy;
-        if (EnemyDirector.instance != null) EnemyDirector.instance.enemiesSpawned.Add(enemy);
-        return enemy;
     }
+
+    void Awake() { photonView = GetComponent<PhotonView>(); }
+
+    void Start() { if (EnemyDirector.instance != null) EnemyDirector.instance.enemiesSpawned.Add(this); }
 
     /// <summary>The enemy stops chasing for the given seconds.</summary>
     public void DisableChase(float time)

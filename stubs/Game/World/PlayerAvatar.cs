@@ -129,7 +129,7 @@ public partial class PlayerAvatar : MonoBehaviour
             avatar.steamID = Steamworks.SteamClient.SteamId.ToString();
             avatar.playerName = Steamworks.SteamClient.Name;
             PlayerController.Make(avatar);
-            avatar.spectateCamera = SpectateCamera.Prefab();
+            avatar.spectateCamera = GameAssets.spectateCamera;
         }
         return avatar;
     }
@@ -147,28 +147,35 @@ public partial class PlayerAvatar : MonoBehaviour
             GameDirector.instance.PlayerList.Add(this);
         if (!GameManager.Multiplayer()) return;
         // The owner tells everyone who it is; the others ask the owner, in case its avatar came first.
-        if (isLocal) photonView.RPC(nameof(PlayerProfileRPC), RpcTarget.All, playerName, steamID);
+        if (isLocal) photonView.RPC(nameof(PlayerProfileRPC), RpcTarget.All, playerName, steamID, playerHealth.health, playerHealth.maxHealth);
         else if (photonView.Owner != null) photonView.RPC(nameof(PlayerProfileAskRPC), photonView.Owner);
     }
 
     [PunRPC]
-    void PlayerProfileRPC(string _playerName, string _steamID, PhotonMessageInfo _info)
+    void PlayerProfileRPC(string _playerName, string _steamID, int _health, int _maxHealth, PhotonMessageInfo _info)
     {
         if (_info.Sender != null && _info.Sender.ActorNumber != photonView.OwnerActorNr) return;
         playerName = _playerName;
         steamID = _steamID;
+        if (isLocal) return;
+        playerHealth.health = _health;
+        playerHealth.maxHealth = _maxHealth;
     }
 
     [PunRPC]
     void PlayerProfileAskRPC(PhotonMessageInfo _info)
     {
-        if (isLocal && _info.Sender != null) photonView.RPC(nameof(PlayerProfileRPC), _info.Sender, playerName, steamID);
+        if (!isLocal || _info.Sender == null) return;
+        photonView.RPC(nameof(PlayerProfileRPC), _info.Sender, playerName, steamID, playerHealth.health, playerHealth.maxHealth);
+        // A player who came in late learns that this one is dead or tumbling.
+        if (deadSet) photonView.RPC(nameof(PlayerDeadStateRPC), _info.Sender);
+        else if (isTumbling) tumble.photonView.RPC("TumbleSetRPC", _info.Sender, true);
     }
 
     void Update()
     {
         if (enemyInvestigateDisableTimer > 0f) enemyInvestigateDisableTimer -= Time.deltaTime;
-        if (isLocal && GameManager.Multiplayer() && (pingTimer -= Time.deltaTime) <= 0f)
+        if (isLocal && PhotonNetwork.InRoom && (pingTimer -= Time.deltaTime) <= 0f)
         {
             // The ping is measured as the round trip of a question to the host.
             pingTimer = 2f;
@@ -247,7 +254,13 @@ public partial class PlayerAvatar : MonoBehaviour
 
     [PunRPC]
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void PlayerDeathRPC(int enemyIndex)
+    public void PlayerDeathRPC(int enemyIndex) { SetDead(); }
+
+    /// <summary>Tells a player who came in late that this one is dead (no new death).</summary>
+    [PunRPC]
+    void PlayerDeadStateRPC() { SetDead(); }
+
+    void SetDead()
     {
         if (deadSet) return;
         deadSet = true;

@@ -40,6 +40,7 @@ public partial class PlayerVoiceChat : MonoBehaviour
     public float overridePositionTimer;
 
     static bool voiceTargetsInvalid = true;
+    bool lobbyBefore = true;
     float enemyInvestigateDisableTimer;
 
     internal static PlayerVoiceChat Make(GameObject go, PlayerAvatar avatar)
@@ -47,6 +48,7 @@ public partial class PlayerVoiceChat : MonoBehaviour
         var voice = go.AddComponent<PlayerVoiceChat>();
         voice.playerAvatar = avatar;
         voice.photonView = go.GetComponent<PhotonView>();
+        if (DataDirector.instance != null) voice.microphoneVolumeSetting = DataDirector.instance.SettingValueFetch(DataDirector.Setting.MicVolume);
         voice.audioSource = go.AddComponent<AudioSource>();
         voice.lowPassLogic = go.AddComponent<AudioLowPassLogic>();
         var tts = new GameObject("TTS");
@@ -73,6 +75,8 @@ public partial class PlayerVoiceChat : MonoBehaviour
         inLobbyMixer = _lobby;
     }
 
+    internal void MicrophoneVolumeSet(int volume) { microphoneVolumeSetting = Mathf.Clamp(volume, 0, 100); }
+
     public void OverrideDisableEnemyInvestigate(float time) { enemyInvestigateDisableTimer = time; }
 
     /// <summary>The voice targets are worked out again on the next Update (players came or went).</summary>
@@ -84,8 +88,9 @@ public partial class PlayerVoiceChat : MonoBehaviour
         if (enemyInvestigateDisableTimer > 0f) enemyInvestigateDisableTimer -= Time.deltaTime;
         if (playerAvatar == null) return;
 
+        // The game moves the voice between mixers when its player dies or comes back, and in menus.
         bool lobby = SemiFunc.MenuLevel() || playerAvatar.deadSet;
-        if (lobby != inLobbyMixer) ToggleMixer(lobby, false);
+        if (lobby != lobbyBefore) { lobbyBefore = lobby; ToggleMixer(lobby, false); }
 
         if (overridePositionTimer > 0f) { overridePositionTimer -= Time.deltaTime; transform.position = overridePosition; }
         else transform.position = playerAvatar.transform.position + Vector3.up * 1.5f;

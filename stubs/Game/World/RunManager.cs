@@ -71,6 +71,7 @@ public partial class RunManager : MonoBehaviour
     {
         instance = this;
         levelCurrent = levelMainMenu;
+        foreach (var level in levels) level.ValuablePresets.Add(GameAssets.valuables);
         SceneManager.sceneLoaded += OnSceneLoaded;
     }
 
@@ -165,6 +166,8 @@ public partial class RunManager : MonoBehaviour
         restarting = true;
         restartingDone = false;
         waitToChangeScene = true;
+        // Network messages wait until the new level is built, so none meets a level half made.
+        PhotonNetwork.IsMessageQueueRunning = false;
         StartCoroutine(LoadAfterFade());
     }
 
@@ -181,6 +184,7 @@ public partial class RunManager : MonoBehaviour
         restartingDone = true;
         allPlayersDead = false;
         LevelBuilder.Build(levelCurrent);
+        PhotonNetwork.IsMessageQueueRunning = true;
     }
 
     /// <summary>Called by the level's director once the level runs.</summary>

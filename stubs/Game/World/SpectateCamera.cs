@@ -40,20 +40,13 @@ public partial class SpectateCamera : MonoBehaviour
     public float roomVolume = 1f;
 
     bool teleportImpulse;
-    static GameObject prefab;
 
-    /// <summary>The camera prefab (kept under an inactive holder until instantiated).</summary>
-    internal static GameObject Prefab()
+    /// <summary>The camera prefab: a camera on a pivot and an arm, looking at the watched player.</summary>
+    internal static void Build(GameObject go)
     {
-        if (prefab != null) return prefab;
-        var holder = new GameObject("Prefabs");
-        holder.SetActive(false);
-        DontDestroyOnLoad(holder);
-        prefab = new GameObject("Spectate Camera");
-        prefab.transform.SetParent(holder.transform, false);
-        var cam = prefab.AddComponent<SpectateCamera>();
+        var cam = go.AddComponent<SpectateCamera>();
         var pivot = new GameObject("Pivot").transform;
-        pivot.SetParent(prefab.transform, false);
+        pivot.SetParent(go.transform, false);
         var distance = new GameObject("Distance").transform;
         distance.SetParent(pivot, false);
         distance.localPosition = new Vector3(0f, 0f, -2f);
@@ -65,7 +58,6 @@ public partial class SpectateCamera : MonoBehaviour
         cam.normalTransformDistance = distance;
         cam.MainCamera = main.AddComponent<Camera>();
         cam.TopCamera = top.AddComponent<Camera>();
-        return prefab;
     }
 
     void Awake()

@@ -19,13 +19,6 @@ namespace ExitGames.Client.Photon
             set => base[key] = value;
         }
 
-        public object Clone()
-        {
-            var copy = new Hashtable(Count);
-            foreach (var kv in this) copy[kv.Key] = kv.Value;
-            return copy;
-        }
-
         public override string ToString()
         {
             var parts = new List<string>();
@@ -74,8 +67,6 @@ namespace ExitGames.Client.Photon
         public static readonly SendOptions SendUnreliable = new SendOptions { Reliability = false };
 
         public DeliveryMode DeliveryMode;
-        public bool Encrypt;
-        public byte Channel;
 
         public bool Reliability
         {
@@ -84,8 +75,6 @@ namespace ExitGames.Client.Photon
         }
     }
 
-    public enum StatusCode { Connect = 1024, Disconnect = 1025 }
-
     // The peer: operations queued here go out on SendOutgoingCommands (the client's frame service
     // calls it every frame); ByteCountCurrentDispatch is the size of the message being dispatched.
     public class PhotonPeer
@@ -93,9 +82,7 @@ namespace ExitGames.Client.Photon
         internal readonly List<Action> outgoing = new List<Action>();
 
         public int ByteCountCurrentDispatch { get; internal set; }
-        public int BytesIn { get; internal set; }
-        public int BytesOut { get; internal set; }
-        public bool IsConnected { get; internal set; }
+        internal bool IsConnected;
 
         // Sends everything queued; true while more is left to send (never, once all went out).
         public bool SendOutgoingCommands()

@@ -1,8 +1,8 @@
 // Part of the Photon PUN stand-in: networked objects. The view registry, view id allocation,
-// Instantiate / InstantiateRoomObject (event 202, kept in the room cache for later joiners),
-// Destroy (204) and DestroyPlayerObjects (207), ownership (transfer 210, the master's list for a
-// newcomer 212), RPCs (event 200: { 0 view id, 2 time, 3 method name or 5 its RpcList index, 4 args },
-// run on every [PunRPC] method of that name on the view's object) and OnPhotonSerializeView (201/206).
+// InstantiateRoomObject (event 202, kept in the room cache for later joiners), the destroy events
+// (204 one view, 207 an actor's objects) and the master's ownership list (212) as received, a
+// leaver's objects, RPCs (event 200: { 0 view id, 3 method name or 5 its RpcList index, 4 args }, run
+// on every [PunRPC] method of that name on the view's object) and OnPhotonSerializeView (201).
 // PUN's events reach this code through NetworkingClient.EventReceived, after OnEvent.
 using System;
 using System.Collections.Generic;
@@ -46,7 +46,7 @@ namespace Photon.Pun
     public static partial class PhotonNetwork
     {
         internal const byte RpcEvent = 200, SendSerializeEvent = 201, InstantiationEvent = 202, DestroyEvent = 204,
-            SendSerializeReliableEvent = 206, DestroyPlayerEvent = 207, OwnershipTransferEvent = 210, OwnershipUpdateEvent = 212;
+            DestroyPlayerEvent = 207, OwnershipUpdateEvent = 212;
 
         static readonly Dictionary<int, PhotonView> views = new Dictionary<int, PhotonView>();
         static readonly Dictionary<Type, MethodInfo[]> rpcMethods = new Dictionary<Type, MethodInfo[]>();
@@ -69,7 +69,7 @@ namespace Photon.Pun
             views.TryGetValue(viewID, out PhotonView v) && v != null ? v : null;
 
         // The first free id of an actor's range (0: room objects).
-        public static int AllocateViewID(int ownerId)
+        static int AllocateViewID(int ownerId)
         {
             for (int n = 1; n < MAX_VIEW_IDS; n++)
             {
@@ -81,24 +81,13 @@ namespace Photon.Pun
 
         // ---- instantiate / destroy ----
 
-        public static GameObject Instantiate(string prefabName, Vector3 position, Quaternion rotation, byte group = 0, object[] data = null) =>
-            NetworkInstantiate(prefabName, position, rotation, data, LocalPlayer.ActorNumber, false);
-
-        public static GameObject InstantiateRoomObject(string prefabName, Vector3 position, Quaternion rotation, byte group = 0, object[] data = null)
+        // A room object: made by the master, owned by the room (the master controls it), kept for
+        // later joiners in the room's global cache.
+        public static GameObject InstantiateRoomObject(string prefabName, Vector3 position, Quaternion rotation)
         {
             if (!IsMasterClient)
             {
                 Debug.LogError($"PhotonNetwork.InstantiateRoomObject() can only be called by the Master Client. Could not instantiate {prefabName}.");
-                return null;
-            }
-            return NetworkInstantiate(prefabName, position, rotation, data, 0, true);
-        }
-
-        static GameObject NetworkInstantiate(string prefabName, Vector3 position, Quaternion rotation, object[] data, int creator, bool roomObject)
-        {
-            if (!InRoom)
-            {
-                Debug.LogError($"Failed to Instantiate prefab: {prefabName}. Client should be in a room. Current connectionStateDetailed: {NetworkClientState}");
                 return null;
             }
             var go = PrefabPool.Instantiate(prefabName, position, rotation);
@@ -107,8 +96,8 @@ namespace Photon.Pun
             var ids = new int[list.Length];
             for (int i = 0; i < list.Length; i++)
             {
-                ids[i] = AllocateViewID(creator);
-                SetUp(list[i], ids[i], creator, ids[0], data);
+                ids[i] = AllocateViewID(0);
+                SetUp(list[i], ids[i], 0);
             }
             var content = new Hashtable
             {
@@ -116,33 +105,24 @@ namespace Photon.Pun
                 [(byte)1] = position,
                 [(byte)2] = rotation,
                 [(byte)4] = ids,
-                [(byte)6] = ServerTimestamp,
-                [(byte)7] = ids.Length > 0 ? ids[0] : 0,
-                [(byte)8] = creator,
             };
-            if (data != null) content[(byte)5] = data;
             RaiseEventInternal(InstantiationEvent, content,
-                new RaiseEventOptions { CachingOption = roomObject ? EventCaching.AddToRoomCacheGlobal : EventCaching.AddToRoomCache },
-                SendOptions.SendReliable);
+                new RaiseEventOptions { CachingOption = EventCaching.AddToRoomCacheGlobal }, SendOptions.SendReliable);
             go.SetActive(true);
             return go;
         }
 
-        static void SetUp(PhotonView view, int id, int owner, int instantiationId, object[] data)
+        static void SetUp(PhotonView view, int id, int owner)
         {
             view.isRuntimeInstantiated = true;
-            view.instantiationId = instantiationId;
             view.ownerActorNr = owner;
-            view.InstantiationData = data;
             view.ViewID = id;
         }
 
-        static void OnInstantiate(Hashtable content, int sender)
+        static void OnInstantiate(Hashtable content)
         {
             string prefabName = content[(byte)0] as string;
             int[] ids = content[(byte)4] as int[] ?? new int[0];
-            int creator = content[(byte)8] is int c ? c : sender;
-            if (ids.Any(id => GetPhotonView(id) != null)) return;
             var go = PrefabPool.Instantiate(prefabName, content[(byte)1] is Vector3 p ? p : Vector3.zero,
                 content[(byte)2] is Quaternion r ? r : Quaternion.identity);
             if (go == null) return;
@@ -152,34 +132,8 @@ namespace Photon.Pun
                 Debug.LogError($"Error in Instantiation! The resource's PhotonView count is not the same as in incoming data. {list.Length} != {ids.Length}");
                 return;
             }
-            for (int i = 0; i < list.Length; i++) SetUp(list[i], ids[i], creator, ids.Length > 0 ? ids[0] : 0, content[(byte)5] as object[]);
+            for (int i = 0; i < list.Length; i++) SetUp(list[i], ids[i], ids[i] / MAX_VIEW_IDS);
             go.SetActive(true);
-        }
-
-        public static void Destroy(GameObject targetGo)
-        {
-            var view = targetGo != null ? targetGo.GetComponent<PhotonView>() : null;
-            if (view == null) { Debug.LogError("Destroy(targetGo) failed, cause targetGo has no PhotonView."); return; }
-            Destroy(view);
-        }
-
-        public static void Destroy(PhotonView targetView)
-        {
-            if (targetView == null) return;
-            if (InRoom && !targetView.IsMine && !IsMasterClient)
-            {
-                Debug.LogError($"Failed to 'network-remove' GameObject. Client is neither owner nor MasterClient taking over for owner who left: {targetView}");
-                return;
-            }
-            if (InRoom)
-            {
-                if (targetView.isRuntimeInstantiated)
-                    RaiseEventInternal(InstantiationEvent, new Hashtable { [(byte)7] = targetView.instantiationId },
-                        new RaiseEventOptions { CachingOption = EventCaching.RemoveFromRoomCache, TargetActors = new[] { targetView.CreatorActorNr } },
-                        SendOptions.SendReliable);
-                RaiseEventInternal(DestroyEvent, new Hashtable { [(byte)0] = targetView.ViewID }, new RaiseEventOptions(), SendOptions.SendReliable);
-            }
-            DestroyLocal(targetView);
         }
 
         static void DestroyLocal(PhotonView view)
@@ -188,18 +142,6 @@ namespace Photon.Pun
             foreach (var v in root.GetComponentsInChildren<PhotonView>(true)) Unregister(v);
             if (view.isRuntimeInstantiated) PrefabPool.Destroy(root);
             else UnityEngine.Object.Destroy(root);
-        }
-
-        public static void DestroyPlayerObjects(Player targetPlayer)
-        {
-            if (targetPlayer == null) return;
-            if (!targetPlayer.IsLocal && !IsMasterClient)
-            {
-                Debug.LogError("DestroyPlayerObjects() failed, cause players can only destroy their own GameObjects. A Master Client can destroy anyone's.");
-                return;
-            }
-            RaiseEventInternal(DestroyPlayerEvent, new Hashtable { [(byte)0] = targetPlayer.ActorNumber }, new RaiseEventOptions(), SendOptions.SendReliable);
-            DestroyObjectsOf(targetPlayer.ActorNumber);
         }
 
         static void DestroyObjectsOf(int actor)
@@ -226,18 +168,6 @@ namespace Photon.Pun
             }
         }
 
-        // ---- ownership ----
-
-        static void SendOwnershipUpdate(Player newPlayer)
-        {
-            if (!IsMasterClient || newPlayer == null) return;
-            var pairs = new List<int>();
-            foreach (var v in views.Values)
-                if (v != null && v.ownerActorNr != v.CreatorActorNr) { pairs.Add(v.ViewID); pairs.Add(v.ownerActorNr); }
-            if (pairs.Count > 0)
-                RaiseEventInternal(OwnershipUpdateEvent, pairs.ToArray(), new RaiseEventOptions { TargetActors = new[] { newPlayer.ActorNumber } }, SendOptions.SendReliable);
-        }
-
         // ---- RPC ----
 
         internal static void RPC(PhotonView view, string methodName, RpcTarget target, Player player, object[] parameters)
@@ -249,7 +179,7 @@ namespace Photon.Pun
                 return;
             }
             parameters ??= new object[0];
-            var rpc = new Hashtable { [(byte)0] = view.ViewID, [(byte)2] = ServerTimestamp };
+            var rpc = new Hashtable { [(byte)0] = view.ViewID };
             int index = PhotonServerSettings.RpcList.IndexOf(methodName);
             if (index >= 0) rpc[(byte)5] = (short)index;
             else rpc[(byte)3] = methodName;
@@ -312,7 +242,6 @@ namespace Photon.Pun
             string name = rpc[(byte)3] as string;
             if (name == null && rpc[(byte)5] is short index && index >= 0 && index < PhotonServerSettings.RpcList.Count) name = PhotonServerSettings.RpcList[index];
             object[] args = rpc[(byte)4] as object[] ?? new object[0];
-            int time = rpc[(byte)2] is int ts ? ts : 0;
             var view = GetPhotonView(viewId);
             if (view == null)
             {
@@ -320,7 +249,7 @@ namespace Photon.Pun
                 return;
             }
             if (name == null) return;
-            var info = new PhotonMessageInfo(sender, time, view);
+            var info = new PhotonMessageInfo(sender, view);
             int calls = 0;
             foreach (var mb in view.gameObject.GetComponents<MonoBehaviour>())
             {
@@ -367,29 +296,27 @@ namespace Photon.Pun
             float now = UnityEngine.Time.realtimeSinceStartup;
             if (now < nextSerializeAt) return;
             nextSerializeAt = now + 1f / Math.Max(1, SerializationRate);
-            var unreliable = new List<object> { ServerTimestamp };
-            var reliable = new List<object> { ServerTimestamp };
+            var changed = new List<object>();
             foreach (var view in views.Values.ToArray())
             {
-                if (view == null || !view.IsMine || view.Synchronization == ViewSynchronization.Off || !view.isActiveAndEnabled) continue;
+                if (view == null || !view.IsMine || !view.isActiveAndEnabled) continue;
                 var stream = new PhotonStream(true, null);
-                var info = new PhotonMessageInfo(LocalPlayer, ServerTimestamp, view);
+                var info = new PhotonMessageInfo(LocalPlayer, view);
                 foreach (var c in view.ObservedComponents)
                     if (c is IPunObservable o && c != null) o.OnPhotonSerializeView(stream, info);
                 if (stream.Count == 0) continue;
                 var data = stream.ToArray();
-                if (view.Synchronization != ViewSynchronization.Unreliable && view.lastSent != null && data.SequenceEqual(view.lastSent)) continue;
+                // Unreliable on change: what a view wrote goes out when it differs from the last.
+                if (view.lastSent != null && data.SequenceEqual(view.lastSent)) continue;
                 view.lastSent = data;
-                (view.Synchronization == ViewSynchronization.ReliableDeltaCompressed ? reliable : unreliable).Add(new object[] { view.ViewID, data });
+                changed.Add(new object[] { view.ViewID, data });
             }
-            if (unreliable.Count > 1) RaiseEventInternal(SendSerializeEvent, unreliable.ToArray(), new RaiseEventOptions(), SendOptions.SendUnreliable);
-            if (reliable.Count > 1) RaiseEventInternal(SendSerializeReliableEvent, reliable.ToArray(), new RaiseEventOptions(), SendOptions.SendReliable);
+            if (changed.Count > 0) RaiseEventInternal(SendSerializeEvent, changed.ToArray(), new RaiseEventOptions(), SendOptions.SendUnreliable);
         }
 
         static void OnSerializeRead(object[] content, Player sender)
         {
-            int time = content.Length > 0 && content[0] is int t ? t : 0;
-            for (int i = 1; i < content.Length; i++)
+            for (int i = 0; i < content.Length; i++)
             {
                 if (!(content[i] is object[] entry) || entry.Length < 2 || !(entry[0] is int viewId)) continue;
                 var view = GetPhotonView(viewId);
@@ -397,7 +324,7 @@ namespace Photon.Pun
                 int controller = view.OwnerActorNr == 0 ? CurrentRoom.MasterClientId : view.OwnerActorNr;
                 if (sender == null || sender.ActorNumber != controller) continue;
                 var stream = new PhotonStream(false, entry[1] as object[]);
-                var info = new PhotonMessageInfo(sender, time, view);
+                var info = new PhotonMessageInfo(sender, view);
                 foreach (var c in view.ObservedComponents)
                     if (c is IPunObservable o && c != null) o.OnPhotonSerializeView(stream, info);
             }
@@ -416,11 +343,10 @@ namespace Photon.Pun
                     if (ev.CustomData is Hashtable rpc) ExecuteRpc(rpc, sender);
                     break;
                 case SendSerializeEvent:
-                case SendSerializeReliableEvent:
                     if (ev.CustomData is object[] serialized) OnSerializeRead(serialized, sender);
                     break;
                 case InstantiationEvent:
-                    if (ev.CustomData is Hashtable inst && inst.ContainsKey((byte)0)) OnInstantiate(inst, senderNr);
+                    if (ev.CustomData is Hashtable inst && inst.ContainsKey((byte)0)) OnInstantiate(inst);
                     break;
                 case DestroyEvent:
                     if (ev.CustomData is Hashtable d && d[(byte)0] is int viewId)
@@ -431,16 +357,6 @@ namespace Photon.Pun
                     break;
                 case DestroyPlayerEvent:
                     if (ev.CustomData is Hashtable dp && dp[(byte)0] is int actor) DestroyObjectsOf(actor);
-                    break;
-                case OwnershipTransferEvent:
-                    if (ev.CustomData is int[] transfer && transfer.Length >= 2)
-                    {
-                        var view = GetPhotonView(transfer[0]);
-                        if (view == null) break;
-                        bool fromOwner = senderNr == (view.ownerActorNr == 0 ? CurrentRoom.MasterClientId : view.ownerActorNr);
-                        if (view.OwnershipTransfer == OwnershipOption.Takeover || fromOwner || senderNr == CurrentRoom.MasterClientId)
-                            view.ownerActorNr = transfer[1];
-                    }
                     break;
                 case EventCode.Leave:
                     // After the room's callbacks, as in PUN: the leaver's objects go.

@@ -28,9 +28,7 @@ namespace Photon.Pun
         public static readonly LoadBalancingClient NetworkingClient = new LoadBalancingClient();
         public static ServerSettings PhotonServerSettings { get; } = new ServerSettings();
         public static IPunPrefabPool PrefabPool { get; set; } = new DefaultPool();
-        public static string GameVersion { get; set; }
-        public static int SendRate { get; set; } = 30;
-        public static int SerializationRate { get; set; } = 10;
+        internal const int SerializationRate = 10;
         public static bool AutomaticallySyncScene { get; set; }
         public static bool IsMessageQueueRunning { get; set; } = true;
 
@@ -45,7 +43,6 @@ namespace Photon.Pun
         public static bool IsConnectedAndReady => NetworkingClient.IsConnectedAndReady;
         public static bool InLobby => NetworkingClient.InLobby;
         public static bool InRoom => NetworkingClient.InRoom;
-        public static ClientState NetworkClientState => NetworkingClient.State;
         public static Room CurrentRoom => NetworkingClient.CurrentRoom;
         public static Player LocalPlayer => NetworkingClient.LocalPlayer;
         public static string CloudRegion => NetworkingClient.CloudRegion;
@@ -53,7 +50,6 @@ namespace Photon.Pun
         public static Player MasterClient => CurrentRoom?.GetPlayer(CurrentRoom.MasterClientId);
         public static Player[] PlayerList => CurrentRoom?.Sorted ?? new Player[0];
         public static Player[] PlayerListOthers => CurrentRoom?.Sorted.Where(p => !p.IsLocal).ToArray() ?? new Player[0];
-        public static int CountOfPlayers => CurrentRoom?.PlayerCount ?? 0;
 
         public static string NickName
         {
@@ -67,33 +63,16 @@ namespace Photon.Pun
             set => NetworkingClient.AuthValues = value;
         }
 
-        // Server time in ms: this instance's clock (the relay keeps none).
-        public static int ServerTimestamp => (int)(UnityEngine.Time.realtimeSinceStartup * 1000.0);
-
         public static bool ConnectUsingSettings() => NetworkingClient.ConnectUsingSettings(PhotonServerSettings.AppSettings);
         public static void Disconnect() => NetworkingClient.Disconnect();
         public static bool JoinLobby() => NetworkingClient.OpJoinLobby(TypedLobby.Default);
-        public static bool LeaveLobby() => NetworkingClient.OpLeaveLobby();
+        // Only the default lobby is played, so typedLobby changes nothing.
+        public static bool CreateRoom(string roomName, RoomOptions roomOptions = null, TypedLobby typedLobby = null) =>
+            NetworkingClient.OpCreateRoom(new EnterRoomParams { RoomName = roomName, RoomOptions = roomOptions });
 
-        public static bool CreateRoom(string roomName, RoomOptions roomOptions = null, TypedLobby typedLobby = null, string[] expectedUsers = null) =>
-            NetworkingClient.OpCreateRoom(new EnterRoomParams { RoomName = roomName, RoomOptions = roomOptions, Lobby = typedLobby, ExpectedUsers = expectedUsers });
-
-        public static bool JoinRoom(string roomName, string[] expectedUsers = null) =>
-            NetworkingClient.OpJoinRoom(new EnterRoomParams { RoomName = roomName, ExpectedUsers = expectedUsers });
-
-        public static bool JoinOrCreateRoom(string roomName, RoomOptions roomOptions, TypedLobby typedLobby, string[] expectedUsers = null) =>
-            NetworkingClient.OpJoinOrCreateRoom(new EnterRoomParams { RoomName = roomName, RoomOptions = roomOptions, Lobby = typedLobby, ExpectedUsers = expectedUsers });
-
-        public static bool JoinRandomRoom() => NetworkingClient.OpJoinRandomRoom(new OpJoinRandomRoomParams());
-
-        public static bool JoinRandomOrCreateRoom(Hashtable expectedCustomRoomProperties = null, int expectedMaxPlayers = 0, string roomName = null, RoomOptions roomOptions = null) =>
-            NetworkingClient.OpJoinRandomOrCreateRoom(
-                new OpJoinRandomRoomParams { ExpectedCustomRoomProperties = expectedCustomRoomProperties, ExpectedMaxPlayers = expectedMaxPlayers },
-                new EnterRoomParams { RoomName = roomName, RoomOptions = roomOptions });
+        public static bool JoinRoom(string roomName) => NetworkingClient.OpJoinRoom(new EnterRoomParams { RoomName = roomName });
 
         public static bool LeaveRoom(bool becomeInactive = true) => NetworkingClient.OpLeaveRoom(becomeInactive);
-
-        public static bool SetMasterClient(Player masterClientPlayer) => InRoom && CurrentRoom.SetMasterClient(masterClientPlayer);
 
         public static bool RaiseEvent(byte eventCode, object eventContent, RaiseEventOptions raiseEventOptions, SendOptions sendOptions)
         {
@@ -130,7 +109,7 @@ namespace Photon.Pun
             LoadLevel(name);
         }
 
-        // The room's side of PUN: scene sync, the ownership list for a newcomer, cleanup on leaving.
+        // The room's side of PUN: scene sync and the cleanup on leaving.
         sealed class RoomWatcher : IMatchmakingCallbacks, IInRoomCallbacks
         {
             public void OnJoinedRoom() => FollowScene(CurrentRoom?.CustomProperties[CurrentSceneProperty]);
@@ -145,7 +124,7 @@ namespace Photon.Pun
             }
             public void OnPlayerPropertiesUpdate(Player targetPlayer, Hashtable changedProps) { }
             public void OnMasterClientSwitched(Player newMasterClient) { }
-            public void OnPlayerEnteredRoom(Player newPlayer) => SendOwnershipUpdate(newPlayer);
+            public void OnPlayerEnteredRoom(Player newPlayer) { }
             public void OnPlayerLeftRoom(Player otherPlayer) { }
         }
     }

@@ -1,6 +1,6 @@
 // Stand-in for Photon PUN's PhotonView and its companions: MonoBehaviourPun,
-// MonoBehaviourPunCallbacks, RpcTarget, PunRPC, PhotonMessageInfo, PhotonStream, IPunObservable,
-// ViewSynchronization, OwnershipOption. A view is known by its ViewID (actor * 1000 + n; below 1000
+// MonoBehaviourPunCallbacks, RpcTarget, PunRPC, PhotonMessageInfo, PhotonStream, IPunObservable.
+// A view is known by its ViewID (actor * 1000 + n; below 1000
 // for scene and room objects, which the master client controls).
 using System;
 using System.Collections.Generic;
@@ -12,29 +12,21 @@ namespace Photon.Pun
 {
     public enum RpcTarget { All, Others, MasterClient, AllBuffered, OthersBuffered, AllViaServer, AllBufferedViaServer }
 
-    public enum ViewSynchronization { Off, ReliableDeltaCompressed, Unreliable, UnreliableOnChange }
-
-    public enum OwnershipOption { Fixed, Takeover, Request }
-
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class PunRPC : Attribute { }
 
     public struct PhotonMessageInfo
     {
-        readonly int timeInt;
         public readonly Player Sender;
         public readonly PhotonView photonView;
 
-        public PhotonMessageInfo(Player player, int timestamp, PhotonView view)
+        public PhotonMessageInfo(Player player, PhotonView view)
         {
             Sender = player;
-            timeInt = timestamp;
             photonView = view;
         }
 
-        public int SentServerTimestamp => timeInt;
-        public double SentServerTime => (uint)timeInt / 1000.0;
-        public override string ToString() => $"[PhotonMessageInfo: Sender='{Sender}' Senttime={SentServerTime}]";
+        public override string ToString() => $"[PhotonMessageInfo: Sender='{Sender}' View={photonView?.ViewID}]";
     }
 
     public interface IPunObservable
@@ -55,7 +47,6 @@ namespace Photon.Pun
         }
 
         public bool IsWriting { get; }
-        public bool IsReading => !IsWriting;
         public int Count => data.Count;
 
         public void SendNext(object obj)
@@ -70,8 +61,6 @@ namespace Photon.Pun
             return read < data.Count ? data[read++] : null;
         }
 
-        public object PeekNext() => IsWriting || read >= data.Count ? null : data[read];
-
         public object[] ToArray() => data.ToArray();
     }
 
@@ -80,13 +69,9 @@ namespace Photon.Pun
         [SerializeField] int viewIdField;
         internal int ownerActorNr;
         internal bool isRuntimeInstantiated;
-        internal int instantiationId;
         internal object[] lastSent;
 
-        public ViewSynchronization Synchronization = ViewSynchronization.UnreliableOnChange;
-        public OwnershipOption OwnershipTransfer = OwnershipOption.Fixed;
         public List<Component> ObservedComponents = new List<Component>();
-        public object[] InstantiationData { get; internal set; }
 
         public int ViewID
         {
@@ -103,33 +88,21 @@ namespace Photon.Pun
 
         public int CreatorActorNr => viewIdField / PhotonNetwork.MAX_VIEW_IDS;
         public int OwnerActorNr => ownerActorNr;
-        public bool IsRoomView => CreatorActorNr == 0;
-        public bool IsSceneView => CreatorActorNr == 0 && !isRuntimeInstantiated;
 
         // Room and scene objects (owner 0) belong to the master client.
         public Player Owner => PhotonNetwork.CurrentRoom?.GetPlayer(ownerActorNr, true);
-        public Player Controller => Owner;
-        public bool AmOwner => PhotonNetwork.InRoom && ownerActorNr == PhotonNetwork.LocalPlayer.ActorNumber;
 
         // Outside a room every object is this client's own.
         public bool IsMine => !PhotonNetwork.InRoom
             || (ownerActorNr == 0 ? PhotonNetwork.IsMasterClient : ownerActorNr == PhotonNetwork.LocalPlayer.ActorNumber);
 
         public static PhotonView Find(int viewID) => PhotonNetwork.GetPhotonView(viewID);
-        public static PhotonView Get(Component component) => component.GetComponentInParent<PhotonView>();
-        public static PhotonView Get(GameObject gameObj) => gameObj.GetComponentInParent<PhotonView>();
 
         public void RPC(string methodName, RpcTarget target, params object[] parameters) =>
             PhotonNetwork.RPC(this, methodName, target, null, parameters);
 
         public void RPC(string methodName, Player targetPlayer, params object[] parameters) =>
             PhotonNetwork.RPC(this, methodName, RpcTarget.Others, targetPlayer, parameters);
-
-        public void TransferOwnership(Player newOwner) => TransferOwnership(newOwner?.ActorNumber ?? 0);
-
-        public void TransferOwnership(int newOwnerId) =>
-            PhotonNetwork.RaiseEventInternal(PhotonNetwork.OwnershipTransferEvent, new[] { viewIdField, newOwnerId },
-                new RaiseEventOptions { Receivers = ReceiverGroup.All }, ExitGames.Client.Photon.SendOptions.SendReliable);
 
         protected internal virtual void Awake()
         {
@@ -149,7 +122,7 @@ namespace Photon.Pun
         {
             get
             {
-                if (pvCache == null) pvCache = PhotonView.Get(this);
+                if (pvCache == null) pvCache = GetComponentInParent<PhotonView>();
                 return pvCache;
             }
         }
@@ -161,17 +134,14 @@ namespace Photon.Pun
         public virtual void OnEnable() => PhotonNetwork.AddCallbackTarget(this);
         public virtual void OnDisable() => PhotonNetwork.RemoveCallbackTarget(this);
 
-        public virtual void OnConnected() { }
         public virtual void OnConnectedToMaster() { }
         public virtual void OnDisconnected(DisconnectCause cause) { }
         public virtual void OnJoinedLobby() { }
-        public virtual void OnLeftLobby() { }
         public virtual void OnRoomListUpdate(List<RoomInfo> roomList) { }
         public virtual void OnCreatedRoom() { }
         public virtual void OnCreateRoomFailed(short returnCode, string message) { }
         public virtual void OnJoinedRoom() { }
         public virtual void OnJoinRoomFailed(short returnCode, string message) { }
-        public virtual void OnJoinRandomFailed(short returnCode, string message) { }
         public virtual void OnLeftRoom() { }
         public virtual void OnPlayerEnteredRoom(Player newPlayer) { }
         public virtual void OnPlayerLeftRoom(Player otherPlayer) { }

@@ -8,7 +8,6 @@ namespace Photon.Realtime
 {
     public interface IConnectionCallbacks
     {
-        void OnConnected();
         void OnConnectedToMaster();
         void OnDisconnected(DisconnectCause cause);
     }
@@ -16,7 +15,6 @@ namespace Photon.Realtime
     public interface ILobbyCallbacks
     {
         void OnJoinedLobby();
-        void OnLeftLobby();
         void OnRoomListUpdate(List<RoomInfo> roomList);
     }
 
@@ -26,7 +24,6 @@ namespace Photon.Realtime
         void OnCreateRoomFailed(short returnCode, string message);
         void OnJoinedRoom();
         void OnJoinRoomFailed(short returnCode, string message);
-        void OnJoinRandomFailed(short returnCode, string message);
         void OnLeftRoom();
     }
 

@@ -30,7 +30,6 @@ namespace Photon.Realtime
         public const byte PublishUserId = 239;
         public const byte ExpectedValues = 231;
         public const byte GameList = 222;
-        public const byte UserId = 225;
         public const byte JoinMode = 215;
         public const byte MasterClientId = 203;
     }
@@ -43,7 +42,6 @@ namespace Photon.Realtime
         public const byte PlayerCount = 252;
         public const byte Removed = 251;
         public const byte PropsListedInLobby = 250;
-        public const byte CleanupCacheOnLeave = 249;
         public const byte MasterClientId = 248;
     }
 
@@ -59,7 +57,6 @@ namespace Photon.Realtime
         public const byte JoinRandomGame = 225;
         public const byte JoinGame = 226;
         public const byte CreateGame = 227;
-        public const byte LeaveLobby = 228;
         public const byte JoinLobby = 229;
         public const byte SetProperties = 252;
         public const byte RaiseEvent = 253;
@@ -69,12 +66,5 @@ namespace Photon.Realtime
     public static class ErrorCode
     {
         public const int Ok = 0;
-        public const int OperationNotAllowedInCurrentState = -3;
-        public const int InvalidOperation = -2;
-        public const int GameIdAlreadyExists = 32766;
-        public const int GameFull = 32765;
-        public const int GameClosed = 32764;
-        public const int NoRandomMatchFound = 32760;
-        public const int GameDoesNotExist = 32758;
     }
 }

@@ -35,7 +35,7 @@ namespace Photon.Realtime
 
     public class LoadBalancingClient
     {
-        enum JoinType { Create, Join, JoinOrCreate, JoinRandom, JoinRandomOrCreate }
+        enum JoinType { Create, Join, JoinOrCreate, JoinRandomOrCreate }
 
         readonly List<object> targets = new List<object>();
         readonly Queue<Action> local = new Queue<Action>();
@@ -112,7 +112,6 @@ namespace Photon.Realtime
             local.Enqueue(() =>
             {
                 State = ClientState.ConnectedToMasterServer;
-                Each<IConnectionCallbacks>(c => c.OnConnected());
                 Each<IConnectionCallbacks>(c => c.OnConnectedToMaster());
             });
             return true;
@@ -164,8 +163,6 @@ namespace Photon.Realtime
             return Send(OperationCode.JoinLobby, new Dictionary<byte, object>());
         }
 
-        public bool OpLeaveLobby() => InLobby && Send(OperationCode.LeaveLobby, new Dictionary<byte, object>());
-
         static Hashtable GameProperties(RoomOptions o)
         {
             var h = new Hashtable();
@@ -176,7 +173,6 @@ namespace Photon.Realtime
             h[GamePropertyKey.IsVisible] = o.IsVisible;
             h[GamePropertyKey.PropsListedInLobby] = o.CustomRoomPropertiesForLobby ?? new string[0];
             if (o.MaxPlayers > 0) h[GamePropertyKey.MaxPlayers] = o.MaxPlayers;
-            if (!o.CleanupCacheOnLeave) h[GamePropertyKey.CleanupCacheOnLeave] = false;
             return h;
         }
 
@@ -234,26 +230,6 @@ namespace Photon.Realtime
             });
         }
 
-        static Dictionary<object, object> Expected(OpJoinRandomRoomParams p)
-        {
-            var h = new Hashtable();
-            if (p?.ExpectedCustomRoomProperties != null) foreach (var kv in p.ExpectedCustomRoomProperties) h[kv.Key] = kv.Value;
-            if (p != null && p.ExpectedMaxPlayers > 0) h[GamePropertyKey.MaxPlayers] = p.ExpectedMaxPlayers;
-            return Wire.OutTable(h);
-        }
-
-        public bool OpJoinRandomRoom(OpJoinRandomRoomParams opJoinRandomRoomParams)
-        {
-            if (!CanEnter) return false;
-            lastJoin = JoinType.JoinRandom;
-            State = ClientState.Joining;
-            return Send(OperationCode.JoinRandomGame, new Dictionary<byte, object>
-            {
-                [ParameterCode.GameProperties] = Expected(opJoinRandomRoomParams),
-                [ParameterCode.PlayerProperties] = ActorProperties(null),
-            });
-        }
-
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool OpJoinRandomOrCreateRoom(OpJoinRandomRoomParams opJoinRandomRoomParams, EnterRoomParams createRoomParams)
         {
@@ -262,7 +238,6 @@ namespace Photon.Realtime
             State = ClientState.Joining;
             return Send(OperationCode.JoinRandomGame, new Dictionary<byte, object>
             {
-                [ParameterCode.GameProperties] = Expected(opJoinRandomRoomParams),
                 [ParameterCode.JoinMode] = (byte)3,
                 [ParameterCode.RoomName] = createRoomParams?.RoomName,
                 [ParameterCode.Properties] = Wire.OutTable(GameProperties(createRoomParams?.RoomOptions)),
@@ -329,7 +304,6 @@ namespace Photon.Realtime
                 var parameters = new Dictionary<byte, object>();
                 foreach (var kv in m.Parameters) parameters[kv.Key] = Wire.In(kv.Value, CurrentRoom, ref bytes);
                 LoadBalancingPeer.ByteCountCurrentDispatch = bytes;
-                LoadBalancingPeer.BytesIn += bytes;
                 if (m.IsEvent)
                 {
                     var ev = new EventData { Code = m.Code };
@@ -368,7 +342,6 @@ namespace Photon.Realtime
                     {
                         State = ClientState.ConnectedToMasterServer;
                         if (lastJoin == JoinType.Create) Each<IMatchmakingCallbacks>(c => c.OnCreateRoomFailed(r.ReturnCode, r.DebugMessage));
-                        else if (lastJoin == JoinType.JoinRandom || lastJoin == JoinType.JoinRandomOrCreate) Each<IMatchmakingCallbacks>(c => c.OnJoinRandomFailed(r.ReturnCode, r.DebugMessage));
                         else Each<IMatchmakingCallbacks>(c => c.OnJoinRoomFailed(r.ReturnCode, r.DebugMessage));
                         break;
                     }
@@ -383,10 +356,6 @@ namespace Photon.Realtime
                 case OperationCode.JoinLobby:
                     if (State == ClientState.JoiningLobby) State = ClientState.JoinedLobby;
                     Each<ILobbyCallbacks>(c => c.OnJoinedLobby());
-                    break;
-                case OperationCode.LeaveLobby:
-                    if (State == ClientState.JoinedLobby) State = ClientState.ConnectedToMasterServer;
-                    Each<ILobbyCallbacks>(c => c.OnLeftLobby());
                     break;
                 case OperationCode.SetProperties:
                     if (r.ReturnCode != 0) UnityEngine.Debug.LogWarning($"Operation SetProperties failed: {r.ReturnCode} {r.DebugMessage}");
@@ -437,7 +406,7 @@ namespace Photon.Realtime
                     if (joined == LocalPlayer.ActorNumber)
                     {
                         if (photonEvent[ParameterCode.PlayerProperties] is Hashtable mine) LocalPlayer.Merge(mine);
-                        if (lastJoin == JoinType.Create || (lastJoin != JoinType.Join && lastJoin != JoinType.JoinRandom && joined == 1 && room.PlayerCount == 1))
+                        if (lastJoin == JoinType.Create || (lastJoin != JoinType.Join && joined == 1 && room.PlayerCount == 1))
                             Each<IMatchmakingCallbacks>(c => c.OnCreatedRoom());
                         Each<IMatchmakingCallbacks>(c => c.OnJoinedRoom());
                     }

@@ -1,5 +1,5 @@
 // Stand-in for Photon Realtime's request parameter types and enums: RoomOptions, EnterRoomParams,
-// OpJoinRandomRoomParams, RaiseEventOptions, ReceiverGroup, EventCaching, TypedLobby, LobbyType,
+// OpJoinRandomRoomParams, RaiseEventOptions, ReceiverGroup, EventCaching, TypedLobby,
 // AuthenticationValues, AppSettings, ClientState, DisconnectCause.
 using ExitGames.Client.Photon;
 
@@ -16,15 +16,10 @@ namespace Photon.Realtime
         RemoveFromRoomCacheForActorsLeft = 7,
     }
 
-    public enum LobbyType : byte { Default = 0, SqlLobby = 2, AsyncRandomLobby = 3 }
-
+    // Only the default lobby is played.
     public class TypedLobby
     {
         public static readonly TypedLobby Default = new TypedLobby();
-        public string Name;
-        public LobbyType Type;
-        public TypedLobby() { }
-        public TypedLobby(string name, LobbyType type) { Name = name; Type = type; }
     }
 
     public class RoomOptions
@@ -32,31 +27,20 @@ namespace Photon.Realtime
         public bool IsVisible = true;
         public bool IsOpen = true;
         public int MaxPlayers;
-        public bool CleanupCacheOnLeave = true;
         public Hashtable CustomRoomProperties;
         public string[] CustomRoomPropertiesForLobby = new string[0];
         public bool PublishUserId;
-        public int PlayerTtl;
-        public int EmptyRoomTtl;
-        public bool BroadcastPropsChangeToAll = true;
     }
 
     public class EnterRoomParams
     {
         public string RoomName;
         public RoomOptions RoomOptions;
-        public TypedLobby Lobby;
         public Hashtable PlayerProperties;
-        public string[] ExpectedUsers;
     }
 
-    public class OpJoinRandomRoomParams
-    {
-        public Hashtable ExpectedCustomRoomProperties;
-        public int ExpectedMaxPlayers;
-        public TypedLobby TypedLobby;
-        public string[] ExpectedUsers;
-    }
+    // Any open, visible room with space fits: no filter is played.
+    public class OpJoinRandomRoomParams { }
 
     public class RaiseEventOptions
     {
@@ -78,9 +62,7 @@ namespace Photon.Realtime
     {
         public string AppIdRealtime;
         public string AppIdVoice;
-        public string AppVersion;
         public string FixedRegion;
-        public bool UseNameServer = true;
 
         public AppSettings GetCopy() => (AppSettings)MemberwiseClone();
     }

@@ -27,7 +27,6 @@ namespace Photon.Realtime
         public bool IsInactive { get; internal set; }
         public string UserId { get; internal set; }
         public Hashtable CustomProperties { get; } = new Hashtable();
-        public object TagObject { get; set; }
 
         public bool IsMasterClient => RoomReference != null && RoomReference.MasterClientId == ActorNumber;
 

@@ -61,25 +61,23 @@ namespace Photon.Realtime
                     bytes += 3;
                     foreach (var kv in d) h[In(kv.Key, room, ref bytes)] = In(kv.Value, room, ref bytes);
                     return h;
-                case object[] items:
+                case string[] strings:
+                    bytes += 3;
+                    foreach (var s in strings) bytes += 3 + (s?.Length ?? 0);
+                    return strings.Clone();
+                case object[] items when items.GetType() == typeof(object[]):
                     var copy = new object[items.Length];
                     bytes += 3;
                     for (int i = 0; i < items.Length; i++) copy[i] = In(items[i], room, ref bytes);
                     return copy;
                 case Array a:
-                    bytes += 3 + a.Length * Math.Max(1, Buffer.ByteLength(a) / Math.Max(1, a.Length));
+                    bytes += 3 + (a.GetType().GetElementType().IsPrimitive ? Buffer.ByteLength(a) : 4 * a.Length);
                     return a.Clone();
                 case KeyValuePair<string, object[]> tagged:
                     return Tagged(tagged.Key, tagged.Value, room, ref bytes);
             }
             bytes += 1 + (v is bool || v is byte ? 1 : v is short || v is char ? 2 : v is long || v is double ? 8 : 4);
             return v;
-        }
-
-        internal static Hashtable InTable(object v, Room room)
-        {
-            int ignored = 0;
-            return In(v, room, ref ignored) as Hashtable;
         }
 
         static object Tagged(string name, object[] values, Room room, ref int bytes)

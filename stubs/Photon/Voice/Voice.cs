@@ -33,14 +33,9 @@ namespace Photon.Voice
 
     public class FrameOut<T>
     {
-        public FrameOut(T[] buf, bool endOfStream)
-        {
-            Buf = buf;
-            EndOfStream = endOfStream;
-        }
+        public FrameOut(T[] buf) { Buf = buf; }
 
         public T[] Buf { get; private set; }
-        public bool EndOfStream { get; private set; }
     }
 
     public struct VoiceInfo
@@ -55,18 +50,16 @@ namespace Photon.Voice.Unity
 {
     public class RemoteVoiceLink
     {
-        public RemoteVoiceLink(VoiceInfo info, int playerId, int voiceId)
+        internal RemoteVoiceLink(VoiceInfo info, int playerId)
         {
             VoiceInfo = info;
             PlayerId = playerId;
-            VoiceId = voiceId;
         }
 
         public VoiceInfo VoiceInfo { get; }
         public int PlayerId { get; }
-        public int VoiceId { get; }
         public event Action<FrameOut<float>> FloatFrameDecoded;
-        public event Action RemoteVoiceRemoved;
+        internal event Action RemoteVoiceRemoved;
 
         internal void Decoded(FrameOut<float> frame) => FloatFrameDecoded?.Invoke(frame);
         internal void Removed() => RemoteVoiceRemoved?.Invoke();
@@ -81,13 +74,11 @@ namespace Photon.Voice.Unity
 
         public MicWrapper(string device, int suggestedFrequency)
         {
-            Device = device;
             SamplingRate = suggestedFrequency > 0 ? suggestedFrequency : 48000;
             Channels = 1;
             startedAt = Time.realtimeSinceStartup;
         }
 
-        public string Device { get; }
         public int SamplingRate { get; }
         public int Channels { get; }
         public string Error { get; private set; }
@@ -138,7 +129,7 @@ namespace Photon.Voice.Unity
     {
         public enum InputSourceType { Microphone, Factory }
 
-        const int FrameMs = 20;
+        const int FrameMs = 20, MicRate = 48000;
         internal VoiceConnection connection;
         IAudioReader<float> source;
         byte voiceId;
@@ -150,8 +141,6 @@ namespace Photon.Voice.Unity
         public object UserData { get; set; }
         public InputSourceType SourceType { get; set; }
         public Func<IAudioDesc> InputFactory { get; set; }
-        public string MicrophoneDevice { get; set; }
-        public int SamplingRate { get; set; } = 48000;
 
         public bool TransmitEnabled
         {
@@ -160,9 +149,8 @@ namespace Photon.Voice.Unity
             set => transmitEnabled = value;
         }
 
-        public bool IsCurrentlyTransmitting => transmitEnabled && voiceId != 0;
         internal byte VoiceId => voiceId;
-        internal int SourceRate => source?.SamplingRate ?? SamplingRate;
+        internal int SourceRate => source?.SamplingRate ?? MicRate;
         internal int SourceChannels => source?.Channels ?? 1;
 
         void Update()
@@ -188,7 +176,7 @@ namespace Photon.Voice.Unity
         {
             source = SourceType == InputSourceType.Factory
                 ? InputFactory?.Invoke() as IAudioReader<float>
-                : new MicWrapper(MicrophoneDevice, SamplingRate);
+                : new MicWrapper(null, MicRate);
             if (source == null || source.Error != null || source.SamplingRate <= 0 || source.Channels <= 0) { source = null; return false; }
             voiceId = connection.NextVoiceId();
             connection.SendVoiceInfo(this, null);
@@ -212,12 +200,10 @@ namespace Photon.Voice.Unity
     {
         AudioSource audioSource;
         int writeAt;
-        float lastFrameAt = -1f;
 
         public RemoteVoiceLink RemoteVoice { get; private set; }
         public Action<Speaker> OnRemoteVoiceRemoveAction { get; set; }
         public bool IsLinked => RemoteVoice != null;
-        public bool IsPlaying => IsLinked && lastFrameAt >= 0 && Time.realtimeSinceStartup - lastFrameAt < 0.5f;
 
         internal void OnRemoteVoiceInfo(RemoteVoiceLink link)
         {
@@ -225,7 +211,7 @@ namespace Photon.Voice.Unity
             RemoteVoice = link;
             audioSource = GetComponent<AudioSource>() ?? gameObject.AddComponent<AudioSource>();
             int rate = Math.Max(1, link.VoiceInfo.SamplingRate), channels = Math.Max(1, link.VoiceInfo.Channels);
-            audioSource.clip = AudioClip.Create("voice " + link.PlayerId + "/" + link.VoiceId, rate, channels, rate, true);
+            audioSource.clip = AudioClip.Create("voice " + link.PlayerId, rate, channels, rate, true);
             audioSource.loop = true;
             writeAt = 0;
             link.FloatFrameDecoded += OnFrame;
@@ -243,7 +229,6 @@ namespace Photon.Voice.Unity
             }
             clip.SetData(frame.Buf, writeAt);
             writeAt = (writeAt + frame.Buf.Length / clip.channels) % Math.Max(1, clip.samples);
-            lastFrameAt = Time.realtimeSinceStartup;
         }
 
         void OnRemoved()
@@ -276,7 +261,6 @@ namespace Photon.Voice.Unity
         byte lastVoiceId;
 
         public LoadBalancingClient Client { get; } = new LoadBalancingClient();
-        public AppSettings Settings { get; set; } = new AppSettings();
         public Func<int, byte, object, Speaker> SpeakerFactory { get; set; }
         public event Action<Speaker> SpeakerLinked;
 
@@ -292,7 +276,7 @@ namespace Photon.Voice.Unity
 
         protected virtual void Awake() => Client.AddCallbackTarget(this);
 
-        public bool ConnectUsingSettings(AppSettings overwriteSettings = null) => Client.ConnectUsingSettings(overwriteSettings ?? Settings);
+        public bool ConnectUsingSettings(AppSettings overwriteSettings) => Client.ConnectUsingSettings(overwriteSettings);
 
         internal void AddRecorder(Recorder recorder)
         {
@@ -364,14 +348,14 @@ namespace Photon.Voice.Unity
                         Channels = data[(byte)2] is int ch ? ch : 1,
                         UserData = data[(byte)3],
                     };
-                    var link = new RemoteVoiceLink(info, player, voiceId);
+                    var link = new RemoteVoiceLink(info, player);
                     remoteVoices[(player, voiceId)] = link;
                     var speaker = CreateSpeaker(player, voiceId, info.UserData);
                     if (speaker != null) LinkSpeaker(speaker, link);
                     break;
                 case VoiceFrameEvent:
                     if (remoteVoices.TryGetValue((player, voiceId), out RemoteVoiceLink heard) && data[(byte)1] is float[] samples)
-                        heard.Decoded(new FrameOut<float>(samples, false));
+                        heard.Decoded(new FrameOut<float>(samples));
                     break;
                 case VoiceRemovedEvent:
                     RemoveVoice(player, voiceId);
@@ -425,7 +409,7 @@ namespace Photon.Voice.PUN
     // PhotonVoiceView speaker.
     public class PunVoiceClient : VoiceConnection
     {
-        public const string VoiceRoomSuffix = "_voice_";
+        const string VoiceRoomSuffix = "_voice_";
         static PunVoiceClient instance;
         string joining;
 
@@ -440,8 +424,6 @@ namespace Photon.Voice.PUN
             }
         }
 
-        public bool AutoConnectAndJoin { get; set; } = true;
-
         protected override void Awake()
         {
             if (instance == null) instance = this;
@@ -450,7 +432,7 @@ namespace Photon.Voice.PUN
 
         protected override void Update()
         {
-            if (AutoConnectAndJoin) Follow();
+            Follow();
             base.Update();
         }
 
@@ -503,11 +485,7 @@ namespace Photon.Voice.PUN
     // the others' Speaker plays that voice.
     public class PhotonVoiceView : MonoBehaviourPun
     {
-        public bool UsePrimaryRecorder;
-        public Recorder RecorderInUse { get; private set; }
         public Speaker SpeakerInUse { get; private set; }
-        public bool IsRecorder => RecorderInUse != null;
-        public bool IsSpeaker => SpeakerInUse != null;
 
         void Start() => Init();
 
@@ -517,10 +495,10 @@ namespace Photon.Voice.PUN
             if (view == null) return;
             if (view.IsMine)
             {
-                RecorderInUse = UsePrimaryRecorder ? PunVoiceClient.Instance.PrimaryRecorder : GetComponent<Recorder>();
-                if (RecorderInUse == null) return;
-                RecorderInUse.UserData = view.ViewID;
-                PunVoiceClient.Instance.AddRecorder(RecorderInUse);
+                var recorder = GetComponent<Recorder>();
+                if (recorder == null) return;
+                recorder.UserData = view.ViewID;
+                PunVoiceClient.Instance.AddRecorder(recorder);
             }
             else
             {
