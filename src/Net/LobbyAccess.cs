@@ -161,7 +161,7 @@ namespace SharePermissions.Net
                             // Back to the game's own advertising: listed unless the lobby is a
                             // private one.
                             bool visible = GameManager.instance == null
-                                || GameManager.instance.lobbyType != GameManager.LobbyType.Private;
+                                || GameManager.instance.lobbyType != GameManager.LobbyTypes.Private;
                             room.IsOpen = true;
                             room.IsVisible = visible;
 

@@ -24,7 +24,7 @@ namespace SharePermissions.UI { internal static class BanishButton { private sta
             // protection checks.
             bool already=BanishedActors.Contains(actor); if(already)return true;
             if(LobbyOwner.IsOwnerActor(actor))return false; int me=PhotonNetwork.LocalPlayer?.ActorNumber??0;
-            if(Host)return Core.Banish.Allowed(actor,me,true);
+            if(Host)return Core.Banish.Allowed(actor,me,true,false,false);
             // A non-host passes along whether the target holds the moderator role and whether it
             // is protected.
             Photon.Realtime.Player target=PhotonNetwork.CurrentRoom?.GetPlayer(actor); bool worn=target!=null&&RoleResolver.ResolveByPlayer(target)==ModRole.Moderator;
@@ -36,7 +36,7 @@ namespace SharePermissions.UI { internal static class BanishButton { private sta
             if(player==null){ ModerationActions.RefuseGone(actor,"Banish"); return; } bool set=!BanishedActors.Contains(actor);
             if(Host) { int me=PhotonNetwork.LocalPlayer?.ActorNumber??0;
                 // The host runs the command itself and shows the result locally.
-                BanishOutcome result=BanishPlayerCommand.Run(actor,set,me,true);
+                BanishOutcome result=BanishPlayerCommand.Run(actor,set,me,true,null,null);
                 BanishPlayerResultCommand.Toast(result,actor); return; }
             if(!ModerationActions.LocalMay(ModeratorCaps.Banish)||!HostCapabilities.Banish) { NotificationCenter.EnqueueReply(Loc.T("You can't banish {0}",MenuUiHelpers.ShownPlayerName(player.NickName,actor)), ModStyle.SevInfo); return; }
             // Other players ask the master client instead. The actor is sent as an

@@ -487,7 +487,7 @@ internal sealed class BansPanelController
         MenuUiHelpers.ShowTwoOptionPopup(Loc.T("Lift ban"), ConfirmHeaderColor,
             Loc.T("Lift the persistent ban on {0}?\n{1}\nOnly this host's list is affected.", name, IdWithDetails(record)),
             () => DoLiftBan(record, name), null,
-            confirmText: Loc.T("Lift"), cancelText: Loc.T("Keep"), playConfirmSfx: false);
+            Loc.T("Lift"), Loc.T("Keep"));
     }
 
     /// <summary>

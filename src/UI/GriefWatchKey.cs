@@ -41,7 +41,7 @@ internal static class GriefWatchKey
         Player? player = PhotonNetwork.CurrentRoom?.GetPlayer(actor);
         // The player has left, so the alert stays and nothing is spectated.
         if (player == null) return;
-        MembersPanelController.StartSpectate(player);
+        MembersPanelController.StartSpectate(player, null);
 
         // Clear the alert only once the spectate has actually started; a refused press leaves it
         // on screen.

@@ -120,6 +120,21 @@ namespace SharePermissions.UI
             @"^Ghost player (?<verb>kicked|banned)\s*\(ActorNumber:\s*(?<actor>-?\d+),\s*Name:\s*(?<name>.*?)(?:,\s*SteamID:\s*(?<sid>[^()]+?))?\)",
             RegexOptions.Compiled);
         /// <summary>
+        /// AuditEvents.PossibleTeamkill: "Possible teamkill: Name (sid) - may have killed N player(s)". The
+        /// name is greedy, so a name holding parentheses keeps them and the last "(sid)" is the id; the id
+        /// may be empty.
+        /// </summary>
+        internal static readonly Regex PossibleTeamkillPattern = new Regex(
+            @"^Possible teamkill:\s*(?<name>.*)\s*\((?<sid>[^()]*)\)\s*-\s*may have killed\s+(?<n>\d+)\s+players?",
+            RegexOptions.Compiled);
+        /// <summary>
+        /// AuditEvents.PossibleLootLoss: "Possible loot loss: Name (sid) - $12,345 of valuables lost in a
+        /// minute"; amount is the figure without the dollar sign, grouping commas kept.
+        /// </summary>
+        internal static readonly Regex PossibleLootLossPattern = new Regex(
+            @"^Possible loot loss:\s*(?<name>.*)\s*\((?<sid>[^()]*)\)\s*-\s*\$(?<amount>[\d,]+) of valuables lost",
+            RegexOptions.Compiled);
+        /// <summary>
         /// Anchored at both ends, so any text after the closing parenthesis makes it fail.
         /// </summary>
         internal static readonly Regex CountdownBegunPattern = new Regex(

@@ -4,6 +4,7 @@ using Photon.Pun;
 using SharePermissions.Core;
 using SharePermissions.Players;
 using Steamworks;
+using SteamUtils = SharePermissions.Players.SteamUtils;
 
 namespace SharePermissions.UI;
 

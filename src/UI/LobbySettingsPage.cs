@@ -59,7 +59,7 @@ namespace SharePermissions.UI
 
             KitPopupPage page = MenuUiHelpers.CreatePage(
                 Loc.T("Lobby"),
-                onBackPressed: () =>
+                onClose: () =>
                 {
                     // Back, Save and Cancel all share this flag, so afterClose runs once whichever
                     // of them fires first.

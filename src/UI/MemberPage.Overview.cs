@@ -82,7 +82,7 @@ internal sealed partial class MemberPage
 
     // The permission line for this grant's token.
     private string OverviewCapsValue() => CapsLine.Build(PromotedTokenStore.CapsFor(grantToken),
-        word => CapsLine.PermissionWord(word, Loc.Current), "#e6eaee", "#6f7d88", wrap: true);
+        word => CapsLine.PermissionWord(word, Loc.Current), "#e6eaee", "#6f7d88");
 
     // One small label and its value on one line, the value starting at the shared column.
     private KitLabel AddFact(string key, string value, float topPadding)

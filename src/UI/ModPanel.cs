@@ -360,9 +360,9 @@ namespace SharePermissions.UI
             string SubBandLabel(int sub) => sub switch
             {
                 SubRecent => RecentBadge(),
-                SubBans => bans == null
+                SubBans => bans?.Count == null
                     ? Loc.T("Bans")
-                    : Loc.T("Bans") + " " + ModStyle.CountBadge(bans.Count, "0.12em"),
+                    : Loc.T("Bans") + " " + ModStyle.CountBadge(bans.Count.Value, "0.12em"),
                 _ => Loc.T("In lobby"),
             };
 

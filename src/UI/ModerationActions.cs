@@ -1676,7 +1676,7 @@ namespace SharePermissions.UI
         {
             var refusal = AbsentBanLocalRefusal(steamId);
             NotificationCenter.EnqueueReply(refusal != null
-                ? ModRequestRefusedCommand.TextFor(refusal, "BanAbsent")
+                ? ModRequestRefusedCommand.TextFor(refusal)
                 : Loc.T("You can no longer ban {0}", shownName), ModStyle.SevInfo);
         }
 

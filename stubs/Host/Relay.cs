@@ -13,9 +13,10 @@
 //   peer.Drain()                 the operation responses and events that reached this peer since the
 //                                last call, oldest first. The instance's Photon stand-in drains it in
 //                                its frame loop, so delivery happens on the receiver's next frame.
-// Operations: JoinLobby 229, CreateGame 227, JoinGame 226 (JoinMode 1 = create if
-// missing), JoinRandomGame 225 (JoinMode 3 = create if none fits), Leave 254, RaiseEvent 253 (receiver
-// group, target actors, room cache), SetProperties 252 (room or actor, with expected values as a
+// Operations: JoinLobby 229, CreateGame 227, JoinGame 226 (JoinMode 1 = create if missing),
+// JoinRandomGame 225 (JoinMode 3 = create if none fits), Leave 254, RaiseEvent 253 (receiver group,
+// target actors, room cache: 4 the sender's, dropped when it leaves, 5 the room's; later joiners get
+// the cache after their Join), SetProperties 252 (room or actor, with expected values as a
 // compare-and-swap). Events raised the way Photon raises them: Join 255 (to everyone in the room, the
 // joiner too), Leave 254 (with the new MasterClientId 203 when the master left: the lowest remaining
 // actor), PropertiesChanged 253 (to everyone, the sender too), GameList 230 / GameListUpdate 229 to
@@ -340,20 +341,9 @@ namespace Host
             byte cache = p.TryGetValue(247, out object k) && k is byte kb ? kb : (byte)0;
             int[] targets = p.TryGetValue(252, out object t) ? t as int[] : null;
 
-            switch (cache)
-            {
-                case 4: // AddToRoomCache
-                case 5: // AddToRoomCacheGlobal
-                    room.Cache.Add(new RelayCached { Sender = cache == 5 ? 0 : peer.ActorNr, Code = code, Data = data });
-                    break;
-                case 6: // RemoveFromRoomCache: by code (0 = any), by sender (the target actors, else this one), by content
-                    var from = targets ?? new[] { peer.ActorNr };
-                    room.Cache.RemoveAll(e => (code == 0 || e.Code == code) && from.Contains(e.Sender) && ContentMatches(e.Data, data));
-                    return;
-                case 7: // RemoveFromRoomCacheForActorsLeft
-                    room.Cache.RemoveAll(e => e.Sender != 0 && !room.Actors.ContainsKey(e.Sender));
-                    return;
-            }
+            // 4 AddToRoomCache (dropped when the sender leaves), 5 AddToRoomCacheGlobal (the room's).
+            if (cache == 4 || cache == 5)
+                room.Cache.Add(new RelayCached { Sender = cache == 5 ? 0 : peer.ActorNr, Code = code, Data = data });
 
             IEnumerable<RelayActor> to;
             if (targets != null) to = room.Actors.Values.Where(a => targets.Contains(a.Nr));
@@ -362,16 +352,6 @@ namespace Host
             else to = room.Actors.Values.Where(a => a.Nr != peer.ActorNr);
             foreach (var a in to.ToArray())
                 a.Peer.Deliver(Event(code, new Dictionary<byte, object> { [254] = peer.ActorNr, [245] = data }));
-        }
-
-        // A removal filter's content: null matches all; a dictionary matches events whose content
-        // holds the same values under its keys.
-        static bool ContentMatches(object content, object filter)
-        {
-            if (filter == null) return true;
-            if (filter is Dictionary<object, object> f && content is Dictionary<object, object> d)
-                return f.All(kv => d.TryGetValue(kv.Key, out object v) && Equals(v, kv.Value));
-            return Equals(content, filter);
         }
 
         void SetProperties(RelayPeer peer, byte op, Dictionary<byte, object> p)

@@ -69,7 +69,7 @@ namespace SharePermissions.Net.Commands
         /// Maps a reason code to localized text; an unknown or future code falls back to the
         /// generic refusal rather than failing.
         /// </summary>
-        private static string TextFor(string code)
+        internal static string TextFor(string code)
         {
             switch (code)
             {

@@ -53,6 +53,8 @@ public partial class MenuButton : MonoBehaviour
 
     void Start()
     {
+        // A button with colours of its own keeps them; any other clicks in the game's yellow.
+        if (!customColors && AssetManager.instance != null) colorClick = AssetManager.instance.colorYellow;
         if (parentPage == null || !transform.IsChildOf(parentPage.transform)) parentPage = GetComponentInParent<MenuPage>();
         if (menuScrollBox == null) menuScrollBox = GetComponentInParent<MenuScrollBox>();
         if (resizeButton) ResizeToText();
@@ -84,9 +86,7 @@ public partial class MenuButton : MonoBehaviour
         clickTimer -= Time.unscaledDeltaTime;
         if (buttonText != null)
         {
-            Color color = clickTimer > 0f ? colorClick : hovering ? colorHover : colorNormal;
-            if (!customColors) color = clickTimer > 0f ? ClickColor : hovering ? HoverColor : RestColor;
-            buttonText.color = color;
+            buttonText.color = clickTimer > 0f ? colorClick : hovering ? colorHover : colorNormal;
             buttonText.transform.localPosition = hovering ? buttonTextHoverPos : buttonTextSelectedOriginalPos;
         }
     }

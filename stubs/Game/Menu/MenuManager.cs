@@ -11,9 +11,10 @@
 //                                            the level at each scene load: the main menu page opens
 //                                            with the first.
 //   bool     MenuManager.Click(string label) clicks the button with this caption on the page that
-//                                            takes input (rich text ignored, case-insensitive): a game
-//                                            MenuButton through OnSelect, else a plain UI Button with
-//                                            that caption; false when there is none.
+//                                            takes input (rich text ignored, case-insensitive; failing
+//                                            an exact caption, one that starts with the label and a
+//                                            space): a game MenuButton through OnSelect, else a plain
+//                                            UI Button with that caption; false when there is none.
 //   string[] MenuManager.OpenPages()         the open pages, bottom to top: "name [state]" each, the
 //                                            one taking input marked with "*".
 //   GameObject[] MenuManager.ShownPages()    the pages on screen, bottom to top (not those parked
@@ -94,24 +95,31 @@ public partial class MenuManager : MonoBehaviour
         var manager = instance;
         if (manager == null) return false;
         string want = Plain(label);
-        var buttons = UnityEngine.Object.FindObjectsOfType<MenuButton>()
-            .Where(b => Plain(b.buttonText != null ? b.buttonText.text : b.buttonTextString) == want)
-            .Where(b => manager.TakesInput(b.ParentPageNow))
-            .ToList();
-        if (buttons.Count > 0)
+        // An exact caption first; else one that starts with the label (a caption may carry a key hint).
+        foreach (bool exact in new[] { true, false })
         {
-            buttons[0].OnSelect();
-            return true;
-        }
-        foreach (var button in UnityEngine.Object.FindObjectsOfType<Button>())
-        {
-            if (button.GetComponent<MenuButton>() != null) continue;
-            var caption = button.GetComponentInChildren<TMP_Text>();
-            if (caption == null || Plain(caption.text) != want) continue;
-            var page = button.GetComponentInParent<MenuPage>();
-            if (page != null && !manager.TakesInput(page)) continue;
-            button.onClick.Invoke();
-            return true;
+            bool Fits(string caption)
+            {
+                string plain = Plain(caption);
+                return exact ? plain == want : plain.StartsWith(want + " ");
+            }
+            var menuButton = UnityEngine.Object.FindObjectsOfType<MenuButton>()
+                .FirstOrDefault(b => Fits(b.buttonText != null ? b.buttonText.text : b.buttonTextString) && manager.TakesInput(b.ParentPageNow));
+            if (menuButton != null)
+            {
+                menuButton.OnSelect();
+                return true;
+            }
+            foreach (var button in UnityEngine.Object.FindObjectsOfType<Button>())
+            {
+                if (button.GetComponent<MenuButton>() != null) continue;
+                var caption = button.GetComponentInChildren<TMP_Text>();
+                if (caption == null || !Fits(caption.text)) continue;
+                var page = button.GetComponentInParent<MenuPage>();
+                if (page != null && !manager.TakesInput(page)) continue;
+                button.onClick.Invoke();
+                return true;
+            }
         }
         return false;
     }

@@ -44,7 +44,21 @@ public partial class MenuPageServerList : MonoBehaviourPunCallbacks
         else if (PhotonNetwork.IsConnectedAndReady && !PhotonNetwork.InLobby && !PhotonNetwork.InRoom) PhotonNetwork.JoinLobby();
     }
 
-    void Update() => MenuPrefabs.EscapeBack(menuPage);
+    bool rowsDirty;
+
+    // The rows are made again from the lists after a change.
+    void Update()
+    {
+        if (rowsDirty)
+        {
+            rowsDirty = false;
+            for (int i = serverElementParent.childCount - 1; i >= 0; i--)
+                DestroyImmediate(serverElementParent.GetChild(i).gameObject);
+            foreach (var room in searchActive ? roomListSearched : roomList)
+                CreateServerElement(room);
+        }
+        MenuPrefabs.EscapeBack(menuPage);
+    }
 
     public override void OnConnectedToMaster()
     {
@@ -64,16 +78,12 @@ public partial class MenuPageServerList : MonoBehaviourPunCallbacks
         SetPageLogic();
     }
 
-    // The rows shown: every room, or those whose name holds the search.
+    // The rooms to show: every room, or those whose name holds the search; the rows follow.
     [MethodImpl(MethodImplOptions.NoInlining)]
     void SetPageLogic()
     {
         roomListSearched = roomList.Where(r => r.roomName.IndexOf(searchString, System.StringComparison.OrdinalIgnoreCase) >= 0).ToList();
-        if (serverElementParent == null) return;
-        for (int i = serverElementParent.childCount - 1; i >= 0; i--)
-            DestroyImmediate(serverElementParent.GetChild(i).gameObject);
-        foreach (var room in searchActive ? roomListSearched : roomList)
-            CreateServerElement(room);
+        rowsDirty = true;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -10,7 +10,7 @@ public partial class GameDirector : MonoBehaviour
 {
     public static GameDirector instance;
 
-    public enum gameState { Load, Start, Main, Outro, EndWait }
+    public enum gameState { Load, Start, Main, Outro }
 
     public gameState currentState = gameState.Load;
     /// <summary>Every player's avatar in the level (added on spawn, removed on destroy).</summary>
@@ -105,7 +105,7 @@ public partial class EnemyDirector : MonoBehaviour
     }
 }
 
-/// <summary>The level's valuables, and the cosmetic boxes it may hold (one prefab per rarity).</summary>
+/// <summary>The level's valuables: the cosmetic boxes it may hold (one prefab per rarity).</summary>
 public partial class ValuableDirector : MonoBehaviour
 {
     public static ValuableDirector instance;
@@ -119,7 +119,6 @@ public partial class ValuableDirector : MonoBehaviour
         public Rarity rarity;
     }
 
-    public List<ValuableObject> valuableList = new List<ValuableObject>();
     public List<CosmeticWorldObjectSetup> cosmeticWorldObjectSetups = new List<CosmeticWorldObjectSetup>();
 
     void Awake()
@@ -175,6 +174,7 @@ public static partial class LevelBuilder
             foreach (var preset in level.ValuablePresets)
                 foreach (var size in new[] { preset.tiny, preset.small, preset.medium, preset.big })
                     foreach (var prefab in size) { GameAssets.Place(prefab, new Vector3(x, 0f, 5f), ++sceneViewId); x += 2f; }
+            GameAssets.Place(GameAssets.items.Find(i => i.name == "Item Melee Inflatable Hammer").prefab, new Vector3(-2f, 0f, 2f), ++sceneViewId);
             foreach (var setup in EnemyDirector.instance.enemiesDifficulty1)
                 foreach (var prefab in setup.spawnObjects) GameAssets.Place(prefab, new Vector3(0f, 0f, 12f), ++sceneViewId);
         }

@@ -1,6 +1,6 @@
 // The host's entries into the game stand-in (the game's own start and the things players do that
 // the example and the tests need). Public and static; the host calls them by reflection inside a
-// game instance, on the frame loop's thread. A player is named by actor number (single player: 1).
+// game instance, on the frame loop's thread. A player is named by actor number (single player: any).
 //
 //   void     GameWorld.Boot()
 //       starts the game: the persistent managers (GameManager, RunManager, StatsManager, ...), the
@@ -10,8 +10,11 @@
 //       lobby, from the shop), "arena" (the level failed). Goes through RunManager.ChangeLevel.
 //   bool     GameWorld.Grab(int grabber, string target)  on the grabber's instance: grabs another
 //       player ("2": their body, or their head when dead; a standing player starts to tumble) or
-//       a level object by name ("Truck Screen", "Valuable Vase 1").
+//       a level object by name ("Truck Screen", "Valuable Vase", "Item Melee Inflatable Hammer").
 //   bool     GameWorld.Release(int grabber)              on the grabber's instance: lets go.
+//   bool     GameWorld.Move(int player, float x, float z)   on the player's instance: walks there
+//       (the others see it move); what they hold comes along (a held item's hurt collider hurts the
+//       players it touches: the way one player hits another).
 //   bool     GameWorld.Hurt(int victim, int damage)      on the host: the player takes damage (the
 //       hit reaches their own client, as an enemy's or an item's would); enough damage kills.
 //   bool     GameWorld.Die(int victim)                   on the host: the player dies.
@@ -20,7 +23,7 @@
 //   bool     GameWorld.Break(string valuable, float value) on the host: the valuable takes a hit
 //       and loses that much value (at zero it is destroyed).
 //   string[] GameWorld.State()    what this player's game shows: level and state, each player
-//       (name, Steam id, health, dead/tumbling, holding), whom the spectate camera watches, the
+//       (name, Steam id, health, dead/tumbling, holding), the spectate HUD (name, head energy), the
 //       truck screen's text, the chat line being typed.
 using System.Collections.Generic;
 using System.Globalization;
@@ -92,8 +95,9 @@ public static partial class GameWorld
     static PlayerAvatar Player(int actor)
     {
         if (GameDirector.instance == null) return null;
+        if (!PhotonNetwork.InRoom) return PlayerAvatar.instance;
         foreach (var avatar in GameDirector.instance.PlayerList)
-            if (avatar != null && (avatar.photonView.OwnerActorNr == actor || (!PhotonNetwork.InRoom && actor == 1))) return avatar;
+            if (avatar != null && avatar.photonView.OwnerActorNr == actor) return avatar;
         return null;
     }
 
@@ -126,6 +130,14 @@ public static partial class GameWorld
         var who = Player(grabber);
         if (who == null || !who.isLocal || !who.physGrabber.grabbed) return false;
         who.physGrabber.ReleaseObject(-1, 0.1f);
+        return true;
+    }
+
+    public static bool Move(int player, float x, float z)
+    {
+        var who = Player(player);
+        if (who == null || !who.isLocal || who.isDisabled || PlayerController.instance == null) return false;
+        PlayerController.instance.transform.position = new Vector3(x, 0f, z);
         return true;
     }
 
@@ -187,8 +199,8 @@ public static partial class GameWorld
                 lines.Add($"player {p.photonView.OwnerActorNr} {p.playerName} ({p.steamID}) health {p.playerHealth.health}/{p.playerHealth.maxHealth}"
                     + (p.deadSet ? " dead" : "") + (p.isTumbling ? " tumbling" : "") + (p.isLocal ? " (you)" : "") + holding);
             }
-        if (SpectateCamera.instance != null)
-            lines.Add("spectating: " + (SpectateCamera.instance.player != null ? SpectateCamera.instance.player.playerName : "-"));
+        if (SpectateCamera.instance != null) lines.Add("spectating: " + SemiFunc.HUDSpectateName);
+        if (SpectateHeadUI.instance != null && SpectateHeadUI.instance.text.Length > 0) lines.Add(SpectateHeadUI.instance.text);
         foreach (var screen in Object.FindObjectsOfType<TruckScreenText>())
             if (screen.screenText.Length > 0) lines.Add("truck screen: " + screen.screenText);
         if (ChatManager.instance != null && ChatManager.instance.chatActive) lines.Add("chat: " + ChatManager.instance.chatMessage + "_");

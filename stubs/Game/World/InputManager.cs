@@ -47,10 +47,10 @@ public partial class InputManager : MonoBehaviour
         if (disableTimer > 0f) disableTimer -= Time.deltaTime;
     }
 
-    /// <summary>For the given seconds every key but these reads as not pressed (0 seconds: until the next frame).</summary>
+    /// <summary>For the given seconds every key but these reads as not pressed (0: the hold ends).</summary>
     public void DisableControlsExcept(float time, List<InputKey> exceptKeys)
     {
-        disableTimer = Mathf.Max(time, Time.deltaTime > 0f ? Time.deltaTime : 0.0001f);
+        disableTimer = time;
         disableExcept = new List<InputKey>(exceptKeys);
     }
 

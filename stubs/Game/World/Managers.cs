@@ -135,14 +135,14 @@ public partial class DataDirector : MonoBehaviour
 {
     public static DataDirector instance;
 
-    public enum Setting { Master, Music, Sfx, Voice, PushToTalk, MicVolume }
+    public enum Setting { Master, Voice, PushToTalk, MicVolume }
 
     /// <summary>Muted by the player's mute toggle.</summary>
     public bool toggleMute;
     public int runsPlayed;
     readonly Dictionary<Setting, int> settings = new Dictionary<Setting, int>
     {
-        [Setting.Master] = 100, [Setting.Music] = 100, [Setting.Sfx] = 100, [Setting.Voice] = 100,
+        [Setting.Master] = 100, [Setting.Voice] = 100,
         [Setting.PushToTalk] = 0, [Setting.MicVolume] = 100,
     };
 

@@ -123,7 +123,6 @@ public partial class PhysGrabObjectImpactDetector : MonoBehaviour
         foreach (var grabber in physGrabObject.playerGrabbing)
             if (grabber != null && grabber.grabbedPhysGrabObject == physGrabObject) { grabber.grabbed = false; grabber.grabbedPhysGrabObject = null; }
         physGrabObject.playerGrabbing.Clear();
-        if (ValuableDirector.instance != null && valuableObject != null) ValuableDirector.instance.valuableList.Remove(valuableObject);
         Destroy(gameObject);
     }
 }
@@ -318,8 +317,6 @@ public partial class ValuableObject : MonoBehaviour
 {
     public float dollarValueOriginal;
     public float dollarValueCurrent;
-
-    void Start() { if (ValuableDirector.instance != null) ValuableDirector.instance.valuableList.Add(this); }
 }
 
 public partial class ItemBattery : MonoBehaviour
@@ -382,12 +379,11 @@ public partial class ItemVehicle : MonoBehaviour
     }
 }
 
-public enum EnemyState { Spawn, Roaming, Investigate, ChasePlayer, Stunned, Despawn }
+public enum EnemyState { Roaming, ChasePlayer }
 
 public partial class Enemy : MonoBehaviour
 {
     public EnemyState CurrentState = EnemyState.Roaming;
-    public PhotonView photonView;
     float chaseDisableTimer;
 
     /// <summary>Makes a GameObject (with its PhotonView) an enemy with its attack.</summary>
@@ -399,8 +395,6 @@ public partial class Enemy : MonoBehaviour
         attack.AddComponent<SphereCollider>().isTrigger = true;
         attack.AddComponent<HurtCollider>().enemyHost = enemy;
     }
-
-    void Awake() { photonView = GetComponent<PhotonView>(); }
 
     void Start() { if (EnemyDirector.instance != null) EnemyDirector.instance.enemiesSpawned.Add(this); }
 
@@ -415,10 +409,11 @@ public partial class Enemy : MonoBehaviour
     {
         if (chaseDisableTimer > 0f) { chaseDisableTimer -= Time.deltaTime; return; }
         if (!SemiFunc.IsMasterClientOrSingleplayer() || GameDirector.instance == null) return;
-        // Chases a visible player within 6 m; players in EnemyDirector.debugNoVision are not seen.
+        // Chases a player within 6 m, unless the enemies are kept off them or they are in
+        // EnemyDirector.debugNoVision.
         CurrentState = EnemyState.Roaming;
         foreach (var player in GameDirector.instance.PlayerList)
-            if (player != null && !player.isDisabled && Vector3.Distance(player.transform.position, transform.position) < 6f
+            if (player != null && !player.isDisabled && !player.EnemyInvestigateDisabled && Vector3.Distance(player.transform.position, transform.position) < 6f
                 && (EnemyDirector.instance == null || !EnemyDirector.instance.debugNoVision.Contains(player.steamID)))
                 CurrentState = EnemyState.ChasePlayer;
     }

@@ -131,6 +131,7 @@ public partial class PlayerAvatar : MonoBehaviour
             PlayerController.Make(avatar);
             avatar.spectateCamera = GameAssets.spectateCamera;
         }
+        if (GameDirector.instance != null) GameDirector.instance.PlayerList.Add(avatar);
         return avatar;
     }
 
@@ -143,8 +144,6 @@ public partial class PlayerAvatar : MonoBehaviour
 
     void Start()
     {
-        if (GameDirector.instance != null && !GameDirector.instance.PlayerList.Contains(this))
-            GameDirector.instance.PlayerList.Add(this);
         if (!GameManager.Multiplayer()) return;
         // The owner tells everyone who it is; the others ask the owner, in case its avatar came first.
         if (isLocal) photonView.RPC(nameof(PlayerProfileRPC), RpcTarget.All, playerName, steamID, playerHealth.health, playerHealth.maxHealth);
@@ -227,6 +226,9 @@ public partial class PlayerAvatar : MonoBehaviour
 
     /// <summary>Enemies do not investigate this player for the given seconds.</summary>
     public void OverrideDisableEnemyInvestigate(float time) { enemyInvestigateDisableTimer = time; }
+
+    /// <summary>Enemies leave this player alone now (neither the body nor the voice draws them).</summary>
+    internal bool EnemyInvestigateDisabled => enemyInvestigateDisableTimer > 0f || (voiceChat != null && voiceChat.EnemyInvestigateDisabled);
 
     /// <summary>Sends a chat message: it shows over the player's head for everyone.</summary>
     internal void ChatMessageSend(string message)
@@ -337,7 +339,7 @@ public partial class PlayerAvatarRightArm : MonoBehaviour
 /// <summary>The avatar's collider and its position sent to the others.</summary>
 public partial class PlayerAvatarCollision : MonoBehaviour, IPunObservable
 {
-    public Collider Collider;
+    public CapsuleCollider Collider;
     public PlayerAvatar PlayerAvatar;
 
     void Awake() { PlayerAvatar = GetComponent<PlayerAvatar>(); }
@@ -575,10 +577,16 @@ public partial class WorldSpaceUIPlayerName : MonoBehaviour
     {
         if (playerAvatar == null) { Destroy(gameObject); return; }
         worldPosition = playerAvatar.transform.position + Vector3.up * 2f;
+        bool shown = showTimer > 0f;
         if (showTimer > 0f) showTimer -= Time.deltaTime;
         if (chatTimer > 0f && (chatTimer -= Time.deltaTime) <= 0f) chatMessage = "";
+        // The local player sees the names of the living players near them.
+        var me = PlayerAvatar.instance;
+        if (!playerAvatar.isLocal && !playerAvatar.isDisabled && me != null
+            && Vector3.Distance(me.transform.position, playerAvatar.transform.position) < 10f)
+            showTimer = Mathf.Max(showTimer, 0.2f);
         text.text = chatMessage.Length > 0 ? playerAvatar.playerName + ": " + chatMessage : playerAvatar.playerName;
         var c = text.color;
-        text.color = new Color(c.r, c.g, c.b, showTimer > 0f || !playerAvatar.isLocal ? 1f : 0f);
+        text.color = new Color(c.r, c.g, c.b, shown ? 1f : 0f);
     }
 }

@@ -9,6 +9,7 @@ using Photon.Pun;
 using Photon.Voice.PUN;
 using Photon.Voice.Unity;
 using UnityEngine;
+using UnityEngine.Audio;
 
 public partial class PlayerVoiceChat : MonoBehaviour
 {
@@ -30,6 +31,8 @@ public partial class PlayerVoiceChat : MonoBehaviour
     public float microphoneVolumeMultiplier = 1f;
     /// <summary>Heard everywhere at full volume (menus, dead players) rather than from where the player stands.</summary>
     public bool inLobbyMixer = true;
+    public AudioMixerSnapshot volumeOn = new AudioMixerSnapshot { name = "Voice On" };
+    public AudioMixerSnapshot volumeOff = new AudioMixerSnapshot { name = "Voice Off" };
     /// <summary>While the timer runs, the voice comes from this position instead of the avatar.</summary>
     public Vector3 overridePosition;
     /// <summary>The player has muted their microphone (sent by the player).</summary>
@@ -78,6 +81,8 @@ public partial class PlayerVoiceChat : MonoBehaviour
     internal void MicrophoneVolumeSet(int volume) { microphoneVolumeSetting = Mathf.Clamp(volume, 0, 100); }
 
     public void OverrideDisableEnemyInvestigate(float time) { enemyInvestigateDisableTimer = time; }
+
+    internal bool EnemyInvestigateDisabled => enemyInvestigateDisableTimer > 0f;
 
     /// <summary>The voice targets are worked out again on the next Update (players came or went).</summary>
     public static void VoiceTargetPlayersInvalidate() { voiceTargetsInvalid = true; }

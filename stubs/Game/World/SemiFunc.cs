@@ -82,10 +82,9 @@ public static partial class SemiFunc
     public static Transform LightCullTarget { get; private set; }
 
     /// <summary>The name shown on the spectate HUD.</summary>
-    public static void HUDSpectateSetName(string name)
-    {
-        if (SpectateHeadUI.instance != null) SpectateHeadUI.instance.spectatedName = name;
-    }
+    public static void HUDSpectateSetName(string name) => HUDSpectateName = name ?? "";
+
+    public static string HUDSpectateName { get; private set; } = "";
 
     // --- Input ---------------------------------------------------------------------------
 

@@ -1,7 +1,8 @@
 // Stands in for the game's SpectateCamera (the dead player's camera: it follows a living player,
 // switched with the spectate keys; in the Head state it looks from the player's own death head),
-// SemiUI and SpectateHeadUI (the HUD line naming whom you watch). The camera is made from a prefab
-// when the local player dies (PlayerAvatar.SetSpectate) and ends on revive (StopSpectate).
+// SemiUI and SpectateHeadUI (the head energy hint of a dead player looking out through their head).
+// The camera is made from a prefab when the local player dies (PlayerAvatar.SetSpectate) and ends
+// on revive (StopSpectate).
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -91,6 +92,12 @@ public partial class SpectateCamera : MonoBehaviour
         if (PlayerAvatar.instance != null && PlayerAvatar.instance.playerDeathHead != null) PlayerAvatar.instance.playerDeathHead.SetSpectated(false);
         if (SemiFunc.InputDown(InputKey.SpectateNext)) PlayerSwitch(true);
         else if (SemiFunc.InputDown(InputKey.SpectatePrevious)) PlayerSwitch(false);
+        else if (SemiFunc.InputDown(InputKey.SpectatePlayer) && PlayerAvatar.instance != null && PlayerAvatar.instance.deadSet)
+        {
+            currentState = State.Head;
+            stateImpulse = true;
+            return;
+        }
         if (player == null || player.isDisabled) PlayerSwitch(true);
         UpdatePlayer();
     }
@@ -99,7 +106,11 @@ public partial class SpectateCamera : MonoBehaviour
     {
         stateImpulse = false;
         if (PlayerAvatar.instance != null && PlayerAvatar.instance.playerDeathHead != null) PlayerAvatar.instance.playerDeathHead.SetSpectated(true);
-        if (headEnergyPauseTimer > 0f) headEnergyPauseTimer -= Time.deltaTime;
+        // Moving the head costs energy; it comes back after a pause.
+        bool moving = InputManager.instance != null && (InputManager.instance.MovementHeld(MovementDirection.Up) || InputManager.instance.MovementHeld(MovementDirection.Down)
+            || InputManager.instance.MovementHeld(MovementDirection.Left) || InputManager.instance.MovementHeld(MovementDirection.Right));
+        if (moving && headEnergyEnough) { headEnergy = Mathf.Max(0f, headEnergy - Time.deltaTime * 0.5f); headEnergyPauseTimer = 1f; }
+        else if (headEnergyPauseTimer > 0f) headEnergyPauseTimer -= Time.deltaTime;
         else headEnergy = Mathf.Min(1f, headEnergy + Time.deltaTime * 0.1f);
         headEnergyEnough = headEnergy > 0.25f;
         if (PlayerAvatar.instance != null && PlayerAvatar.instance.playerDeathHead != null)
@@ -164,22 +175,36 @@ public partial class SpectateCamera : MonoBehaviour
     }
 }
 
-/// <summary>A HUD element that can be hidden and shown.</summary>
+/// <summary>A HUD element: shown unless hidden this frame (Hide is called every frame to keep it away).</summary>
 public partial class SemiUI : MonoBehaviour
 {
     public bool hidden;
+    float hideTimer;
 
-    public void Hide() { hidden = true; }
+    public void Hide() { hideTimer = 0.1f; hidden = true; }
 
-    public void Show() { hidden = false; }
+    protected virtual void Update()
+    {
+        if (hideTimer > 0f) hideTimer -= Time.deltaTime;
+        else hidden = false;
+    }
 }
 
-/// <summary>The HUD line naming the player the dead player watches.</summary>
+/// <summary>The dead player's head energy, shown while they look out through their head.</summary>
 public partial class SpectateHeadUI : SemiUI
 {
     public static SpectateHeadUI instance;
 
-    public string spectatedName = "";
+    /// <summary>What the hint shows ("" when there is nothing to show).</summary>
+    public string text = "";
 
     void Awake() { instance = this; }
+
+    protected override void Update()
+    {
+        base.Update();
+        var cam = SpectateCamera.instance;
+        text = hidden || cam == null || !cam.CheckState(SpectateCamera.State.Head) ? ""
+            : "head energy " + Mathf.RoundToInt(cam.headEnergy * 100f) + "%" + (cam.headEnergyEnough ? "" : " (resting)");
+    }
 }

@@ -1,7 +1,8 @@
 // Stand-in for Photon PUN's PhotonNetwork: the game's one network client (NetworkingClient, a
 // LoadBalancingClient on the host's relay — see Realtime/LoadBalancingClient.cs for the host's door,
 // StandInRelay.Attach), the room shortcuts, RaiseEvent, room and lobby calls, networked objects
-// (view ids, Instantiate, Destroy, ownership), RPCs and scene sync. A PhotonHandler object, made on
+// (view ids, InstantiateRoomObject, the destroy and ownership events), RPCs and scene sync
+// (AutomaticallySyncScene: the master's LoadLevel sets the room's "curScn", the others follow). A PhotonHandler object, made on
 // first use, services the client from Unity's frame loop.
 using System;
 using System.Collections.Generic;

@@ -12,8 +12,6 @@ namespace Photon.Realtime
         DoNotCache = 0,
         AddToRoomCache = 4,
         AddToRoomCacheGlobal = 5,
-        RemoveFromRoomCache = 6,
-        RemoveFromRoomCacheForActorsLeft = 7,
     }
 
     // Only the default lobby is played.

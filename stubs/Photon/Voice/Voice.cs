@@ -395,7 +395,6 @@ namespace Photon.Voice.Unity
         public void OnCreateRoomFailed(short returnCode, string message) { }
         public void OnJoinedRoom() { }
         public void OnJoinRoomFailed(short returnCode, string message) { }
-        public void OnJoinRandomFailed(short returnCode, string message) { }
     }
 }
 

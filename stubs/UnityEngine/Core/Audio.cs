@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.AudioClip, AudioSource, AudioSettings, AudioClipLoadType and
-// UnityEngine.Audio.AudioMixerGroup. A clip really holds its samples; a source plays on the virtual
+// UnityEngine.Audio.AudioMixerGroup and AudioMixerSnapshot. A clip really holds its samples; a source plays on the virtual
 // clock (Time.realtimeSinceStartup): isPlaying lasts the clip's length, timeSamples advances.
 using System;
 
@@ -85,4 +85,11 @@ namespace UnityEngine
 namespace UnityEngine.Audio
 {
     public class AudioMixerGroup : Object { }
+
+    /// <summary>A mixer snapshot: TransitionTo makes it the mixer's active one.</summary>
+    public class AudioMixerSnapshot : Object
+    {
+        internal static AudioMixerSnapshot active;
+        public void TransitionTo(float timeToReach) => active = this;
+    }
 }

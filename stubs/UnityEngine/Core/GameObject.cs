@@ -68,6 +68,8 @@ namespace UnityEngine
                 return tr;
             }
             if (typeof(Transform).IsAssignableFrom(type)) return tr;
+            foreach (RequireComponent req in type.GetCustomAttributes(typeof(RequireComponent), true))
+                if (GetComponent(req.m_Type0) == null) AddComponent(req.m_Type0);
             var c = (Component)Activator.CreateInstance(type, true);
             Attach(c);
             if (activeInHierarchy) Frames.Wake(c);

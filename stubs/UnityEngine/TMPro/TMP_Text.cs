@@ -38,6 +38,7 @@ namespace TMPro
         [NonSerialized] TMP_TextInfo m_textInfo;
         [NonSerialized] Bounds m_bounds;
         [NonSerialized] bool havePropertiesChanged = true;
+        [NonSerialized] Rect laidOutIn;
 
         public string text
         {
@@ -114,6 +115,14 @@ namespace TMPro
         {
             if (!ignoreActiveState && !isActiveAndEnabled) return;
             GenerateTextMesh();
+            base.SetVerticesDirty();
+        }
+
+        // A label whose rect changed size or place is laid out again (Unity tells it through
+        // OnRectTransformDimensionsChange; here it looks once a frame).
+        void LateUpdate()
+        {
+            if (!havePropertiesChanged && rectTransform != null && rectTransform.rect != laidOutIn) SetVerticesDirty();
         }
 
         // Width and height the text would take (margins included) with no width limit.
@@ -159,6 +168,7 @@ namespace TMPro
             havePropertiesChanged = false;
             var elems = Parse(m_text);
             Rect r = rectTransform != null ? rectTransform.rect : default;
+            laidOutIn = r;
             float left = r.xMin + m_margin.x, right = r.xMax - m_margin.z;
             float top = r.yMax - m_margin.y, bottom = r.yMin + m_margin.w;
             float areaWidth = Mathf.Max(0f, right - left), areaHeight = Mathf.Max(0f, top - bottom);
