@@ -16,7 +16,7 @@ namespace SharePermissions.Core
     [BepInDependency("nickklmao.menulib")]
     [BepInDependency("com.empress.repo.banenforcer", BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("proferabg.REPO.RepoAdminMenu", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("ricketywrecked.repo.latejoinplus", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(LateJoinPlusBridge.LateJoinPlusGuid, BepInDependency.DependencyFlags.SoftDependency)]
     public class Plugin : BaseUnityPlugin
     {
         /// <summary>
@@ -58,11 +58,16 @@ namespace SharePermissions.Core
             ApplyPatches(harmony);
             Init("LateJoinPlus guard", () => LateJoinPlusBridge.Init(harmony));
             Init("Admin Menu gate", () => AdminMenuGatePatch.Init(harmony));
+            Init("Admin Menu repairs", () => AdminMenuRepairs.Init(harmony));
             Init("avatar indicators", () => PlayerAvatarIndicatorPatch.Init());
             Init("heartbeat", () => ModHeartbeat.Init());
+            Init("command receiver", () => CommandReceiver.Init());
             Init("notification center", () => NotificationCenter.Init());
             Init("notification overlay", () => NotificationOverlay.Init());
             Init("1-on-1 invite prompt", () => InvitePrompt.Init());
+            Init("hand-over prompt", () => HandoverPrompt.Init());
+            Init("hand-over banner", () => HandoverBanner.Init());
+            Init("spectate hints", () => SpectateHints.Init());
             Init("private channel HUD", () => PrivateChannelHud.Init());
             Init("mod UI", () => ModUi.Init());
             Init("lobby head art", () => HeadArt.Init());
@@ -83,6 +88,7 @@ namespace SharePermissions.Core
             int failed = 0;
             foreach (Type patchClass in AccessTools.GetTypesFromAssembly(typeof(Plugin).Assembly))
             {
+                if (!patchClass.IsDefined(typeof(HarmonyPatch), false)) continue;
                 try
                 {
                     if (harmony.CreateClassProcessor(patchClass).Patch() != null)

@@ -18,7 +18,7 @@ namespace SharePermissions.Net
     /// under the command name. Registered with Photon once, in the constructor, so events and room
     /// callbacks arrive only after Init has run.
     /// </summary>
-    internal sealed class CommandReceiver : IOnEventCallback, IInRoomCallbacks
+    internal sealed class CommandReceiver : IOnEventCallback, IInRoomCallbacks, IMatchmakingCallbacks
     {
         // Identical rejections repeat at frame rate from a spammer; one line per window
         // actor keeps the warning visible without a flood.
@@ -650,6 +650,48 @@ namespace SharePermissions.Net
         }
 
         public void OnRoomPropertiesUpdate(ExitGames.Client.Photon.Hashtable propertiesThatChanged)
+        {
+        }
+
+        /// <summary>
+        /// On joining a room this client says hello to the master (and proves a held token).
+        /// </summary>
+        public void OnJoinedRoom()
+        {
+            try
+            {
+                JoinAnnouncer.Arm();
+            }
+            catch (Exception e)
+            {
+                Core.Plugin.Logger.LogError($"OnJoinedRoom: JoinAnnouncer.Arm failed: {e}");
+            }
+        }
+
+        /// <summary>
+        /// Leaving the room ends the session, so the next lobby starts with none of this one's state.
+        /// </summary>
+        public void OnLeftRoom()
+        {
+            try
+            {
+                SessionState.Reset("left the room");
+            }
+            catch (Exception e)
+            {
+                Core.Plugin.Logger.LogError($"OnLeftRoom: SessionState.Reset failed: {e}");
+            }
+        }
+
+        public void OnCreatedRoom()
+        {
+        }
+
+        public void OnCreateRoomFailed(short returnCode, string message)
+        {
+        }
+
+        public void OnJoinRoomFailed(short returnCode, string message)
         {
         }
 

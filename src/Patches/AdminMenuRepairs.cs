@@ -60,6 +60,7 @@ namespace SharePermissions.Patches
             Try("No Target", () => RepairNoTarget(harmony));
             Try("Force Tumble", () => RepairForceTumble(harmony));
             Try("Boom Hammer", () => RepairBoomHammer(harmony));
+            Try("teleport", () => RepairTeleport(harmony));
         }
 
         // Called from the mod's own level reset.
@@ -633,5 +634,24 @@ namespace SharePermissions.Patches
 
         private static FieldInfo settingsInstance;
         private static FieldInfo boomhammerField;
+
+        // ---------- teleport ----------
+
+        // The menu's teleport only moves the body; on the host MenuTeleport makes the move
+        // instead (tumble first, moved and stilled, the tumble released after).
+        private static void RepairTeleport(Harmony harmony)
+        {
+            AdminMenuActions.Resolve();
+            MethodInfo method = AdminMenuActions.TeleportPointMethod;
+            if (method == null) return;
+
+            harmony.Patch(method, prefix: new HarmonyMethod(typeof(AdminMenuRepairs), nameof(TeleportPrefix)));
+        }
+
+        // Returning false skips the menu's own move once MenuTeleport has made it.
+        private static bool TeleportPrefix(PlayerAvatar __0, Vector3 __1, Quaternion __2)
+        {
+            return __0 == null || !MenuTeleport.Move(__0, __1, __2);
+        }
     }
 }

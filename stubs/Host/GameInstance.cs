@@ -1,7 +1,7 @@
 // The host's part: one player's game, as an instance in its own AssemblyLoadContext. The context
 // holds its own copies of the stand-ins (UnityEngine, Photon, Steamworks, BepInEx, Assembly-CSharp,
-// OtherMods) and of the mod (SharePermissions), loaded by path from the running program's folder, so
-// every static is per player; everything else (0Harmony, Host itself, the BCL) comes from the
+// the other mods' stand-ins) and of the mod (SharePermissions), loaded by path from the running
+// program's folder, so every static is per player; 0Harmony, Host itself and the BCL come from the
 // default context. The instance has its own work folder (BepInEx root, persistent data, the local
 // application data the mod keeps its private files in), Steam id and name.
 //
@@ -24,9 +24,13 @@ namespace Host
 {
     public sealed class GameInstance
     {
-        // The assemblies every instance loads a copy of; all others are shared.
-        internal static readonly string[] OwnAssemblies =
-            { "UnityEngine", "Photon", "Steamworks", "BepInEx", "Assembly-CSharp", "OtherMods", "SharePermissions" };
+        // The host's stand-ins every instance loads a copy of. The plug-ins (the mod, the other mods'
+        // stand-ins: every DLL of the folder that references BepInEx) are copied too, and so is any
+        // other DLL of the program's folder they ask for, except the shared ones.
+        internal static readonly string[] HostAssemblies = { "UnityEngine", "Photon", "Steamworks", "BepInEx", "Assembly-CSharp" };
+        internal static readonly string[] SharedAssemblies = { "0Harmony", "Host" };
+        static readonly System.Collections.Concurrent.ConcurrentDictionary<string, bool> ownNames =
+            new System.Collections.Concurrent.ConcurrentDictionary<string, bool>(HostAssemblies.ToDictionary(n => n, n => true));
 
         static readonly object gate = new object();
         [ThreadStatic] static GameInstance current;
@@ -44,18 +48,17 @@ namespace Host
         public string PersistentDataPath => Path.Combine(WorkFolder, "persistent");
         public string LocalAppData => Path.Combine(WorkFolder, "localappdata");
         public string LogFile => Path.Combine(BepInExRoot, "LogOutput.log");
-        public readonly HashSet<ulong> Friends = new HashSet<ulong>();
         public bool Booted { get; private set; }
         internal AssemblyLoadContext Context => context;
 
+        readonly string binFolder;
+
         internal GameInstance(string name, ulong steamId, string workFolder, string binFolder)
         {
+            this.binFolder = binFolder;
             Name = name;
             SteamId = steamId;
             WorkFolder = workFolder;
-            Directory.CreateDirectory(BepInExRoot);
-            Directory.CreateDirectory(PersistentDataPath);
-            Directory.CreateDirectory(LocalAppData);
             AssemblyFilter.Install();
             context = new InstanceContext(name, binFolder);
         }
@@ -99,7 +102,7 @@ namespace Host
         public Type Type(string fullName)
         {
             if (types.TryGetValue(fullName, out var t)) return t;
-            foreach (var name in OwnAssemblies)
+            foreach (var name in HostAssemblies.Concat(PluginAssemblies(binFolder)))
             {
                 Assembly asm;
                 try { asm = Assembly(name); }
@@ -202,6 +205,9 @@ namespace Host
         // which shows the main menu.
         internal void Boot(Relay relay, Dictionary<string, object> steamWorld, IEnumerable<Type> plugins, int screenWidth, int screenHeight)
         {
+            Directory.CreateDirectory(BepInExRoot);
+            Directory.CreateDirectory(PersistentDataPath);
+            Directory.CreateDirectory(LocalAppData);
             Run(() =>
             {
                 Invoke(Need("UnityEngine.StandInLoop"), null, "SetPersistentDataPath", new object[] { PersistentDataPath });
@@ -219,7 +225,7 @@ namespace Host
         internal List<(string Guid, string Name, Type Type, string[] Needs)> Plugins()
         {
             var list = new List<(string, string, Type, string[])>();
-            foreach (var asmName in new[] { "OtherMods", "SharePermissions" })
+            foreach (var asmName in PluginAssemblies(binFolder))
             {
                 Assembly asm;
                 try { asm = Assembly(asmName); }
@@ -239,6 +245,36 @@ namespace Host
             }
             return list;
         }
+
+        // The names of the plug-in assemblies of the program's folder: the DLLs that reference
+        // BepInEx (read from their metadata, without loading them).
+        internal static string[] PluginAssemblies(string bin)
+        {
+            lock (pluginAssemblies)
+            {
+                if (pluginAssemblies.TryGetValue(bin, out var known)) return known;
+                var found = new List<string>();
+                foreach (var path in Directory.GetFiles(bin, "*.dll").OrderBy(p => p, StringComparer.Ordinal))
+                {
+                    try
+                    {
+                        using var stream = File.OpenRead(path);
+                        using var pe = new System.Reflection.PortableExecutable.PEReader(stream);
+                        if (!pe.HasMetadata) continue;
+                        var md = System.Reflection.Metadata.PEReaderExtensions.GetMetadataReader(pe);
+                        if (!md.IsAssembly) continue;
+                        string self = md.GetString(md.GetAssemblyDefinition().Name);
+                        if (Array.IndexOf(HostAssemblies, self) >= 0 || Array.IndexOf(SharedAssemblies, self) >= 0) continue;
+                        if (md.AssemblyReferences.Any(r => md.GetString(md.GetAssemblyReference(r).Name) == "BepInEx")) found.Add(self);
+                    }
+                    catch (BadImageFormatException) { }
+                }
+                // The other mods' stand-ins first, the mod last (its plug-in loads after theirs).
+                return pluginAssemblies[bin] = found.OrderBy(n => n == "SharePermissions").ToArray();
+            }
+        }
+
+        static readonly Dictionary<string, string[]> pluginAssemblies = new Dictionary<string, string[]>();
 
         // ---- the log ----
 
@@ -295,9 +331,11 @@ namespace Host
 
             protected override Assembly Load(AssemblyName name)
             {
-                if (name.Name == null || Array.IndexOf(OwnAssemblies, name.Name) < 0) return null;
+                if (name.Name == null || Array.IndexOf(SharedAssemblies, name.Name) >= 0) return null;
                 string path = Path.Combine(bin, name.Name + ".dll");
-                return File.Exists(path) ? LoadFromAssemblyPath(path) : null;
+                if (!File.Exists(path)) return null;
+                ownNames[name.Name] = true;
+                return LoadFromAssemblyPath(path);
             }
         }
 
@@ -350,7 +388,7 @@ namespace Host
                     var ctx = AssemblyLoadContext.GetLoadContext(a);
                     if (ctx == inst.context) return true;
                     if (ctx is InstanceContext) return false;
-                    return Array.IndexOf(OwnAssemblies, a.GetName().Name) < 0;
+                    return !ownNames.ContainsKey(a.GetName().Name ?? "");
                 }).ToArray();
             }
         }

@@ -27,9 +27,9 @@
 //   NAME break VALUABLE VALUE        host: a valuable takes a hit
 //   NAME friend OTHER | unfriend OTHER   Steam friends (both ways)
 //   NAME quit                the game closes (OnApplicationQuit, disconnect); `start NAME` again
-// Each player action (key, click, type, mouse) is followed by a frame of the whole run (two for a
-// key: pressed, released) so it takes effect; a game event (level, dies, grab, ...) by a few, so
-// it has reached every player. Unknown or malformed commands say so and change
+// Each player action is followed by frames of the whole run so it takes effect: one after type and
+// mouse, two after a key (pressed, released), a few after a click (a page opening) and after a
+// game event (dies, grab, ...: so it has reached every player). Unknown or malformed commands say so and change
 // nothing.
 using System;
 using System.Collections;
@@ -48,6 +48,7 @@ namespace Host
 
         readonly List<GameInstance> instances = new List<GameInstance>();
         readonly Dictionary<string, ulong> steamIds = new Dictionary<string, ulong>(StringComparer.OrdinalIgnoreCase);
+        readonly Dictionary<ulong, HashSet<ulong>> friends = new Dictionary<ulong, HashSet<ulong>>();
         readonly Dictionary<string, object> steamWorld = new Dictionary<string, object>();
         readonly bool tempFolder;
 
@@ -181,8 +182,10 @@ namespace Host
                 throw Error($"malformed: {name} cannot name a player (letters, digits, - and _; not a command)");
             if (Find(name) != null) throw Error($"{name} is already playing");
 
-            if (!steamIds.TryGetValue(name, out ulong steamId))
-                steamIds[name] = steamId = FirstSteamId + (ulong)steamIds.Count;
+            // A player started before (and quit) comes back with the same Steam id and files.
+            string known = steamIds.Keys.FirstOrDefault(k => k.Equals(name, StringComparison.OrdinalIgnoreCase));
+            if (known != null) name = known;
+            ulong steamId = known != null ? steamIds[known] : FirstSteamId + (ulong)steamIds.Count;
             var inst = new GameInstance(name, steamId, Path.Combine(RunFolder, name), BinFolder);
 
             var available = inst.Plugins();
@@ -214,11 +217,12 @@ namespace Host
             var plugins = chosen.Select(p => p.Type).ToList();
             if (mod.Type != null) plugins.Add(mod.Type);
 
+            steamIds[name] = steamId;
             instances.Add(inst);
             try
             {
                 inst.Boot(Relay, steamWorld, plugins, ScreenWidth, ScreenHeight);
-                inst.Call("Steamworks.SteamHost", "SetFriends", inst.Friends.ToArray());
+                inst.Call("Steamworks.SteamHost", "SetFriends", FriendsOf(inst.SteamId).ToArray());
             }
             catch
             {
@@ -228,6 +232,12 @@ namespace Host
             o.AppendLine($"{name} started: Steam id {steamId}, plug-ins {string.Join(", ", chosen.Select(p => p.Name).Append(mod.Type != null ? mod.Name : "(the mod's Plugin is missing)"))}");
             o.AppendLine($"  work folder {inst.WorkFolder}");
             Frames(1);
+        }
+
+        HashSet<ulong> FriendsOf(ulong steamId)
+        {
+            if (!friends.TryGetValue(steamId, out var set)) friends[steamId] = set = new HashSet<ulong>();
+            return set;
         }
 
         // ---- what the host reads ----
@@ -306,7 +316,7 @@ namespace Host
                 case "click":
                     if (arg.Length == 0) throw Error("malformed: NAME click LABEL");
                     if (!Click(inst, arg)) throw Error($"{who}: no button \"{arg}\" on the screen");
-                    Frames(1);
+                    Frames(EventFrames);
                     o.AppendLine($"{who} clicked {arg}");
                     return;
                 case "type":
@@ -428,10 +438,10 @@ namespace Host
                     ulong id = other?.SteamId ?? (steamIds.TryGetValue(arg, out ulong known) ? known : 0);
                     if (id == 0) throw Error($"malformed: NAME {verb} OTHER (a player of this run)");
                     if (other == inst) throw Error($"{who} cannot {verb} themself");
-                    if (verb == "friend") { inst.Friends.Add(id); other?.Friends.Add(inst.SteamId); }
-                    else { inst.Friends.Remove(id); other?.Friends.Remove(inst.SteamId); }
-                    inst.Call("Steamworks.SteamHost", "SetFriends", inst.Friends.ToArray());
-                    other?.Call("Steamworks.SteamHost", "SetFriends", other.Friends.ToArray());
+                    if (verb == "friend") { FriendsOf(inst.SteamId).Add(id); FriendsOf(id).Add(inst.SteamId); }
+                    else { FriendsOf(inst.SteamId).Remove(id); FriendsOf(id).Remove(inst.SteamId); }
+                    inst.Call("Steamworks.SteamHost", "SetFriends", FriendsOf(inst.SteamId).ToArray());
+                    other?.Call("Steamworks.SteamHost", "SetFriends", FriendsOf(id).ToArray());
                     Frames(EventFrames);
                     o.AppendLine(verb == "friend" ? $"{who} and {arg} are Steam friends" : $"{who} and {arg} are no longer Steam friends");
                     return;

@@ -28,7 +28,6 @@ namespace RepoAdminMenu
     {
         internal const string HarmonyId = "proferabg.REPO.RepoAdminMenu";
         internal static RepoAdminMenu Instance;
-        private float nextClientUpdate;
 
         private void Awake()
         {
@@ -45,12 +44,6 @@ namespace RepoAdminMenu
         private void Update()
         {
             if (Input.GetKeyDown(Configuration.MenuKey.Value)) Menu.toggleMenu();
-            // The host keeps the clients' copy of the settings current.
-            if (Time.realtimeSinceStartup >= nextClientUpdate)
-            {
-                nextClientUpdate = Time.realtimeSinceStartup + 5f;
-                Settings.UpdateClients();
-            }
             PlayerUtil.KeepNoTarget();
             PlayerUtil.KeepForcedTumbling();
         }
@@ -91,7 +84,8 @@ namespace RepoAdminMenu
             instance = loaded;
         }
 
-        /// <summary>The host sends its settings to everybody else.</summary>
+        /// <summary>After a change (and when a client asks): the host sends its settings to
+        /// everybody else.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void UpdateClients()
         {
@@ -167,9 +161,10 @@ namespace RepoAdminMenu
                     page.AddButton("Boom Hammer: " + (Settings.instance.boomhammer ? "on" : "off"), () =>
                     {
                         Settings.instance.boomhammer = !Settings.instance.boomhammer;
+                        Settings.UpdateClients();
                         OpenPage("main");
                     });
-                    addIntSlider("Spawn Count", v => Settings.instance.spawnerCount = v, page, 1,
+                    addIntSlider("Spawn Count", v => { Settings.instance.spawnerCount = v; Settings.UpdateClients(); }, page, 1,
                         Configuration.MaxSpawnCount.Value, Settings.instance.spawnerCount);
                     break;
                 case "players":

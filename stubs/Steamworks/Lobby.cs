@@ -1,8 +1,9 @@
 // Stand-in for Facepunch Steamworks' Steamworks.Data.Lobby and SteamMatchmaking: Steam lobbies,
 // kept in the world the host shares between instances (SteamHost). A lobby has an owner, members,
 // a type (Public, FriendsOnly, Private), a joinable switch, a size and key/value data.
-// Joining follows the type: FriendsOnly admits the owner's friends, Private admits nobody (no
-// invites are made here), a lobby set not joinable or full admits nobody.
+// Joining follows the type: Public admits anyone, FriendsOnly the owner's friends, Private nobody;
+// a player a member invited (SteamHost.Invite) is admitted whatever the type; a lobby set not
+// joinable, or full, admits nobody.
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
@@ -100,7 +101,8 @@ namespace Steamworks.Data
                 if (!(bool)record["joinable"]) return Task.FromResult(RoomEnter.NotAllowed);
                 string type = (string)record["type"];
                 ulong owner = (ulong)record["owner"];
-                if (type == "Private" || (type == "FriendsOnly" && !SteamHost.AreFriends(owner, self)))
+                bool invited = ((HashSet<ulong>)record["invited"]).Contains(self);
+                if (!invited && (type == "Private" || (type == "FriendsOnly" && !SteamHost.AreFriends(owner, self))))
                     return Task.FromResult(RoomEnter.NotAllowed);
                 if (members.Count >= (int)record["max"]) return Task.FromResult(RoomEnter.Full);
                 members.Add(self);
@@ -164,6 +166,7 @@ namespace Steamworks
                     ["joinable"] = true,
                     ["max"] = maxMembers,
                     ["data"] = new Dictionary<string, string>(),
+                    ["invited"] = new HashSet<ulong>(),
                 };
                 return Task.FromResult<Lobby?>(new Lobby(id));
             }

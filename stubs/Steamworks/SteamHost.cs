@@ -6,7 +6,8 @@
 //   Steamworks.SteamHost.Start(ulong steamId, string name, Dictionary<string, object> world)
 //       logs this instance into Steam (SteamClient.IsValid, SteamId, Name). Pass the SAME world
 //       dictionary (may start empty) to every instance.
-//   Steamworks.SteamHost.SetFriends(ulong[] friends)   this player's friends list
+//   Steamworks.SteamHost.SetFriends(ulong[] friends)   this player's friends list (after Start)
+//   Steamworks.SteamHost.Invite(ulong steamId)         this player invites another into its lobby
 //   Steamworks.SteamHost.OverlayEnabled                (bool, settable) SteamUtils.IsOverlayEnabled
 //   Steamworks.SteamHost.Calls                         (List<string>) what the mod asked of Steam
 //       that a player would see: "OpenUserOverlay steamid <id>", "SetPlayedWith <id>"
@@ -38,6 +39,16 @@ namespace Steamworks
         public static void SetFriends(ulong[] friends)
         {
             lock (World) Friends[SteamClient.SteamId] = new HashSet<ulong>(friends ?? new ulong[0]);
+        }
+
+        /// <summary>This player invites another into every lobby it is in (Steam's invite, sent
+        /// from the overlay): the invited player may then join it whatever its type.</summary>
+        public static void Invite(ulong steamId)
+        {
+            lock (World)
+                foreach (var lobby in Lobbies.Values)
+                    if (((List<ulong>)lobby["members"]).Contains(SteamClient.SteamId))
+                        ((HashSet<ulong>)lobby["invited"]).Add(steamId);
         }
 
         internal static void Record(string call)

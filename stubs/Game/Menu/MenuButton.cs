@@ -92,7 +92,9 @@ public partial class MenuButton : MonoBehaviour
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnSelect()
+    public void OnSelect() => Select();
+
+    void Select()
     {
         var manager = MenuManager.instance;
         if (disabled)

@@ -267,7 +267,9 @@ public partial class MenuManager : MonoBehaviour
     // A text field on top of the current page; Confirm (or Enter) hands the typed text to confirmEvent.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void PagePopUpTextInput(string popUpHeader, Color popUpHeaderColor, string defaultText,
-        UnityAction<string> confirmEvent)
+        UnityAction<string> confirmEvent) => OpenTextInput(popUpHeader, popUpHeaderColor, defaultText, confirmEvent);
+
+    void OpenTextInput(string popUpHeader, Color popUpHeaderColor, string defaultText, UnityAction<string> confirmEvent)
     {
         var page = PageOpen(MenuPageIndex.PopUpTextInput, true);
         if (page == null) return;

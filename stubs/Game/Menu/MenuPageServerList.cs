@@ -67,7 +67,9 @@ public partial class MenuPageServerList : MonoBehaviourPunCallbacks
 
     // A change of the lobby's rooms: new and changed rooms are taken in, removed ones dropped.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public override void OnRoomListUpdate(List<RoomInfo> _roomList)
+    public override void OnRoomListUpdate(List<RoomInfo> _roomList) => TakeRooms(_roomList);
+
+    void TakeRooms(List<RoomInfo> _roomList)
     {
         foreach (var info in _roomList)
         {
@@ -80,14 +82,18 @@ public partial class MenuPageServerList : MonoBehaviourPunCallbacks
 
     // The rooms to show: every room, or those whose name holds the search; the rows follow.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    void SetPageLogic()
+    void SetPageLogic() => FilterRooms();
+
+    void FilterRooms()
     {
         roomListSearched = roomList.Where(r => r.roomName.IndexOf(searchString, System.StringComparison.OrdinalIgnoreCase) >= 0).ToList();
         rowsDirty = true;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    void CreateServerElement(ServerListRoom _room)
+    void CreateServerElement(ServerListRoom _room) => AddRow(_room);
+
+    void AddRow(ServerListRoom _room)
     {
         var row = Instantiate(serverElementTemplate, serverElementParent);
         row.name = "Server Element - " + _room.roomName;
@@ -103,10 +109,9 @@ public partial class MenuPageServerList : MonoBehaviourPunCallbacks
 
     // Asks the new server's name, then makes the room.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    void ButtonCreateNew()
-    {
-        MenuManager.instance.PagePopUpTextInput("Server name", PopUpColor, "", CreateRoom);
-    }
+    void ButtonCreateNew() => AskServerName();
+
+    void AskServerName() => MenuManager.instance.PagePopUpTextInput("Server name", PopUpColor, "", CreateRoom);
 
     void ButtonSearch()
     {

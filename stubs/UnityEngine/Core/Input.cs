@@ -22,6 +22,16 @@ namespace UnityEngine
         public static bool GetMouseButtonDown(int button) => down.Contains(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonUp(int button) => up.Contains(KeyCode.Mouse0 + button);
 
+        // The host's key press or release, in order with its typed text: Backspace types '\b' and
+        // Return/Enter type '\n' into inputString, as in Unity.
+        internal static void Queue(KeyCode key, bool press)
+        {
+            queued.Add((key, press));
+            if (!press) return;
+            if (key == KeyCode.Backspace) typedQueued += "\b";
+            else if (key == KeyCode.Return || key == KeyCode.KeypadEnter) typedQueued += "\n";
+        }
+
         // Start of a frame: what the host queued since the last frame becomes this frame's input.
         // A key pressed and released between two frames is down this frame and up the next.
         internal static void BeginFrame()

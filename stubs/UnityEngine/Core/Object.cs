@@ -69,10 +69,11 @@ namespace UnityEngine
         public static Object Instantiate(Object original) => ObjectCopier.Copy(original, null, false);
         public static Object Instantiate(Object original, Transform parent) => ObjectCopier.Copy(original, parent, false);
 
-        // Live objects of type T; components only when their GameObject is active (unless inactive ones are asked for).
+        // Live objects of type T; components only when their GameObject is active (unless inactive ones
+        // are asked for). Callers take what they need before creating or destroying objects.
         internal static IEnumerable<T> LiveOfType<T>(bool includeInactive) where T : class
         {
-            foreach (var o in Live.Values.ToArray())
+            foreach (var o in Live.Values)
             {
                 if (o.destroyed || o is not T t) continue;
                 if (!includeInactive && o is Component c && (c.gameObject == null || !c.gameObject.activeInHierarchy)) continue;

@@ -9,6 +9,7 @@
 //   void   SetSystemLanguage(string name)      Application.systemLanguage (a SystemLanguage name)
 //   void   SetScreen(int width, int height)    Screen.width/height (the overlay canvases' size)
 //   void   Key(string key, bool down)          a KeyCode name ("F8", "Return", "Mouse0") pressed or released
+//                                              (Backspace and Return also type "\b" and "\n")
 //   void   MouseMove(float x, float y)         Input.mousePosition, in screen pixels from bottom left
 //   void   Type(string text)                   Input.inputString of the next frame
 //   string[] TakeLog()                         Debug.Log lines since the last call
@@ -29,7 +30,7 @@ namespace UnityEngine
         public static void SetSystemLanguage(string name) => Application.systemLanguage = Enum.Parse<SystemLanguage>(name, true);
         public static void SetScreen(int width, int height) { Screen.width = width; Screen.height = height; }
 
-        public static void Key(string key, bool down) => Input.queued.Add((Enum.Parse<KeyCode>(key, true), down));
+        public static void Key(string key, bool down) => Input.Queue(Enum.Parse<KeyCode>(key, true), down);
         public static void MouseMove(float x, float y) => Input.mousePosition = new Vector3(x, y, 0);
         public static void Type(string text) => Input.typedQueued += text;
 
