@@ -1,7 +1,7 @@
 // The start: reads host commands, one a line, from the script file given as the argument or from
 // standard input, and prints what each shows. The game instances and the relay are stubs/Host's
 // (Host.Runner); its top comment lists the commands. Blank lines and lines starting with # are
-// skipped.
+// skipped. The run's files go to a temp folder, removed at the end unless KEEP_RUN is set.
 using System;
 using System.IO;
 

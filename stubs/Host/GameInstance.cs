@@ -265,6 +265,7 @@ namespace Host
                         if (!md.IsAssembly) continue;
                         string self = md.GetString(md.GetAssemblyDefinition().Name);
                         if (Array.IndexOf(HostAssemblies, self) >= 0 || Array.IndexOf(SharedAssemblies, self) >= 0) continue;
+                        if (md.AssemblyReferences.Any(r => md.GetString(md.GetAssemblyReference(r).Name).StartsWith("xunit", StringComparison.Ordinal))) continue;
                         if (md.AssemblyReferences.Any(r => md.GetString(md.GetAssemblyReference(r).Name) == "BepInEx")) found.Add(self);
                     }
                     catch (BadImageFormatException) { }

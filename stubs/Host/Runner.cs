@@ -10,7 +10,8 @@
 //   room                     the relay's rooms: name, master, actors
 //   players                  the running games: name, Steam id, actor, room
 //   NAME host LOBBY          opens the server list, Create New, types the name, confirms
-//   NAME join OTHER|LOBBY    opens the server list and clicks the room's row (OTHER's room)
+//   NAME join OTHER|LOBBY    opens the server list and clicks the room's row (OTHER's room); a
+//                            room not listed there is joined by name, as through an invite
 //   NAME leave               leaves the room (the lobby page's Leave, else the game's own leave)
 //   NAME key K[+K...]        presses and releases keys (KeyCode names; Enter, Esc, Ctrl, Shift, Alt)
 //   NAME click LABEL         clicks the button with this caption on the active UI
@@ -27,10 +28,16 @@
 //   NAME break VALUABLE VALUE        host: a valuable takes a hit
 //   NAME friend OTHER | unfriend OTHER   Steam friends (both ways)
 //   NAME quit                the game closes (OnApplicationQuit, disconnect); `start NAME` again
-// Each player action is followed by frames of the whole run so it takes effect: one after type and
-// mouse, two after a key (pressed, released), a few after a click (a page opening) and after a
-// game event (dies, grab, ...: so it has reached every player). Unknown or malformed commands say so and change
-// nothing.
+// Blank lines and lines starting with # do nothing; unknown or malformed commands say so and change
+// nothing. Each player action is followed by frames of the whole run so it takes effect: one after
+// type and mouse, two after a key (pressed, released), a few after a click (a page opening) and
+// after a game event (dies, grab, ...: so it has reached every player).
+//
+// For tests: new Runner() (a temp run folder, deleted on Dispose unless KEEP_RUN is set; or a
+// folder of your own, kept), Execute(line) and LastOk, this["Alice"] (a GameInstance: AllLog(),
+// TakeLog(), WorkFolder, LocalAppData, SteamId, Call/Get/Run into the game), Net(instance) (in a
+// room, actor, host, room name), Screen(instance), Pages(instance), Click(instance, label),
+// Frames(n), Wait(s), FramesUntil(condition, seconds) and Relay.Rooms().
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -132,7 +139,7 @@ namespace Host
 
         void Dispatch(string line, StringBuilder o)
         {
-            if (line.Length == 0) return;
+            if (line.Length == 0 || line.StartsWith("#", StringComparison.Ordinal)) return;
             string word = First(line, out string rest);
             switch (word.ToLowerInvariant())
             {
@@ -546,7 +553,7 @@ namespace Host
         {
             if (lobby.Length == 0) throw Error("malformed: NAME host LOBBY");
             if (Net(inst).InRoom) throw Error($"{inst.Name} is already in a room");
-            if (!Click(inst, "Server List")) throw Error($"{inst.Name}: no Server List button (pages: {string.Join(" > ", Pages(inst))})");
+            OpenServerList(inst);
             if (!FramesUntil(() => InLobby(inst), 10)) throw Error($"{inst.Name}: the server list did not reach Photon's lobby");
             Frames(2);
             if (!Click(inst, "Create New")) throw Error($"{inst.Name}: no Create New button (pages: {string.Join(" > ", Pages(inst))})");
@@ -560,6 +567,20 @@ namespace Host
             var net = Net(inst);
             o.AppendLine($"{inst.Name} hosts {net.Room} (actor {net.Actor}; pages: {string.Join(" > ", Pages(inst))})");
         }
+
+        // Opens the server list from the main menu (reopens it when it is open off Photon's lobby).
+        void OpenServerList(GameInstance inst)
+        {
+            if (ServerListOpen(inst))
+            {
+                if (InLobby(inst)) return;
+                Click(inst, "Back");
+                Frames(EventFrames);
+            }
+            if (!Click(inst, "Server List")) throw Error($"{inst.Name}: no Server List button (pages: {string.Join(" > ", Pages(inst))})");
+        }
+
+        bool ServerListOpen(GameInstance inst) => Pages(inst).Any(p => p.StartsWith("* ") && p.Contains("Server List"));
 
         bool LobbyShown(GameInstance inst) => Pages(inst).Any(p => p.Contains("Lobby") && p.Contains("[Active]"));
 
@@ -575,14 +596,20 @@ namespace Host
                 if (!n.InRoom) throw Error($"{other.Name} is not in a room");
                 room = n.Room;
             }
-            if (!Click(inst, "Server List")) throw Error($"{inst.Name}: no Server List button (pages: {string.Join(" > ", Pages(inst))})");
+            OpenServerList(inst);
             if (!FramesUntil(() => InLobby(inst), 10)) throw Error($"{inst.Name}: the server list did not reach Photon's lobby");
-            if (!FramesUntil(() => Click(inst, room), 5)) throw Error($"{inst.Name}: no row for {room} on the server list");
-            if (!FramesUntil(() => Net(inst).InRoom, 10)) throw Error($"{inst.Name}: could not join {room} (pages: {string.Join(" > ", Pages(inst))})");
+            string how = "";
+            if (!FramesUntil(() => Click(inst, room), 5))
+            {
+                // Not listed (hidden, or the list is searched): joined by name, as a Steam invite does.
+                how = $" (not on the server list: joined by name, as through an invite)";
+                inst.Call("Photon.Pun.PhotonNetwork", "JoinRoom", room);
+            }
+            if (!FramesUntil(() => Net(inst).InRoom, 10)) throw Error($"{inst.Name}: could not join {room}{how} (pages: {string.Join(" > ", Pages(inst))})");
             FramesUntil(() => LobbyShown(inst), 10);
             Frames(2);
             var net = Net(inst);
-            o.AppendLine($"{inst.Name} joined {net.Room} (actor {net.Actor}; pages: {string.Join(" > ", Pages(inst))})");
+            o.AppendLine($"{inst.Name} joined {net.Room}{how} (actor {net.Actor}; pages: {string.Join(" > ", Pages(inst))})");
         }
 
         void Leave(GameInstance inst, StringBuilder o)

@@ -191,7 +191,6 @@ public partial class MenuSliderMicrophone : MonoBehaviour
 // A row per other player on the ESC page: their head, their name and a volume slider.
 public partial class MenuSliderPlayerMicGain : MonoBehaviour
 {
-    public MenuSlider menuSlider;
     public MenuPlayerHead menuPlayerHead;
     public TextMeshProUGUI playerName;
 }

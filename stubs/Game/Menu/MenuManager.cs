@@ -20,6 +20,11 @@
 //   GameObject[] MenuManager.ShownPages()    the pages on screen, bottom to top (not those parked
 //                                            inactive under another page, nor those closing): what
 //                                            the host's screen walks.
+// Each method the mod patches (MenuButton.OnSelect, the pages' Start/Update, ButtonStart, the server
+// list's, PagePopUpTextInput, MenuPlayerHead.Update) is NoInlining and names no generic type built on
+// the game's own types: where it needs one, it hands over to a helper. (Seen here: Harmony, shared by
+// all game instances, gives such a type in a patched body the first instance's copy, and in the
+// second instance that body fails.)
 // A text pop-up (the server's name, the search) takes the typed text of Input (StandInLoop.Type),
 // Backspace, and Return to confirm; Escape goes back from any page, as the game's pages do.
 using System;

@@ -1,7 +1,8 @@
 // Stand-in for the game's MenuPageServerList (Assembly-CSharp): the public rooms of the Photon
 // lobby, a row (MenuElementServer) per room, a search over the names, Create New (a pop-up asks
 // the server's name, then the room is made through Photon) and a click on a row to join that room.
-// The page joins the Photon lobby when it opens; Photon calls OnRoomListUpdate with every change.
+// The page joins the Photon lobby when it opens; Photon calls OnRoomListUpdate with every change,
+// and the rows are made on the next frame from the lists as they stand then.
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -30,6 +31,8 @@ public partial class MenuPageServerList : MonoBehaviourPunCallbacks
     public Transform serverElementParent;
     public GameObject serverElementTemplate;
 
+    bool rowsDirty;
+
     void Awake()
     {
         menuPage = GetComponent<MenuPage>();
@@ -43,8 +46,6 @@ public partial class MenuPageServerList : MonoBehaviourPunCallbacks
         if (!PhotonNetwork.IsConnected) PhotonNetwork.ConnectUsingSettings();
         else if (PhotonNetwork.IsConnectedAndReady && !PhotonNetwork.InLobby && !PhotonNetwork.InRoom) PhotonNetwork.JoinLobby();
     }
-
-    bool rowsDirty;
 
     // The rows are made again from the lists after a change.
     void Update()

@@ -216,9 +216,7 @@ internal static partial class MenuPrefabs
         var gain = root.gameObject.AddComponent<MenuSliderPlayerMicGain>();
         gain.menuPlayerHead = Head(root, new Vector2(-160f, 0f));
         gain.playerName = Text("Player Name", root, "", new Vector2(-80f, 0f), new Vector2(120f, 30f), 18f);
-        var slider = SliderRow(root, "Slider - Player Volume", "", 0);
-        slider.transform.localPosition = new Vector3(0f, 0f, 0f);
-        gain.menuSlider = slider;
+        SliderRow(root, "Slider - Player Volume", "", 0).transform.localPosition = Vector3.zero;
         return root.gameObject;
     }
 

@@ -256,7 +256,7 @@ public partial class PlayerAvatar : MonoBehaviour
 
     [PunRPC]
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void PlayerDeathRPC(int enemyIndex) { SetDead(); }
+    public void PlayerDeathRPC(int enemyIndex, PhotonMessageInfo _info = default) { SetDead(); }
 
     /// <summary>Tells a player who came in late that this one is dead (no new death).</summary>
     [PunRPC]
