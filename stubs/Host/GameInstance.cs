@@ -102,11 +102,8 @@ namespace Host
         public Type Type(string fullName)
         {
             if (types.TryGetValue(fullName, out var t)) return t;
-            foreach (var name in HostAssemblies.Concat(PluginAssemblies(binFolder)))
+            foreach (var asm in HostAssemblies.Select(Assembly).Concat(context.Assemblies))
             {
-                Assembly asm;
-                try { asm = Assembly(name); }
-                catch (FileNotFoundException) { continue; }
                 t = asm.GetType(fullName, false);
                 if (t != null) break;
             }
@@ -221,26 +218,43 @@ namespace Host
         }
 
         // The plug-in classes this instance can load: every [BepInPlugin] type of the other mods'
-        // stand-ins and of the mod. (GUID, Name, Type, hard dependency GUIDs)
-        internal List<(string Guid, string Name, Type Type, string[] Needs)> Plugins()
+        // stand-ins and of the mod, read from the DLLs' metadata, so that a plug-in that is not
+        // chosen is never loaded (the mod's bridges scan the loaded assemblies for another mod's
+        // types). (GUID, Name, assembly, type, hard dependency GUIDs)
+        internal List<(string Guid, string Name, string Assembly, string TypeName, string[] Needs)> Plugins()
         {
-            var list = new List<(string, string, Type, string[])>();
+            var list = new List<(string, string, string, string, string[])>();
             foreach (var asmName in PluginAssemblies(binFolder))
             {
-                Assembly asm;
-                try { asm = Assembly(asmName); }
-                catch (FileNotFoundException) { continue; }
-                Type[] all;
-                try { all = asm.GetTypes(); }
-                catch (ReflectionTypeLoadException e) { all = e.Types.Where(t => t != null).ToArray(); }
-                foreach (var t in all)
+                using var stream = File.OpenRead(Path.Combine(binFolder, asmName + ".dll"));
+                using var pe = new System.Reflection.PortableExecutable.PEReader(stream);
+                var md = System.Reflection.Metadata.PEReaderExtensions.GetMetadataReader(pe);
+                foreach (var handle in md.TypeDefinitions)
                 {
-                    var meta = t.GetCustomAttributes(false).FirstOrDefault(a => a.GetType().Name == "BepInPlugin");
-                    if (meta == null) continue;
-                    var needs = t.GetCustomAttributes(false).Where(a => a.GetType().Name == "BepInDependency")
-                        .Where(a => Member(a, "Flags").ToString().Contains("HardDependency"))
-                        .Select(a => (string)Member(a, "DependencyGUID")).ToArray();
-                    list.Add(((string)Member(meta, "GUID"), (string)Member(meta, "Name"), t, needs));
+                    var type = md.GetTypeDefinition(handle);
+                    string[] plugin = null;
+                    var needs = new List<string>();
+                    foreach (var ah in type.GetCustomAttributes())
+                    {
+                        var attr = md.GetCustomAttribute(ah);
+                        if (attr.Constructor.Kind != System.Reflection.Metadata.HandleKind.MemberReference) continue;
+                        var ctor = md.GetMemberReference((System.Reflection.Metadata.MemberReferenceHandle)attr.Constructor);
+                        if (ctor.Parent.Kind != System.Reflection.Metadata.HandleKind.TypeReference) continue;
+                        string attrName = md.GetString(md.GetTypeReference((System.Reflection.Metadata.TypeReferenceHandle)ctor.Parent).Name);
+                        var blob = md.GetBlobReader(attr.Value);
+                        blob.ReadUInt16(); // the prolog
+                        if (attrName == "BepInPlugin")
+                            plugin = new[] { blob.ReadSerializedString(), blob.ReadSerializedString() };
+                        else if (attrName == "BepInDependency")
+                        {
+                            string guid = blob.ReadSerializedString();
+                            if (blob.ReadInt32() == 1) needs.Add(guid); // DependencyFlags.HardDependency
+                        }
+                    }
+                    if (plugin == null) continue;
+                    string ns = md.GetString(type.Namespace);
+                    string typeName = (ns.Length > 0 ? ns + "." : "") + md.GetString(type.Name);
+                    list.Add((plugin[0], plugin[1], asmName, typeName, needs.ToArray()));
                 }
             }
             return list;

@@ -11,9 +11,12 @@
 //   players                  the running games: name, Steam id, actor, room
 //   NAME host LOBBY          opens the server list, Create New, types the name, confirms
 //   NAME join OTHER|LOBBY    opens the server list and clicks the room's row (OTHER's room); a
-//                            room not listed there is joined by name, as through an invite
+//                            room not listed there is joined through Steam, as through an invite
+//                            (its Steam lobby first); where Steam refuses, by the room's name
+//   NAME invite OTHER        Steam's invite: OTHER may then enter NAME's Steam lobby whatever its type
 //   NAME leave               leaves the room (the lobby page's Leave, else the game's own leave)
 //   NAME key K[+K...]        presses and releases keys (KeyCode names; Enter, Esc, Ctrl, Shift, Alt)
+//   NAME hold K S            holds a key down for S seconds (S scrolls a menu page down, W up)
 //   NAME click LABEL         clicks the button with this caption on the active UI
 //   NAME type TEXT           types text (Input.inputString of the next frame)
 //   NAME mouse X Y           moves the mouse (screen pixels from bottom left)
@@ -166,9 +169,9 @@ namespace Host
 
         const string Help =
             "start NAME [MOD ...] | frames N | wait S | room | players\n" +
-            "NAME host LOBBY | join OTHER|LOBBY | leave | key K[+K] | click LABEL | type TEXT | mouse X Y\n" +
+            "NAME host LOBBY | join OTHER|LOBBY | leave | key K[+K] | hold K S | click LABEL | type TEXT | mouse X Y\n" +
             "NAME screen | pages | log | state | files | file PATH | quit\n" +
-            "NAME level TO | dies | revive | hurt N | grab OTHER|OBJECT | release | tumble [on|off] | break VALUABLE VALUE | friend OTHER | unfriend OTHER";
+            "NAME level TO | dies | revive | hurt N | grab OTHER|OBJECT | release | tumble [on|off] | break VALUABLE VALUE | friend OTHER | unfriend OTHER | invite OTHER";
 
         static string First(string line, out string rest)
         {
@@ -196,9 +199,9 @@ namespace Host
             var inst = new GameInstance(name, steamId, Path.Combine(RunFolder, name), BinFolder);
 
             var available = inst.Plugins();
-            var mod = available.FirstOrDefault(p => p.Type.Assembly.GetName().Name == "SharePermissions");
-            var others = available.Where(p => p.Type.Assembly.GetName().Name != "SharePermissions").ToList();
-            var chosen = new List<(string Guid, string Name, Type Type, string[] Needs)>();
+            var mod = available.FirstOrDefault(p => p.Assembly == "SharePermissions");
+            var others = available.Where(p => p.Assembly != "SharePermissions").ToList();
+            var chosen = new List<(string Guid, string Name, string Assembly, string TypeName, string[] Needs)>();
             foreach (var want in words.Skip(1))
             {
                 var found = want.Equals("all", StringComparison.OrdinalIgnoreCase) ? others
@@ -209,20 +212,19 @@ namespace Host
             }
             // Hard dependencies come along (as a mod manager installs them), the mod's too.
             var roots = chosen.ToList();
-            if (mod.Type != null) roots.Add(mod);
-            void AddNeeds((string Guid, string Name, Type Type, string[] Needs) p)
+            if (mod.Assembly != null) roots.Add(mod);
+            void AddNeeds((string Guid, string Name, string Assembly, string TypeName, string[] Needs) p)
             {
                 foreach (var guid in p.Needs)
                 {
                     var dep = others.FirstOrDefault(x => x.Guid == guid);
-                    if (dep.Type == null || chosen.Contains(dep)) continue;
+                    if (dep.Assembly == null || chosen.Contains(dep)) continue;
                     chosen.Add(dep);
                     AddNeeds(dep);
                 }
             }
             foreach (var p in roots) AddNeeds(p);
-            var plugins = chosen.Select(p => p.Type).ToList();
-            if (mod.Type != null) plugins.Add(mod.Type);
+            var plugins = chosen.Append(mod).Where(p => p.Assembly != null).Select(p => inst.Assembly(p.Assembly).GetType(p.TypeName, true)).ToList();
 
             steamIds[name] = steamId;
             instances.Add(inst);
@@ -236,7 +238,7 @@ namespace Host
                 instances.Remove(inst);
                 throw;
             }
-            o.AppendLine($"{name} started: Steam id {steamId}, plug-ins {string.Join(", ", chosen.Select(p => p.Name).Append(mod.Type != null ? mod.Name : "(the mod's Plugin is missing)"))}");
+            o.AppendLine($"{name} started: Steam id {steamId}, plug-ins {string.Join(", ", chosen.Select(p => p.Name).Append(mod.Assembly != null ? mod.Name : "(the mod's Plugin is missing)"))}");
             o.AppendLine($"  work folder {inst.WorkFolder}");
             Frames(1);
         }
@@ -320,6 +322,7 @@ namespace Host
                 case "join": Join(inst, arg, o); return;
                 case "leave": Leave(inst, o); return;
                 case "key": Key(inst, arg, o); return;
+                case "hold": Hold(inst, arg, o); return;
                 case "click":
                     if (arg.Length == 0) throw Error("malformed: NAME click LABEL");
                     if (!Click(inst, arg)) throw Error($"{who}: no button \"{arg}\" on the screen");
@@ -453,6 +456,15 @@ namespace Host
                     o.AppendLine(verb == "friend" ? $"{who} and {arg} are Steam friends" : $"{who} and {arg} are no longer Steam friends");
                     return;
                 }
+                case "invite":
+                {
+                    var other = Find(arg) ?? throw Error("malformed: NAME invite OTHER (a running player)");
+                    if (other == inst) throw Error($"{who} cannot invite themself");
+                    inst.Call("Steamworks.SteamHost", "Invite", other.SteamId);
+                    Frames(1);
+                    o.AppendLine($"{who} invites {other.Name} through Steam");
+                    return;
+                }
                 case "quit":
                     NoArg(arg, verb);
                     inst.Run(() =>
@@ -507,6 +519,21 @@ namespace Host
             ["Enter"] = "Return", ["Esc"] = "Escape", ["Ctrl"] = "LeftControl", ["Control"] = "LeftControl",
             ["Shift"] = "LeftShift", ["Alt"] = "LeftAlt", ["Del"] = "Delete",
         };
+
+        void Hold(GameInstance inst, string arg, StringBuilder o)
+        {
+            var parts = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            if (parts.Length != 2 || !double.TryParse(parts[1].TrimEnd('s'), NumberStyles.Float, CultureInfo.InvariantCulture, out double s) || s <= 0)
+                throw Error("malformed: NAME hold K S (a KeyCode name, seconds)");
+            string k = KeyAliases.TryGetValue(parts[0], out string alias) ? alias : parts[0];
+            if (!Enum.TryParse(inst.Need("UnityEngine.KeyCode"), k, true, out object key) || int.TryParse(k, out _))
+                throw Error($"unknown key {parts[0]}");
+            inst.Call("UnityEngine.StandInLoop", "Key", key.ToString(), true);
+            Wait(s);
+            inst.Call("UnityEngine.StandInLoop", "Key", key.ToString(), false);
+            Frames(1);
+            o.AppendLine($"{inst.Name} held {key} for {s.ToString(CultureInfo.InvariantCulture)} s");
+        }
 
         void Key(GameInstance inst, string arg, StringBuilder o)
         {
@@ -601,9 +628,20 @@ namespace Host
             string how = "";
             if (!FramesUntil(() => Click(inst, room), 5))
             {
-                // Not listed (hidden, or the list is searched): joined by name, as a Steam invite does.
-                how = $" (not on the server list: joined by name, as through an invite)";
-                inst.Call("Photon.Pun.PhotonNetwork", "JoinRoom", room);
+                // Not listed (hidden, or the list is searched): through Steam, as an invite does (the
+                // Steam lobby first, then its room); where Steam refuses, by the room's name.
+                var listed = Relay.Rooms().FirstOrDefault(r => r.Name == room);
+                ulong lobbyId = 0;
+                bool steam = listed != null && listed.Properties.TryGetValue("steamLobby", out object lobbyText)
+                    && ulong.TryParse(lobbyText as string, out lobbyId)
+                    && inst.Run(() =>
+                    {
+                        var manager = GameInstance.Member(inst.Need("SteamLobbyManager"), null, "instance");
+                        return manager != null && (bool)GameInstance.Invoke(manager.GetType(), manager, "JoinThroughSteam", new object[] { lobbyId, room });
+                    });
+                how = steam ? " (not on the server list: joined through Steam, as through an invite)"
+                    : " (not on the server list, and Steam refused: joined by the room's name)";
+                if (!steam) inst.Call("Photon.Pun.PhotonNetwork", "JoinRoom", room);
             }
             if (!FramesUntil(() => Net(inst).InRoom, 10)) throw Error($"{inst.Name}: could not join {room}{how} (pages: {string.Join(" > ", Pages(inst))})");
             FramesUntil(() => LobbyShown(inst), 10);

@@ -1,7 +1,8 @@
 // Stands in for the game's NetworkManager: one per level (a scene object with a PhotonView), it
 // follows the Photon room: joining a room loads the lobby menu, leaving it the main menu; a player
 // who enters gets an avatar, one who leaves loses it; the host leaving (master switch) ends the
-// game for everyone; the kick (123) and ban (124) events naming this player make it leave the room.
+// game for everyone; the kick (123) and ban (124) events naming this player make it leave the room
+// (a ban also enters the host's room ban list: NetworkManager.Bans.cs).
 using System.Runtime.CompilerServices;
 using ExitGames.Client.Photon;
 using Photon.Pun;
@@ -31,6 +32,7 @@ public partial class NetworkManager : MonoBehaviourPunCallbacks, IOnEventCallbac
 
     public override void OnLeftRoom()
     {
+        bannedUserIds.Clear();
         GameManager.instance.SetGameMode(0);
         var run = RunManager.instance;
         run.levelCurrent = run.levelMainMenu;
@@ -43,6 +45,7 @@ public partial class NetworkManager : MonoBehaviourPunCallbacks, IOnEventCallbac
     {
         PlayerVoiceChat.VoiceTargetPlayersInvalidate();
         if (GameDirector.instance != null && !SemiFunc.IsMainMenu()) PlayerAvatar.Spawn(newPlayer);
+        RefuseBanned(newPlayer);
     }
 
     public override void OnPlayerLeftRoom(Player otherPlayer)
@@ -66,6 +69,7 @@ public partial class NetworkManager : MonoBehaviourPunCallbacks, IOnEventCallbac
         var master = PhotonNetwork.MasterClient;
         if (master == null || photonEvent.Sender != master.ActorNumber) return;
         if (!(photonEvent.CustomData is object[] data) || data.Length == 0 || !(data[0] is int actor)) return;
+        if (photonEvent.Code == BanEvent) RememberBan(actor);
         if (actor != PhotonNetwork.LocalPlayer.ActorNumber) return;
         LeavePhotonRoom();
     }

@@ -17,9 +17,9 @@ namespace REPOLib
 
 namespace REPOLib.Modules
 {
-    internal static class Spawner
+    public static class Spawner
     {
-        internal static GameObject Spawn(PrefabRef prefab, Vector3 position, Quaternion rotation)
+        public static GameObject Spawn(PrefabRef prefab, Vector3 position, Quaternion rotation)
         {
             if (prefab == null || string.IsNullOrEmpty(prefab.ResourcePath)) return null;
             return SemiFunc.IsMultiplayer()
