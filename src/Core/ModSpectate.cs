@@ -531,7 +531,7 @@ namespace SharePermissions.Core
             // health with the previous frame's.
             lastHealth = facts.Health;
             SpectateEnd reason = SpectateRules.EndReason(in facts);
-            if (reason != SpectateEnd.Stopped)
+            if (reason != SpectateEnd.None)
             {
                 Stop(reason);
                 return;

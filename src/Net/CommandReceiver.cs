@@ -685,6 +685,7 @@ namespace SharePermissions.Net
 
         public void OnCreatedRoom()
         {
+            LobbyAdvertHost.Apply();
         }
 
         public void OnCreateRoomFailed(short returnCode, string message)

@@ -31,6 +31,9 @@
 //   NAME break VALUABLE VALUE        host: a valuable takes a hit
 //   NAME friend OTHER | unfriend OTHER   Steam friends (both ways)
 //   NAME quit                the game closes (OnApplicationQuit, disconnect); `start NAME` again
+//   NAME takehost | flood N | destroy OTHER   a cheat: makes itself host; sends N RPCs at once;
+//                            destroys OTHER's avatar (event 204)
+//   NAME ghost               NAME's game hangs in the room: its avatar is gone from every game
 // Blank lines and lines starting with # do nothing; unknown or malformed commands say so and change
 // nothing. Each player action is followed by frames of the whole run so it takes effect: one after
 // type and mouse, two after a key (pressed, released), a few after a click (a page opening) and
@@ -68,6 +71,8 @@ namespace Host
         public float FrameSeconds { get; }
         public int ScreenWidth { get; set; } = 1920;
         public int ScreenHeight { get; set; } = 1080;
+        // The OS language of the games started from now on (a SystemLanguage name; null: English).
+        public string SystemLanguage { get; set; }
         public bool LastOk { get; private set; }
         public IReadOnlyList<GameInstance> Instances => instances;
 
@@ -171,7 +176,8 @@ namespace Host
             "start NAME [MOD ...] | frames N | wait S | room | players\n" +
             "NAME host LOBBY | join OTHER|LOBBY | leave | key K[+K] | hold K S | click LABEL | type TEXT | mouse X Y\n" +
             "NAME screen | pages | log | state | files | file PATH | quit\n" +
-            "NAME level TO | dies | revive | hurt N | grab OTHER|OBJECT | release | tumble [on|off] | break VALUABLE VALUE | friend OTHER | unfriend OTHER | invite OTHER";
+            "NAME level TO | dies | revive | hurt N | grab OTHER|OBJECT | release | tumble [on|off] | break VALUABLE VALUE | friend OTHER | unfriend OTHER | invite OTHER\n" +
+            "NAME takehost | flood N | destroy OTHER | ghost";
 
         static string First(string line, out string rest)
         {
@@ -230,6 +236,7 @@ namespace Host
             instances.Add(inst);
             try
             {
+                if (SystemLanguage != null) inst.Call("UnityEngine.StandInLoop", "SetSystemLanguage", SystemLanguage);
                 inst.Boot(Relay, steamWorld, plugins, ScreenWidth, ScreenHeight);
                 inst.Call("Steamworks.SteamHost", "SetFriends", FriendsOf(inst.SteamId).ToArray());
             }
@@ -463,6 +470,36 @@ namespace Host
                     inst.Call("Steamworks.SteamHost", "Invite", other.SteamId);
                     Frames(1);
                     o.AppendLine($"{who} invites {other.Name} through Steam");
+                    return;
+                }
+                case "takehost":
+                    NoArg(arg, verb);
+                    if (!(bool)inst.Call("GameWorld", "TakeHost")) throw Error($"{who} cannot take the host role (in a room, not the host?)");
+                    Frames(EventFrames);
+                    o.AppendLine($"{who} made themself the host");
+                    return;
+                case "flood":
+                    if (!int.TryParse(arg, NumberStyles.Integer, CultureInfo.InvariantCulture, out int count) || count <= 0) throw Error("malformed: NAME flood N");
+                    if (!(bool)inst.Call("GameWorld", "Flood", count)) throw Error($"{who} has no avatar in a room to send from");
+                    Frames(EventFrames);
+                    o.AppendLine($"{who} sent {count} RPCs");
+                    return;
+                case "destroy":
+                {
+                    var other = Find(arg) ?? throw Error("malformed: NAME destroy OTHER (a player of this run)");
+                    if (!(bool)inst.Call("GameWorld", "DestroyAvatar", Net(other).Actor)) throw Error($"{who} sees no avatar of {other.Name}");
+                    Frames(EventFrames);
+                    o.AppendLine($"{who} sent a destroy of {other.Name}'s avatar");
+                    return;
+                }
+                case "ghost":
+                {
+                    NoArg(arg, verb);
+                    var (inRoom, actor, _, room) = Net(inst);
+                    if (!inRoom) throw Error($"{who} is not in a room");
+                    foreach (var i in instances.Where(i => i != inst && Net(i).Room == room)) i.Call("GameWorld", "Vanish", actor);
+                    Frames(EventFrames);
+                    o.AppendLine($"{who}'s avatar is gone from every other game in {room}");
                     return;
                 }
                 case "quit":

@@ -75,6 +75,8 @@ namespace SharePermissions.Net.Commands
             // The version field is optional; a client that sends none is still recorded as a mod
             // user.
             ModUsers.Instance.Add(ctx.SenderSteamId, ctx.OptionalArgString(0));
+            // A client that says hello runs this build, which can take the host.
+            HandoverCapableActors.Announce(ctx.SenderActorNumber, true);
 
             // Captured before Announce so the change in call capability can be detected and logged
             // only on a transition.

@@ -35,6 +35,8 @@ public partial class MenuManager
         var go = new GameObject(name);
         go.transform.SetParent(parent, false);
         var sound = new Sound { Source = go.AddComponent<AudioSource>(), Volume = volume, Pitch = pitch };
+        // A blank half-second effect, so a played sound is heard (isPlaying) for as long as one.
+        sound.Sounds = new[] { AudioClip.Create(name, 24000, 1, 48000, false) };
         sound.Source.playOnAwake = false;
         sound.StoreDefault();
         return sound;

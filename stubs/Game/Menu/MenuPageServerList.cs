@@ -128,7 +128,10 @@ public partial class MenuPageServerList : MonoBehaviourPunCallbacks
     {
         serverName = (serverName ?? "").Trim();
         if (serverName.Length == 0) return;
+        // The server's name also travels as a room property listed in the lobby ("server_name").
         PhotonNetwork.CreateRoom(serverName,
-            new RoomOptions { MaxPlayers = MaxPlayers, IsOpen = true, IsVisible = true }, TypedLobby.Default);
+            new RoomOptions { MaxPlayers = MaxPlayers, IsOpen = true, IsVisible = true,
+                CustomRoomProperties = new ExitGames.Client.Photon.Hashtable { ["server_name"] = serverName },
+                CustomRoomPropertiesForLobby = new[] { "server_name" } }, TypedLobby.Default);
     }
 }

@@ -118,6 +118,11 @@ internal static partial class MenuPrefabs
     static GameObject GraphicsPage(Transform store)
     {
         var (go, box) = SettingsListPage(store, "Menu Page Settings Graphics", "Graphics");
+        // Measured from its foot, as the mod's pages cloned from it read it (the list's window
+        // about 60 above the foot); the page stays centred.
+        var rect = (RectTransform)go.transform;
+        rect.pivot = Vector2.zero;
+        rect.anchoredPosition = PageSize * -0.5f;
         ToggleRow(box, "Bool Setting - Vsync", "Vsync", 0);
         ToggleRow(box, "Bool Setting - Fullscreen", "Fullscreen", 1);
         return go;

@@ -464,7 +464,12 @@ public partial class PlayerTumble : MonoBehaviour
     public void TumbleRequest(bool _isTumbling, bool _playerInput)
     {
         if (playerAvatar.isLocal || !GameManager.Multiplayer()) TumbleSet(_isTumbling, _playerInput);
-        else photonView.RPC(nameof(TumbleRequestRPC), photonView.Owner, _isTumbling, _playerInput);
+        else
+        {
+            // The host runs the bodies: the tumble it asks for holds on its side at once.
+            if (PhotonNetwork.IsMasterClient && !(playerAvatar.deadSet && _isTumbling)) TumbleSetRPC(_isTumbling);
+            photonView.RPC(nameof(TumbleRequestRPC), photonView.Owner, _isTumbling, _playerInput);
+        }
     }
 
     [PunRPC]

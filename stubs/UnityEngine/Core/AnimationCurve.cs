@@ -1,22 +1,25 @@
-// Stand-in for UnityEngine.AnimationCurve and Keyframe: Hermite segments between keys, with the
-// keys' tangents; constant before the first and after the last key.
+// Stand-in for UnityEngine.AnimationCurve and Keyframe: between two keys the curve eases in and
+// out (Hermite with the flat tangents a Keyframe(time, value) has); it holds the first value
+// before the first key and the last after the last.
 using System;
 
 namespace UnityEngine
 {
     public struct Keyframe
     {
-        public float time, value, inTangent, outTangent;
-        public Keyframe(float time, float value) : this(time, value, 0, 0) { }
-        public Keyframe(float time, float value, float inTangent, float outTangent)
-        { this.time = time; this.value = value; this.inTangent = inTangent; this.outTangent = outTangent; }
+        internal float time, value;
+        public Keyframe(float time, float value) { this.time = time; this.value = value; }
     }
 
     [Serializable]
     public class AnimationCurve
     {
-        public Keyframe[] keys = new Keyframe[0];
-        public AnimationCurve(params Keyframe[] keys) { this.keys = keys ?? new Keyframe[0]; Array.Sort(this.keys, (a, b) => a.time.CompareTo(b.time)); }
+        Keyframe[] keys;
+        public AnimationCurve(params Keyframe[] keys)
+        {
+            this.keys = (Keyframe[])(keys ?? new Keyframe[0]).Clone();
+            Array.Sort(this.keys, (a, b) => a.time.CompareTo(b.time));
+        }
 
         public float Evaluate(float time)
         {
@@ -27,9 +30,8 @@ namespace UnityEngine
             int i = 1;
             while (keys[i].time < time) i++;
             Keyframe a = keys[i - 1], b = keys[i];
-            float dt = b.time - a.time, t = (time - a.time) / dt, t2 = t * t, t3 = t2 * t;
-            return (2 * t3 - 3 * t2 + 1) * a.value + (t3 - 2 * t2 + t) * dt * a.outTangent
-                 + (-2 * t3 + 3 * t2) * b.value + (t3 - t2) * dt * b.inTangent;
+            float t = (time - a.time) / (b.time - a.time);
+            return a.value + (b.value - a.value) * t * t * (3 - 2 * t);
         }
     }
 }

@@ -35,18 +35,12 @@ namespace UnityEngine
     public class Material : Object
     {
         readonly Dictionary<int, object> values = new();
-        readonly HashSet<string> keywords = new();
+        readonly HashSet<string> keywords = new();   // the shader keywords switched on
         public Shader shader { get; set; }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
 
         public Material(Shader shader) { this.shader = shader; name = shader != null ? shader.name : ""; }
-        public Material(Material source)
-        {
-            shader = source.shader; name = source.name;
-            values = new Dictionary<int, object>(source.values);
-            keywords = new HashSet<string>(source.keywords);
-        }
 
         static int Id(string name) => Shader.PropertyToID(name);
         T Get<T>(int id, T fallback) => values.TryGetValue(id, out var v) && v is T t ? t : fallback;
@@ -54,18 +48,13 @@ namespace UnityEngine
         public bool HasProperty(string name) => HasProperty(Id(name));
         public bool HasProperty(int id) => values.ContainsKey(id) || (shader != null && shader.properties.Contains(id));
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
 
         public void SetFloat(string name, float v) => values[Id(name)] = v;
-        public void SetFloat(int id, float v) => values[id] = v;
-        public float GetFloat(string name) => Get(Id(name), 0f);
         public void SetColor(string name, Color v) => values[Id(name)] = v;
         public void SetColor(int id, Color v) => values[id] = v;
         public Color GetColor(string name) => Get(Id(name), name == "_Color" ? Color.white : Color.clear);
-        public void SetTexture(string name, Texture v) => values[Id(name)] = v;
-        public void SetTexture(int id, Texture v) => values[id] = v;
-        public Texture GetTexture(string name) => GetTexture(Id(name));
+        void SetTexture(string name, Texture v) => values[Id(name)] = v;
+        Texture GetTexture(string name) => GetTexture(Id(name));
         public Texture GetTexture(int id) => Get<Texture>(id, null);
     }
 
@@ -73,16 +62,13 @@ namespace UnityEngine
     {
         Vector3[] verts = new Vector3[0];
         int[] tris = new int[0];
+        internal Vector3[] normals = new Vector3[0];
+        internal Bounds bounds;
         public Vector3[] vertices { get => (Vector3[])verts.Clone(); set => verts = (Vector3[])value.Clone(); }
-        public int[] triangles { get => (int[])tris.Clone(); set => tris = (int[])value.Clone(); }
-        public Vector3[] normals { get; private set; } = new Vector3[0];
-        public Bounds bounds { get; private set; }
         public int vertexCount => verts.Length;
 
         public void SetVertices(List<Vector3> v) => verts = v.ToArray();
         public void SetTriangles(List<int> t, int submesh) => tris = t.ToArray();
-        public void SetTriangles(int[] t, int submesh) => tris = (int[])t.Clone();
-        public void Clear() { verts = new Vector3[0]; tris = new int[0]; normals = new Vector3[0]; bounds = default; }
 
         // Each vertex gets the normalised sum of the face normals of its triangles.
         public void RecalculateNormals()

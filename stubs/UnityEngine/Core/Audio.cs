@@ -12,8 +12,8 @@ namespace UnityEngine
         float[] data = new float[0];
         public int samples { get; private set; }
         public int channels { get; private set; }
-        public int frequency { get; private set; }
-        public float length => frequency > 0 ? (float)samples / frequency : 0f;
+        internal int frequency;
+        internal float length => frequency > 0 ? (float)samples / frequency : 0f;
         public AudioClipLoadType loadType => AudioClipLoadType.DecompressOnLoad;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>

@@ -4,10 +4,8 @@ namespace UnityEngine
 {
     public sealed class CanvasRenderer : Component
     {
-        float alpha = 1f;
         public bool cull { get; set; }
         public int materialCount { get; set; }
-        public float GetAlpha() => alpha;
-        public void SetAlpha(float a) => alpha = a;
+        public float GetAlpha() => 1f;
     }
 }

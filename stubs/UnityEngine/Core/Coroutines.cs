@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine's coroutines: Coroutine, YieldInstruction, WaitForSeconds,
-// WaitForSecondsRealtime, WaitForEndOfFrame, WaitUntil, WaitWhile, CustomYieldInstruction.
+// WaitForSecondsRealtime, WaitForEndOfFrame, WaitUntil, CustomYieldInstruction.
 // A coroutine runs its first step at once, then resumes in the frame loop (Frames.cs): after Update
 // for null / WaitForSeconds / a nested routine, at the end of the frame for WaitForEndOfFrame.
 // A yielded IEnumerator runs nested; a yielded Coroutine or AsyncOperation is waited for.
@@ -29,7 +29,7 @@ namespace UnityEngine
 
     public class WaitForSecondsRealtime : CustomYieldInstruction
     {
-        public float waitTime { get; set; }
+        readonly float waitTime;
         float until = -1;
         public WaitForSecondsRealtime(float time) { waitTime = time; }
         public override bool keepWaiting
@@ -51,17 +51,9 @@ namespace UnityEngine
         public override bool keepWaiting => !predicate();
     }
 
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> predicate;
-        public WaitWhile(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting => predicate();
-    }
-
     public sealed class Coroutine : YieldInstruction
     {
         internal MonoBehaviour owner;
-        internal IEnumerator routine;
         internal readonly Stack<IEnumerator> stack = new();
         internal object waitingOn;
         internal float resumeAt;
@@ -75,18 +67,13 @@ namespace UnityEngine
 
         internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine)
         {
-            var co = new Coroutine { owner = owner, routine = routine };
+            var co = new Coroutine { owner = owner };
             co.stack.Push(routine);
             running.Add(co);
             Step(co);
             return co;
         }
 
-        internal static void Stop(Coroutine co) { if (co != null) Finish(co); }
-        internal static void Stop(MonoBehaviour owner, IEnumerator routine)
-        {
-            foreach (var co in running.ToArray()) if (co.owner == (object)owner && co.routine == routine) Finish(co);
-        }
         internal static void StopAll(MonoBehaviour owner)
         {
             foreach (var co in running.ToArray()) if (co.owner == (object)owner) Finish(co);
@@ -103,7 +90,7 @@ namespace UnityEngine
                 var top = co.stack.Peek();
                 bool more;
                 try { more = top.MoveNext(); }
-                catch (Exception ex) { Debug.LogException(ex, co.owner); Finish(co); return; }
+                catch (Exception ex) { Debug.LogException(ex); Finish(co); return; }
                 if (co.done) return;
                 if (!more) { co.stack.Pop(); continue; }
                 var y = top.Current;

@@ -10,13 +10,8 @@ namespace UnityEngine
 
         static void Add(string level, object message) { lock (Lines) Lines.Add($"[{level}] {message}"); }
 
-        public static void Log(object message) => Add("Info", message);
-        public static void Log(object message, Object context) => Add("Info", message);
         public static void LogWarning(object message) => Add("Warning", message);
-        public static void LogWarning(object message, Object context) => Add("Warning", message);
         public static void LogError(object message) => Add("Error", message);
-        public static void LogError(object message, Object context) => Add("Error", message);
         public static void LogException(Exception exception) => Add("Exception", exception);
-        public static void LogException(Exception exception, Object context) => Add("Exception", exception);
     }
 }

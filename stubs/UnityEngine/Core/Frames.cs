@@ -12,8 +12,7 @@ namespace UnityEngine
     {
         internal static readonly List<Transform> Roots = new();
         static readonly List<Behaviour> behaviours = new();
-        static readonly List<(Object obj, float at)> pendingDestroy = new();
-        static readonly List<(MonoBehaviour mb, string method, float at, float repeat)> invokes = new();
+        static readonly List<Object> pendingDestroy = new();
         static readonly List<Action> nextFrame = new();
 
         internal static void AtNextFrame(Action a) => nextFrame.Add(a);
@@ -53,7 +52,7 @@ namespace UnityEngine
                 if (t.gameObject.activeSelfFlag) DeactivateTree(t.gameObject);
         }
 
-        internal static void QueueDestroy(Object o, float delay) => pendingDestroy.Add((o, Time.time + Math.Max(0, delay)));
+        internal static void QueueDestroy(Object o) => pendingDestroy.Add(o);
 
         internal static void DestroyNow(Object o)
         {
@@ -89,26 +88,9 @@ namespace UnityEngine
         static void EndComponent(Component c)
         {
             if (c.awoken) Messages.Send(c, "OnDestroy");
-            if (c is MonoBehaviour mb) { Coroutines.StopAll(mb); CancelInvoke(mb, null); }
+            if (c is MonoBehaviour mb) Coroutines.StopAll(mb);
             if (c is Behaviour b) behaviours.Remove(b);
             c.MarkDestroyed();
-        }
-
-        internal static void ScheduleInvoke(MonoBehaviour mb, string method, float delay, float repeat) =>
-            invokes.Add((mb, method, Time.time + delay, repeat));
-        internal static void CancelInvoke(MonoBehaviour mb, string method) =>
-            invokes.RemoveAll(i => i.mb == (object)mb && (method == null || i.method == method));
-        internal static bool IsInvoking(MonoBehaviour mb, string method) => invokes.Any(i => i.mb == (object)mb && i.method == method);
-
-        static void RunInvokes()
-        {
-            foreach (var inv in invokes.ToArray())
-            {
-                if (inv.at > Time.time || !invokes.Remove(inv)) continue;
-                if (inv.mb.destroyed) continue;
-                if (inv.repeat > 0) invokes.Add((inv.mb, inv.method, inv.at + inv.repeat, inv.repeat));
-                Messages.Send(inv.mb, inv.method);
-            }
         }
 
         static void Each(string message, bool starting)
@@ -129,15 +111,15 @@ namespace UnityEngine
             foreach (var a in due) a();
             Canvas.DriveRoots();
             Each(null, true);
-            RunInvokes();
             Each("Update", false);
             Coroutines.Resume(false);
             Each(null, true);
             Each("LateUpdate", false);
             UI.CanvasUpdateRegistry.PerformUpdate();
             Coroutines.Resume(true);
-            foreach (var d in pendingDestroy.ToArray())
-                if (d.at <= Time.time) { pendingDestroy.Remove(d); DestroyNow(d.obj); }
+            var doomed = pendingDestroy.ToArray();
+            pendingDestroy.Clear();
+            foreach (var o in doomed) DestroyNow(o);
         }
 
         internal static void Quit()

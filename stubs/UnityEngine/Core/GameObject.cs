@@ -12,7 +12,6 @@ namespace UnityEngine
         internal bool activeSelfFlag = true;
         Transform tr;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
         public GameObject(string name, params Type[] components)
         {
@@ -41,10 +40,8 @@ namespace UnityEngine
         }
 
         public Transform transform => tr;
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public bool CompareTag(string t) => tag == t;
 
         public bool activeSelf => activeSelfFlag;
         public bool activeInHierarchy => !destroyed && activeSelfFlag && (tr.parent == null || tr.parent.gameObject.activeInHierarchy);
@@ -82,11 +79,8 @@ namespace UnityEngine
         static bool Fits(Component c, Type t) => t.IsInstanceOfType(c) && !c.destroyed;
 
         public T GetComponent<T>() { foreach (var c in components) if (Fits<T>(c)) return (T)(object)c; return default; }
-        public Component GetComponent(Type type) { foreach (var c in components) if (Fits(c, type)) return c; return null; }
-        public Component GetComponent(string type) { foreach (var c in components) if (!c.destroyed && c.GetType().Name == type) return c; return null; }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
+        internal Component GetComponent(Type type) { foreach (var c in components) if (Fits(c, type)) return c; return null; }
         public T[] GetComponents<T>() => components.Where(Fits<T>).Cast<T>().ToArray();
-        public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
         public Component[] GetComponents(Type type) => components.Where(c => Fits(c, type)).ToArray();
 
         // This object and its descendants, depth first, skipping inactive ones unless asked.
@@ -98,22 +92,14 @@ namespace UnityEngine
                 foreach (var g in child.gameObject.Tree(includeInactive)) yield return g;
         }
 
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive)
         {
             foreach (var g in Tree(includeInactive)) { var c = g.GetComponent<T>(); if (c != null) return c; }
             return default;
         }
-        public Component GetComponentInChildren(Type type, bool includeInactive = false)
-        {
-            foreach (var g in Tree(includeInactive)) { var c = g.GetComponent(type); if (c != null) return c; }
-            return null;
-        }
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => Tree(includeInactive).SelectMany(g => g.GetComponents<T>()).ToArray();
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) =>
+        public Component[] GetComponentsInChildren(Type type, bool includeInactive) =>
             Tree(includeInactive).SelectMany(g => g.GetComponents(type)).ToArray();
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(GetComponentsInChildren<T>(includeInactive)); }
 
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive)
@@ -125,13 +111,6 @@ namespace UnityEngine
                 if (c != null) return c;
             }
             return default;
-        }
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var list = new List<T>();
-            for (var t = tr; t != null; t = t.parent)
-                if (includeInactive || t.gameObject.activeInHierarchy) list.AddRange(t.gameObject.GetComponents<T>());
-            return list.ToArray();
         }
 
         // The first active object with this name (a path "a/b" looks down from a root named "a").

@@ -12,7 +12,6 @@ namespace UnityEngine
 
         public static Vector3 mousePosition { get; internal set; }
         public static string inputString { get; private set; } = "";
-        public static bool anyKey => held.Count > 0;
         public static bool anyKeyDown => down.Count > 0;
 
         public static bool GetKey(KeyCode key) => held.Contains(key);
@@ -20,7 +19,6 @@ namespace UnityEngine
         public static bool GetKeyUp(KeyCode key) => up.Contains(key);
         public static bool GetMouseButton(int button) => held.Contains(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => down.Contains(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => up.Contains(KeyCode.Mouse0 + button);
 
         // The host's key press or release, in order with its typed text: Backspace types '\b' and
         // Return/Enter type '\n' into inputString, as in Unity.

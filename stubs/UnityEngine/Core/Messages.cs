@@ -33,7 +33,7 @@ namespace UnityEngine
                 var r = m.Invoke(c, null);
                 if (r is IEnumerator e && c is MonoBehaviour mb && mb.gameObject.activeInHierarchy) Coroutines.Start(mb, e);
             }
-            catch (TargetInvocationException ex) { Debug.LogException(ex.InnerException ?? ex, c); }
+            catch (TargetInvocationException ex) { Debug.LogException(ex.InnerException ?? ex); }
         }
 
         // The message to every component of a GameObject and its descendants.

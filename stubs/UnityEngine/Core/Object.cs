@@ -8,9 +8,8 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+    public enum HideFlags { None = 0, HideAndDontSave = 61 }
     public enum FindObjectsSortMode { None, InstanceID }
-    public enum FindObjectsInactive { Exclude, Include }
 
     public class Object
     {
@@ -36,10 +35,8 @@ namespace UnityEngine
         public override int GetHashCode() => id;
         public override string ToString() => Dead(this) ? "null" : $"{name} ({GetType().FullName})";
 
-        public static void Destroy(Object obj) => Destroy(obj, 0f);
-        public static void Destroy(Object obj, float t) { if (!Dead(obj)) Frames.QueueDestroy(obj, t); }
+        public static void Destroy(Object obj) { if (!Dead(obj)) Frames.QueueDestroy(obj); }
         public static void DestroyImmediate(Object obj) { if (!Dead(obj)) Frames.DestroyNow(obj); }
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => DestroyImmediate(obj);
 
         public static void DontDestroyOnLoad(Object target)
         {
@@ -58,16 +55,13 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Transform parent) where T : Object => ObjectCopier.Copy(original, parent, false);
         public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object =>
             ObjectCopier.Copy(original, parent, instantiateInWorldSpace);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Instantiate(original, position, rotation, null);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
-            var copy = ObjectCopier.Copy(original, parent, false);
+            var copy = ObjectCopier.Copy(original, null, false);
             var tr = (copy as GameObject)?.transform ?? (copy as Component)?.transform;
             if (tr != null) { tr.position = position; tr.rotation = rotation; }
             return copy;
         }
-        public static Object Instantiate(Object original) => ObjectCopier.Copy(original, null, false);
-        public static Object Instantiate(Object original, Transform parent) => ObjectCopier.Copy(original, parent, false);
 
         // Live objects of type T; components only when their GameObject is active (unless inactive ones
         // are asked for). Callers take what they need before creating or destroying objects.
@@ -82,20 +76,13 @@ namespace UnityEngine
             }
         }
 
-        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object =>
-            FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode);
-        public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode sortMode) where T : Object
+        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
         {
-            var all = LiveOfType<T>(inactive == FindObjectsInactive.Include).ToArray();
+            var all = LiveOfType<T>(false).ToArray();
             if (sortMode == FindObjectsSortMode.InstanceID) Array.Sort(all, (a, b) => a.id.CompareTo(b.id));
             return all;
         }
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None);
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object =>
-            FindObjectsByType<T>(includeInactive ? FindObjectsInactive.Include : FindObjectsInactive.Exclude, FindObjectsSortMode.None);
-        public static T FindObjectOfType<T>() where T : Object => LiveOfType<T>(false).FirstOrDefault();
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => LiveOfType<T>(includeInactive).FirstOrDefault();
         public static T FindAnyObjectByType<T>() where T : Object => LiveOfType<T>(false).FirstOrDefault();
-        public static T FindFirstObjectByType<T>() where T : Object => LiveOfType<T>(false).FirstOrDefault();
     }
 }

@@ -1,7 +1,7 @@
 // Stand-in for UnityEngine.Physics, RaycastHit, LayerMask, QueryTriggerInteraction, Collider,
-// BoxCollider, SphereCollider, CapsuleCollider and Rigidbody. Plain geometry over the live, enabled
-// colliders of active objects: every collider is taken as its world-space bounding box. Layers are
-// Unity's built-in ones, other names get the next free layer the first time they are asked for.
+// BoxCollider, SphereCollider, CapsuleCollider and Rigidbody. Plain geometry over the live, enabled colliders of active objects:
+// every collider is taken as its world-space bounding box. Layers are Unity's built-in ones, other
+// names get the next free layer the first time they are asked for.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -14,7 +14,7 @@ namespace UnityEngine
     {
         static readonly List<string> names = new() { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "" };
 
-        public int value { get; set; }
+        int value;
         public static implicit operator int(LayerMask m) => m.value;
         public static implicit operator LayerMask(int v) => new LayerMask { value = v };
 
@@ -27,7 +27,6 @@ namespace UnityEngine
             names.Add(name);
             return names.Count - 1;
         }
-        public static string LayerToName(int layer) => layer >= 0 && layer < names.Count ? names[layer] : "";
         public static int GetMask(params string[] layerNames)
         {
             int m = 0;
@@ -39,17 +38,14 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public Vector3 point { get; internal set; }
-        public Vector3 normal { get; internal set; }
         public float distance { get; internal set; }
-        public Collider collider { get; internal set; }
-        public Transform transform => collider != null ? collider.transform : null;
     }
 
     public class Collider : Component
     {
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
+        internal Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
 
         // The shape's box in local space (centre, size).
         internal virtual Bounds LocalBox => new Bounds(Vector3.zero, Vector3.one);
@@ -70,35 +66,15 @@ namespace UnityEngine
         }
     }
 
-    public sealed class BoxCollider : Collider
-    {
-        public Vector3 center { get; set; }
-        public Vector3 size { get; set; } = Vector3.one;
-        internal override Bounds LocalBox => new Bounds(center, size);
-    }
+    // Unity's default shapes: a unit box, a sphere of radius 0.5, an upright capsule of radius 0.5
+    // and height 2.
+    public sealed class BoxCollider : Collider { }
 
-    public sealed class SphereCollider : Collider
-    {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-        internal override Bounds LocalBox => new Bounds(center, Vector3.one * (2 * radius));
-    }
+    public sealed class SphereCollider : Collider { }
 
     public sealed class CapsuleCollider : Collider
     {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-        public float height { get; set; } = 2f;
-        public int direction { get; set; } = 1;
-        internal override Bounds LocalBox
-        {
-            get
-            {
-                var s = Vector3.one * (2 * radius);
-                s[direction] = Math.Max(height, 2 * radius);
-                return new Bounds(center, s);
-            }
-        }
+        internal override Bounds LocalBox => new Bounds(Vector3.zero, new Vector3(1, 2, 1));
     }
 
     public sealed class Rigidbody : Component
@@ -119,17 +95,16 @@ namespace UnityEngine
                 && (!c.isTrigger || q == QueryTriggerInteraction.Collide)
                 && (c.attachedRigidbody == null || c.attachedRigidbody.detectCollisions));
 
-        // Slab test of a ray against a box: the entry distance and the face normal.
-        static bool Hit(Bounds b, Vector3 o, Vector3 d, out float t, out Vector3 n)
+        // Slab test of a ray against a box: the entry distance.
+        static bool Hit(Bounds b, Vector3 o, Vector3 d, out float t)
         {
-            float tmin = 0, tmax = float.PositiveInfinity; n = Vector3.zero; t = 0;
+            float tmin = 0, tmax = float.PositiveInfinity; t = 0;
             for (int i = 0; i < 3; i++)
             {
                 if (Math.Abs(d[i]) < 1e-9f) { if (o[i] < b.min[i] || o[i] > b.max[i]) return false; continue; }
                 float t1 = (b.min[i] - o[i]) / d[i], t2 = (b.max[i] - o[i]) / d[i];
-                var face = Vector3.zero; face[i] = t1 < t2 ? -1 : 1;
                 if (t1 > t2) (t1, t2) = (t2, t1);
-                if (t1 > tmin) { tmin = t1; n = face; }
+                tmin = Math.Max(tmin, t1);
                 tmax = Math.Min(tmax, t2);
                 if (tmin > tmax) return false;
             }
@@ -144,10 +119,10 @@ namespace UnityEngine
             float best = maxDistance;
             bool any = false;
             foreach (var c in Candidates(layerMask, q))
-                if (Hit(c.bounds, origin, d, out float t, out var n) && t <= best)
+                if (Hit(c.bounds, origin, d, out float t) && t <= best)
                 {
                     best = t; any = true;
-                    hitInfo = new RaycastHit { point = origin + d * t, normal = n, distance = t, collider = c };
+                    hitInfo = new RaycastHit { point = origin + d * t, distance = t };
                 }
             return any;
         }

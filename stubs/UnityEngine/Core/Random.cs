@@ -4,7 +4,6 @@ namespace UnityEngine
     public static class Random
     {
         static readonly System.Random rng = new System.Random(1);
-        public static float value => (float)rng.NextDouble();
         public static float Range(float min, float max) => min + (float)rng.NextDouble() * (max - min);
         public static int Range(int min, int max) => max <= min ? min : rng.Next(min, max);
     }

@@ -6,9 +6,6 @@ namespace UnityEngine
 {
     public sealed class RectTransform : Transform
     {
-        public enum Axis { Horizontal, Vertical }
-        public enum Edge { Left, Right, Top, Bottom }
-
         Vector2 aMin = new Vector2(0.5f, 0.5f), aMax = new Vector2(0.5f, 0.5f), piv = new Vector2(0.5f, 0.5f);
         Vector2 size = new Vector2(100, 100), anchored;
 
@@ -17,7 +14,6 @@ namespace UnityEngine
         public Vector2 pivot { get => piv; set => piv = value; }
         public Vector2 sizeDelta { get => size; set => size = value; }
         public Vector2 anchoredPosition { get => anchored; set => anchored = value; }
-        public Vector3 anchoredPosition3D { get => new Vector3(anchored.x, anchored.y, localPos.z); set { anchored = value; localPos.z = value.z; } }
 
         Rect ParentRect => parentTransform is RectTransform p ? p.rect : new Rect(0, 0, 0, 0);
         Vector2 Size { get { var pr = ParentRect; return Vector2.Scale(pr.size, aMax - aMin) + size; } }
@@ -44,39 +40,15 @@ namespace UnityEngine
             set { var d = value - offsetMax; size += d; anchored += Vector2.Scale(d, piv); }
         }
 
-        public void SetSizeWithCurrentAnchors(Axis axis, float s)
-        {
-            int i = (int)axis;
-            var pr = ParentRect.size;
-            var sd = size; sd[i] = s - pr[i] * (aMax[i] - aMin[i]); size = sd;
-        }
-
-        public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float s)
-        {
-            int i = edge == Edge.Top || edge == Edge.Bottom ? 1 : 0;
-            bool end = edge == Edge.Top || edge == Edge.Right;
-            float a = end ? 1 : 0;
-            var mn = aMin; mn[i] = a; aMin = mn;
-            var mx = aMax; mx[i] = a; aMax = mx;
-            var sd = size; sd[i] = s; size = sd;
-            var ap = anchored; ap[i] = end ? -inset - s * (1 - piv[i]) : inset + s * piv[i]; anchored = ap;
-        }
-
-        public void GetLocalCorners(Vector3[] corners)
-        {
-            var r = rect;
-            corners[0] = new Vector3(r.xMin, r.yMin, 0);
-            corners[1] = new Vector3(r.xMin, r.yMax, 0);
-            corners[2] = new Vector3(r.xMax, r.yMax, 0);
-            corners[3] = new Vector3(r.xMax, r.yMin, 0);
-        }
+        // Bottom left, top left, top right, bottom right, in world space.
         public void GetWorldCorners(Vector3[] corners)
         {
-            GetLocalCorners(corners);
-            for (int i = 0; i < 4; i++) corners[i] = TransformPoint(corners[i]);
+            var r = rect;
+            corners[0] = TransformPoint(new Vector3(r.xMin, r.yMin, 0));
+            corners[1] = TransformPoint(new Vector3(r.xMin, r.yMax, 0));
+            corners[2] = TransformPoint(new Vector3(r.xMax, r.yMax, 0));
+            corners[3] = TransformPoint(new Vector3(r.xMax, r.yMin, 0));
         }
-
-        public void ForceUpdateRectTransforms() { }
 
         // For the copier: the rect fields of another RectTransform.
         internal void CopyRect(RectTransform o) { aMin = o.aMin; aMax = o.aMax; piv = o.piv; size = o.size; anchored = o.anchored; }

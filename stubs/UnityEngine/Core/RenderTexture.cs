@@ -12,7 +12,7 @@ namespace UnityEngine
         internal Color32[] pixels;
         public static RenderTexture active { get; set; }
 
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
+        RenderTexture(int width, int height)
         {
             base.width = width; base.height = height;
             pixels = new Color32[width * height];
@@ -20,7 +20,7 @@ namespace UnityEngine
         internal override Color32[] Pixels => pixels;
 
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format) =>
-            new RenderTexture(width, height, depthBuffer, format);
+            new RenderTexture(width, height);
         public static void ReleaseTemporary(RenderTexture temp) { if (temp != null) Object.Destroy(temp); }
     }
 
@@ -51,7 +51,7 @@ namespace UnityEngine
                     if (sx < 0 || sy < 0 || sx >= rt.width || sy >= rt.height) continue;
                     SetPixel(destX + x, destY + y, rt.pixels[sy * rt.width + sx]);
                 }
-            if (recalculateMipMaps) Apply(true);
+            if (recalculateMipMaps) Apply(true, false);
         }
     }
 }

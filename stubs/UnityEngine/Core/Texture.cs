@@ -7,9 +7,9 @@ using System.Runtime.InteropServices;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+    public enum TextureFormat { RGBA32 = 4 }
     public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum TextureWrapMode { Repeat, Clamp }
 
     public class Texture : Object
     {
@@ -29,15 +29,14 @@ namespace UnityEngine
         int w, h;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
+        // The format is always RGBA32 here.
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
-            format = textureFormat;
             hasMips = mipChain;
             Allocate(width, height);
         }
 
         readonly bool hasMips;
-        public TextureFormat format { get; private set; }
         public bool isReadable { get; private set; } = true;
         public override int width { get => w; set => throw new InvalidOperationException("Texture2D width is fixed"); }
         public override int height { get => h; set => throw new InvalidOperationException("Texture2D height is fixed"); }
@@ -54,10 +53,8 @@ namespace UnityEngine
         }
 
         void Readable() { if (!isReadable) throw new UnityException($"Texture '{name}' is not readable, the texture memory can not be accessed from scripts."); }
-        int Index(int x, int y) => Math.Clamp(y, 0, h - 1) * w + Math.Clamp(x, 0, w - 1);
 
-        public Color GetPixel(int x, int y) { Readable(); return mips[0][Index(x, y)]; }
-        public void SetPixel(int x, int y, Color c) { Readable(); if (x >= 0 && y >= 0 && x < w && y < h) mips[0][y * w + x] = c; }
+        void SetPixel(int x, int y, Color32 c) { Readable(); if (x >= 0 && y >= 0 && x < w && y < h) mips[0][y * w + x] = c; }
         public Color[] GetPixels() => GetPixels(0, 0, w, h);
         public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
         {
@@ -67,8 +64,6 @@ namespace UnityEngine
                 for (int i = 0; i < blockWidth; i++) r[j * blockWidth + i] = mips[0][(y + j) * w + x + i];
             return r;
         }
-        public Color32[] GetPixels32() { Readable(); return (Color32[])mips[0].Clone(); }
-        public void SetPixels(Color[] colors) => SetPixels(0, 0, w, h, colors);
         public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
         {
             Readable();
@@ -86,10 +81,8 @@ namespace UnityEngine
             if (bytes.Length < level.Length * 4) throw new UnityException($"SetPixelData: not enough data for mip level {mipLevel}");
             for (int i = 0; i < level.Length; i++) level[i] = new Color32(bytes[4 * i], bytes[4 * i + 1], bytes[4 * i + 2], bytes[4 * i + 3]);
         }
-        public void LoadRawTextureData(byte[] data) => SetPixelData(data, 0);
 
         public void Apply() => Apply(true, false);
-        public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
         {
             if (updateMipmaps)
@@ -117,7 +110,6 @@ namespace UnityEngine
         {
             if (!Png.TryDecode(data, out int pw, out int ph, out var pixels)) return false;
             Allocate(pw, ph);
-            format = TextureFormat.RGBA32;
             if (pixels != null) mips[0] = pixels;
             isReadable = true;
             Apply(true, markNonReadable);
@@ -128,7 +120,6 @@ namespace UnityEngine
     public static class ImageConversion
     {
         public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable) => tex.Load(data, markNonReadable);
-        public static bool LoadImage(this Texture2D tex, byte[] data) => tex.Load(data, false);
     }
 
     public class UnityException : Exception
