@@ -58,7 +58,8 @@ internal sealed class HandoverOffers
     {
         if (Phase != HandoverPhase.Offered || sender != Target || offerId != OfferId) return;
         if (!accept) { Phase = HandoverPhase.Idle; return; }
-        Phase = Mode == HandoverMode.AtLevelEnd ? HandoverPhase.ArmedLevelEnd : HandoverPhase.Armed;
+        // Armed waits for the level change; any other mode sends the run state at once.
+        Phase = Mode == HandoverMode.AtLevelEnd ? HandoverPhase.Armed : HandoverPhase.Sending;
         _stepStart = now;
     }
 

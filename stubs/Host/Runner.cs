@@ -31,9 +31,10 @@
 //   NAME break VALUABLE VALUE        host: a valuable takes a hit
 //   NAME friend OTHER | unfriend OTHER   Steam friends (both ways)
 //   NAME quit                the game closes (OnApplicationQuit, disconnect); `start NAME` again
-//   NAME takehost | flood N | destroy OTHER   a cheat: makes itself host; sends N RPCs at once;
-//                            destroys OTHER's avatar (event 204)
-//   NAME ghost               NAME's game hangs in the room: its avatar is gone from every game
+//   NAME takehost | flood N | destroy OTHER | announce STEAMID | voiceas OTHER   a cheat: makes
+//                            itself host; sends N RPCs at once; destroys OTHER's avatar (event 204);
+//                            announces another Steam id as its own; speaks through OTHER's character
+//   NAME ghost               NAME's game hangs in the room: its avatar is gone from every other game
 // Blank lines and lines starting with # do nothing; unknown or malformed commands say so and change
 // nothing. Each player action is followed by frames of the whole run so it takes effect: one after
 // type and mouse, two after a key (pressed, released), a few after a click (a page opening) and
@@ -177,7 +178,7 @@ namespace Host
             "NAME host LOBBY | join OTHER|LOBBY | leave | key K[+K] | hold K S | click LABEL | type TEXT | mouse X Y\n" +
             "NAME screen | pages | log | state | files | file PATH | quit\n" +
             "NAME level TO | dies | revive | hurt N | grab OTHER|OBJECT | release | tumble [on|off] | break VALUABLE VALUE | friend OTHER | unfriend OTHER | invite OTHER\n" +
-            "NAME takehost | flood N | destroy OTHER | ghost";
+            "NAME takehost | flood N | destroy OTHER | announce STEAMID | voiceas OTHER | ghost";
 
         static string First(string line, out string rest)
         {
@@ -492,6 +493,20 @@ namespace Host
                     o.AppendLine($"{who} sent a destroy of {other.Name}'s avatar");
                     return;
                 }
+                case "voiceas":
+                {
+                    var other = Find(arg) ?? throw Error("malformed: NAME voiceas OTHER (a player of this run)");
+                    if (!(bool)inst.Call("GameWorld", "VoiceAs", Net(other).Actor)) throw Error($"{who} has no voice or sees no character of {other.Name}");
+                    Frames(EventFrames);
+                    o.AppendLine($"{who}'s voice claims {other.Name}'s character");
+                    return;
+                }
+                case "announce":
+                    if (!ulong.TryParse(arg, NumberStyles.None, CultureInfo.InvariantCulture, out _)) throw Error("malformed: NAME announce STEAMID");
+                    if (!(bool)inst.Call("GameWorld", "Announce", arg)) throw Error($"{who} has no avatar in a room");
+                    Frames(EventFrames);
+                    o.AppendLine($"{who} announces Steam id {arg}");
+                    return;
                 case "ghost":
                 {
                     NoArg(arg, verb);

@@ -63,8 +63,8 @@ internal sealed class VoiceHoldCommand : ICommandHandler
         lastRequestAt[actor] = now;
 
         var outcome = VoiceHolds.Run(target, level, actor, optIn: false, ctx.SenderName, ctx.SenderSteamId);
-        // NotAMod and Cleared are the outcomes not logged as refusals.
-        if (outcome != VoiceHoldOutcome.NotAMod && outcome != VoiceHoldOutcome.Cleared)
+        // NotAMod, Set and Cleared are the outcomes not logged as refusals.
+        if (outcome != VoiceHoldOutcome.NotAMod && outcome != VoiceHoldOutcome.Set && outcome != VoiceHoldOutcome.Cleared)
             LogRefusal(actor, $"VoiceHold from {ctx.SenderName} refused - {VoiceHoldCore.TokenFor(outcome)}");
         // Every request that reaches Run gets exactly one addressed result, refusals included.
         CommandSender.SendToActors(VoiceHoldResultCommand.WireName,

@@ -275,6 +275,9 @@ internal static partial class MenuPrefabs
         var box = root.gameObject.AddComponent<MenuScrollBox>();
         var mask = Rect("Mask", root, Vector2.zero, new Vector2(280f, 280f));
         mask.gameObject.AddComponent<RectMask2D>();
+        // Held at its foot: the list inside is laid out upwards from there.
+        mask.pivot = new Vector2(0.5f, 0f);
+        mask.anchoredPosition = new Vector2(0f, -140f);
         box.scroller = Rect("Scroller", mask, Vector2.zero, new Vector2(280f, 280f));
         box.scroller.pivot = new Vector2(0.5f, 1f);
         Rect("[ALWAYS TOP CHILD]", box.scroller, Vector2.zero, new Vector2(280f, 0f));

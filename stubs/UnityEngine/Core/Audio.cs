@@ -38,7 +38,7 @@ namespace UnityEngine
 
     public sealed class AudioSource : Behaviour
     {
-        float startedAt = -1;
+        [NonSerialized] float startedAt = -1;
         public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;

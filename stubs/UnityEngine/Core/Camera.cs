@@ -10,7 +10,7 @@ namespace UnityEngine
         {
             get
             {
-                foreach (var c in LiveOfType<Camera>(false)) if (c.isActiveAndEnabled && c.gameObject.tag == "MainCamera") return c;
+                foreach (var c in LiveOfType<Camera>(true)) if (c.isActiveAndEnabled && c.gameObject.tag == "MainCamera") return c;
                 return null;
             }
         }

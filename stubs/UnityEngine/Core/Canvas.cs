@@ -31,7 +31,7 @@ namespace UnityEngine
 
         internal static void DriveRoots()
         {
-            foreach (var c in LiveOfType<Canvas>(false).ToArray()) if (c.enabled) c.Drive();
+            foreach (var c in LiveOfType<Canvas>(true).ToArray()) if (c.isActiveAndEnabled) c.Drive();
         }
     }
 

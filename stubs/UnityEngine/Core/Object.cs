@@ -8,7 +8,7 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideAndDontSave = 61 }
+    public enum HideFlags { None = 0, DontSave = 52, HideAndDontSave = 61 }
     public enum FindObjectsSortMode { None, InstanceID }
 
     public class Object
@@ -63,15 +63,19 @@ namespace UnityEngine
             return copy;
         }
 
-        // Live objects of type T; components only when their GameObject is active (unless inactive ones
-        // are asked for). Callers take what they need before creating or destroying objects.
-        internal static IEnumerable<T> LiveOfType<T>(bool includeInactive) where T : class
+        // Live objects of type T. Unless everything is asked for (Resources.FindObjectsOfTypeAll), only
+        // scene objects: GameObjects and components of active objects without HideFlags.DontSave.
+        // Callers take what they need before creating or destroying objects.
+        internal static IEnumerable<T> LiveOfType<T>(bool everything) where T : class
         {
             foreach (var o in Live.Values)
             {
                 if (o.destroyed || o is not T t) continue;
-                if (!includeInactive && o is Component c && (c.gameObject == null || !c.gameObject.activeInHierarchy)) continue;
-                if (!includeInactive && o is GameObject g && !g.activeInHierarchy) continue;
+                if (!everything)
+                {
+                    var g = o as GameObject ?? (o as Component)?.gameObject;
+                    if (g == null || !g.activeInHierarchy || (g.hideFlags & HideFlags.DontSave) != 0) continue;
+                }
                 yield return t;
             }
         }

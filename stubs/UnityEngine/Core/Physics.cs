@@ -91,7 +91,7 @@ namespace UnityEngine
     public static class Physics
     {
         static IEnumerable<Collider> Candidates(int layerMask, QueryTriggerInteraction q) =>
-            Object.LiveOfType<Collider>(false).Where(c => c.enabled && ((1 << c.gameObject.layer) & layerMask) != 0
+            Object.LiveOfType<Collider>(true).Where(c => c.enabled && c.gameObject.activeInHierarchy && ((1 << c.gameObject.layer) & layerMask) != 0
                 && (!c.isTrigger || q == QueryTriggerInteraction.Collide)
                 && (c.attachedRigidbody == null || c.attachedRigidbody.detectCollisions));
 

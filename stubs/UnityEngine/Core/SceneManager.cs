@@ -1,7 +1,7 @@
 // Stand-in for UnityEngine.SceneManagement (SceneManager, Scene, LoadSceneMode) and AsyncOperation.
-// Loading a scene (at the start of the next frame) destroys the roots not kept by
-// DontDestroyOnLoad, makes the scene active and raises sceneLoaded; what the scene holds is up to
-// whoever listens (the game's stand-in).
+// Loading a scene (LoadSceneAsync: at the start of the next frame) destroys the roots not kept by
+// DontDestroyOnLoad or HideFlags.DontSave, makes the scene active and raises sceneLoaded; what the
+// scene holds is up to whoever listens (the game's stand-in).
 using System;
 using UnityEngine.Events;
 
@@ -44,7 +44,8 @@ namespace UnityEngine.SceneManagement
         static void Load(string sceneName)
         {
             foreach (var root in Frames.Roots.ToArray())
-                if (!root.gameObject.dontDestroyOnLoad) Object.DestroyImmediate(root.gameObject);
+                if (!root.gameObject.dontDestroyOnLoad && (root.gameObject.hideFlags & HideFlags.DontSave) == 0)
+                    Object.DestroyImmediate(root.gameObject);
             active = new Scene(sceneName);
             sceneLoaded?.Invoke(active, LoadSceneMode.Single);
         }

@@ -2,8 +2,9 @@
 // The host calls these static methods by reflection inside each game instance's
 // AssemblyLoadContext; every piece of state is static, so each instance has its own.
 //
-//   void   Frame(float dt)                     one frame: clock += dt, input applied, Start/Update/
-//                                              coroutines/LateUpdate/end of frame/destroys
+//   void   Frame(float dt)                     one frame: clock += dt, input applied, scene loads,
+//                                              Start/Update/coroutines/LateUpdate/UI rebuild/end of
+//                                              frame/destroys (see Frames.cs)
 //   void   Quit()                              OnApplicationQuit to every behaviour
 //   void   SetPersistentDataPath(string path)  Application.persistentDataPath of this instance
 //   void   SetSystemLanguage(string name)      Application.systemLanguage (a SystemLanguage name)
@@ -12,7 +13,8 @@
 //                                              (Backspace and Return also type "\b" and "\n")
 //   void   MouseMove(float x, float y)         Input.mousePosition, in screen pixels from bottom left
 //   void   Type(string text)                   Input.inputString of the next frame
-//   string[] TakeLog()                         Debug.Log lines since the last call
+//   string[] TakeLog()                         Debug lines since the last call ("[Error] ...", also the
+//                                              exceptions thrown in messages and coroutines)
 //   string[] TakeOpenedUrls()                  Application.OpenURL calls since the last call
 //   string CopyBuffer { get; set; }            GUIUtility.systemCopyBuffer (the clipboard)
 //   object[] Roots()                           the scene's root GameObjects, in order
