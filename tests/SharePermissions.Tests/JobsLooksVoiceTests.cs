@@ -193,7 +193,8 @@ namespace SharePermissions.Tests
 
         // Job 28: the host opens the team channel from the panel's voice tab; the moderator is put
         // on it (the HUD shows the team and its members; both sit in one private voice room), the
-        // player is not; closing it takes the moderator off.
+        // player is not; in a level the members no longer hear the player's game voice; closing
+        // it (through the mod menu key) takes the moderator off and Carol is heard again.
         [Fact]
         public void PrivateChannel_HostOpensTheTeamChannelForModerators()
         {
@@ -211,9 +212,19 @@ namespace SharePermissions.Tests
             var voiceRoom = run.Relay.Rooms().Single(r => r.Name.StartsWith("spv", StringComparison.Ordinal));
             Assert.Equal(new[] { "Alice", "Bob" }, voiceRoom.Actors.Select(a => a.Label).OrderBy(n => n));
 
+            Do(run, "Alice key Esc");
+            Do(run, "Alice level level");
+            Do(run, "wait 2");
+            Assert.Equal(0f, VoiceVolume(run, "Bob", "Carol"));   // members hear only members
+            Assert.True(VoiceVolume(run, "Bob", "Alice") > 0f);
+            Assert.True(VoiceVolume(run, "Carol", "Bob") > 0f);
+
+            Do(run, "Alice key Esc");                    // the ESC menu's Mod button
+            Do(run, "Alice click Mod");
             Do(run, "Alice click Private channel: ON - all moderators");
             Do(run, "wait 3");
             Assert.DoesNotContain("Team channel", Do(run, "Bob screen"));
+            Assert.True(VoiceVolume(run, "Bob", "Carol") > 0f);
             Assert.DoesNotContain(run.Relay.Rooms(), r => r.Name.StartsWith("spv", StringComparison.Ordinal) && r.Actors.Any());
         }
 

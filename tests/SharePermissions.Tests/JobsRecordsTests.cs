@@ -136,7 +136,8 @@ namespace SharePermissions.Tests
             Assert.DoesNotContain("Access Granted - Bob", searched);
         }
         // Job 23: the moderator writes a tagged note on the host's member page; it is sent to the
-        // host (NotesUpload), who keeps it in her notes file and lists it on her Notes tab.
+        // host (NotesUpload), who keeps it in her notes file and lists it on her Notes tab; her
+        // deletion on the player's notes page reaches the moderator's copy (tombstone).
         [Fact]
         public void ModeratorsNoteReachesTheHostsNotesTab()
         {
@@ -152,11 +153,23 @@ namespace SharePermissions.Tests
             Assert.Contains("Note added", Do(run, "Bob screen"));
             Do(run, "wait 1");
 
-            Assert.Contains(Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("#warning camps the exit")), FileText(run["Alice"], "SharePermissions.Notes.json"));
+            Assert.Contains("I3dhcm5pbmcgY2FtcHMgdGhlIGV4aXQ=", FileText(run["Alice"], "SharePermissions.Notes.json")); // "#warning camps the exit"
             ClickHolding(run, "Alice", "Notes (1");
             var notes = Do(run, "Alice screen");
             Assert.Contains("camps the exit", notes);
             Assert.Contains("Warning", notes);
+            string stored = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("#warning camps the exit"));
+            Assert.Contains(stored, FileText(run["Bob"], "SharePermissions.Notes.json"));
+
+            // The host deletes it on the player's notes page; the deletion reaches the moderator.
+            ClickHolding(run, "Alice", "camps the exit");
+            Do(run, "Alice click X");
+            Do(run, "Alice click Delete");
+            Do(run, "wait 1");
+            Assert.Contains("Note deleted", Do(run, "Alice screen"));
+            Assert.DoesNotContain(stored, FileText(run["Bob"], "SharePermissions.Notes.json"));
+            Do(run, "Bob key Escape");
+            Assert.Contains("[Notes (0)]", Do(run, "Bob screen"));
         }
         // Job 23, the host's side: her note on a player is kept, and when he comes back the join
         // toast tells her how many notes she holds on him.
@@ -201,11 +214,16 @@ namespace SharePermissions.Tests
             Assert.Contains("[Bob Starred · Last seen today]", recent);
             Assert.Contains(run["Bob"].SteamId.ToString(), FileText(run["Alice"], "SharePermissions.RecentPlayers.dat"));
         }
+        // A members row (a live button whose caption starts with the player's name).
+        static Func<object, object> RowOf(string name) => row =>
+            Regex.Replace((string)Get(Get(row, "labelTMP"), "text"), "<[^>]*>", "").TrimStart().StartsWith(name + " ", StringComparison.Ordinal)
+            && (bool)Get(Get(row, "gameObject"), "activeInHierarchy") ? Get(row, "transform") : null;
+
         // Job 25: in a level the moderator's members list shows each row's health, ping and role;
-        // the middle mouse on the hurt host's row heals her (checked and run by the host), and the
-        // row opens her member page with its tabs.
+        // his middle mouse on the hurt host's row heals her (ReviveMember, run by the host), and
+        // the row opens her member page with its tabs; the host's right mouse on his row watches him.
         [Fact]
-        public void ModeratorsMembersListShowsHealthAndHealsFromARow()
+        public void MembersRowsShowHealthAndTheirKeysHealAndSpectate()
         {
             using var run = Lobby(promote: true);
             Do(run, "Alice key Escape");
@@ -217,9 +235,7 @@ namespace SharePermissions.Tests
             Assert.Contains("[Alice 60 Host]", members);
             Assert.Matches(@"\[Bob 100 \d+ ms \(you\) Moderator\]", members);
 
-            PointAndClick(run, "Bob", "SharePermissions.UI.Kit.KitButton", row =>
-                Regex.Replace((string)Get(Get(row, "labelTMP"), "text"), "<[^>]*>", "").TrimStart().StartsWith("Alice", StringComparison.Ordinal)
-                && (bool)Get(Get(row, "gameObject"), "activeInHierarchy") ? Get(row, "transform") : null, "Mouse2");
+            PointAndClick(run, "Bob", "SharePermissions.UI.Kit.KitButton", RowOf("Alice"), "Mouse2");
             Do(run, "wait 1");
             Assert.Contains("player 1 Alice (" + run["Alice"].SteamId + ") health 100/100", Do(run, "Alice state"));
             Assert.Contains("[Alice 100 Host]", Do(run, "Bob screen"));
@@ -230,8 +246,14 @@ namespace SharePermissions.Tests
             Assert.Contains(run["Alice"].SteamId.ToString(), page);
             Assert.Contains("[History]", page);
             Assert.Contains("[Notes (0)]", page);
+
+            Do(run, "Alice key Escape");
+            Do(run, "Alice click Mod");
+            PointAndClick(run, "Alice", "SharePermissions.UI.Kit.KitButton", RowOf("Bob"), "Mouse1");
+            Assert.Contains("Spectating Bob.", Do(run, "Alice screen"));
         }
     }
+
     // The rules the records rest on: the notes' wire form and sharing limits, the recent list's
     // file and eviction, and the audit line's time prefix.
     public class RecordsRulesTests

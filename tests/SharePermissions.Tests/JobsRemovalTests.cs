@@ -230,7 +230,7 @@ namespace SharePermissions.Tests
         // Bob's avatar (dropped: the avatar stays) and makes itself host: the real host takes the
         // role back and bans him; nobody is sent to the main menu.
         [Fact]
-        public void SpoofedDestroyAndHostTakeoverAreBlocked()
+        public void SpoofedIdVoiceDestroyAndHostTakeoverAreBlocked()
         {
             using var run = Lobby("Bob", "Dave");
 
@@ -356,6 +356,23 @@ namespace SharePermissions.Tests
             Assert.False(Players.AvatarOwnership.AcceptsDestroyPlayer(3, 1, true, -1));
             Assert.True(Players.AvatarOwnership.AcceptsDestroyPlayer(1, 1, true, -1));
             Assert.False(Players.AvatarOwnership.AcceptsDestroyPlayer(3, 3, false, -1));
+        }
+
+        // What a peer's removal request may carry into the host's log and the kicked player's
+        // notice: a reason only from the preset codes (exact, lower case), and ids and names with
+        // rich text and control characters stripped, clamped to 40 characters.
+        [Fact]
+        public void RemovalReasonsAndLoggedArgsAreClosedToPeerText()
+        {
+            Assert.Equal("grief", Players.RemovalReasons.Normalize("grief"));
+            Assert.Equal("age", Players.RemovalReasons.Normalize("age"));
+            foreach (var bad in new[] { "Grief", " grief", "griefing", "<b>grief</b>", "You are banned, pay here", null })
+                Assert.Equal("", Players.RemovalReasons.Normalize(bad));
+
+            Assert.Equal("7656", Net.Commands.KickRefusals.SafeArg("<color=red>7656</color>"));
+            Assert.Equal("ab", Net.Commands.KickRefusals.SafeArg("a\nb"));
+            Assert.Equal("none", Net.Commands.KickRefusals.SafeArg("<b></b>  "));
+            Assert.Equal(new string('x', 40) + "...", Net.Commands.KickRefusals.SafeArg(new string('x', 100)));
         }
     }
 }

@@ -259,13 +259,20 @@ namespace SharePermissions.Tests
         // ---- 4. Settings tab ----
 
         [Fact]
-        public void Job4_SettingsTab_KeyCapture_Toggle_Diagnostics_ClearLog_ColourPicker_ModeratorReadOnly()
+        public void Job4_SettingsTab_Slider_KeyCapture_Toggle_Diagnostics_ClearLog_ColourPicker_ModeratorReadOnly()
         {
             using var run = Lobby();
             Promote(run);   // one mod log line: Bob's grant
             Do(run, "Alice click Mod");
             Assert.Contains("[Mod log (1)]", Screen(run, "Alice"));
             Do(run, "Alice click Settings");
+            // A slider row: the start countdown, one step (5 s) up.
+            Do(run, "Alice click Room");
+            ScrollTo(run, "Alice", "Start countdown");
+            Do(run, "Alice click >");
+            Assert.Contains("10 s", Screen(run, "Alice"));
+            Assert.Contains("StartCountdownSeconds = 10", Cfg(run, "Alice"));
+            Do(run, "Alice hold W 2");
             Do(run, "Alice click General");
             Do(run, "Alice click Mod menu key F7");
             // H is already the revive & heal key: refused, the row keeps listening.
