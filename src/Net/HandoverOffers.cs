@@ -21,8 +21,8 @@ internal sealed class HandoverOffers
     private int _serial;
 
     /// <summary>
-    /// ArmedLevelEnd, Idle and Aborted are not in flight, so an accepted level-end offer neither
-    /// blocks a new TryStart nor is cleared by Cancel or TargetGone.
+    /// Idle and Aborted are not in flight; an accepted level-end offer waits as Armed, so it
+    /// blocks a new TryStart and is cleared by Cancel or TargetGone.
     /// </summary>
     private bool InFlight =>
         Phase == HandoverPhase.Offered || Phase == HandoverPhase.Armed ||
@@ -96,7 +96,7 @@ internal sealed class HandoverOffers
         if (Phase != HandoverPhase.Offered && Phase != HandoverPhase.Sending &&
             Phase != HandoverPhase.Switching) return false;
         // Strictly greater: a step started at 10 has not timed out at 40 but has at 40.01. Armed
-        // and ArmedLevelEnd never time out here.
+        // never times out here.
         return now - _stepStart > StepTimeoutSeconds;
     }
 }

@@ -3,20 +3,15 @@
 // member page's Access tab, as a host does; Carol is a plain player.
 using System;
 using System.Collections;
-using System.Globalization;
 using System.Linq;
 using Host;
 using SharePermissions.Players;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace SharePermissions.Tests
 {
     public class JobsLooksVoiceTests
     {
-        readonly ITestOutputHelper output;
-        public JobsLooksVoiceTests(ITestOutputHelper output) { this.output = output; }
-
         static string Do(Runner run, string command)
         {
             string shown = run.Execute(command);
@@ -108,6 +103,26 @@ namespace SharePermissions.Tests
             });
         }
 
+        // The scale of the mute icon on `name`'s head in `viewer`'s lobby list.
+        static float MuteIconScale(Runner run, string viewer, string name)
+        {
+            var inst = run[viewer];
+            return inst.Run(() =>
+            {
+                var find = inst.Type("UnityEngine.Object").GetMethods()
+                    .First(m => m.Name == "FindObjectsOfType" && m.IsGenericMethodDefinition && m.GetParameters().Length == 0);
+                var heads = (IEnumerable)find.MakeGenericMethod(inst.Type("MenuPlayerHead")).Invoke(null, null);
+                var head = heads.Cast<object>().Single(h =>
+                {
+                    var avatar = h.GetType().GetField("playerAvatar").GetValue(h);
+                    return avatar != null && (string)avatar.GetType().GetField("playerName").GetValue(avatar) == name;
+                });
+                var icon = head.GetType().GetField("muteIconTransform").GetValue(head);
+                var scale = icon.GetType().GetProperty("localScale").GetValue(icon);
+                return (float)scale.GetType().GetField("x").GetValue(scale);
+            });
+        }
+
         static string ConfigValue(Runner run, string who, string key) =>
             Do(run, $"{who} file BepInEx/config/RED.SharePermissions.cfg").Split('\n')
                 .Select(l => l.Trim()).First(l => l.StartsWith(key + " = ", StringComparison.Ordinal)).Substring(key.Length + 3);
@@ -151,6 +166,29 @@ namespace SharePermissions.Tests
             Assert.Equal(pinned, PlateColor(run, "Bob", "Carol"));
         }
 
+        // Job 26, the host's side: the host picks another moderator colour in Settings > Looks; it
+        // is saved and reaches the moderator's Settings.
+        [Fact]
+        public void NameColors_HostsModeratorColourReachesTheModerator()
+        {
+            using var run = Lobby(false);
+            Do(run, "Alice click Mod");
+            Do(run, "Alice click Settings");
+            Do(run, "Alice click Looks");
+            Do(run, "Alice click Moderator #66b2ff");
+            ClickIcon(run, "Alice");
+            string mod = ConfigValue(run, "Alice", "NameColorModerator");
+            Assert.Matches("^[0-9a-f]{6}$", mod);
+            Assert.NotEqual("66b2ff", mod);
+            Assert.Contains("[Moderator #" + mod + "]", Do(run, "Alice screen"));
+            Do(run, "wait 2");
+
+            Do(run, "Bob click Mod");
+            Do(run, "Bob click Settings");
+            Do(run, "Bob click Looks");
+            Assert.Contains("Moderator #" + mod, Do(run, "Bob screen"));
+        }
+
         // Job 27: the moderator picks their own lobby head in Settings > Looks (OwnHead), which the
         // host's picker for Bob then shows as current; the host picks another host head, and
         // HeadStyleSync carries it to the moderator's Settings.
@@ -192,9 +230,9 @@ namespace SharePermissions.Tests
         }
 
         // Job 28: the host opens the team channel from the panel's voice tab; the moderator is put
-        // on it (the HUD shows the team and its members; both sit in one private voice room), the
-        // player is not; in a level the members no longer hear the player's game voice; closing
-        // it (through the mod menu key) takes the moderator off and Carol is heard again.
+        // on it (the HUD shows the team and its members; both sit in one private voice room and
+        // play each other's stream), the player is not; in a level the members no longer hear the player's game voice; closing
+        // it (from the ESC menu's Mod panel) takes the moderator off and Carol is heard again.
         [Fact]
         public void PrivateChannel_HostOpensTheTeamChannelForModerators()
         {
@@ -211,6 +249,9 @@ namespace SharePermissions.Tests
             Assert.DoesNotContain("Team channel", Do(run, "Carol screen"));
             var voiceRoom = run.Relay.Rooms().Single(r => r.Name.StartsWith("spv", StringComparison.Ordinal));
             Assert.Equal(new[] { "Alice", "Bob" }, voiceRoom.Actors.Select(a => a.Label).OrderBy(n => n));
+            Assert.Contains("Private voice: speaker for actor 1", Log(run, "Bob"));     // each plays the other
+            Assert.Contains("Private voice: speaker for actor 2", Log(run, "Alice"));
+            Assert.DoesNotContain("Private voice: speaker", Log(run, "Carol"));
 
             Do(run, "Alice key Esc");
             Do(run, "Alice level level");
@@ -303,8 +344,8 @@ namespace SharePermissions.Tests
 
         // Job 30: the moderator drags Carol's "Mic for everyone" slider on her member page to the
         // muted end and sets it; the host holds her microphone (log, no refusal), both the
-        // moderator and Carol are told, and, after she leaves and comes back, nobody hears her in a
-        // level while Bob is still heard.
+        // moderator and Carol are told, her head's mute icon grows on the lobby lists, and, after
+        // she leaves and comes back, nobody hears her in a level while Bob is still heard.
         [Fact]
         public void VoiceHold_ModeratorMutesAPlayersMicForEveryone()
         {
@@ -321,6 +362,9 @@ namespace SharePermissions.Tests
             var alice = Log(run, "Alice");
             Assert.Contains("Microphone held at 0% for Carol (actor 3) for Bob", alice);
             Assert.DoesNotContain("VoiceHold from Bob refused", alice);
+            Assert.Equal(1.45f, MuteIconScale(run, "Alice", "Carol"), 2);   // the held-mute icon
+            Assert.Equal(1.45f, MuteIconScale(run, "Carol", "Carol"), 2);
+            Assert.Equal(0f, MuteIconScale(run, "Alice", "Bob"));
 
             Do(run, "Carol leave");                      // the hold follows her Steam id
             Do(run, "wait 2");
@@ -358,9 +402,9 @@ namespace SharePermissions.Tests
         }
 
         // Lobby heads: a moderator's own pick must name a known head (empty clears it); the host's
-        // wire reads an unknown head as no head and drops overrides on malformed Steam ids; a per-player override
-        // beats a moderator's own pick, which beats the moderator head; a client shows nothing
-        // before the host's state lands.
+        // wire reads an unknown head as no head and drops overrides on malformed Steam ids; a
+        // per-player override beats a moderator's own pick, which beats the moderator head; a
+        // client shows nothing before the host's state lands.
         [Fact]
         public void LobbyHeads_PicksWireAndResolution()
         {
@@ -408,7 +452,8 @@ namespace SharePermissions.Tests
         }
 
         // Calls: no player-to-player call; a player's call needs the host's "players may call";
-        // a moderator's call to a player who is not present waits; the host is not a requester.
+        // a moderator's call to a player who is not present is not put through; the host is not
+        // a requester; at accept a moderator must still hold the 1-on-1 permission.
         [Fact]
         public void Calls_WhoMayCallWhom()
         {

@@ -56,9 +56,10 @@ namespace SharePermissions.Tests
             return run;
         }
 
-        static string FileText(GameInstance inst, string name)
+        static string FileText(GameInstance inst, string name, bool orEmpty = false)
         {
             var path = Directory.GetFiles(inst.WorkFolder, name, SearchOption.AllDirectories).FirstOrDefault();
+            if (path == null && orEmpty) return "";
             Assert.True(path != null, $"{inst.Name}: no file {name}");
             return File.ReadAllText(path);
         }
@@ -66,7 +67,7 @@ namespace SharePermissions.Tests
         // Points the mouse at the middle of a thing on the screen and clicks (or presses another
         // mouse button), as a player does: a text field takes the keys so, an icon button is pressed
         // so. rectOf picks the thing among the live components of the type, giving its RectTransform.
-        static void PointAndClick(Runner run, string who, string type, Func<object, object> rectOf, string button = "Mouse0")
+        static void PointAndClick(Runner run, string who, string type, Func<object, object> rectOf, string button = "Mouse0", float height = 0.5f)
         {
             var inst = run[who];
             var (x, y) = inst.Run(() =>
@@ -80,11 +81,20 @@ namespace SharePermissions.Tests
                 rect.GetType().GetMethod("GetWorldCorners").Invoke(rect, new object[] { corners });
                 float X(int i) => (float)Get(corners.GetValue(i), "x");
                 float Y(int i) => (float)Get(corners.GetValue(i), "y");
-                return ((X(0) + X(2)) / 2f, (Y(0) + Y(2)) / 2f);
+                return ((X(0) + X(2)) / 2f, Y(0) + (Y(2) - Y(0)) * height);
             });
             var c = System.Globalization.CultureInfo.InvariantCulture;
             Do(run, $"{who} mouse {x.ToString(c)} {y.ToString(c)}");
             Do(run, $"{who} key {button}");
+        }
+
+        // Scrolls the open list down by clicking along its scroll bar (the list jumps to the spot)
+        // until a button with this caption shows.
+        static void ScrollTo(Runner run, string who, string caption)
+        {
+            for (int step = 0; step <= 20 && !Do(run, who + " screen").Contains("[" + caption + "]"); step++)
+                PointAndClick(run, who, "MenuScrollBox", box => (bool)Get(Get(box, "gameObject"), "activeInHierarchy")
+                    ? Get(box, "scrollBarBackground") : null, height: 1f - step / 20f);
         }
 
         static void FocusField(Runner run, string who, string placeholder) =>
@@ -107,8 +117,9 @@ namespace SharePermissions.Tests
             throw new MissingMemberException(target.GetType().Name, name);
         }
 
-        // Job 22: the promotion's audit line is written on the host, kept in her history store, and
-        // mirrored to the new moderator, whose Mod log tab lists it; its detail names the player.
+        // Job 22: the promotion's audit line is written on the host, kept in her history store and
+        // forensic log, and mirrored to the new moderator, whose Mod log tab lists it, shows its
+        // detail and searches it; the host's clearing empties the kept log, not the forensic one.
         [Fact]
         public void ModLogLineIsKeptAndMirroredToTheModerator()
         {
@@ -134,6 +145,18 @@ namespace SharePermissions.Tests
             var searched = Do(run, "Bob screen");
             Assert.Contains("No matching events.", searched);
             Assert.DoesNotContain("Access Granted - Bob", searched);
+
+            // The host clears the mod log (Settings, Alerts): the kept log goes, the forensic log stays.
+            Do(run, "Alice click Settings");
+            Do(run, "Alice click Alerts");
+            ScrollTo(run, "Alice", "Clear the mod log");
+            Do(run, "Alice click Clear the mod log");
+            Do(run, "Alice click Delete");
+            Assert.Contains("Mod log cleared. The forensic log is kept.", Do(run, "Alice screen"));
+            Do(run, "Alice click Mod");
+            Assert.Contains("[Mod log (0)]", Do(run, "Alice screen"));
+            Assert.DoesNotContain(line, FileText(run["Alice"], "sharepermissions-history.jsonl", orEmpty: true));
+            Assert.Contains(line, FileText(run["Alice"], "sharepermissions.log"));
         }
         // Job 23: the moderator writes a tagged note on the host's member page; it is sent to the
         // host (NotesUpload), who keeps it in her notes file and lists it on her Notes tab; her
@@ -191,8 +214,8 @@ namespace SharePermissions.Tests
         }
 
         // Job 24: the host's client records the joiner on presence (file), lists him on the Recent
-        // tab in the lobby, keeps him with his last-seen time after he leaves, and a star set on his
-        // profile shows on the row.
+        // tab in the lobby, keeps him with his last-seen time after he leaves, a star set on his
+        // profile shows on the row, and the search finds him by Steam id.
         [Fact]
         public void RecentPlayerIsRecordedStarredAndKeptAfterLeaving()
         {
@@ -212,6 +235,11 @@ namespace SharePermissions.Tests
 
             var recent = Do(run, "Alice screen");
             Assert.Contains("[Bob Starred · Last seen today]", recent);
+            FocusField(run, "Alice", "Search: name, id");
+            Do(run, "Alice type 7656119800000000");
+            Assert.Contains("[Bob Starred · Last seen today]", Do(run, "Alice screen"));
+            Do(run, "Alice type 9");
+            Assert.Contains("Nobody on the list matches.", Do(run, "Alice screen"));
             Assert.Contains(run["Bob"].SteamId.ToString(), FileText(run["Alice"], "SharePermissions.RecentPlayers.dat"));
         }
         // A members row (a live button whose caption starts with the player's name).
