@@ -1,12 +1,13 @@
 // Stands in for the game's persistent managers, made once at boot and kept across scene loads:
 // GameManager (single/multiplayer, lobby type, max players), StatsManager (the run's save: team,
-// per-player dictionaries, written to a save folder), DataDirector (settings), AudioManager
+// per-player dictionaries sent on to the clients, written to a save folder), DataDirector (settings), AudioManager
 // (push-to-talk, the listener), AssetManager (UI colours), MetaManager (the colour palette),
 // ChatManager (the chat box), PunManager (upgrades applied per player).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Text;
 using Photon.Pun;
 using UnityEngine;
@@ -86,7 +87,29 @@ public partial class StatsManager : MonoBehaviour
         }
     }
 
-    void Update() { if (!SemiFunc.MenuLevel()) timePlayed += Time.deltaTime; }
+    /// <summary>What the clients were last sent of each category (host): once a second, what differs goes out.</summary>
+    readonly Dictionary<string, Dictionary<string, int>> networkShadow = new Dictionary<string, Dictionary<string, int>>();
+    float networkSyncTimer;
+
+    void Update()
+    {
+        if (!SemiFunc.MenuLevel()) timePlayed += Time.deltaTime;
+        if ((networkSyncTimer -= Time.deltaTime) > 0f || !SemiFunc.IsMasterClient() || PunManager.instance == null) return;
+        networkSyncTimer = 1f;
+        foreach (var category in dictionaryOfDictionaries)
+        {
+            if (!networkShadow.TryGetValue(category.Key, out var sent)) networkShadow[category.Key] = sent = new Dictionary<string, int>();
+            foreach (var entry in category.Value)
+                if (!sent.TryGetValue(entry.Key, out int was) || was != entry.Value)
+                {
+                    sent[entry.Key] = entry.Value;
+                    PunManager.instance.photonView.RPC("UpgradeRPC", RpcTarget.Others, category.Key, entry.Key, entry.Value);
+                }
+        }
+    }
+
+    /// <summary>Forgets what the clients were sent, so the next sync sends every entry again.</summary>
+    public void NetworkSyncShadowReset() { networkShadow.Clear(); }
 
     /// <summary>Every player in the game gets an entry (0) in each player category and a name.</summary>
     public void PlayersAddAll()
@@ -239,10 +262,17 @@ public partial class ChatManager : MonoBehaviour
         chatMessage += Input.inputString;
         if (SemiFunc.InputDown(InputKey.ChatSend))
         {
-            if (chatMessage.Length > 0 && PlayerAvatar.instance != null) PlayerAvatar.instance.ChatMessageSend(chatMessage);
+            MessageSend();
             chatActive = false;
         }
         else if (SemiFunc.InputDown(InputKey.Escape)) chatActive = false;
+    }
+
+    /// <summary>Sends the typed message: it shows over the local player's head for everyone.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void MessageSend()
+    {
+        if (chatMessage.Length > 0 && PlayerAvatar.instance != null) PlayerAvatar.instance.ChatMessageSend(chatMessage);
     }
 }
 

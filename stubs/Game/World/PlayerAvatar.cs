@@ -10,7 +10,7 @@ using Photon.Pun;
 using Photon.Realtime;
 using UnityEngine;
 
-public partial class PlayerAvatar : MonoBehaviour
+public partial class PlayerAvatar : MonoBehaviour, IPunObservable
 {
     /// <summary>The local player's avatar.</summary>
     public static PlayerAvatar instance;
@@ -86,6 +86,7 @@ public partial class PlayerAvatar : MonoBehaviour
         avatar.flashlightLightAim = go.AddComponent<FlashlightLightAim>();
         avatar.playerAvatarCollision = go.AddComponent<PlayerAvatarCollision>();
         avatar.playerAvatarCollision.Collider = body;
+        view.ObservedComponents.Add(avatar);
         view.ObservedComponents.Add(avatar.playerAvatarCollision);
         var pusher = go.AddComponent<PlayerPhysPusher>();
         pusher.Collider = body;
@@ -186,6 +187,13 @@ public partial class PlayerAvatar : MonoBehaviour
             if (isTumbling) transform.position = tumble.physGrabObject.transform.position;
             else tumble.physGrabObject.transform.position = transform.position;
         }
+    }
+
+    /// <summary>The owner sends where its body is; the others put it there.</summary>
+    public void OnPhotonSerializeView(PhotonStream stream, PhotonMessageInfo info)
+    {
+        if (stream.IsWriting) stream.SendNext(transform.position);
+        else transform.position = (Vector3)stream.ReceiveNext();
     }
 
     [PunRPC]
@@ -336,11 +344,13 @@ public partial class PlayerAvatarRightArm : MonoBehaviour
     public Transform grabberTransform;
 }
 
-/// <summary>The avatar's collider and its position sent to the others.</summary>
+/// <summary>The avatar's collider: whether it is on (a byte) and its scale, sent to the others.</summary>
 public partial class PlayerAvatarCollision : MonoBehaviour, IPunObservable
 {
     public CapsuleCollider Collider;
     public PlayerAvatar PlayerAvatar;
+    /// <summary>The collision capsule's scale (standing: one).</summary>
+    public Vector3 Scale = Vector3.one;
 
     void Awake() { PlayerAvatar = GetComponent<PlayerAvatar>(); }
 
@@ -349,13 +359,14 @@ public partial class PlayerAvatarCollision : MonoBehaviour, IPunObservable
     {
         if (stream.IsWriting)
         {
-            stream.SendNext(transform.position);
-            stream.SendNext(Collider != null && Collider.enabled);
+            stream.SendNext((byte)(Collider != null && Collider.enabled ? 1 : 0));
+            stream.SendNext(Scale);
         }
         else
         {
-            transform.position = (Vector3)stream.ReceiveNext();
-            if (Collider != null) Collider.enabled = (bool)stream.ReceiveNext();
+            bool on = (byte)stream.ReceiveNext() != 0;
+            Scale = (Vector3)stream.ReceiveNext();
+            if (Collider != null) Collider.enabled = on;
         }
     }
 }

@@ -1,5 +1,5 @@
 // Stands in for the game's PlayerVoiceChat (one per player, on its own object with a PhotonView, a
-// Photon Voice Recorder for the local player and a Speaker's AudioSource for the others) and
+// Photon Voice Recorder (with its WebRtcAudioDsp) for the local player and a Speaker's AudioSource for the others) and
 // AudioLowPassLogic (the voice's volume and muffling). Each frame (Update) the local voice decides
 // whether the microphone transmits (mute toggle, push-to-talk), sends its microphone level when it
 // changes, and sets whom it talks to (VoiceTargetPlayersSet); every voice sets its volume, follows
@@ -63,6 +63,7 @@ public partial class PlayerVoiceChat : MonoBehaviour
             instance = voice;
             voiceTargetsInvalid = true;
             voice.recorder = go.AddComponent<Recorder>();
+            go.AddComponent<WebRtcAudioDsp>();
         }
         // Links the local Recorder to the voice client, or gives a remote voice its Speaker.
         go.AddComponent<PhotonVoiceView>();

@@ -2,7 +2,7 @@
 // type and member names (AdminMenuBridge, AdminMenuActions, AdminMenuGatePatch, AdminMenuRepairs):
 // its settings (Settings: instance, toJson, loadFromJson, UpdateClients, spawnerCount, boomhammer,
 // isNoTarget, isForceTumble) shared from the host on event 180, its config (Configuration), its
-// menu (Menu: toggleMenu on the menu key, host only; pages built on MenuLib with addIntSlider and
+// menu (Menu: toggleMenu on the menu key or '!menu' in chat (ChatManagerPatch), host only; pages built on MenuLib with addIntSlider and
 // the page pre-callbacks), its Boom Hammer patch, and its utilities (Utils.*), which act on the game.
 using System;
 using System.Collections.Generic;
@@ -37,6 +37,7 @@ namespace RepoAdminMenu
             var harmony = new Harmony(HarmonyId);
             harmony.CreateClassProcessor(typeof(Patches.RunManagerPatch)).Patch();
             harmony.CreateClassProcessor(typeof(Patches.BoomHammerPatch)).Patch();
+            harmony.CreateClassProcessor(typeof(ChatManagerPatch)).Patch();
             PhotonNetwork.AddCallbackTarget(new NetworkUtil());
             Logger.LogInfo("Admin Menu loaded");
         }
@@ -245,6 +246,24 @@ namespace RepoAdminMenu
         {
             int count = Math.Clamp(Settings.instance.spawnerCount, 1, Configuration.MaxSpawnCount.Value);
             for (int i = 0; i < count; i++) spawn();
+        }
+    }
+}
+
+namespace RepoAdminMenu
+{
+    /// <summary>"!menu" typed in chat opens the menu (host only) instead of going out as a message.</summary>
+    [HarmonyPatch(typeof(ChatManager), nameof(ChatManager.MessageSend))]
+    public static class ChatManagerPatch
+    {
+        [HarmonyPrefix]
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static bool MessageSend_Prefix(ChatManager __instance)
+        {
+            if (!string.Equals(__instance.chatMessage.Trim(), "!menu", StringComparison.OrdinalIgnoreCase)
+                || !SemiFunc.IsMasterClientOrSingleplayer()) return true;
+            if (Menu.CurrentPage == null) Menu.toggleMenu();
+            return false;
         }
     }
 }
