@@ -37,7 +37,7 @@ public partial class PlayerController : MonoBehaviour
         rig.AddComponent<CameraZoom>();
         rig.AddComponent<CameraCrouchPosition>();
         go.AddComponent<PlayerCollisionStand>();
-        var eye = new GameObject("Main Camera");
+        var eye = new GameObject("Main Camera") { tag = "MainCamera" };
         eye.transform.SetParent(rig.transform, false);
         eye.AddComponent<Camera>();
         avatar.localCamera = eye.AddComponent<PlayerLocalCamera>();

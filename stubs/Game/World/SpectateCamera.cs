@@ -51,7 +51,7 @@ public partial class SpectateCamera : MonoBehaviour
         var distance = new GameObject("Distance").transform;
         distance.SetParent(pivot, false);
         distance.localPosition = new Vector3(0f, 0f, -2f);
-        var main = new GameObject("Main Camera");
+        var main = new GameObject("Main Camera") { tag = "MainCamera" };
         main.transform.SetParent(distance, false);
         var top = new GameObject("Top Camera");
         top.transform.SetParent(main.transform, false);

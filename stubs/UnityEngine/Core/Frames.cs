@@ -1,9 +1,9 @@
 // Part of the UnityEngine stand-in: the engine side of the frame loop. Awake/OnEnable when a
 // component comes alive on an active object, OnDisable when it leaves, OnDestroy. A frame: the clock
 // and the input advance, pending scene loads run, the root canvases take the screen's size, Start
-// before the first Update, Update, coroutines, LateUpdate, the canvas rebuild (UI meshes),
-// end-of-frame coroutines, then the destroys of the frame. The host drives it through
-// StandInLoop.Frame.
+// before the first Update, one FixedUpdate (a physics step a frame), Update, coroutines,
+// LateUpdate, the canvas rebuild (UI meshes), end-of-frame coroutines, then the destroys of the
+// frame. The host drives it through StandInLoop.Frame.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -113,6 +113,7 @@ namespace UnityEngine
             foreach (var a in due) a();
             Canvas.DriveRoots();
             Each(null, true);
+            Each("FixedUpdate", false);
             Each("Update", false);
             Coroutines.Resume(false);
             Each(null, true);
