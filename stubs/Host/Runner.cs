@@ -20,6 +20,7 @@
 //   NAME click LABEL         clicks the button with this caption on the active UI
 //   NAME type TEXT           types text (Input.inputString of the next frame)
 //   NAME mouse X Y           moves the mouse (screen pixels from bottom left)
+//   NAME scroll N            turns the mouse wheel N notches (up positive, down negative)
 //   NAME screen              the active UI as indented text
 //   NAME pages               the menu's open pages, bottom to top
 //   NAME log                 the log lines written since the last `log`
@@ -175,7 +176,7 @@ namespace Host
 
         const string Help =
             "start NAME [MOD ...] | frames N | wait S | room | players\n" +
-            "NAME host LOBBY | join OTHER|LOBBY | leave | key K[+K] | hold K S | click LABEL | type TEXT | mouse X Y\n" +
+            "NAME host LOBBY | join OTHER|LOBBY | leave | key K[+K] | hold K S | click LABEL | type TEXT | mouse X Y | scroll N\n" +
             "NAME screen | pages | log | state | files | file PATH | quit\n" +
             "NAME level TO | dies | revive | hurt N | grab OTHER|OBJECT | release | tumble [on|off] | break VALUABLE VALUE | friend OTHER | unfriend OTHER | invite OTHER\n" +
             "NAME takehost | flood N | destroy OTHER | announce STEAMID | voiceas OTHER | ghost";
@@ -336,6 +337,12 @@ namespace Host
                     if (!Click(inst, arg)) throw Error($"{who}: no button \"{arg}\" on the screen");
                     Frames(EventFrames);
                     o.AppendLine($"{who} clicked {arg}");
+                    return;
+                case "scroll":
+                    if (!float.TryParse(arg, NumberStyles.Float, CultureInfo.InvariantCulture, out float notches)) throw Error("malformed: NAME scroll N (notches, up positive)");
+                    inst.Call("UnityEngine.StandInLoop", "Scroll", notches);
+                    Frames(1);
+                    o.AppendLine($"{who} scrolled {arg}");
                     return;
                 case "type":
                     if (arg.Length == 0) throw Error("malformed: NAME type TEXT");

@@ -92,7 +92,7 @@ public static partial class SemiFunc
 
     public static bool InputHold(InputKey key) => InputManager.instance != null && InputManager.instance.KeyHold(key);
 
-    public static float InputScrollY() => 0f;
+    public static float InputScrollY() => Input.mouseScrollDelta.y;
 
     /// <summary>Forward/back movement, -1..1.</summary>
     public static float InputMovementY()

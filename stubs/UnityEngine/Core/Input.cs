@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.Input: the state the host feeds through StandInLoop (keys and mouse
-// buttons pressed/released, mouse position, typed text), applied at the start of the next frame.
+// buttons pressed/released, mouse position, the mouse wheel, typed text), applied at the start of the next frame.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -9,9 +9,11 @@ namespace UnityEngine
         internal static readonly HashSet<KeyCode> held = new(), down = new(), up = new();
         internal static readonly List<(KeyCode key, bool press)> queued = new();
         internal static string typedQueued = "";
+        internal static float scrollQueued;
 
         public static Vector3 mousePosition { get; internal set; }
         public static string inputString { get; private set; } = "";
+        public static Vector2 mouseScrollDelta { get; private set; }
         public static bool anyKeyDown => down.Count > 0;
 
         public static bool GetKey(KeyCode key) => held.Contains(key);
@@ -46,6 +48,8 @@ namespace UnityEngine
             queued.AddRange(later);
             inputString = typedQueued;
             typedQueued = "";
+            mouseScrollDelta = new Vector2(0f, scrollQueued);
+            scrollQueued = 0f;
         }
     }
 }

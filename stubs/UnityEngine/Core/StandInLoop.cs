@@ -13,6 +13,7 @@
 //                                              (Backspace and Return also type "\b" and "\n")
 //   void   MouseMove(float x, float y)         Input.mousePosition, in screen pixels from bottom left
 //   void   Type(string text)                   Input.inputString of the next frame
+//   void   Scroll(float y)                     Input.mouseScrollDelta.y of the next frame (up is positive)
 //   string[] TakeLog()                         Debug lines since the last call ("[Error] ...", also the
 //                                              exceptions thrown in messages and coroutines)
 //   string[] TakeOpenedUrls()                  Application.OpenURL calls since the last call
@@ -35,6 +36,7 @@ namespace UnityEngine
         public static void Key(string key, bool down) => Input.Queue(Enum.Parse<KeyCode>(key, true), down);
         public static void MouseMove(float x, float y) => Input.mousePosition = new Vector3(x, y, 0);
         public static void Type(string text) => Input.typedQueued += text;
+        public static void Scroll(float y) => Input.scrollQueued += y;
 
         public static string[] TakeLog() { lock (Debug.Lines) { var a = Debug.Lines.ToArray(); Debug.Lines.Clear(); return a; } }
         public static string[] TakeOpenedUrls() { var a = Application.openedUrls.ToArray(); Application.openedUrls.Clear(); return a; }
