@@ -11,20 +11,12 @@ using System.Text.RegularExpressions;
 using Host;
 using SharePermissions.Players;
 using Xunit;
+using static SharePermissions.Tests.Steps;
 
 namespace SharePermissions.Tests
 {
     public class JobsAccessTests
     {
-        static string Do(Runner run, string command)
-        {
-            string shown = run.Execute(command);
-            Assert.True(run.LastOk, $"> {command}\n{shown}");
-            return shown;
-        }
-
-        static string Log(Runner run, string player) => string.Join("\n", run[player].AllLog());
-
         static string File(Runner run, string player, string name) =>
             Directory.GetFiles(run[player].LocalAppData, name, SearchOption.AllDirectories)
                 .Select(System.IO.File.ReadAllText).FirstOrDefault() ?? "";

@@ -5,20 +5,12 @@ using System.IO;
 using System.Linq;
 using Host;
 using Xunit;
+using static SharePermissions.Tests.Steps;
 
 namespace SharePermissions.Tests
 {
     public class JobsLobbyTests
     {
-        static string Do(Runner run, string command)
-        {
-            string shown = run.Execute(command);
-            Assert.True(run.LastOk, $"> {command}\n{shown}");
-            return shown;
-        }
-
-        static string Log(Runner run, string player) => string.Join("\n", run[player].AllLog());
-
         static string[] Members(Runner run, string room) =>
             run.Relay.Rooms().First(r => r.Name == room).Actors.Select(a => a.NickName).ToArray();
 

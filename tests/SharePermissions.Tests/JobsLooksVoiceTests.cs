@@ -7,20 +7,12 @@ using System.Linq;
 using Host;
 using SharePermissions.Players;
 using Xunit;
+using static SharePermissions.Tests.Steps;
 
 namespace SharePermissions.Tests
 {
     public class JobsLooksVoiceTests
     {
-        static string Do(Runner run, string command)
-        {
-            string shown = run.Execute(command);
-            Assert.True(run.LastOk, $"> {command}\n{shown}");
-            return shown;
-        }
-
-        static string Log(Runner run, string player) => string.Join("\n", run[player].AllLog());
-
         // Alice hosts, Bob (and Carol) join; Alice promotes Bob through the member page's Access tab.
         static Runner Lobby(bool carol = true)
         {

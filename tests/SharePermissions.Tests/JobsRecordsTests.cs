@@ -10,18 +10,12 @@ using Host;
 using SharePermissions.Core;
 using SharePermissions.Players;
 using Xunit;
+using static SharePermissions.Tests.Steps;
 
 namespace SharePermissions.Tests
 {
     public class JobsRecordsTests
     {
-        static string Do(Runner run, string command)
-        {
-            string shown = run.Execute(command);
-            Assert.True(run.LastOk, $"> {command}\n{shown}");
-            return shown;
-        }
-
         // Clicks the button whose caption holds this text (captions carry counts, pings, times).
         static string ClickHolding(Runner run, string who, string text)
         {

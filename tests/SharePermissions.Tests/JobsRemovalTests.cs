@@ -6,20 +6,12 @@ using System.IO;
 using System.Linq;
 using Host;
 using Xunit;
+using static SharePermissions.Tests.Steps;
 
 namespace SharePermissions.Tests
 {
     public class JobsRemovalTests
     {
-        static string Do(Runner run, string command)
-        {
-            string shown = run.Execute(command);
-            Assert.True(run.LastOk, $"> {command}\n{shown}");
-            return shown;
-        }
-
-        static string Log(Runner run, string player) => string.Join("\n", run[player].AllLog());
-
         static bool InRoom(Runner run, string player) => run.Net(run[player]).InRoom;
 
         // Alice hosts; each other player starts and joins her lobby.

@@ -6,18 +6,12 @@ using System.Text.RegularExpressions;
 using Host;
 using SharePermissions.Players;
 using Xunit;
+using static SharePermissions.Tests.Steps;
 
 namespace SharePermissions.Tests
 {
     public class JobsRunTests
     {
-        static string Do(Runner run, string command)
-        {
-            string shown = run.Execute(command);
-            Assert.True(run.LastOk, $"> {command}\n{shown}");
-            return shown;
-        }
-
         static string Log(Runner run, string who) => string.Join("\n", run[who].AllLog());
 
         static string State(Runner run, string who) => Do(run, who + " state");

@@ -12,6 +12,7 @@ using Host;
 using SharePermissions.Core;
 using SharePermissions.UI;
 using Xunit;
+using static SharePermissions.Tests.Steps;
 
 namespace SharePermissions.Tests
 {
@@ -20,12 +21,6 @@ namespace SharePermissions.Tests
         const string TokenA = "0123456789abcdef0123456789abcdef";
         const string TokenB = "fedcba9876543210fedcba9876543210";
 
-        static string Do(Runner run, string command)
-        {
-            string shown = run.Execute(command);
-            Assert.True(run.LastOk, $"> {command}\n{shown}");
-            return shown;
-        }
 
         static string Screen(Runner run, string who) => Do(run, who + " screen");
 

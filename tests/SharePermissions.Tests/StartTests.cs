@@ -5,18 +5,12 @@
 using System.Linq;
 using Host;
 using Xunit;
+using static SharePermissions.Tests.Steps;
 
 namespace SharePermissions.Tests
 {
     public class StartTests
     {
-        static string Do(Runner run, string command)
-        {
-            string shown = run.Execute(command);
-            Assert.True(run.LastOk, $"> {command}\n{shown}");
-            return shown;
-        }
-
         [Fact]
         public void AliceHostsBobJoinsAndBothRunTheMod()
         {
