@@ -142,7 +142,7 @@ namespace SharePermissions.Tests
 
         // Job 21: the host makes moderator Bob the host in the lobby menu; Bob accepts the prompt
         // (Y). The room's master and the Steam lobby move to Bob, who stands in with Alice's lobby
-        // copy and now has the host's switch; Alice leaves after, as set by default.
+        // copy and now has the host's switch; Alice leaves after, as set by default, and comes back.
         [Fact]
         public void HostHandover_LobbyMenuHandOverMovesTheRoomToTheModerator()
         {
@@ -168,6 +168,12 @@ namespace SharePermissions.Tests
             Assert.Contains($"lobby scope: standing in for {run["Alice"].SteamId}", Log(run, "Bob"));
             Assert.Contains("Hand-over: the Steam lobby now belongs to the new host", Log(run, "Alice"));
             Assert.Contains("page Menu Page Main", Do(run, "Alice screen"));
+
+            // Alice, the lobby's owner, comes back: her hello makes her a moderator of Bob's lobby.
+            Do(run, "Alice join Bob");
+            Do(run, "wait 3");
+            Assert.Contains("Alice, the lobby's owner, is back", Do(run, "Bob screen"));
+            Assert.Contains($"Lobby owner: actor {run.Net(run["Alice"]).Actor} is the lobby's owner", Log(run, "Bob"));
         }
 
         // ---- the rules the jobs rest on ----

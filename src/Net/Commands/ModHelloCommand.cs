@@ -93,6 +93,8 @@ namespace SharePermissions.Net.Commands
                     $"ModHello: actor {ctx.SenderActorNumber} {(isCallCapable ? "is now" : "is no longer")} call-capable");
             }
 
+            // In a stood-in lobby, the owner's hello makes them a moderator.
+            LobbyOwner.OnHello(ctx.SenderActorNumber);
             // Moderators first: the newcomer needs the full list before anything else.
             ModeratorSync.BroadcastFullModeratorList();
             // Late joiners: replay acks so they learn who runs the mod.
