@@ -202,6 +202,10 @@ namespace SharePermissions.Patches
                     return false;
                 return true;
             }
+
+            // Harmony calls this once the patch is applied: from then on the game's switch keys
+            // step through players for our mode.
+            private static void Cleanup(System.Exception ex) { PlayerSwitchGuarded = ex == null; }
         }
 
     }

@@ -74,7 +74,11 @@ namespace SharePermissions.Tests
         [Fact]
         public void Job31_ModeratorSpectatesAPlayerAndStops()
         {
-            using var run = InLevel();
+            using var run = Lobby();
+            Do(run, "start Dave");
+            Do(run, "Dave join Alice");
+            Do(run, "Alice level level");
+            Do(run, "wait 2");
             BobSpectatesCarol(run);
 
             Assert.Contains("spectating: Carol", State(run, "Bob"));
@@ -86,6 +90,10 @@ namespace SharePermissions.Tests
             Do(run, "Bob dies");
             Assert.Contains("Bob (" + run["Bob"].SteamId + ") health 100/100", State(run, "Alice"));
             Assert.Contains("spectating: Carol", State(run, "Bob"));
+            // The game's switch key (E: spectate next) steps to Dave, whom the card names.
+            Assert.Contains("Dave", hints);
+            Do(run, "Bob key E");
+            Assert.Contains("spectating: Dave", State(run, "Bob"));
 
             Do(run, "Bob key Esc");
             Do(run, "wait 1");
