@@ -131,6 +131,12 @@ namespace SharePermissions.Tests
             Do(run, "wait 1");
             Assert.Contains("health 100/100", State(run, "Carol").Split('\n').First(l => l.Contains("Carol (")));
             Assert.Contains("Healed Carol", Do(run, "Bob screen"));
+            // Carol dies while watched: the same key revives her, and the host logs no refusal.
+            Do(run, "Carol dies");
+            Do(run, "Bob key H");
+            Do(run, "wait 1");
+            Assert.DoesNotContain("dead", State(run, "Carol").Split('\n').First(l => l.Contains("Carol (")));
+            Assert.DoesNotContain("ReviveSpectated from Bob refused", Log(run, "Alice"));
         }
 
         // ---- 33. Punish ----

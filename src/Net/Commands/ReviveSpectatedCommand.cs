@@ -57,8 +57,8 @@ internal sealed class ReviveSpectatedCommand : ICommandHandler
         // Recorded for every outcome, refusals included, before the reply goes out.
         ReviveGrabbedCommand.Record(outcome, condition, target, ctx.SenderName, ctx.SenderSteamId, actor);
 
-        // NotAMod and Healed are the two outcomes not logged as refusals.
-        if (outcome != ReviveHealOutcome.NotAMod && outcome != ReviveHealOutcome.Healed)
+        // Revived and Healed are the two outcomes not logged as refusals.
+        if (outcome != ReviveHealOutcome.Revived && outcome != ReviveHealOutcome.Healed)
             ReviveGrabbedCommand.LogRefusal(actor, $"ReviveSpectated from {ctx.SenderName} refused - {ReviveGrabbedResultCommand.TokenFor(outcome)}");
 
         CommandSender.SendToActors(ReviveGrabbedResultCommand.WireName,
