@@ -260,8 +260,9 @@ internal static class MemberReviveKey
         // The avatar and actor must name the same member, or the press would act on someone else.
         if (ReviveHeal.ActorOf(avatar) != actor) return null;
         var outcome = ReviveHeal.AssessSpectated(avatar);
-        // Any outcome other than Revived or Healed means nothing to do, so it maps to null.
-        return outcome is ReviveHealOutcome.Revived or ReviveHealOutcome.Healed ? outcome : null;
+        // None is a dead member who can be revived; any outcome other than that or Healed means
+        // nothing to do, so it maps to null.
+        return outcome == ReviveHealOutcome.None ? ReviveHealOutcome.Revived : outcome == ReviveHealOutcome.Healed ? outcome : null;
     }
 
     /// <summary>

@@ -242,8 +242,9 @@ namespace SharePermissions.Tests
             && (bool)Get(Get(row, "gameObject"), "activeInHierarchy") ? Get(row, "transform") : null;
 
         // Job 25: in a level the moderator's members list shows each row's health, ping and role;
-        // his middle mouse on the hurt host's row heals her (ReviveMember, run by the host), and
-        // the row opens her member page with its tabs; the host's right mouse on his row watches him.
+        // his middle mouse on the hurt host's row heals her (ReviveMember, run by the host), on her
+        // dead row revives her, and the row opens her member page with its tabs; the host's middle
+        // mouse on his dead row revives him, her right mouse on it watches him.
         [Fact]
         public void MembersRowsShowHealthAndTheirKeysHealAndSpectate()
         {
@@ -261,6 +262,10 @@ namespace SharePermissions.Tests
             Do(run, "wait 1");
             Assert.Contains("player 1 Alice (" + run["Alice"].SteamId + ") health 100/100", Do(run, "Alice state"));
             Assert.Contains("[Alice 100 Host]", Do(run, "Bob screen"));
+            Do(run, "Alice dies");
+            PointAndClick(run, "Bob", "SharePermissions.UI.Kit.KitButton", RowOf("Alice"), "Mouse2");
+            Do(run, "wait 1");
+            Assert.Contains("player 1 Alice (" + run["Alice"].SteamId + ") health 100/100", Do(run, "Alice state"));
 
             Do(run, "Bob click Alice 100 Host");
             var page = Do(run, "Bob screen");
@@ -271,6 +276,10 @@ namespace SharePermissions.Tests
 
             Do(run, "Alice key Escape");
             Do(run, "Alice click Mod");
+            Do(run, "Bob dies");
+            PointAndClick(run, "Alice", "SharePermissions.UI.Kit.KitButton", RowOf("Bob"), "Mouse2");
+            Assert.Contains("player 2 Bob (" + run["Bob"].SteamId + ") health 100/100", Do(run, "Bob state"));
+            Do(run, "wait 3"); // the revive's toast goes
             PointAndClick(run, "Alice", "SharePermissions.UI.Kit.KitButton", RowOf("Bob"), "Mouse1");
             Assert.Contains("Spectating Bob.", Do(run, "Alice screen"));
         }
