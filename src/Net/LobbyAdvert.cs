@@ -10,7 +10,7 @@ namespace SharePermissions.Net
     using UnityEngine;
 
     /// <summary>
-    /// The reader side of the server-list advertisement: which rooms in the latest room list
+    /// The reader side of the server-list advertisement: which rooms in the room list
     /// carry this mod's advert, and the name colour each one advertises.
     /// </summary>
     internal static class LobbyAdvert
@@ -22,14 +22,15 @@ namespace SharePermissions.Net
         private static readonly Dictionary<string, Color> NameColorByRoom = new Dictionary<string, Color>(StringComparer.Ordinal);
         internal static void Capture(List<RoomInfo> rooms)
         {
-            Seen.Clear();
-            NameColorByRoom.Clear();
+            // An update carries only the rooms that changed: the others keep what earlier updates said.
             if (rooms == null) return;
             foreach (RoomInfo r in rooms)
             {
+                if (r == null || string.IsNullOrEmpty(r.Name)) continue;
+                Seen.Remove(r.Name);
+                NameColorByRoom.Remove(r.Name);
                 // Only open, non-full rooms that carry a valid advert are recorded.
-                if (r == null || r.RemovedFromList || !r.IsOpen || r.PlayerCount >= r.MaxPlayers
-                    || string.IsNullOrEmpty(r.Name) || r.CustomProperties == null) continue;
+                if (r.RemovedFromList || !r.IsOpen || r.PlayerCount >= r.MaxPlayers || r.CustomProperties == null) continue;
                 if (!r.CustomProperties.TryGetValue(LobbyAdvertCore.Key, out object raw)
                     || !LobbyAdvertCore.TryParseVersion(raw, out string version)) continue;
                 Seen[r.Name] = version;

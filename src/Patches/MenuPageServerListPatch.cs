@@ -20,13 +20,12 @@ namespace SharePermissions.Patches
         [HarmonyWrapSafe]
         static void OnRoomListUpdate_Prefix(List<Photon.Realtime.RoomInfo> _roomList)
         {
-            // Captured before the game builds its lists, so Seen always reflects the latest
-            // update.
+            // Captured before the game builds its lists, so Seen already holds this update.
             LobbyAdvert.Capture(_roomList);
             if (LobbyAdvert.Seen.Count > 0)
             {
-                Plugin.Logger.LogInfo("Server list: " + LobbyAdvert.Seen.Count + " of " +
-                    (_roomList?.Count ?? 0) + " rooms in the update advertise SharePermissions");
+                Plugin.Logger.LogInfo("Server list: " + LobbyAdvert.Seen.Count + " rooms advertise SharePermissions (" +
+                    (_roomList?.Count ?? 0) + " in the update)");
             }
         }
 

@@ -53,9 +53,10 @@ namespace SharePermissions.Tests
             Assert.False(run.Relay.Rooms().First(r => r.Name == "MyLobby").IsOpen);
         }
 
-        // Job 19: a lobby that advertises the mod goes first on another player's server list with
-        // the SP badge; one that does not (its host switched the advert off) keeps its place and no
-        // badge. Create New offers the last lobby name again.
+        // Job 19: lobbies that advertise the mod go first on another player's server list with
+        // the SP badge, and stay so when another player joins one; one that does not (its host
+        // switched the advert off) keeps its place and no badge. Create New offers the last lobby
+        // name again.
         [Fact]
         public void ServerList_AdvertisedLobbyFirstWithBadge_LastNameOffered()
         {
@@ -68,12 +69,19 @@ namespace SharePermissions.Tests
             Do(run, "Dave host Aaa");
             Do(run, "start Alice");
             Do(run, "Alice host Zed");
+            Do(run, "start Bob");
+            Do(run, "Bob host Mid");
 
             Do(run, "start Carol");
             Do(run, "Carol click Server List");
             Do(run, "wait 1");
-            var rows = Do(run, "Carol screen").Split('\n').Select(l => l.Trim()).Where(l => l.StartsWith("[Aaa]") || l.StartsWith("[Zed]")).ToArray();
-            Assert.Equal(new[] { "[Zed] 1/6 | SP", "[Aaa] 1/6" }, rows);
+            string[] Rows() => Do(run, "Carol screen").Split('\n').Select(l => l.Trim()).Where(l => l.StartsWith("[Aaa]") || l.StartsWith("[Zed]") || l.StartsWith("[Mid]")).ToArray();
+            Assert.Equal(new[] { "[Zed] 1/6 | SP", "[Mid] 1/6 | SP", "[Aaa] 1/6" }, Rows());
+            // The join's updates name only Zed (and its voice room): Mid keeps its badge, both stay first.
+            Do(run, "start Erin");
+            Do(run, "Erin join Alice");
+            Do(run, "wait 1");
+            Assert.Equal(new[] { "[Mid] 1/6 | SP", "[Zed] 2/6 | SP", "[Aaa] 1/6" }, Rows());
 
             Do(run, "Alice leave");
             Do(run, "wait 1");
