@@ -243,7 +243,8 @@ namespace SharePermissions.Tests
 
         // Job 25: in a level the moderator's members list shows each row's health, ping and role;
         // his middle mouse on the hurt host's row heals her (ReviveMember, run by the host), and
-        // the row opens her member page with its tabs; the host's right mouse on his row watches him.
+        // the row opens her member page with its tabs; the host's right mouse on his row watches him
+        // until her Esc.
         [Fact]
         public void MembersRowsShowHealthAndTheirKeysHealAndSpectate()
         {
@@ -273,6 +274,10 @@ namespace SharePermissions.Tests
             Do(run, "Alice click Mod");
             PointAndClick(run, "Alice", "SharePermissions.UI.Kit.KitButton", RowOf("Bob"), "Mouse1");
             Assert.Contains("Spectating Bob.", Do(run, "Alice screen"));
+            Do(run, "wait 1");
+            Assert.Contains("spectating: Bob", Do(run, "Alice state"));
+            Do(run, "Alice key Escape");
+            Assert.Contains("Spectate ended (Stopped)", Log(run, "Alice"));
         }
     }
 

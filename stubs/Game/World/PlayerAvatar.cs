@@ -88,8 +88,10 @@ public partial class PlayerAvatar : MonoBehaviour, IPunObservable
         avatar.playerAvatarCollision.Collider = body;
         view.ObservedComponents.Add(avatar);
         view.ObservedComponents.Add(avatar.playerAvatarCollision);
-        var pusher = go.AddComponent<PlayerPhysPusher>();
-        pusher.Collider = body;
+        var pusherGo = Child(go, "Phys Pusher").gameObject;
+        pusherGo.layer = go.layer;
+        var pusher = pusherGo.AddComponent<PlayerPhysPusher>();
+        pusher.Collider = pusherGo.AddComponent<CapsuleCollider>();
         avatar.playerHealth = go.AddComponent<PlayerHealth>();
         avatar.playerCosmetics = go.AddComponent<PlayerCosmetics>();
         avatar.physGrabber = go.AddComponent<PhysGrabber>();
@@ -377,7 +379,7 @@ public partial class PlayerPhysPusher : MonoBehaviour
     public Collider Collider;
     public PlayerAvatar Player;
 
-    void Awake() { Player = GetComponent<PlayerAvatar>(); }
+    void Awake() { Player = GetComponentInParent<PlayerAvatar>(); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     void FixedUpdate()
