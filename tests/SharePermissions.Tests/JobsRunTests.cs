@@ -69,6 +69,24 @@ namespace SharePermissions.Tests
             Do(run, "wait 1");
         }
 
+        // Whether each listener hears `speaker`: the speaker's voice source in the listener's game,
+        // stopped, plays again only if the voice's frames reach it.
+        static bool[] Hear(Runner run, string speaker, params string[] listeners)
+        {
+            object Source(GameInstance inst) => inst.Run(() =>
+            {
+                var director = inst.Type("GameDirector").GetField("instance").GetValue(null);
+                var players = (System.Collections.IEnumerable)director.GetType().GetField("PlayerList").GetValue(director);
+                var avatar = players.Cast<object>().Single(p => (string)p.GetType().GetField("playerName").GetValue(p) == speaker);
+                var voice = avatar.GetType().GetField("voiceChat").GetValue(avatar);
+                return voice.GetType().GetField("audioSource").GetValue(voice);
+            });
+            var sources = listeners.Select(l => (inst: run[l], source: Source(run[l]))).ToArray();
+            foreach (var (inst, source) in sources) inst.Run(() => source.GetType().GetMethod("Stop").Invoke(source, null));
+            Do(run, "wait 1");
+            return sources.Select(x => x.inst.Run(() => (bool)x.source.GetType().GetProperty("isPlaying").GetValue(x.source))).ToArray();
+        }
+
         // ---- 31. Spectate ----
 
         [Fact]
@@ -82,6 +100,10 @@ namespace SharePermissions.Tests
             Assert.Contains("Spectating Carol. Esc to stop.", hints);
             Assert.Contains("Stop watching", hints); // the hints card
             Assert.Contains("Spectate of actor 3 started by Bob", Log(run, "Alice"));
+            // Key 4: only the watched player hears him.
+            Assert.Equal(new[] { true, true }, Hear(run, "Bob", "Carol", "Alice"));
+            Do(run, "Bob key Alpha4");
+            Assert.Equal(new[] { true, false }, Hear(run, "Bob", "Carol", "Alice"));
             // The spectator's body is out of reach: a killing blow leaves it whole and the watch goes on.
             Do(run, "Bob dies");
             Assert.Contains("Bob (" + run["Bob"].SteamId + ") health 100/100", State(run, "Alice"));

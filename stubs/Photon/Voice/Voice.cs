@@ -404,8 +404,8 @@ namespace Photon.Voice.PUN
     using Photon.Voice.Unity;
 
     // The voice client that follows PUN: while the game is in a room it connects and joins the voice
-    // room "<room>_voice_"; a remote voice whose user data is a view id plays on that view's
-    // PhotonVoiceView speaker.
+    // room "<room>_voice_", its player there carrying the game's actor number ("punActorNumber"); a
+    // remote voice whose user data is a view id plays on that view's PhotonVoiceView speaker.
     public class PunVoiceClient : VoiceConnection
     {
         const string VoiceRoomSuffix = "_voice_";
@@ -452,7 +452,8 @@ namespace Photon.Voice.PUN
                 }
                 return;
             }
-            if (Client.IsConnectedAndReady && Client.OpJoinOrCreateRoom(new EnterRoomParams { RoomName = wanted, RoomOptions = new RoomOptions { IsVisible = false } }))
+            var mine = new Hashtable { ["punActorNumber"] = PhotonNetwork.LocalPlayer.ActorNumber };
+            if (Client.IsConnectedAndReady && Client.OpJoinOrCreateRoom(new EnterRoomParams { RoomName = wanted, RoomOptions = new RoomOptions { IsVisible = false }, PlayerProperties = mine }))
                 joining = wanted;
         }
 
