@@ -223,7 +223,8 @@ namespace SharePermissions.Tests
 
         // Job 28: the host opens the team channel from the panel's voice tab; the moderator is put
         // on it (the HUD shows the team and its members; both sit in one private voice room and
-        // play each other's stream), the player is not; in a level the members no longer hear the player's game voice; closing
+        // play each other's stream), the player is not; in a level the moderator's push-to-talk (key
+        // up) does not show him muted, and the members no longer hear the player's game voice; closing
         // it (from the ESC menu's Mod panel) takes the moderator off and Carol is heard again.
         [Fact]
         public void PrivateChannel_HostOpensTheTeamChannelForModerators()
@@ -248,6 +249,13 @@ namespace SharePermissions.Tests
             Do(run, "Alice key Esc");
             Do(run, "Alice level level");
             Do(run, "wait 2");
+            Do(run, "Bob key Esc");                      // push-to-talk on, its key up: not shown muted
+            Do(run, "Bob click Settings");
+            Do(run, "Bob click Audio");
+            Do(run, "Bob click ON");
+            Do(run, "wait 1");
+            voiceRoom = run.Relay.Rooms().Single(r => r.Name.StartsWith("spv", StringComparison.Ordinal));
+            Assert.False((bool)voiceRoom.Actors.Single(a => a.Label == "Bob").Properties["spMuted"]);
             Assert.Equal(0f, VoiceVolume(run, "Bob", "Carol"));   // members hear only members
             Assert.True(VoiceVolume(run, "Bob", "Alice") > 0f);
             Assert.True(VoiceVolume(run, "Carol", "Bob") > 0f);

@@ -22,7 +22,7 @@ public partial class PlayerVoiceChat : MonoBehaviour
     public AudioLowPassLogic lowPassLogic;
     public AudioLowPassLogic lowPassLogicTTS;
     public Recorder recorder;
-    /// <summary>The local microphone is on (not muted, push-to-talk held when that is on).</summary>
+    /// <summary>The local microphone is on (not muted); push-to-talk gates only the transmission.</summary>
     public bool microphoneEnabled;
     /// <summary>The local microphone level setting, 0..100.</summary>
     int microphoneVolumeSetting = 100;
@@ -110,8 +110,9 @@ public partial class PlayerVoiceChat : MonoBehaviour
                 toggleMute = data.toggleMute;
                 if (GameManager.Multiplayer()) photonView.RPC(nameof(ToggleMuteRPC), RpcTarget.Others, toggleMute);
             }
-            microphoneEnabled = data != null && !data.toggleMute && (!pushToTalk || SemiFunc.InputHold(InputKey.PushToTalk));
-            if (recorder != null && recorder.TransmitEnabled != microphoneEnabled) recorder.TransmitEnabled = microphoneEnabled;
+            microphoneEnabled = data != null && !data.toggleMute;
+            bool transmit = microphoneEnabled && (!pushToTalk || SemiFunc.InputHold(InputKey.PushToTalk));
+            if (recorder != null && recorder.TransmitEnabled != transmit) recorder.TransmitEnabled = transmit;
             if (microphoneVolumeSetting != microphoneVolumeSent && GameManager.Multiplayer())
             {
                 microphoneVolumeSent = microphoneVolumeSetting;
