@@ -244,7 +244,7 @@ namespace SharePermissions.Tests
         // Job 25: in a level the moderator's members list shows each row's health, ping and role;
         // his middle mouse on the hurt host's row heals her (ReviveMember, run by the host), on her
         // dead row revives her, and the row opens her member page with its tabs; the host's middle
-        // mouse on his dead row revives him, her right mouse on it watches him.
+        // mouse on his dead row revives him, her right mouse on it watches him until her Esc.
         [Fact]
         public void MembersRowsShowHealthAndTheirKeysHealAndSpectate()
         {
@@ -282,6 +282,10 @@ namespace SharePermissions.Tests
             Do(run, "wait 3"); // the revive's toast goes
             PointAndClick(run, "Alice", "SharePermissions.UI.Kit.KitButton", RowOf("Bob"), "Mouse1");
             Assert.Contains("Spectating Bob.", Do(run, "Alice screen"));
+            Do(run, "wait 1");
+            Assert.Contains("spectating: Bob", Do(run, "Alice state"));
+            Do(run, "Alice key Escape");
+            Assert.Contains("Spectate ended (Stopped)", Log(run, "Alice"));
         }
     }
 
