@@ -95,7 +95,8 @@ namespace SharePermissions.Tests
         // Job 20, moderator path: Bob (Run control) asks the host to start, the host's countdown
         // runs and Bob's click on it cancels it; Carol, a plain player, has no start button. Bob's
         // second start runs the countdown out into a level; from the level Bob sends everyone
-        // back to the lobby. In the shop the host lets Carol go of the truck screen; Bob may drive on.
+        // back to the lobby, where Dave finds the room open again. In the shop the host lets Carol
+        // go of the truck screen; Bob may drive on.
         [Fact]
         public void StartAndStop_ModeratorStartsCancelsAndReturnsToLobby_ShopGateHoldsPlayers()
         {
@@ -129,6 +130,8 @@ namespace SharePermissions.Tests
             Do(run, "Bob click Yes");
             Do(run, "wait 3");
             Assert.StartsWith("level: Level - Lobby Menu", Do(run, "Alice state"));
+            Do(run, "start Dave");
+            Assert.DoesNotContain("not on the server list", Do(run, "Dave join Alice"));
 
             Do(run, "Alice level shop");
             Do(run, "Carol grab Truck Screen");

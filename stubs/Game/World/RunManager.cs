@@ -119,7 +119,13 @@ public partial class RunManager : MonoBehaviour
         }
         if (SemiFunc.RunIsArena()) gameOver = true;
 
-        // A started run takes no new players through Steam; the lobby menu lets them in again.
+        // A started run takes no new players; the lobby menu lets them in again (the room opens,
+        // listed for a public lobby, and the Steam lobby unlocks).
+        if (levelCurrent == levelLobbyMenu && GameManager.Multiplayer() && PhotonNetwork.InRoom)
+        {
+            PhotonNetwork.CurrentRoom.IsOpen = true;
+            PhotonNetwork.CurrentRoom.IsVisible = GameManager.instance.lobbyType == GameManager.LobbyTypes.Public;
+        }
         if (SteamLobbyManager.instance != null && GameManager.Multiplayer())
         {
             if (levelCurrent == levelLobbyMenu) SteamLobbyManager.instance.UnlockLobby(GameManager.instance.lobbyType == GameManager.LobbyTypes.Public);
