@@ -55,7 +55,7 @@ namespace SharePermissions.Tests
 
         // Job 19: a lobby that advertises the mod goes first on another player's server list with
         // the SP badge; one that does not (its host switched the advert off) keeps its place and no
-        // badge. Create New offers the last lobby name again.
+        // badge. Create New offers the last lobby name again; a name typed there replaces it.
         [Fact]
         public void ServerList_AdvertisedLobbyFirstWithBadge_LastNameOffered()
         {
@@ -82,6 +82,9 @@ namespace SharePermissions.Tests
             Do(run, "Alice click Create New");
             var popup = Do(run, "Alice screen");
             Assert.Matches(@"Server name\s+Zed\s+\[Confirm\]", popup);
+            Do(run, "Alice type Lakeside");
+            Do(run, "Alice click Confirm");
+            Assert.Equal(new[] { "Alice" }, Members(run, "Lakeside"));
         }
 
         // The host promotes Bob through the member page (all permissions, Run control among them).

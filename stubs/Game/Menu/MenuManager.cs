@@ -26,7 +26,8 @@
 // all game instances, gives such a type in a patched body the first instance's copy, and in the
 // second instance that body fails.)
 // A text pop-up (the server's name, the search) takes the typed text of Input (StandInLoop.Type),
-// Backspace, and Return to confirm; Escape goes back from any page, as the game's pages do.
+// Backspace, and Return to confirm (its text comes selected, so the first key replaces it); Escape
+// goes back from any page, as the game's pages do.
 using System;
 using System.Collections.Generic;
 using System.Linq;
