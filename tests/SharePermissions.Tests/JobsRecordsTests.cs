@@ -98,6 +98,15 @@ namespace SharePermissions.Tests
                 return (string)Get(input, "placeholder") == placeholder ? Get(input, "maskRectTransform") : null;
             });
 
+        // The action beside the note field (Add note, Save), pressed with the mouse.
+        static void ClickNoteAction(Runner run, string who) =>
+            PointAndClick(run, who, "SharePermissions.UI.Kit.KitInputField", field =>
+            {
+                if ((string)Get(Get(field, "inputStringSystem"), "placeholder") != "add a note") return null;
+                var t = Get(field, "transform");
+                return t.GetType().GetMethod("Find").Invoke(t, new object[] { "Side Slot" });
+            });
+
         static object Get(object target, string name)
         {
             const System.Reflection.BindingFlags all = System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
@@ -166,7 +175,7 @@ namespace SharePermissions.Tests
             Do(run, "Bob click Warning");
             FocusField(run, "Bob", "add a note");
             Do(run, "Bob type camps the exit");
-            Do(run, "Bob click Add note");
+            ClickNoteAction(run, "Bob");
             Assert.Contains("Note added", Do(run, "Bob screen"));
             Do(run, "wait 1");
 
@@ -198,7 +207,7 @@ namespace SharePermissions.Tests
             ClickHolding(run, "Alice", "Notes (");
             FocusField(run, "Alice", "add a note");
             Do(run, "Alice type kicked my dog");
-            Do(run, "Alice click Add note");
+            ClickNoteAction(run, "Alice");
             Do(run, "Alice key Escape");
             Do(run, "Bob leave");
             Do(run, "wait 3"); // back on the main menu

@@ -264,7 +264,7 @@ namespace SharePermissions.Tests
             // A slider row: the start countdown, one step (5 s) up.
             Do(run, "Alice click Room");
             ScrollTo(run, "Alice", "Start countdown");
-            Do(run, "Alice click >");
+            MouseClick(run, "Alice", "Int Slider - Start countdown", "Menu Button - >");
             Assert.Contains("10 s", Screen(run, "Alice"));
             Assert.Contains("StartCountdownSeconds = 10", Cfg(run, "Alice"));
             Do(run, "Alice hold W 2");
@@ -285,8 +285,9 @@ namespace SharePermissions.Tests
 
             // A toggle row writes its setting.
             ScrollTo(run, "Alice", "Confirm back to lobby");
+            Do(run, "Alice hold S 0.2");   // the whole row in the list's window
             Assert.Contains("ConfirmBackToLobby = true", Cfg(run, "Alice"));
-            Do(run, "Alice click Off");
+            MouseClick(run, "Alice", "Toggle - Confirm back to lobby", "Menu Button - OFF");
             Assert.Contains("ConfirmBackToLobby = false", Cfg(run, "Alice"));
 
             // Diagnostics go to the log.
@@ -341,6 +342,21 @@ namespace SharePermissions.Tests
                 var found = (Array)find.MakeGenericMethod(inst.Type(typeName)).Invoke(null, null);
                 Assert.True(found.Length > 0, $"{who}: no {typeName}");
                 return Centre(inst, found.GetValue(found.Length - 1));
+            });
+            Do(run, FormattableString.Invariant($"{who} mouse {x} {y}"));
+            Do(run, who + " key Mouse0");
+        }
+
+        // Moves the mouse onto a part (by name) of the active row of this name and left-clicks there.
+        static void MouseClick(Runner run, string who, string row, string part)
+        {
+            var inst = run[who];
+            var (x, y) = inst.Run(() =>
+            {
+                var found = Find(inst, row);
+                Assert.True(found != null, $"{who}: no {row}");
+                var rowTransform = found.GetType().GetProperty("transform").GetValue(found);
+                return Centre(inst, rowTransform.GetType().GetMethod("Find").Invoke(rowTransform, new object[] { part }));
             });
             Do(run, FormattableString.Invariant($"{who} mouse {x} {y}"));
             Do(run, who + " key Mouse0");

@@ -135,6 +135,9 @@ internal static partial class MenuPrefabs
         ptt.gameObject.AddComponent<AudioButtonPushToTalk>();
         var mic = SliderRow(box.scroller, "Slider - microphone", "Microphone", 1);
         mic.gameObject.AddComponent<MenuSliderMicrophone>();
+        // Both rows start at the list's left edge, as the rows cloned from them are laid out.
+        foreach (var row in new[] { (RectTransform)ptt.transform, (RectTransform)mic.transform })
+            row.anchorMin = row.anchorMax = row.pivot = new Vector2(0f, 0.5f);
         return go;
     }
 
@@ -315,6 +318,15 @@ internal static partial class MenuPrefabs
         on.buttonText.rectTransform.sizeDelta = off.buttonText.rectTransform.sizeDelta = new Vector2(48f, 24f);
         options.option1Button = on.GetComponent<Button>();
         options.option2Button = off.GetComponent<Button>();
+        // The parts are measured from the row's left edge, the option buttons from their own left
+        // edge, as the rows cloned from this one place them; each stays where it is drawn.
+        foreach (RectTransform part in root)
+        {
+            var at = part.localPosition;
+            part.anchorMin = part.anchorMax = new Vector2(0f, 0.5f);
+            if (part.GetComponent<Button>() != null) { part.pivot = new Vector2(0f, 0.5f); at.x -= part.sizeDelta.x / 2f; }
+            part.localPosition = at;
+        }
         return options;
     }
 
