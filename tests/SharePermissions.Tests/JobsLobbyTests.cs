@@ -56,7 +56,7 @@ namespace SharePermissions.Tests
         // Job 19: lobbies that advertise the mod go first on another player's server list with
         // the SP badge, and stay so when another player joins one; one that does not (its host
         // switched the advert off) keeps its place and no badge. Create New offers the last lobby
-        // name again.
+        // name again; a name typed there replaces it.
         [Fact]
         public void ServerList_AdvertisedLobbyFirstWithBadge_LastNameOffered()
         {
@@ -90,6 +90,9 @@ namespace SharePermissions.Tests
             Do(run, "Alice click Create New");
             var popup = Do(run, "Alice screen");
             Assert.Matches(@"Server name\s+Zed\s+\[Confirm\]", popup);
+            Do(run, "Alice type Lakeside");
+            Do(run, "Alice click Confirm");
+            Assert.Equal(new[] { "Alice" }, Members(run, "Lakeside"));
         }
 
         // The host promotes Bob through the member page (all permissions, Run control among them).
@@ -103,7 +106,8 @@ namespace SharePermissions.Tests
         // Job 20, moderator path: Bob (Run control) asks the host to start, the host's countdown
         // runs and Bob's click on it cancels it; Carol, a plain player, has no start button. Bob's
         // second start runs the countdown out into a level; from the level Bob sends everyone
-        // back to the lobby. In the shop the host lets Carol go of the truck screen; Bob may drive on.
+        // back to the lobby, where Dave finds the room open again. In the shop the host lets Carol
+        // go of the truck screen; Bob may drive on.
         [Fact]
         public void StartAndStop_ModeratorStartsCancelsAndReturnsToLobby_ShopGateHoldsPlayers()
         {
@@ -137,6 +141,8 @@ namespace SharePermissions.Tests
             Do(run, "Bob click Yes");
             Do(run, "wait 3");
             Assert.StartsWith("level: Level - Lobby Menu", Do(run, "Alice state"));
+            Do(run, "start Dave");
+            Assert.DoesNotContain("not on the server list", Do(run, "Dave join Alice"));
 
             Do(run, "Alice level shop");
             Do(run, "Carol grab Truck Screen");
