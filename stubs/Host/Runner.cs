@@ -16,6 +16,8 @@
 //   NAME invite OTHER        Steam's invite: OTHER may then enter NAME's Steam lobby whatever its type
 //   NAME leave               leaves the room (the lobby page's Leave, else the game's own leave)
 //   NAME key K[+K...]        presses and releases keys (KeyCode names; Enter, Esc, Ctrl, Shift, Alt)
+//                            (the game binds spectate next to Mouse0, previous to Mouse1, its mute
+//                            toggle to M)
 //   NAME hold K S            holds a key down for S seconds (S scrolls a menu page down, W up)
 //   NAME click LABEL         clicks the button with this caption on the active UI
 //   NAME type TEXT           types text (Input.inputString of the next frame)

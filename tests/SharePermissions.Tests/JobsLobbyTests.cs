@@ -54,9 +54,9 @@ namespace SharePermissions.Tests
         }
 
         // Job 19: lobbies that advertise the mod go first on another player's server list with
-        // the SP badge, and stay so when another player joins one; one that does not (its host
-        // switched the advert off) keeps its place and no badge. Create New offers the last lobby
-        // name again; a name typed there replaces it.
+        // the SP badge, and stay so when another player joins one or the list is opened again; one
+        // that does not (its host switched the advert off) keeps its place and no badge. Create New
+        // offers the last lobby name again; a name typed there replaces it.
         [Fact]
         public void ServerList_AdvertisedLobbyFirstWithBadge_LastNameOffered()
         {
@@ -82,6 +82,11 @@ namespace SharePermissions.Tests
             Do(run, "Erin join Alice");
             Do(run, "wait 1");
             Assert.Equal(new[] { "[Mid] 1/6 | SP", "[Zed] 2/6 | SP", "[Aaa] 1/6" }, Rows());
+            // Opened again, the list holds every room.
+            Do(run, "Carol click Back");
+            Do(run, "Carol click Server List");
+            Do(run, "wait 1");
+            Assert.Equal(new[] { "[Zed] 2/6 | SP", "[Mid] 1/6 | SP", "[Aaa] 1/6" }, Rows());
 
             Do(run, "Alice leave");
             Do(run, "wait 1");

@@ -80,6 +80,23 @@ namespace SharePermissions.Tests
             });
         }
 
+        // The first active object of this name in `who`'s game, or null.
+        static object Find(Runner run, string who, string name) => run[who].Run(() =>
+            run[who].Type("UnityEngine.GameObject").GetMethod("Find", new[] { typeof(string) }).Invoke(null, new object[] { name }));
+
+        // Whether `listener` plays this actor's private-channel stream: its speaker, stopped, plays
+        // again a second later.
+        static bool PrivateHeard(Runner run, string listener, int actor)
+        {
+            var inst = run[listener];
+            var go = Find(run, listener, "SP_PrivSpeaker_a" + actor);
+            var source = inst.Run(() => go.GetType().GetMethod("GetComponent", Type.EmptyTypes)
+                .MakeGenericMethod(inst.Type("UnityEngine.AudioSource")).Invoke(go, null));
+            inst.Run(() => source.GetType().GetMethod("Stop").Invoke(source, null));
+            Do(run, "wait 1");
+            return inst.Run(() => (bool)source.GetType().GetProperty("isPlaying").GetValue(source));
+        }
+
         // How loud `name`'s voice plays in `listener`'s game (the voice's AudioSource volume).
         static float VoiceVolume(Runner run, string listener, string name)
         {
@@ -245,6 +262,17 @@ namespace SharePermissions.Tests
             Assert.Contains("Private voice: speaker for actor 1", Log(run, "Bob"));     // each plays the other
             Assert.Contains("Private voice: speaker for actor 2", Log(run, "Alice"));
             Assert.DoesNotContain("Private voice: speaker", Log(run, "Carol"));
+            // The game's mute toggle (M): Bob is shown muted and his stream stops; pressed again, back.
+            Assert.True(PrivateHeard(run, "Alice", 2));
+            foreach (bool muted in new[] { true, false })
+            {
+                Do(run, "Bob key M");
+                Do(run, "wait 1");
+                Assert.Equal(muted, (bool)run.Relay.Rooms().Single(r => r.Name.StartsWith("spv", StringComparison.Ordinal))
+                    .Actors.Single(a => a.Label == "Bob").Properties["spMuted"]);
+                Assert.Equal(muted, Find(run, "Alice", "MutedMic") != null);
+                Assert.Equal(!muted, PrivateHeard(run, "Alice", 2));
+            }
 
             Do(run, "Alice key Esc");
             Do(run, "Alice level level");

@@ -112,9 +112,9 @@ namespace SharePermissions.Tests
             Do(run, "Bob dies");
             Assert.Contains("Bob (" + run["Bob"].SteamId + ") health 100/100", State(run, "Alice"));
             Assert.Contains("spectating: Carol", State(run, "Bob"));
-            // The game's switch key (E: spectate next) steps to Dave, whom the card names.
+            // The game's switch key (left mouse: spectate next) steps to Dave, whom the card names.
             Assert.Contains("Dave", hints);
-            Do(run, "Bob key E");
+            Do(run, "Bob key Mouse0");
             Assert.Contains("spectating: Dave", State(run, "Bob"));
 
             Do(run, "Bob key Esc");

@@ -1,8 +1,9 @@
 // Stand-in for the game's MenuPageServerList (Assembly-CSharp): the public rooms of the Photon
 // lobby, a row (MenuElementServer) per room, a search over the names, Create New (a pop-up asks
 // the server's name, then the room is made through Photon) and a click on a row to join that room.
-// The page joins the Photon lobby when it opens; Photon calls OnRoomListUpdate with every change,
-// and the rows are made on the next frame from the lists as they stand then.
+// The page joins the Photon lobby when it opens (again when it is in it: a join brings the whole
+// list); Photon calls OnRoomListUpdate with every change, and the rows are made on the next frame
+// from the lists as they stand then.
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -44,7 +45,7 @@ public partial class MenuPageServerList : MonoBehaviourPunCallbacks
     void Start()
     {
         if (!PhotonNetwork.IsConnected) PhotonNetwork.ConnectUsingSettings();
-        else if (PhotonNetwork.IsConnectedAndReady && !PhotonNetwork.InLobby && !PhotonNetwork.InRoom) PhotonNetwork.JoinLobby();
+        else if (PhotonNetwork.IsConnectedAndReady && !PhotonNetwork.InRoom) PhotonNetwork.JoinLobby();
     }
 
     // The rows are made again from the lists after a change.

@@ -1,6 +1,7 @@
 // Stands in for the game's InputManager, InputKey and MovementDirection: the game's actions bound
 // to keys (as input-system binding paths such as "<Keyboard>/t"), read from the UnityEngine
-// stand-in's Input, and held off for a while by DisableControlsExcept.
+// stand-in's Input, and held off for a while by DisableControlsExcept; the mute toggle key flips
+// DataDirector.toggleMute.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -8,7 +9,7 @@ public enum InputKey
 {
     Escape, Chat, ChatSend, PushToTalk, Left, Right, LookUp, LookDown, Zoom, LeftMouse, RightMouse,
     ControllerConfirm, ControllerFaceEast,
-    SpectatePrevious, SpectateNext, SpectateItem, SpectateGrab, SpectateDuck, SpectatePlayer,
+    SpectatePrevious, SpectateNext, SpectateItem, SpectateGrab, SpectateDuck, SpectatePlayer, ToggleMute,
     // Other names callers use for the same actions.
     Esc = Escape, Push2Talk = PushToTalk,
 }
@@ -31,8 +32,9 @@ public partial class InputManager : MonoBehaviour
         [InputKey.PushToTalk] = KeyCode.V, [InputKey.Left] = KeyCode.LeftArrow, [InputKey.Right] = KeyCode.RightArrow,
         [InputKey.LookUp] = KeyCode.UpArrow, [InputKey.LookDown] = KeyCode.DownArrow, [InputKey.Zoom] = KeyCode.Mouse2,
         [InputKey.LeftMouse] = KeyCode.Mouse0, [InputKey.RightMouse] = KeyCode.Mouse1,
-        [InputKey.SpectatePrevious] = KeyCode.Q, [InputKey.SpectateNext] = KeyCode.E, [InputKey.SpectateItem] = KeyCode.I,
+        [InputKey.SpectatePrevious] = KeyCode.Mouse1, [InputKey.SpectateNext] = KeyCode.Mouse0, [InputKey.SpectateItem] = KeyCode.I,
         [InputKey.SpectateGrab] = KeyCode.G, [InputKey.SpectateDuck] = KeyCode.LeftControl, [InputKey.SpectatePlayer] = KeyCode.P,
+        [InputKey.ToggleMute] = KeyCode.M,
     };
 
     readonly KeyCode[] movement = { KeyCode.W, KeyCode.S, KeyCode.A, KeyCode.D };
@@ -45,6 +47,8 @@ public partial class InputManager : MonoBehaviour
     void Update()
     {
         if (disableTimer > 0f) disableTimer -= Time.deltaTime;
+        // The game's mute toggle.
+        if (KeyDown(InputKey.ToggleMute) && DataDirector.instance != null) DataDirector.instance.toggleMute = !DataDirector.instance.toggleMute;
     }
 
     /// <summary>For the given seconds every key but these reads as not pressed (0: the hold ends).</summary>
