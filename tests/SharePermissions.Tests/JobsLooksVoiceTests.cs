@@ -80,16 +80,12 @@ namespace SharePermissions.Tests
             });
         }
 
-        // The first active object of this name in `who`'s game, or null.
-        static object Find(Runner run, string who, string name) => run[who].Run(() =>
-            run[who].Type("UnityEngine.GameObject").GetMethod("Find", new[] { typeof(string) }).Invoke(null, new object[] { name }));
-
         // Whether `listener` plays this actor's private-channel stream: its speaker, stopped, plays
         // again a second later.
         static bool PrivateHeard(Runner run, string listener, int actor)
         {
             var inst = run[listener];
-            var go = Find(run, listener, "SP_PrivSpeaker_a" + actor);
+            var go = inst.Run(() => Find(inst, "SP_PrivSpeaker_a" + actor));
             var source = inst.Run(() => go.GetType().GetMethod("GetComponent", Type.EmptyTypes)
                 .MakeGenericMethod(inst.Type("UnityEngine.AudioSource")).Invoke(go, null));
             inst.Run(() => source.GetType().GetMethod("Stop").Invoke(source, null));
@@ -270,7 +266,7 @@ namespace SharePermissions.Tests
                 Do(run, "wait 1");
                 Assert.Equal(muted, (bool)run.Relay.Rooms().Single(r => r.Name.StartsWith("spv", StringComparison.Ordinal))
                     .Actors.Single(a => a.Label == "Bob").Properties["spMuted"]);
-                Assert.Equal(muted, Find(run, "Alice", "MutedMic") != null);
+                Assert.Equal(muted, run["Alice"].Run(() => Find(run["Alice"], "MutedMic") != null));
                 Assert.Equal(!muted, PrivateHeard(run, "Alice", 2));
             }
 

@@ -479,9 +479,6 @@ namespace SharePermissions.Tests
             return (bool)source.GetType().GetProperty("isPlaying").GetValue(source);
         });
 
-        static object Find(GameInstance inst, string name) =>
-            inst.Type("UnityEngine.GameObject").GetMethod("Find", new[] { typeof(string) }).Invoke(null, new object[] { name });
-
         // ---- 7. API for other mods ----
 
         [Fact]

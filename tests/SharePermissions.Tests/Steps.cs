@@ -16,5 +16,9 @@ namespace SharePermissions.Tests
 
         /// <summary>Every log line the player's game has written so far.</summary>
         internal static string Log(Runner run, string player) => string.Join("\n", run[player].AllLog());
+
+        /// <summary>The first active object of this name in the game, or null (call inside inst.Run).</summary>
+        internal static object Find(GameInstance inst, string name) =>
+            inst.Type("UnityEngine.GameObject").GetMethod("Find", new[] { typeof(string) }).Invoke(null, new object[] { name });
     }
 }
