@@ -112,7 +112,7 @@ namespace SharePermissions.Net.Commands
             Plugin.Logger.LogInfo($"{requestLabel} request {nameForLog} ({KickRefusals.SafeArg(steamId)}) from player:{KickRefusals.Requester(ctx)}");
             GameActions.TellRemoved(actorNumber, reasonSuspend,
                 outcome == PBanOutcome.Recorded, ctx.SenderIsMaster, packageReason);
-            GameActions.KickByActorNumber(actorNumber, reasonSuspend);
+            GameActions.KickByActorNumber(actorNumber, GameActions.UsesRoomBan(reasonSuspend, ticks, outcome));
         }
 
         private static bool TryResolveTarget(CommandContext ctx, string steamId, string verb, out int actor)
