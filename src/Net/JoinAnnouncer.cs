@@ -283,7 +283,8 @@ namespace SharePermissions.Net
             {
                 // Nothing was accepted: ask for a fresh challenge.
                 EndVerdict();
-                pendingHello = true;
+                pendingHello = pendingProof = true;
+                challengeNonce = null;
                 // Resetting helloRetries gives the new hello a full retry budget.
                 helloRetries = 0;
                 return;
