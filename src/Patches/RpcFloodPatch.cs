@@ -381,7 +381,7 @@ namespace SharePermissions.Patches
                 if (!(customData is Hashtable data)) return "?";
                 // An index takes precedence over a name. An index outside RpcList gives "?"
                 // without falling back to the name key.
-                if (data.TryGetValue(RpcIndexKey, out object indexValue) && indexValue is short index)
+                if (data.TryGetValue(RpcIndexKey, out object indexValue) && indexValue is byte index)
                 {
                     List<string> rpcList = PhotonNetwork.PhotonServerSettings?.RpcList;
                     if (rpcList != null && index >= 0 && index < rpcList.Count)
