@@ -473,8 +473,8 @@ internal static class AvatarSlotsCore
 
     /// <summary>
     /// Which role head an id copies for a player of this role: the host head
-    /// for anyone but the host, the moderator head for the moderator role,
-    /// None otherwise and for a null id.
+    /// for anyone but the host, the moderator head for anyone but the
+    /// moderator, None otherwise and for a null id.
     /// </summary>
     internal static RoleLookAlike RoleLookAlikeOf(string id, HeadRole role,
         string hostHead, string moderatorHead)
@@ -483,13 +483,13 @@ internal static class AvatarSlotsCore
         {
             return RoleLookAlike.None;
         }
-        // The host head is a look-alike for every role but the host, the moderator head only for
-        // the moderator. When both ids are equal, the host head is reported first.
+        // The host head is a look-alike for every role but the host, the moderator head for every
+        // role but the moderator. When both ids are equal, the host head is reported first.
         if (id == hostHead && role != HeadRole.Host)
         {
             return RoleLookAlike.HostHead;
         }
-        if (id == moderatorHead && role == HeadRole.Moderator)
+        if (id == moderatorHead && role != HeadRole.Moderator)
         {
             return RoleLookAlike.ModeratorHead;
         }
