@@ -24,7 +24,7 @@ namespace SharePermissions.Patches
     [HarmonyPatch(typeof(LoadBalancingClient), nameof(LoadBalancingClient.OnEvent), typeof(EventData))]
     internal static class RpcFloodPatch
     {
-        private static readonly object RpcIndexKey = (byte)5; // short index into the PUN RpcList
+        private static readonly object RpcIndexKey = (byte)5; // byte index into the PUN RpcList
         private static readonly object RpcNameKey = (byte)3; // RPC method name
         private const byte RpcEventCode = 200;
         private const byte CommandEventCode = 184;
@@ -343,9 +343,9 @@ namespace SharePermissions.Patches
             {
                 if (!(customData is Hashtable table)) return "?";
 
-                // The short index is tried before the method name. An index out of range, or a
+                // The byte index is tried before the method name. An index out of range, or a
                 // missing RPC list, gives "?" without falling back to the name.
-                if (table.TryGetValue(RpcIndexKey, out object indexValue) && indexValue is short index)
+                if (table.TryGetValue(RpcIndexKey, out object indexValue) && indexValue is byte index)
                 {
                     List<string> rpcList = PhotonNetwork.PhotonServerSettings?.RpcList;
                     if (rpcList != null && index >= 0 && index < rpcList.Count)

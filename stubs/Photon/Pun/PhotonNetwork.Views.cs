@@ -181,7 +181,7 @@ namespace Photon.Pun
             parameters ??= new object[0];
             var rpc = new Hashtable { [(byte)0] = view.ViewID };
             int index = PhotonServerSettings.RpcList.IndexOf(methodName);
-            if (index >= 0) rpc[(byte)5] = (short)index;
+            if (index >= 0) rpc[(byte)5] = (byte)index;
             else rpc[(byte)3] = methodName;
             if (parameters.Length > 0) rpc[(byte)4] = parameters;
 
@@ -240,7 +240,7 @@ namespace Photon.Pun
         {
             if (!(rpc[(byte)0] is int viewId)) return;
             string name = rpc[(byte)3] as string;
-            if (name == null && rpc[(byte)5] is short index && index >= 0 && index < PhotonServerSettings.RpcList.Count) name = PhotonServerSettings.RpcList[index];
+            if (name == null && rpc[(byte)5] is byte index && index >= 0 && index < PhotonServerSettings.RpcList.Count) name = PhotonServerSettings.RpcList[index];
             object[] args = rpc[(byte)4] as object[] ?? new object[0];
             var view = GetPhotonView(viewId);
             if (view == null)
