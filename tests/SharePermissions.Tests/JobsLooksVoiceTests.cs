@@ -428,10 +428,14 @@ namespace SharePermissions.Tests
         // Lobby heads: a moderator's own pick must name a known head (empty clears it); the host's
         // wire reads an unknown head as no head and drops overrides on malformed Steam ids; a
         // per-player override beats a moderator's own pick, which beats the moderator head; a
-        // client shows nothing before the host's state lands.
+        // client shows nothing before the host's state lands; the moderator head passes for a
+        // role head on a player, not on the moderator.
         [Fact]
         public void LobbyHeads_PicksWireAndResolution()
         {
+            Assert.Equal(RoleLookAlike.ModeratorHead, AvatarSlotsCore.RoleLookAlikeOf("horns", HeadRole.None, "halo", "horns"));
+            Assert.Equal(RoleLookAlike.None, AvatarSlotsCore.RoleLookAlikeOf("horns", HeadRole.Moderator, "halo", "horns"));
+
             Assert.True(HeadStylesCore.TryParseOwnPick("", out string cleared) && cleared == null);
             Assert.True(HeadStylesCore.TryParseOwnPick(" TopHat ", out string pick) && pick == "tophat");
             Assert.False(HeadStylesCore.TryParseOwnPick("crown-of-nothing", out _));
