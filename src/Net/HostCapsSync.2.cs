@@ -8,7 +8,7 @@ using UnityEngine;
 namespace SharePermissions.Net;
 
 /// Keeps the host's side of capability negotiation current after the host turned a
-/// feature off on purpose (GitHub issue 2): the new set is sent when it changes, at most
+/// feature off on purpose: the new set is sent when it changes, at most
 /// once per interval, so a reopened menu's active switches match the host instead of an
 /// answer from before the change. Inert outside a room as the master client.
 internal static class HostCapsSync

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace SharePermissions.Net;
 
-/// Guards against a modified client seizing the lobby host role (GitHub issue 3). The
+/// Guards against a modified client seizing the lobby host role. The
 /// master client is tracked while the real host is in the room; another player setting
 /// the room's master key, or a master switch while the real host is still present, is a
 /// takeover:

@@ -10,7 +10,7 @@ using UnityEngine;
 
 namespace SharePermissions.Net;
 
-/// Who can join the lobby (host only, GitHub issue 17). The lobby join policy setting
+/// Who can join the lobby (host only). The lobby join policy setting
 /// moves the room's and the Steam lobby's switches: Everyone leaves the game's settings
 /// alone; Only people you have invited makes the Steam lobby private; People you have
 /// invited or befriended makes it friends-only; Nobody closes the room and the Steam
