@@ -43,9 +43,9 @@ internal static class BanSync
     /// <paramref name="available"/>: our side of the list can be read at all.</summary>
     private static (List<BanRecord> Records, bool Truncated, bool Available) CurrentSnapshot()
     {
-        List<BanRecord> records = Core.Bans.Snapshot(out bool available, out bool capped);
-        // Truncated is also set when the source reports no cap flag while readable.
-        bool truncated = records.Count > MaxSyncedRecords || (available && !capped);
+        List<BanRecord> records = Core.Bans.Snapshot(out bool available, out bool complete);
+        // Truncated is also set when the source is readable but not complete.
+        bool truncated = records.Count > MaxSyncedRecords || (available && !complete);
         // E.g. 620 records are cut to the first 500, sent as 50 chunks of 10.
         if (records.Count > MaxSyncedRecords) records = records.GetRange(0, MaxSyncedRecords);
         return (records, truncated, available);
