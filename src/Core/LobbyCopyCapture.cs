@@ -28,7 +28,7 @@ namespace SharePermissions.Core
                 standIn.HasLooks = true;
                 // The same cap of 2000 as a freshly built record, so a record handed on twice is
                 // not larger than the first.
-                List<LobbyBan> standInBans = LobbyCopyWire.Newest(standIn.Bans.Values, 2000,
+                List<LobbyBan> standInBans = LobbyCopyWire.Newest(standIn.Bans.Values, LobbyCopyWire.MaxCarriedBans,
                     out bansLeftOut);
                 // Emptied and refilled so the dictionary holds only the kept bans, keyed by
                 // SteamId.
@@ -73,7 +73,7 @@ namespace SharePermissions.Core
 
             // Where a SteamId appears twice, the ban that Newest yields last overwrites the
             // earlier one.
-            foreach (LobbyBan capped in LobbyCopyWire.Newest(holderBans, 2000,
+            foreach (LobbyBan capped in LobbyCopyWire.Newest(holderBans, LobbyCopyWire.MaxCarriedBans,
                 out bansLeftOut))
                 copy.Bans[capped.SteamId] = capped;
 
@@ -81,7 +81,7 @@ namespace SharePermissions.Core
             {
                 // At most 64 protected players travel; configured ids after that are dropped. A
                 // repeated id overwrites its entry and does not add to the count.
-                if (copy.Protected.Count >= 64)
+                if (copy.Protected.Count >= LobbyCopyWire.MaxProtected)
                     break;
                 copy.Protected[steamId] = ProtectedNames.NameFor(steamId) ?? "";
             }
