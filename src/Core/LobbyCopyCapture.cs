@@ -52,9 +52,8 @@ namespace SharePermissions.Core
                 // the rest.
                 Plugin.Logger.LogWarning(
                     "Hand-over: the ban list could not be read in full; the lobby copy may miss bans");
-            foreach (BanRecord banRecord in saved)
+            foreach (BanRecord record in saved)
             {
-                BanRecord record = banRecord;
                 // A record with SteamId 0 has no key to sit under in Bans, so it never enters the
                 // copy.
                 if (record.SteamId == 0)
