@@ -150,13 +150,13 @@ namespace SharePermissions.Core
                         "(API change?) - guessing from OS language instead");
                     return null;
                 }
-                object locale1 = identifier.GetValue(locale);
-                if (locale1 == null)
+                object localeIdentifier = identifier.GetValue(locale);
+                if (localeIdentifier == null)
                 {
                     return null;
                 }
 
-                var code = locale1.GetType().GetProperty(
+                var code = localeIdentifier.GetType().GetProperty(
                     "Code", BindingFlags.Instance | BindingFlags.Public);
                 if (code == null)
                 {
@@ -166,7 +166,7 @@ namespace SharePermissions.Core
                     return null;
                 }
                 // A Code that is not a string also gives null.
-                return code.GetValue(locale1) as string;
+                return code.GetValue(localeIdentifier) as string;
             }
             catch (Exception e)
             {
