@@ -221,17 +221,17 @@ namespace SharePermissions.Core
             bool built = false;
             try
             {
-                var sb = new List<string>(keep.Count);
+                var lines = new List<string>(keep.Count);
                 foreach (var (t, k, h) in keep)
-                    sb.Add(JsonUtility.ToJson(new Line { t = t.ToString("o", CultureInfo.InvariantCulture), k = k, h = h }));
+                    lines.Add(JsonUtility.ToJson(new Line { t = t.ToString("o", CultureInfo.InvariantCulture), k = k, h = h }));
                 // The whole new content goes to the temp file before the store itself is touched.
-                File.WriteAllLines(tmp, sb);
+                File.WriteAllLines(tmp, lines);
                 built = true;
                 // When Replace throws, the copy overwrites the store and the temp file is dropped
                 // on a best-effort basis.
                 try { File.Replace(tmp, StorePath, null); }
                 catch { File.Copy(tmp, StorePath, true); try { File.Delete(tmp); } catch { } }
-                Plugin.Logger.LogInfo(string.Format("[SharePermissions] Compacted history store to {0} entries", sb.Count));
+                Plugin.Logger.LogInfo(string.Format("[SharePermissions] Compacted history store to {0} entries", lines.Count));
             }
             catch (Exception e)
             {
