@@ -275,19 +275,19 @@ namespace SharePermissions.Net
         private static bool Ask(ulong steamId, out bool banned,
             ref bool couldNotTell)
         {
-            // The verdict is undecided only when peerFound is false and the own list is
+            // The verdict is undecided only when known is false and the own list is
             // unreadable. In every other case it is final.
-            banned = Bans.IsBanned(steamId, out bool peerFound);
-            if (!peerFound && Bans.OwnListReadable)
+            banned = Bans.IsBanned(steamId, out bool known);
+            if (!known && Bans.OwnListReadable)
                 return true;   // decisive: "clean" is the true verdict
-            if (peerFound && !Bans.OwnListReadable
+            if (known && !Bans.OwnListReadable
                 && !unreadableLogged)
             {
                 unreadableLogged = true;
                 Plugin.Logger.LogWarning(
                     "Ban list: SharePermissions.Bans.dat is unreadable - joiners are checked against BanEnforcer only until it can be read");
             }
-            if (!peerFound)
+            if (!known)
             {
                 couldNotTell = true;
                 // One flag guards both warnings, so only the first of them is ever logged.
@@ -298,7 +298,7 @@ namespace SharePermissions.Net
                         "Ban list: no ban list can be read - joiners are not checked until one can");
                 }
             }
-            return peerFound;
+            return known;
         }
 
         // A banned player who was in the room before the hand-over is kept;
