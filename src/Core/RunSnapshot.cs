@@ -238,7 +238,7 @@ internal static class RunSnapshot
             // Same ceiling FitsWire asserts, so a host with too many moderators sends fewer rather than none.
             foreach (var moderator in moderators)
             {
-                if (snapshot.Moderators.Count >= 32) break;
+                if (snapshot.Moderators.Count >= HandoverWire.MaxModerators) break;
                 snapshot.Moderators.Add(moderator);
             }
         }
@@ -248,21 +248,21 @@ internal static class RunSnapshot
     internal static bool FitsWire(HandoverSnapshot snapshot, out string reason)
     {
         reason = "";
-        if (snapshot.Moderators.Count > 32)
+        if (snapshot.Moderators.Count > HandoverWire.MaxModerators)
         {
             reason = $"too many moderators ({snapshot.Moderators.Count})";
             return false;
         }
         var lines = HandoverWire.Encode(snapshot);
-        if (lines.Count > 6500)
+        if (lines.Count > HandoverWire.MaxLines)
         {
             reason = $"the run state is too large ({lines.Count} lines, limit 6500)";
             return false;
         }
         // Rounds up at 58 lines per message: 58 lines make 1 message, 59 make 2, and 6500 make
         // 113.
-        var messages = (lines.Count + 58 - 1) / 58;
-        if (messages > 120)
+        var messages = (lines.Count + HandoverWire.LinesPerMessage - 1) / HandoverWire.LinesPerMessage;
+        if (messages > HandoverWire.MaxParts)
         {
             reason = $"the run state needs too many messages ({messages}, limit 120)";
             return false;
@@ -311,7 +311,7 @@ internal static class RunSnapshot
     private static bool Long(string? value)
     {
         // Null counts as short, and exactly 256 characters passes.
-        return value != null && value.Length > 256;
+        return value != null && value.Length > HandoverWire.MaxFieldLength;
     }
 
     internal static void Apply(HandoverSnapshot? snapshot)
