@@ -474,12 +474,12 @@ namespace SharePermissions.Core
                     : null;
             }
             // Otherwise every issued grant with a non-empty Steam ID is protected.
-            var hostIds = new System.Collections.Generic.List<string>();
+            var grants = new System.Collections.Generic.List<string>();
             foreach (var issued in PromotedTokenStore.Entries())
             {
-                if (issued.SteamId.Length > 0) hostIds.Add(issued.SteamId);
+                if (issued.SteamId.Length > 0) grants.Add(issued.SteamId);
             }
-            return ProtectedPlayersCore.IsProtectedRecordId(rawId, hostIds)
+            return ProtectedPlayersCore.IsProtectedRecordId(rawId, grants)
                 ? "a moderator grant is recorded for that Steam ID"
                 : null;
         }
