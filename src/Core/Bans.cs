@@ -104,11 +104,11 @@ internal static class Bans
             return LobbyScope.TryBan(new LobbyBan(steamId, displayName, reason, DateTime.UtcNow.Ticks, 0L, ""));
         }
 
-        var becalm = false;
+        var mirrored = false;
         if (MirrorToBe)
         {
-            becalm = BanEnforcerBridge.TryBan(steamId, reason, displayName);
-            if (becalm)
+            mirrored = BanEnforcerBridge.TryBan(steamId, reason, displayName);
+            if (mirrored)
             {
                 seenOnBe.Add(steamId);
             }
@@ -125,17 +125,17 @@ internal static class Bans
                 + " did not resolve) - persistent bans go to SharePermissions' own list only");
         }
 
-        // The own store is always written, and becalm passes along whether BanEnforcer recorded
+        // The own store is always written, and mirrored passes along whether BanEnforcer recorded
         // the ban.
         var own = OwnBanStore.TryAdd(
-            new BanRecord(steamId, displayName, reason, DateTime.UtcNow, default(DateTime), ""), becalm);
+            new BanRecord(steamId, displayName, reason, DateTime.UtcNow, default(DateTime), ""), mirrored);
         if (!own)
         {
             Plugin.Logger.LogWarning("Persistent ban of " + steamId
                 + ": SharePermissions' own ban list did not record it");
         }
 
-        var ok = becalm || own;
+        var ok = mirrored || own;
         // A lobby ban for the same player is replaced by the persistent one.
         if (ok && LobbyScope.IsOverlayBan(steamId))
         {
