@@ -133,9 +133,9 @@ internal static class Banish
             return BanishOutcome.Banished;
         }
 
-        var pv = avatar.transform;
+        var transform = avatar.transform;
         // Only the yaw is kept, so the body is placed upright whatever its tilt was.
-        var entry = new Entry { Avatar = avatar, Origin = pv.position, Facing = Quaternion.Euler(0f, pv.eulerAngles.y, 0f) };
+        var entry = new Entry { Avatar = avatar, Origin = transform.position, Facing = Quaternion.Euler(0f, transform.eulerAngles.y, 0f) };
         // An entry still being released is replaced here. A re-banish during the 0.6 s release
         // therefore takes its origin from where the body is now.
         entries[actor] = entry;
