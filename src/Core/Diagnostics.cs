@@ -225,9 +225,9 @@ namespace SharePermissions.Core
             if (colourListed
                 && props is not null
                 && props.TryGetValue("spcol", out object? got)
-                && LobbyAdvertCore.TryParseColorHex(got, out int idx))
+                && LobbyAdvertCore.TryParseColorHex(got, out int rgb))
             {
-                colour = "spcol=" + LobbyAdvertCore.ToColorHex(idx);
+                colour = "spcol=" + LobbyAdvertCore.ToColorHex(rgb);
             }
             return "yes (spmod listed, " + colour + ")";
         }
