@@ -1194,7 +1194,7 @@ namespace SharePermissions.Core
             Vector3 center = head.physGrabObject.centerPoint;
             // The body goes 0.25 m below the head's centre and the spectate point HeadLift (0.15
             // m) above it.
-            watched.transform.position = center - Vector3.up * 0.25f;
+            watched.transform.position = center - Vector3.up * HeadFloor;
             point.position = center + Vector3.up * HeadLift;
         }
 
