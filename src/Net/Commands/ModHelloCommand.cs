@@ -98,12 +98,12 @@ namespace SharePermissions.Net.Commands
             // Moderators first: the newcomer needs the full list before anything else.
             ModeratorSync.BroadcastFullModeratorList();
             // Late joiners: replay acks so they learn who runs the mod.
-            foreach (string banned in ModUsers.Instance.GetAll())
+            foreach (string steamId in ModUsers.Instance.GetAll())
             {
                 // Each known mod user is replayed to all others, so every hello costs one message
                 // per recorded user.
                 CommandSender.Send(ModUserAckCommand.WireName,
-                    new object[] { banned, ModUsers.Instance.VersionOf(banned) },
+                    new object[] { steamId, ModUsers.Instance.VersionOf(steamId) },
                     ReceiverGroup.Others);
             }
             HostCapsSync.Broadcast();
