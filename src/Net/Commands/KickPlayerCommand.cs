@@ -30,9 +30,9 @@ internal sealed class KickPlayerCommand : ICommandHandler, ICapsByArgs
         // Resolve the target by the optional actor number, or by SteamID when none is given.
         if (!TryResolveTarget(ctx, steamId, verb, out var actor)) return;
 
-        var committedTarget = PhotonNetwork.CurrentRoom?.GetPlayer(actor);
-        var nickName = committedTarget == null ? $"actor {actor}" :
-            MenuUiHelpers.SanitizePlayerName(committedTarget.NickName, "Unknown");
+        var player = PhotonNetwork.CurrentRoom?.GetPlayer(actor);
+        var nickName = player == null ? $"actor {actor}" :
+            MenuUiHelpers.SanitizePlayerName(player.NickName, "Unknown");
         // The current master client is refused even when the host itself sends the request;
         // moderators only when a non-host does.
         bool isMaster = PhotonNetwork.MasterClient != null && PhotonNetwork.MasterClient.ActorNumber == actor;
@@ -59,7 +59,7 @@ internal sealed class KickPlayerCommand : ICommandHandler, ICapsByArgs
             return;
         }
 
-        bool world = ctx.ArgString(1) != "kick";
+        bool ban = ctx.ArgString(1) != "kick";
         bool persistent = ctx.ArgString(1) == "pban";
         if (!ctx.SenderIsMaster) PlayerRegistry.Instance.ResolveNow(actor);
         // Protected players can only be removed by the host itself.
@@ -112,14 +112,14 @@ internal sealed class KickPlayerCommand : ICommandHandler, ICapsByArgs
         var outcome = persistent
             ? GameActions.RecordPersistentBan(steamId, nickName, ctx.SenderName, ctx.SenderSteamId, hours, reason)
             : PBanOutcome.Ignored;
-        AuditEvents.KickBanRequest(world, nickName, steamId, actor, isModeratorActor,
+        AuditEvents.KickBanRequest(ban, nickName, steamId, actor, isModeratorActor,
             ctx.SenderName, ctx.SenderSteamId, outcome, hours, reason);
         Plugin.Logger.LogInfo($"{verb} request {nickName} ({KickRefusals.SafeArg(steamId)}) from player:" +
                               KickRefusals.Requester(ctx));
         // Reported as recorded only when RecordPersistentBan returned Recorded; plain kicks pass
         // Ignored.
-        GameActions.TellRemoved(actor, world, outcome == PBanOutcome.Recorded, ctx.SenderIsMaster, reason);
-        GameActions.KickByActorNumber(actor, GameActions.UsesRoomBan(world, hours, outcome));
+        GameActions.TellRemoved(actor, ban, outcome == PBanOutcome.Recorded, ctx.SenderIsMaster, reason);
+        GameActions.KickByActorNumber(actor, GameActions.UsesRoomBan(ban, hours, outcome));
     }
 
     /// <summary>Resolves the target's actor number: from the optional actor arg when present (it must
