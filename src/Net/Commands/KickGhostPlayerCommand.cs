@@ -142,8 +142,8 @@ internal sealed class KickGhostPlayerCommand : ICommandHandler, ICapsByArgs
             }
         }
         var kickArg = ctx.ArgString(1);
-        // Any type other than "kick" is a world ban, so "pban" is both world and persistent.
-        bool world = kickArg != "kick";
+        // Any type other than "kick" is a ban, so "pban" is both a ban and persistent.
+        bool ban = kickArg != "kick";
         bool persistent = kickArg == "pban";
         // A persistent ban may carry a duration in hours; validate it before recording.
         int hours = 0;
@@ -191,18 +191,18 @@ internal sealed class KickGhostPlayerCommand : ICommandHandler, ICapsByArgs
             : PBanOutcome.Ignored;
         // The target is told, with whether the persistent ban was recorded, before the kick is
         // issued.
-        GameActions.TellRemoved(actor, world,
+        GameActions.TellRemoved(actor, ban,
             persistentOutcome == PBanOutcome.Recorded, ctx.SenderIsMaster, reason);
-        GameActions.KickByActorNumber(actor, GameActions.UsesRoomBan(world, hours, persistentOutcome));
+        GameActions.KickByActorNumber(actor, GameActions.UsesRoomBan(ban, hours, persistentOutcome));
         // Local audit ledger.
-        AuditEvents.GhostKickBan(world, actor, player.NickName, steamId,
+        AuditEvents.GhostKickBan(ban, actor, player.NickName, steamId,
             ctx.SenderName, ctx.SenderSteamId, persistentOutcome, hours, reason);
         var senderName = MenuUiHelpers.SanitizePlayerName(ctx.SenderName, $"actor {ctx.SenderActorNumber}");
         // Same test as answerable, read from Args directly.
         var origin = ctx.Args.Length > 2 && ctx.ArgString(2) == FloodSource
             ? "RPC-flood auto-kick"
             : "manual moderator action";
-        Plugin.Logger.LogInfo($"Ghost player {(world ? "ban" : "kick")} event raised: {name} " +
+        Plugin.Logger.LogInfo($"Ghost player {(ban ? "ban" : "kick")} event raised: {name} " +
                               $"(ActorNumber: {actor}, SteamID: {KickRefusals.SafeArg(steamId)}) — requested by {senderName} " +
                               $"(SteamID: {ctx.SenderSteamId}, actor {ctx.SenderActorNumber}); origin: {origin}");
     }
