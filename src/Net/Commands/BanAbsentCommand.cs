@@ -42,11 +42,11 @@ namespace SharePermissions.Net.Commands
             // Targets this path may not ban are refused here, so the row's own
             // guard is not the only thing standing between a stale click and
             // the ban list.
-            var wholeBan = ModerationActions.AbsentBanRefusal(text, !ctx.SenderIsMaster);
-            if (wholeBan != null)
+            var refusal = ModerationActions.AbsentBanRefusal(text, !ctx.SenderIsMaster);
+            if (refusal != null)
             {
-                KickRefusals.Refuse(ctx, WireName, wholeBan,
-                    $"Ignoring Ban request for absent player {KickRefusals.SafeArg(text)} from player:{KickRefusals.Requester(ctx)} - {wholeBan}");
+                KickRefusals.Refuse(ctx, WireName, refusal,
+                    $"Ignoring Ban request for absent player {KickRefusals.SafeArg(text)} from player:{KickRefusals.Requester(ctx)} - {refusal}");
                 return;
             }
 
