@@ -44,10 +44,10 @@ namespace SharePermissions.Net.Commands
             // ban list was actually consulted and said so.
             if (Bans.IsBannedAvailable)
             {
-                var held = Bans.IsBanned(steamId, out var asked);
-                // If asked is false, the list could not answer, so the lift goes on to TryUnban
+                var held = Bans.IsBanned(steamId, out var known);
+                // If known is false, the list could not answer, so the lift goes on to TryUnban
                 // rather than being refused.
-                if (asked && !held)
+                if (known && !held)
                 {
                     Plugin.Logger.LogWarning(
                         $"Ban lift FAILED for {steamIdText} (not currently banned) requested by player:{ctx.SenderName}({ctx.SenderSteamId})");
