@@ -125,15 +125,15 @@ namespace SharePermissions.Net.Commands
             if (done)
             {
                 var truncated = ctx.OptionalArgString(1);
-                var completeKnown = ctx.OptionalArgString(2);
+                var available = ctx.OptionalArgString(2);
                 // The run counts as truncated if either this client's caps cut it or the host sent
                 // "1".
-                var hostIsTruncated = runTruncated || truncated == "1";
-                // A missing field 2 counts as knowable. Only a present value other than "1" marks
-                // it unknown.
-                var knowable = completeKnown == null || completeKnown == "1";
+                var isTruncated = runTruncated || truncated == "1";
+                // A missing field 2 counts as available. Only a present value other than "1" marks
+                // it unavailable.
+                var isAvailable = available == null || available == "1";
                 receiving = false;
-                BanListStore.Finish(hostIsTruncated, knowable, runSplit);
+                BanListStore.Finish(isTruncated, isAvailable, runSplit);
             }
         }
 
