@@ -46,16 +46,16 @@ internal sealed class ReviveSpectatedCommand : ICommandHandler
 
         // Only ever act on the player this moderator is actually spectating.
         ReviveHealOutcome outcome;
-        PlayerAvatar? condition = null;
+        PlayerAvatar? targetAvatar = null;
         // A sender watching nobody, or someone else, gets NotHolding without touching the
         // revive/heal core.
         if (SpectateProtection.WatchedBy(actor) != target)
             outcome = ReviveHealOutcome.NotHolding;
         else
-            outcome = Core.ReviveHeal.ApplySpectated(self, target, out condition);
+            outcome = Core.ReviveHeal.ApplySpectated(self, target, out targetAvatar);
 
         // Recorded for every outcome, refusals included, before the reply goes out.
-        ReviveGrabbedCommand.Record(outcome, condition, target, ctx.SenderName, ctx.SenderSteamId, actor);
+        ReviveGrabbedCommand.Record(outcome, targetAvatar, target, ctx.SenderName, ctx.SenderSteamId, actor);
 
         // Revived and Healed are the two outcomes not logged as refusals.
         if (outcome != ReviveHealOutcome.Revived && outcome != ReviveHealOutcome.Healed)
