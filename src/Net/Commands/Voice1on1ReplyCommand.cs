@@ -16,9 +16,9 @@ internal sealed class Voice1on1ReplyCommand : ICommandHandler, IPlayerCallComman
 
     public void Execute(CommandContext ctx)
     {
-        // A non-positive or unparsable requester is dropped silently; only an exact "1" in the
+        // A non-positive or unparsable invite id is dropped silently; only an exact "1" in the
         // second argument counts as acceptance.
-        if (!int.TryParse(ctx.ArgString(0), out var requester) || requester <= 0) return;
-        Voice1on1Sync.HandleReply(ctx.SenderActorNumber, requester, ctx.ArgString(1) == "1");
+        if (!int.TryParse(ctx.ArgString(0), out var inviteId) || inviteId <= 0) return;
+        Voice1on1Sync.HandleReply(ctx.SenderActorNumber, inviteId, ctx.ArgString(1) == "1");
     }
 }
