@@ -5,7 +5,7 @@ using SharePermissions.UI;
 namespace SharePermissions.Net.Commands;
 
 /// <summary>
-/// An invite to a 1-on-1 for the local player — or, with caller field 0, the withdrawal of
+/// An invite to a 1-on-1 for the local player — or, with a seconds field of 0, the withdrawal of
 /// an invite.
 /// </summary>
 internal sealed class Voice1on1InviteCommand : ICommandHandler
@@ -19,26 +19,26 @@ internal sealed class Voice1on1InviteCommand : ICommandHandler
 
     public void Execute(CommandContext ctx)
     {
-        // Channel and requester must be positive; caller may be 0, which marks a withdrawal.
+        // The invite id and requester must be positive; seconds may be 0, which marks a withdrawal.
         // Anything else drops the message silently.
-        if (!int.TryParse(ctx.ArgString(0), out var channel) || channel <= 0) return;
+        if (!int.TryParse(ctx.ArgString(0), out var inviteId) || inviteId <= 0) return;
         if (!int.TryParse(ctx.ArgString(1), out var requester) || requester <= 0) return;
-        if (!int.TryParse(ctx.ArgString(2), out var caller) || caller < 0) return;
+        if (!int.TryParse(ctx.ArgString(2), out var seconds) || seconds < 0) return;
         // The invite held before this one, for the withdrawal notice.
         var hadInvite = Voice1on1Local.HasInvite;
         var withdrawnFrom = Voice1on1Local.InviteFrom;
         var withdrawnName = Voice1on1Local.InviteFromName;
-        var callerName = caller > 0 ? ModerationActions.ActorNickname(requester) : "";
+        var requesterName = seconds > 0 ? ModerationActions.ActorNickname(requester) : "";
         // Only the exact fourth argument "join" marks an invitation to join a call.
-        var accept = ctx.OptionalArgString(3) == "join";
-        Voice1on1Local.SetInvite(channel, requester, callerName, caller, UnityEngine.Time.realtimeSinceStartup, accept);
-        if (caller <= 0)
+        var join = ctx.OptionalArgString(3) == "join";
+        Voice1on1Local.SetInvite(inviteId, requester, requesterName, seconds, UnityEngine.Time.realtimeSinceStartup, join);
+        if (seconds <= 0)
         {
             // Tell the player when an invite they held was withdrawn.
             if (hadInvite && !Voice1on1Local.HasInvite) TellRetracted(withdrawnFrom, withdrawnName);
             return;
         }
-        Plugin.Logger.LogInfo(accept
+        Plugin.Logger.LogInfo(join
             ? $"Invitation from actor {requester} to join a call"
             : $"1-on-1 invite from actor {requester}");
     }
