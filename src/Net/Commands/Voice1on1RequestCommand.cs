@@ -17,10 +17,10 @@ internal sealed class Voice1on1RequestCommand : ICommandHandler, IPlayerCallComm
 
     public void Execute(CommandContext ctx)
     {
-        // A non-positive or unparsable moderator actor is dropped silently.
-        if (!int.TryParse(ctx.ArgString(0), out var moderator) || moderator <= 0) return;
+        // A non-positive or unparsable target actor is dropped silently.
+        if (!int.TryParse(ctx.ArgString(0), out var target) || target <= 0) return;
         // Optional second argument marks a request that joins a call.
         var join = ctx.OptionalArgString(1) == "join";
-        Voice1on1Sync.HandleRequest(ctx.SenderActorNumber, moderator, join);
+        Voice1on1Sync.HandleRequest(ctx.SenderActorNumber, target, join);
     }
 }
