@@ -341,28 +341,28 @@ internal static class HandoverWire
                 case "P":
                 {
                     if (fields.Length != 3) { error = where + "P needs 2 fields"; return false; }
-                    if (!TryUnescape(fields[1], out var actor) || !TryUnescape(fields[2], out var name))
+                    if (!TryUnescape(fields[1], out var key) || !TryUnescape(fields[2], out var name))
                     { error = where + "bad text field"; return false; }
                     // Repeated P keys do not fail; the last line for a key wins.
-                    result.PlayerNames[actor] = name;
+                    result.PlayerNames[key] = name;
                     break;
                 }
                 case "D":
                 {
                     if (fields.Length != 4) { error = where + "D needs 3 fields"; return false; }
-                    if (!TryUnescape(fields[1], out var action) || !TryUnescape(fields[2], out var actor))
+                    if (!TryUnescape(fields[1], out var category) || !TryUnescape(fields[2], out var key))
                     { error = where + "bad text field"; return false; }
                     // D counts are kept as parsed, negatives included; only R counters are
                     // clamped.
                     if (!TryInt(fields[3], out var count)) { error = where + "bad number"; return false; }
 
-                    if (!result.Dictionaries.TryGetValue(action, out var inner))
+                    if (!result.Dictionaries.TryGetValue(category, out var inner))
                     {
                         inner = new Dictionary<string, int>();
-                        result.Dictionaries[action] = inner;
+                        result.Dictionaries[category] = inner;
                     }
 
-                    inner[actor] = count;
+                    inner[key] = count;
                     break;
                 }
                 case "M":
