@@ -446,11 +446,11 @@ internal static class HandoverWire
             var start = i * perMessage;
             // For zero lines, start is 0 and lines.Count - start is 0, so count is 0.
             var count = Math.Max(0, Math.Min(perMessage, lines.Count - start));
-            var args = new object[3 + count];
+            var args = new object[ChunkHeaderSlots + count];
             args[0] = offerId;
             args[1] = i;
             args[2] = messages;
-            for (var j = 0; j < count; j++) args[3 + j] = lines[start + j];
+            for (var j = 0; j < count; j++) args[ChunkHeaderSlots + j] = lines[start + j];
             chunks.Add(args);
         }
 
@@ -541,7 +541,7 @@ internal sealed class HandoverReassembly
     internal bool Add(object[] args, out string error)
     {
         error = "";
-        if (args is null || args.Length < 3) { error = "message too short"; return false; }
+        if (args is null || args.Length < HandoverWire.ChunkHeaderSlots) { error = "message too short"; return false; }
         if (args[0] is not string offer || offer != _offerId) { error = "wrong offer"; return false; }
         if (!TryInt(args[1], out var index) || !TryInt(args[2], out var total))
         { error = "bad part numbers"; return false; }
@@ -552,15 +552,15 @@ internal sealed class HandoverReassembly
         if (_parts != null && _parts[index] != null) { error = $"duplicate part {index}"; return false; }
 
         // Example: with 6,480 lines already held, a 58-line part is refused (6,538 > 6,500).
-        if (_totalLines + (args.Length - 3) > HandoverWire.MaxLines)
+        if (_totalLines + (args.Length - HandoverWire.ChunkHeaderSlots) > HandoverWire.MaxLines)
         { error = "too many lines"; return false; }
 
-        var part = new string[args.Length - 3];
+        var part = new string[args.Length - HandoverWire.ChunkHeaderSlots];
         for (var i = 0; i < part.Length; i++)
         {
             // A rejected line leaves the state untouched, because nothing is stored until every
             // line passes.
-            if (args[3 + i] is not string line) { error = "line is not text"; return false; }
+            if (args[HandoverWire.ChunkHeaderSlots + i] is not string line) { error = "line is not text"; return false; }
             if (line.Length > HandoverWire.MaxLineLength)
             { error = $"line too long ({line.Length})"; return false; }
             part[i] = line;
