@@ -194,10 +194,10 @@ namespace SharePermissions.Net
                 return;
             }
 
-            string hostHash = PlayerRegistry.Instance.Resolve(master.ActorNumber);
+            string hostSteamId = PlayerRegistry.Instance.Resolve(master.ActorNumber);
             // The host's identity is not yet known, so the nonce is kept and the next tick tries
             // again.
-            if (hostHash == null)
+            if (hostSteamId == null)
             {
                 return;
             }
@@ -211,7 +211,7 @@ namespace SharePermissions.Net
             string nonce = challengeNonce;
             challengeNonce = null;
 
-            List<string> chosen = ClientTokenStore.ProofCandidates(hostHash);
+            List<string> chosen = ClientTokenStore.ProofCandidates(hostSteamId);
             if (chosen.Count == 0)
             {
                 // Nothing is sent when the client holds no token for this host.
@@ -230,11 +230,11 @@ namespace SharePermissions.Net
                 proofIndex = 0;
                 proofNonce = nonce;
                 proofMaster = master.ActorNumber;
-                proofHost = hostHash;
+                proofHost = hostSteamId;
                 verdictDeadline = Time.realtimeSinceStartup + VerdictSeconds;
             }
             // The stored label is refreshed whenever a first proof goes out for this host.
-            ClientTokenStore.UpdateLabel(hostHash, master.NickName, GrantTokenCommand.CurrentLobbyLabel());
+            ClientTokenStore.UpdateLabel(hostSteamId, master.NickName, GrantTokenCommand.CurrentLobbyLabel());
         }
 
         private static void SendProof(string token, string nonce, int localActor, int masterActor)
