@@ -580,7 +580,7 @@ internal static class HostHandover
         List<string> lines = HandoverWire.Encode(snap);
         // The target's ack must echo this hash over the encoded lines for the switch to begin.
         sentHash = HandoverWire.Hash(lines);
-        foreach (object[] args in HandoverWire.Chunk(lines, offers.OfferId, 58))
+        foreach (object[] args in HandoverWire.Chunk(lines, offers.OfferId, HandoverWire.LinesPerMessage))
             if (!CommandSender.SendToActors("HostHandoverState", args, [target]))
             {
                 Abort("the run state could not be sent");
@@ -1192,7 +1192,7 @@ internal static class HostHandover
         if (!inAccepted || inCommitted || inSnapshot != null) return;
         if (ctx.SenderActorNumber != inFrom || ctx.ArgString(0) != inOffer) return;
         inAt = Now;
-        inParts ??= new HandoverReassembly(inOffer, 120);
+        inParts ??= new HandoverReassembly(inOffer, HandoverWire.MaxParts);
         if (!inParts.Add(ctx.Args, out string? error))
         {
             Ack("", error);
