@@ -249,13 +249,13 @@ namespace SharePermissions.Net
                 adoptMaster = 0;
                 adoptSetAt = -1f;
                 trustedHost = newMaster.ActorNumber;
-                Plugin.Logger.LogInfo(string.Format("The host role moved to {0} (actor {1}) as the host handing it over or recovering it: trusted, staying in the lobby.", ModerationActionsName(newMaster), newMaster.ActorNumber));
+                Plugin.Logger.LogInfo(string.Format("The host role moved to {0} (actor {1}) as the host handing it over or recovering it: trusted, staying in the lobby.", SanitizedName(newMaster), newMaster.ActorNumber));
                 return false;
             }
             if (!hijacked && HostHandover.KeepsRoomThroughSwitch)
             {
                 trustedHost = newMaster.ActorNumber;
-                Plugin.Logger.LogWarning(string.Format("The host role moved to {0} (actor {1}) during this client's hand-over: staying in the lobby to recover it.", ModerationActionsName(newMaster), newMaster.ActorNumber));
+                Plugin.Logger.LogWarning(string.Format("The host role moved to {0} (actor {1}) during this client's hand-over: staying in the lobby to recover it.", SanitizedName(newMaster), newMaster.ActorNumber));
                 return false;
             }
             // No host was ever seen, so there is nothing to compare against and the game handles
@@ -283,7 +283,7 @@ namespace SharePermissions.Net
                 hijacked = true;
                 Record(newMaster.ActorNumber, "became host while the real host is still here");
             }
-            Plugin.Logger.LogWarning(string.Format("The host role moved to {0} (actor {1}) while the real host (actor {2}) is still here: staying in the lobby instead of being sent to the main menu.", ModerationActionsName(newMaster), newMaster.ActorNumber, trustedHost));
+            Plugin.Logger.LogWarning(string.Format("The host role moved to {0} (actor {1}) while the real host (actor {2}) is still here: staying in the lobby instead of being sent to the main menu.", SanitizedName(newMaster), newMaster.ActorNumber, trustedHost));
             // Only the real host's client asks for the role back; the others just stay in the
             // lobby.
             if (IsLocal(trustedHost))
@@ -394,7 +394,7 @@ namespace SharePermissions.Net
                 // itself.
                 if (hostile != null && !hostile.IsLocal)
                 {
-                    Plugin.Logger.LogWarning(string.Format("Banning {0} (actor {1}) for the host takeover.", ModerationActionsName(hostile), actor));
+                    Plugin.Logger.LogWarning(string.Format("Banning {0} (actor {1}) for the host takeover.", SanitizedName(hostile), actor));
                     string hostileId = PlayerRegistry.Instance.TryGetSteamId(actor) ?? hostile.UserId;
                     AuditEvents.HostTakeoverBanned(hostile.NickName, actor, hostileId);
                     GameActions.TellRemoved(actor, true, false, true, "");
@@ -434,7 +434,7 @@ namespace SharePermissions.Net
                 return;
             }
             Player p = PhotonNetwork.CurrentRoom?.GetPlayer(actor);
-            string name = ModerationActionsName(p);
+            string name = SanitizedName(p);
             string id = PlayerRegistry.Instance.TryGetSteamId(actor) ?? p?.UserId;
             Plugin.Logger.LogWarning(string.Format("Host takeover: {0} (actor {1}{2}) {3}.", name, actor, string.IsNullOrEmpty(id) ? "" : ", Steam ID " + id, what));
             // Only the real host's client writes the audit line and queues the ban; every other
@@ -460,6 +460,6 @@ namespace SharePermissions.Net
         private static bool IsLocal(int actor) =>
             PhotonNetwork.LocalPlayer != null && PhotonNetwork.LocalPlayer.ActorNumber == actor;
 
-        private static string ModerationActionsName(Player player) => MenuUiHelpers.SanitizePlayerName(player?.NickName, "Unknown");
+        private static string SanitizedName(Player player) => MenuUiHelpers.SanitizePlayerName(player?.NickName, "Unknown");
     }
 }
