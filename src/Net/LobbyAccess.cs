@@ -166,8 +166,8 @@ namespace SharePermissions.Net
                             room.IsVisible = visible;
 
                             // The Steam lobby is unlocked again the same way.
-                            if (TryOwnedSteamLobby(out object geEveryone, out Lobby leEveryone))
-                                GameSteamLobby.UnlockLobby(geEveryone, visible);
+                            if (TryOwnedSteamLobby(out object manager, out Lobby everyoneLobby))
+                                GameSteamLobby.UnlockLobby(manager, visible);
                         }
                         break;
 
@@ -183,13 +183,13 @@ namespace SharePermissions.Net
 
                         if (open && room.IsVisible) room.IsVisible = false;
 
-                        if (assertSteam && TryOwnedSteamLobby(out _, out Lobby leShared))
+                        if (assertSteam && TryOwnedSteamLobby(out _, out Lobby sharedLobby))
                         {
-                            if (policy == JoinPolicy.FriendsOnly) leShared.SetFriendsOnly();
-                            else leShared.SetPrivate();
+                            if (policy == JoinPolicy.FriendsOnly) sharedLobby.SetFriendsOnly();
+                            else sharedLobby.SetPrivate();
 
                             // Friends and invited players must still be able to join the Steam lobby.
-                            leShared.SetJoinable(true);
+                            sharedLobby.SetJoinable(true);
                         }
 
                         // Each joiner is judged in TryAdmit.
@@ -200,8 +200,8 @@ namespace SharePermissions.Net
                         if (room.IsVisible) room.IsVisible = false;
 
                         if ((policyChanged || justOpened)
-                            && TryOwnedSteamLobby(out _, out Lobby leNobody))
-                            leNobody.SetJoinable(false);
+                            && TryOwnedSteamLobby(out _, out Lobby nobodyLobby))
+                            nobodyLobby.SetJoinable(false);
                         break;
                 }
 
@@ -251,18 +251,18 @@ namespace SharePermissions.Net
         /// The Steam lobby the game is hosting over, when this client owns it, so a lobby it does
         /// not own is never written at.
         /// </summary>
-        private static bool TryOwnedSteamLobby(out object steam, out Lobby lobby)
+        private static bool TryOwnedSteamLobby(out object manager, out Lobby lobby)
         {
-            steam = null;
+            manager = null;
             lobby = default;
 
-            object ge = GameSteamLobby.Instance;
-            if (ge == null || !SteamClient.IsValid) return false;
+            object instance = GameSteamLobby.Instance;
+            if (instance == null || !SteamClient.IsValid) return false;
 
-            lobby = GameSteamLobby.CurrentLobby(ge);
+            lobby = GameSteamLobby.CurrentLobby(instance);
             if (!lobby.Id.IsValid || !lobby.IsOwnedBy(SteamClient.SteamId)) return false;
 
-            steam = ge;
+            manager = instance;
             return true;
         }
 
