@@ -61,7 +61,7 @@ namespace SharePermissions.Net
                 if (!SteamIdText.IsWellFormed(steamId)) continue;
                 string cleaned = headMode ? LobbyCopyWire.CleanHead(value, true) : LobbyCopyWire.CleanColor(value, false);
                 if (cleaned == null) continue;
-                if (map.Count >= 64 && !map.ContainsKey(steamId)) break;
+                if (map.Count >= LobbyCopyWire.MaxOverrides && !map.ContainsKey(steamId)) break;
                 map[steamId] = cleaned;
             }
             return map;
