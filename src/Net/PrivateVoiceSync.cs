@@ -783,10 +783,10 @@ namespace SharePermissions.Net
         {
             // This prefers seatA. Calling it with seatB as 0 checks only seatA, and the host is
             // named as the cause when both seats are still present.
-            int hungUp = !InRoom(seatA) ? seatA : seatB > 0 && !InRoom(seatB) ? seatB : 0;
-            if (hungUp > 0)
+            int leftSeat = !InRoom(seatA) ? seatA : seatB > 0 && !InRoom(seatB) ? seatB : 0;
+            if (leftSeat > 0)
             {
-                Close("left", endedBy: hungUp);
+                Close("left", endedBy: leftSeat);
             }
             else
             {
