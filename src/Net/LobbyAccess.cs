@@ -103,7 +103,7 @@ namespace SharePermissions.Net
         /// The setting that is actually put in force: "Nobody" is relaxed to invites only while the
         /// lobby's owner may still return, so the owner is not shut out of their own lobby.
         /// </summary>
-        private static JoinPolicy Setup(JoinPolicy policy) =>
+        private static JoinPolicy PolicyInForce(JoinPolicy policy) =>
             policy == JoinPolicy.Nobody && OwnerMayReturn
                 ? JoinPolicy.InvitesOnly
                 : policy;
@@ -134,7 +134,7 @@ namespace SharePermissions.Net
                 if (room == null) return;
 
                 JoinPolicy raw = LobbyRules.WhoCanJoin;
-                JoinPolicy policy = Setup(raw);
+                JoinPolicy policy = PolicyInForce(raw);
 
                 bool policyChanged = applied != policy;
                 float now = Time.realtimeSinceStartup;
@@ -233,7 +233,7 @@ namespace SharePermissions.Net
                 bool ownReturn = raw == JoinPolicy.Nobody && OwnerMayReturn
                                                           && SemiFunc.RunIsLobbyMenu();
                 if ((wasOpen || ownReturn) && !room.IsOpen && !runStarting
-                    && Setup(raw) != JoinPolicy.Nobody)
+                    && PolicyInForce(raw) != JoinPolicy.Nobody)
                 {
                     room.IsOpen = true;
                     Plugin.Logger.LogInfo("Hand-over: the room is open again");
