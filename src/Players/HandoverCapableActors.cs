@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace SharePermissions.Players
 {
-    /// <summary>Actors known to carry a handover-capable build (#1), for the manage panel's button gating (client only).</summary>
+    /// <summary>Actors known to carry a handover-capable build, for the manage panel's button gating (client only).</summary>
     internal static class HandoverCapableActors
     {
         private static readonly HashSet<int> actors = new HashSet<int>();
