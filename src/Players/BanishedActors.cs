@@ -42,28 +42,28 @@ namespace SharePermissions.Players
             if (actor <= 0)
                 return false;
 
-            bool toasted;
+            bool changed;
 
             if (on)
             {
-                toasted = actors.Add(actor);
+                changed = actors.Add(actor);
 
                 // A known banisher is recorded even when the actor is already banished.
                 if (banisher > 0 && BanisherOf(actor) != banisher)
                 {
                     banishers[actor] = banisher;
-                    toasted = true;
+                    changed = true;
                 }
             }
             else
             {
-                toasted = actors.Remove(actor);
+                changed = actors.Remove(actor);
                 banishers.Remove(actor);
             }
 
-            if (toasted)
+            if (changed)
                 Revision++;
-            return toasted;
+            return changed;
         }
 
         /// <summary>
