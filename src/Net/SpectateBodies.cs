@@ -67,9 +67,9 @@ internal static class SpectateBodies
             if (avatar == null || avatar.isLocal)
                 continue;
 
-            if (hidden.TryGetValue(actor, out PlayerAvatar? armed) && !ReferenceEquals(armed, avatar))
+            if (hidden.TryGetValue(actor, out PlayerAvatar? previous) && !ReferenceEquals(previous, avatar))
                 // A new run builds new avatars: the bookkeeping must follow every level.
-                Show(armed!);
+                Show(previous!);
 
             hidden[actor] = avatar;
             // Reapplied on every tick. The watched target is passed as drawn, so it stays visible
