@@ -56,11 +56,9 @@ namespace SharePermissions.Players
                 case StartCountdownSeconds:
                     return TryClampInt(raw, 0, MaxCountdownSeconds, out clean);
                 case PunishTumbleSeconds:
-                    // The literals 1 and 25 match MinPunishTumbleSeconds and
-                    // MinPunishStrengthPercent; the two must move together.
-                    return TryClampInt(raw, 1, HostCapsTokens.MaxPunishTumbleSeconds, out clean);
+                    return TryClampInt(raw, HostCapsTokens.MinPunishTumbleSeconds, HostCapsTokens.MaxPunishTumbleSeconds, out clean);
                 case PunishStrengthPercent:
-                    return TryClampInt(raw, 25, HostCapsTokens.MaxPunishStrengthPercent, out clean);
+                    return TryClampInt(raw, HostCapsTokens.MinPunishStrengthPercent, HostCapsTokens.MaxPunishStrengthPercent, out clean);
                 case PunishModeratorWaitSeconds:
                     return TryClampInt(raw, 0, HostCapsTokens.MaxPunishWaitSeconds, out clean);
                 case ServerListNameColor:
