@@ -94,8 +94,8 @@ namespace SharePermissions.Players
             if (text.Length != 6) return false;
             foreach (char c in text)
             {
-                bool hex0 = c is >= '0' and <= '9' or >= 'a' and <= 'f' or >= 'A' and <= 'F';
-                if (!hex0) return false;
+                bool isHexDigit = c is >= '0' and <= '9' or >= 'a' and <= 'f' or >= 'A' and <= 'F';
+                if (!isHexDigit) return false;
             }
             hex = text.ToLowerInvariant();
             return true;
