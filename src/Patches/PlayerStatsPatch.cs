@@ -319,11 +319,11 @@ internal static class PlayerStatsPatch
             if (__state <= 0f || !Watching) return;
             ValuableObject valuable = __instance.valuableObject;
             if (valuable == null) return;
-            float now = valuable.dollarValueCurrent;
-            if (now >= __state) return;
+            float after = valuable.dollarValueCurrent;
+            if (after >= __state) return;
             // A value driven below zero is clamped, so the loss never exceeds the value before the
             // break: 100 down to -20 books 100.
-            Lose(__instance, __state - Mathf.Max(now, 0f));
+            Lose(__instance, __state - Mathf.Max(after, 0f));
         }
     }
 
