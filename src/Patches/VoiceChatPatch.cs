@@ -271,10 +271,10 @@ namespace SharePermissions.Patches
             }
             Room room = client.Client?.CurrentRoom;
             Player voicePlayer = room?.GetPlayer(playerId);
-            PhotonView serialOwner = PhotonView.Find(viewId);
+            PhotonView view = PhotonView.Find(viewId);
             // -1 when the character's view cannot be found, which leaves no avatar player.
-            int avatarOwner = serialOwner != null
-                ? AvatarOwnership.ActorOf(serialOwner.OwnerActorNr, serialOwner.CreatorActorNr)
+            int avatarOwner = view != null
+                ? AvatarOwnership.ActorOf(view.OwnerActorNr, view.CreatorActorNr)
                 : -1;
             Player avatarPlayer = avatarOwner > 0
                 ? PhotonNetwork.CurrentRoom?.GetPlayer(avatarOwner)
