@@ -50,10 +50,10 @@ namespace SharePermissions.Players
         {
             bool isMaster = SemiFunc.IsMasterClient();
             // On the master, built looks count only while the lobby lets players build heads.
-            HeadLook without = isMaster && !SharePermissions.Core.LobbyRules.PlayersBuildHeads
+            HeadLook builtLook = isMaster && !SharePermissions.Core.LobbyRules.PlayersBuildHeads
                 ? HeadLook.Stock
                 : BuiltFor(actor);
-            return ResolveLook(steamId, role, actor, without);
+            return ResolveLook(steamId, role, actor, builtLook);
         }
 
         /// <summary>The resolver under the looks, with the built look given.</summary>
