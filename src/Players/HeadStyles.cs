@@ -328,9 +328,8 @@ namespace SharePermissions.Players
         {
             // Only moderators' picks are sent, because resolution reads an own pick for moderators
             // alone.
-            System.Collections.Generic.IEnumerable<System.Collections.Generic.KeyValuePair<int, string>> mine =
-                System.Linq.Enumerable.Where(ownPicks, kv => AuthorizedActors.IsModeratorActor(kv.Key));
-            return HeadStylesCore.OwnPicksToWire(mine);
+            return HeadStylesCore.OwnPicksToWire(
+                System.Linq.Enumerable.Where(ownPicks, kv => AuthorizedActors.IsModeratorActor(kv.Key)));
         }
 
         /// <summary>The built looks, or empty while the lobby does not let players build heads.</summary>
