@@ -372,12 +372,12 @@ internal static class AvatarSlotsCore
         }
         // With every colour field null the colours are passed as null rather than six nulls, so
         // JoinFields can write the short five-field form again.
-        var keys = hatColor == null && faceColor == null && bottomColor == null
+        var colors = hatColor == null && faceColor == null && bottomColor == null
             && noseColor == null && moustacheColor == null && upperColor == null
             ? null
             : (new[] { hatColor, faceColor, bottomColor, noseColor, moustacheColor, upperColor });
         return HeadLook.Built(HeadStylesCore.Normalize(hat), faceId, HeadStylesCore.Normalize(bottom),
-            noseId, moustacheId, HeadStylesCore.Normalize(upper), keys);
+            noseId, moustacheId, HeadStylesCore.Normalize(upper), colors);
     }
 
     /// <summary>A stored pick as a look, empty is the stock look.</summary>
