@@ -397,7 +397,7 @@ internal static class AvatarSlotsCore
         return string.Join(WirePairSeparator.ToString(),
             looks.Where(kv => kv.Key > 0 && !kv.Value.IsStock && !kv.Value.IsWhole)
                 .OrderBy(kv => kv.Key)
-                .Take(64)
+                .Take(HeadStylesCore.MaxOverrides)
                 .Select(kv => kv.Key.ToString(CultureInfo.InvariantCulture) + WireKeySeparator
                     + Fields(kv.Value)));
     }
@@ -432,7 +432,7 @@ internal static class AvatarSlotsCore
             }
             // A repeated actor still overwrites within the cap, so a later entry replaces an
             // earlier one even when the dictionary is already full.
-            if (result.Count >= 64 && !result.ContainsKey(actor))
+            if (result.Count >= HeadStylesCore.MaxOverrides && !result.ContainsKey(actor))
             {
                 continue;
             }
