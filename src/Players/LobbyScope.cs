@@ -213,7 +213,7 @@ namespace SharePermissions.Players
                 bool had = copy.Protected.TryGetValue(steamId, out string oldName);
                 // The cap of 64 counts only new IDs, so an existing one can still be renamed when
                 // the list is full.
-                if (!had && copy.Protected.Count >= 64)
+                if (!had && copy.Protected.Count >= LobbyCopyWire.MaxProtected)
                     return false;
                 // A null name keeps the stored name, or stores an empty one for a new ID.
                 copy.Protected[steamId] = name ?? (had ? oldName : "");
