@@ -187,8 +187,7 @@ namespace SharePermissions.Patches
                 // reshuffle the cards.
                 rows.Sort(delegate(MenuSliderPlayerMicGain a, MenuSliderPlayerMicGain b)
                 {
-                    var xa = seen[a.GetInstanceID()];
-                    return xa.order.CompareTo(seen[b.GetInstanceID()].order);
+                    return seen[a.GetInstanceID()].order.CompareTo(seen[b.GetInstanceID()].order);
                 });
 
                 // Rounds up, so the right column holds the extra row: 5 rows become 3 on the right
