@@ -269,9 +269,7 @@ namespace SharePermissions.Players
 
             if (LobbyScope.IsOwnerBack)
             {
-                bool liftedAny = LiftExpiredLobbyBans();
-
-                if (liftedAny)
+                if (LiftExpiredLobbyBans())
                     unbanned = true;
             }
 
@@ -437,8 +435,7 @@ namespace SharePermissions.Players
 
                 if (Core.Bans.TryUnban(entry.SteamId))
                 {
-                    string steamId = entry.SteamId.ToString();
-                    Core.AuditEvents.BanExpired(name, steamId);
+                    Core.AuditEvents.BanExpired(name, entry.SteamId.ToString());
                     Core.Plugin.Logger.LogInfo($"Timed ban expired: {name} ({entry.SteamId}) - lifted");
                     liftedAny = true;
                 }
