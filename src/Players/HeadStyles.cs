@@ -50,10 +50,10 @@ namespace SharePermissions.Players
         {
             bool isMaster = SemiFunc.IsMasterClient();
             // On the master, built looks count only while the lobby lets players build heads.
-            HeadLook without = isMaster && !SharePermissions.Core.LobbyRules.PlayersBuildHeads
+            HeadLook builtLook = isMaster && !SharePermissions.Core.LobbyRules.PlayersBuildHeads
                 ? HeadLook.Stock
                 : BuiltFor(actor);
-            return ResolveLook(steamId, role, actor, without);
+            return ResolveLook(steamId, role, actor, builtLook);
         }
 
         /// <summary>The resolver under the looks, with the built look given.</summary>
@@ -328,9 +328,8 @@ namespace SharePermissions.Players
         {
             // Only moderators' picks are sent, because resolution reads an own pick for moderators
             // alone.
-            System.Collections.Generic.IEnumerable<System.Collections.Generic.KeyValuePair<int, string>> mine =
-                System.Linq.Enumerable.Where(ownPicks, kv => AuthorizedActors.IsModeratorActor(kv.Key));
-            return HeadStylesCore.OwnPicksToWire(mine);
+            return HeadStylesCore.OwnPicksToWire(
+                System.Linq.Enumerable.Where(ownPicks, kv => AuthorizedActors.IsModeratorActor(kv.Key)));
         }
 
         /// <summary>The built looks, or empty while the lobby does not let players build heads.</summary>

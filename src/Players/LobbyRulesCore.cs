@@ -56,11 +56,9 @@ namespace SharePermissions.Players
                 case StartCountdownSeconds:
                     return TryClampInt(raw, 0, MaxCountdownSeconds, out clean);
                 case PunishTumbleSeconds:
-                    // The literals 1 and 25 match MinPunishTumbleSeconds and
-                    // MinPunishStrengthPercent; the two must move together.
-                    return TryClampInt(raw, 1, HostCapsTokens.MaxPunishTumbleSeconds, out clean);
+                    return TryClampInt(raw, HostCapsTokens.MinPunishTumbleSeconds, HostCapsTokens.MaxPunishTumbleSeconds, out clean);
                 case PunishStrengthPercent:
-                    return TryClampInt(raw, 25, HostCapsTokens.MaxPunishStrengthPercent, out clean);
+                    return TryClampInt(raw, HostCapsTokens.MinPunishStrengthPercent, HostCapsTokens.MaxPunishStrengthPercent, out clean);
                 case PunishModeratorWaitSeconds:
                     return TryClampInt(raw, 0, HostCapsTokens.MaxPunishWaitSeconds, out clean);
                 case ServerListNameColor:
@@ -96,8 +94,8 @@ namespace SharePermissions.Players
             if (text.Length != 6) return false;
             foreach (char c in text)
             {
-                bool hex0 = c is >= '0' and <= '9' or >= 'a' and <= 'f' or >= 'A' and <= 'F';
-                if (!hex0) return false;
+                bool isHexDigit = c is >= '0' and <= '9' or >= 'a' and <= 'f' or >= 'A' and <= 'F';
+                if (!isHexDigit) return false;
             }
             hex = text.ToLowerInvariant();
             return true;
