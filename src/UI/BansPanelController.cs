@@ -148,9 +148,9 @@ internal sealed class BansPanelController
 
     private static void ReadHostList()
     {
-        List<BanRecord> snapshot = Bans.Snapshot(out bool available, out bool truncated);
-        // The list counts as complete only when it was readable and not truncated.
-        BanListStore.Replace(snapshot, available && !truncated, available);
+        List<BanRecord> snapshot = Bans.Snapshot(out bool available, out bool complete);
+        // The list counts as truncated when it was readable but not complete.
+        BanListStore.Replace(snapshot, available && !complete, available);
     }
 
     internal void SetTabVisible(bool visible)
