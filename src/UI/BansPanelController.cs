@@ -376,35 +376,35 @@ internal sealed class BansPanelController
 
         string scope = LobbyScope.IsOverlayBan(record.SteamId) ? Loc.T("This lobby only") + "  " : "";
 
-        string row = withHead ? "" : "<color=#ef5350>●</color> ";
-        string caption = $"{row}{name}  <size=75%><color=#6f7d88>{scope}{reasonLine}{dateStamp}</color></size>";
+        string dot = withHead ? "" : "<color=#ef5350>●</color> ";
+        string caption = $"{dot}{name}  <size=75%><color=#6f7d88>{scope}{reasonLine}{dateStamp}</color></size>";
         return caption;
     }
 
     /// <summary>Everything the row captions left out, kept for the Lift confirmation.</summary>
     internal static string IdWithDetails(BanRecord record)
     {
-        var reasonBits = new List<string>(3);
-        var byteBits = new List<string>(2);
+        var lines = new List<string>(3);
+        var originBits = new List<string>(2);
         string byName;
         if (BanRecordText.TryReadModReason(record.Reason, out bool reasonWasHost, out string reasonName))
         {
             byName = Trim(MenuUiHelpers.SanitizePlayerName(reasonName));
             if (reasonWasHost)
-                byteBits.Add(Loc.T("Banned by the host"));
+                originBits.Add(Loc.T("Banned by the host"));
             else if (byName.Length > 0)
-                byteBits.Add(Loc.T("Banned by {0}", byName));
+                originBits.Add(Loc.T("Banned by {0}", byName));
         }
         else
         {
             string bannerReason = MenuUiHelpers.SanitizePlayerName(record.Reason);
             if (bannerReason.Length > 0)
-                byteBits.Add(Loc.T("Stored reason: {0}", bannerReason));
+                originBits.Add(Loc.T("Stored reason: {0}", bannerReason));
         }
         if (record.CreatedUtc != default)
-            byteBits.Add(Loc.T("Banned on {0}", record.CreatedUtc.ToLocalTime().ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture)));
-        if (byteBits.Count > 0)
-            reasonBits.Add(string.Join(" · ", byteBits));
+            originBits.Add(Loc.T("Banned on {0}", record.CreatedUtc.ToLocalTime().ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture)));
+        if (originBits.Count > 0)
+            lines.Add(string.Join(" · ", originBits));
 
         var dateBits = new List<string>(2);
         string? reasonLabel = ReasonLabels.Line(record.ReasonCode);
@@ -414,12 +414,12 @@ internal sealed class BansPanelController
         dateBits.Add(record.ExpiresUtc != default
             ? Loc.T("until {0}", record.ExpiresUtc.ToLocalTime().ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture))
             : Loc.T("Permanent"));
-        reasonBits.Add(string.Join(" · ", dateBits));
+        lines.Add(string.Join(" · ", dateBits));
 
         if (LobbyScope.IsOverlayBan(record.SteamId))
-            reasonBits.Add(Loc.T("This lobby only"));
+            lines.Add(Loc.T("This lobby only"));
         // SteamId on the first line, details below it in a smaller, dimmer size.
-        return $"{record.SteamId}\n<size=85%><color=#9aa4ad>{string.Join("\n", reasonBits)}</color></size>";
+        return $"{record.SteamId}\n<size=85%><color=#9aa4ad>{string.Join("\n", lines)}</color></size>";
     }
 
     internal void Tick()
@@ -453,16 +453,16 @@ internal sealed class BansPanelController
     private HeadLook LookFor(int i, ulong steamId)
     {
         string id = steamId.ToString();
-        bool online = ModConfig.ShowLobbyHeads.Value;
+        bool lobbyHeads = ModConfig.ShowLobbyHeads.Value;
         string encoded = RecentPlayers.Find(id)?.Look ?? "";
         // The key joins id, stored look and the lobby-heads setting, so a change to any one
         // redraws the head. A player with no recent entry gives "id\n\nFalse" when lobby heads are
         // off.
-        string key = id + "\n" + encoded + "\n" + online;
+        string key = id + "\n" + encoded + "\n" + lobbyHeads;
         if (key != headKey[i])
         {
             headKey[i] = key;
-            headLook[i] = online ? RecentText.DrawnLook(encoded, id) : HeadLook.Stock;
+            headLook[i] = lobbyHeads ? RecentText.DrawnLook(encoded, id) : HeadLook.Stock;
         }
         return headLook[i];
     }
