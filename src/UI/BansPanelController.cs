@@ -377,8 +377,7 @@ internal sealed class BansPanelController
         string scope = LobbyScope.IsOverlayBan(record.SteamId) ? Loc.T("This lobby only") + "  " : "";
 
         string dot = withHead ? "" : "<color=#ef5350>●</color> ";
-        string caption = $"{dot}{name}  <size=75%><color=#6f7d88>{scope}{reasonLine}{dateStamp}</color></size>";
-        return caption;
+        return $"{dot}{name}  <size=75%><color=#6f7d88>{scope}{reasonLine}{dateStamp}</color></size>";
     }
 
     /// <summary>Everything the row captions left out, kept for the Lift confirmation.</summary>
