@@ -27,8 +27,8 @@ namespace SharePermissions.UI { internal static class BanishButton { private sta
             if(Host)return Core.Banish.Allowed(actor,me,true,false,false);
             // A non-host passes along whether the target holds the moderator role and whether it
             // is protected.
-            Photon.Realtime.Player target=PhotonNetwork.CurrentRoom?.GetPlayer(actor); bool worn=target!=null&&RoleResolver.ResolveByPlayer(target)==ModRole.Moderator;
-            return Core.Banish.Allowed(actor,me,false,worn,ProtectedActors.Contains(actor)); }
+            Photon.Realtime.Player target=PhotonNetwork.CurrentRoom?.GetPlayer(actor); bool targetIsModerator=target!=null&&RoleResolver.ResolveByPlayer(target)==ModRole.Moderator;
+            return Core.Banish.Allowed(actor,me,false,targetIsModerator,ProtectedActors.Contains(actor)); }
         internal static string Caption(int actor) { return BanishedActors.Contains(actor)?Loc.T("Unbanish"):Loc.T("Banish"); }
         internal static void Press(int actor) { Photon.Realtime.Player player=PhotonNetwork.CurrentRoom?.GetPlayer(actor);
             // Pressing toggles the state: banish when the player is not listed, otherwise
