@@ -96,17 +96,17 @@ internal sealed class FlatTabBand
             MenuUiHelpers.PinButtonSize(button, d);
 
             // The active cell's panel: the band's look, holding no handler of its own.
-            var get = HeadPreview.NewRect("Tab", button.rectTransform);
+            var panelRect = HeadPreview.NewRect("Tab", button.rectTransform);
             // First sibling renders first, so the active fill sits behind the caption.
-            get.SetAsFirstSibling();
-            get.anchorMin = Vector2.zero;
-            get.anchorMax = Vector2.one;
-            get.offsetMin = get.offsetMax = Vector2.zero;
-            var panel = get.gameObject.AddComponent<RoundedBoxGraphic>();
+            panelRect.SetAsFirstSibling();
+            panelRect.anchorMin = Vector2.zero;
+            panelRect.anchorMax = Vector2.one;
+            panelRect.offsetMin = panelRect.offsetMax = Vector2.zero;
+            var panel = panelRect.gameObject.AddComponent<RoundedBoxGraphic>();
             panel.raycastTarget = false;
             panel.Radius = PanelRadius;
             panel.color = ActiveFill;
-            band.panels[i] = get.gameObject;
+            band.panels[i] = panelRect.gameObject;
 
             // The accent bar along the active cell's lower edge, a child of the cell so it moves
             // and scales with it.
