@@ -37,7 +37,7 @@ namespace SharePermissions.Players
                     // Record calls that happened after we gave up writing the file — their names
                     // are only in memory, so re-apply them (and flush, below) instead of losing them.
                     foreach (var kv in names)
-                        if (!fresh.TryGetValue(kv.Key, out string now) || now != kv.Value)
+                        if (!fresh.TryGetValue(kv.Key, out string loadedName) || loadedName != kv.Value)
                         {
                             fresh[kv.Key] = kv.Value;
                             keptInMemory = true;
