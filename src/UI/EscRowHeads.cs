@@ -262,10 +262,10 @@ namespace SharePermissions.UI
         {
             if (state.lid == null) return;
             // A loudness of 0.1 turns the lid 20 degrees.
-            float track = avatar != null ? Loudness(avatar) * FlapPerLoudness: 0f;
-            if (track == state.flap) return;
-            state.flap = track;
-            state.lid!.localEulerAngles = new Vector3(0f, 0f, track);
+            float target = avatar != null ? Loudness(avatar) * FlapPerLoudness: 0f;
+            if (target == state.flap) return;
+            state.flap = target;
+            state.lid!.localEulerAngles = new Vector3(0f, 0f, target);
         }
 
         /// <summary>
