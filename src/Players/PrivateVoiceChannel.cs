@@ -318,10 +318,9 @@ namespace SharePermissions.Players
             }
 
             int acc = 0;
-            var limit = arg;
-            for (int i = 0; i < limit.Length; i++)
+            for (int i = 0; i < arg.Length; i++)
             {
-                var c = limit[i];
+                var c = arg[i];
                 if (c < '0' || c > '9')
                 {
                     return 0;
