@@ -242,7 +242,7 @@ namespace SharePermissions.Players
             // file.
             if (players == null || fileUnreadable) { dirty = false; return; } // unreadable: never written over
             if (file.Write(RecentPlayersCore.Serialize(players.Values))) { dirty = false; retryNotBefore = 0f; }
-            else retryNotBefore = now + 5f;
+            else retryNotBefore = now + RecentPlayersCore.SaveRetrySeconds;
         }
 
         internal static void OnLeft(Photon.Realtime.Player player)
