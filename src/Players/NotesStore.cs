@@ -370,8 +370,8 @@ namespace SharePermissions.Players
                 targetSteamId,
                 text,
                 PlayerNotesCore.IsSteamId(authorSteamId) ? authorSteamId : "0",
-                PlayerNotesCore.SanitizeName(authorName, 24),
-                PlayerNotesCore.SanitizeName(lobbyName, 40),
+                PlayerNotesCore.SanitizeName(authorName, PlayerNotesCore.MaxAuthorName),
+                PlayerNotesCore.SanitizeName(lobbyName, PlayerNotesCore.MaxLobbyName),
                 NowUnix());
 
             EnsureLocalSeeded();
