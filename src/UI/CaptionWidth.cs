@@ -43,12 +43,12 @@ namespace SharePermissions.UI
         /// </summary>
         internal static string Fit(string text, int budget)
         {
-            if (Tenths(text) <= budget * 10)
+            if (Tenths(text) <= budget * NarrowTenths)
                 return text;
             // One narrow slot is kept for the ellipsis. For example, budget 3 on three wide
             // characters: 84 > 30 and room is 20, so even the first wide character (28) does not
             // fit and the result is the ellipsis alone.
-            var room = (budget - 1) * 10;
+            var room = (budget - 1) * NarrowTenths;
             var width = 0;
             var end = 0;
             while (end < text.Length)
