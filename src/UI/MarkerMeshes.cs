@@ -78,16 +78,16 @@ namespace SharePermissions.UI
                 Vector3 girdle = Ring(i, sides, girdleRadius, halfStepOffset: 0f);
                 // This is the next girdle point. Together with girdle it spans one edge of the
                 // ring.
-                Vector3 inner = Ring(i + 1, sides, girdleRadius, halfStepOffset: 0f);
+                Vector3 girdleNext = Ring(i + 1, sides, girdleRadius, halfStepOffset: 0f);
                 // The half-step offset puts each table vertex between two girdle points, raised to
                 // crownHeight.
                 Vector3 table = Ring(i, sides, tableRadius, halfStepOffset: 0.5f, y: crownHeight);
                 Vector3 tableNext = Ring(i + 1, sides, tableRadius, halfStepOffset: 0.5f, y: crownHeight);
 
                 AddTri(verts, tris, apexTop, tableNext, table); // table
-                AddTri(verts, tris, table, inner, girdle); // bezel (crown upper facet)
-                AddTri(verts, tris, inner, table, tableNext); // star facet
-                AddTri(verts, tris, apexBottom, girdle, inner); // pavilion
+                AddTri(verts, tris, table, girdleNext, girdle); // bezel (crown upper facet)
+                AddTri(verts, tris, girdleNext, table, tableNext); // star facet
+                AddTri(verts, tris, apexBottom, girdle, girdleNext); // pavilion
             }
 
             return Build(verts, tris);
