@@ -68,10 +68,10 @@ internal static class HeadMarkers
         // Spikes sit on a 0.0665 radius, midway between the band's inner 0.058 and outer 0.075
         // radii, so their bases rest on the band wall.
         float baseRadius = 0.0665f;
-        for (int i = 0; i < 8; i++)
+        for (int i = 0; i < CrownPoints; i++)
         {
             // Steps of 45 degrees: i = 2 gives angle pi/2, placing that spike along +Z.
-            float angle = (float)i / 8 * Mathf.PI * 2f;
+            float angle = (float)i / CrownPoints * Mathf.PI * 2f;
             Vector3 radial = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle));
             // Even steps are tall, so spikes 0, 2, 4 and 6 are tall and carry rubies, giving four
             // rubies in all.
