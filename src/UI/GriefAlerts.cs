@@ -88,15 +88,15 @@ internal static class GriefAlerts
             if (culpritPlayer == null) return;
 
             // Only the host is the audience for the audit record.
-            bool audience = SemiFunc.IsMasterClient();
+            bool localIsHost = SemiFunc.IsMasterClient();
             bool self = alert.Culprit == PhotonNetwork.LocalPlayer?.ActorNumber;
             bool host = alert.Culprit == PhotonNetwork.MasterClient?.ActorNumber;
             // Whether the culprit is a moderator, from the host's registry.
             bool moderator = RoleResolver.IsModerator(alert.Culprit, PlayerRegistry.Instance.Resolve(alert.Culprit));
-            if (!GriefAlertCore.Alerts(audience, self, host, moderator)) return;
+            if (!GriefAlertCore.Alerts(localIsHost, self, host, moderator)) return;
 
             // This stays before the banner switch check below so recording does not depend on it.
-            if (audience) RecordInHistory(alert, culpritPlayer);
+            if (localIsHost) RecordInHistory(alert, culpritPlayer);
 
             if (!ModConfig.ShowGriefAlerts.Value) return;
 
@@ -139,10 +139,10 @@ internal static class GriefAlerts
         if (alert.Kind != GriefAlertKind.Kill && alert.Kind != GriefAlertKind.Kills && alert.Kind != GriefAlertKind.ValueLost) return;
 
         int culprit = alert.Culprit;
-        int remembered;
-        // At most one record per culprit per window, as recordLimit allows. remembered is passed
+        int suppressed;
+        // At most one record per culprit per window, as recordLimit allows. suppressed is passed
         // through to the audit event.
-        if (!recordLimit.TryTake(culprit, UnityEngine.Time.unscaledTime, out remembered))
+        if (!recordLimit.TryTake(culprit, UnityEngine.Time.unscaledTime, out suppressed))
             return;
 
         // Missing name or id is written as empty rather than null.
@@ -151,11 +151,11 @@ internal static class GriefAlerts
         if (alert.Kind == GriefAlertKind.ValueLost)
         {
             // Integer $: fractions would be false precision on an arithmetic total.
-            AuditEvents.PossibleLootLoss(name, steamId, culprit, Mathf.RoundToInt(alert.Amount), remembered);
+            AuditEvents.PossibleLootLoss(name, steamId, culprit, Mathf.RoundToInt(alert.Amount), suppressed);
             return;
         }
         // Kill names one victim, so it counts as one. Kills carries its own count.
-        AuditEvents.PossibleTeamkill(name, steamId, culprit, alert.Kind == GriefAlertKind.Kill ? 1 : alert.Count, remembered);
+        AuditEvents.PossibleTeamkill(name, steamId, culprit, alert.Kind == GriefAlertKind.Kill ? 1 : alert.Count, suppressed);
     }
 
     /// <summary>
