@@ -43,7 +43,7 @@ internal static class JingleTune
     /// <summary>
     /// Pitch and beat arrays are paired by index and must stay the same length.
     /// </summary>
-    private static readonly double[] TunePitch = { 1, 1, 1, 1, 1, 1, 1, G, C, D, 1 };
+    private static readonly double[] TunePitch = { E, E, E, E, E, E, E, G, C, D, E };
     private static readonly double[] TuneBeat = { 0, 1, 2, 4, 5, 6, 8, 9, 10, 11.5, 12 };
     private static readonly double[] LowPitch = { C, C, C, C };
     private static readonly double[] LowBeat = { 0, 4, 8, 12 };
@@ -92,18 +92,18 @@ internal static class JingleTune
         }
 
         // Sleigh strokes every half beat, alternately strong and weak, each slightly detuned.
-        int flanks = 0;
+        int stroke = 0;
         // Gives 25 strokes from beat 0 to beat 12. The bound sits just past 12 so the last one is
         // kept.
         for (double t = 0.0; t <= 12.01; t += 0.5)
         {
-            bool lead = flanks % 2 == 0;
-            // (flanks*7)%5 cycles 0,2,4,1,3, so speeds run 0.95, 1.0, 1.05, 0.975, 1.025 and
+            bool lead = stroke % 2 == 0;
+            // (stroke*7)%5 cycles 0,2,4,1,3, so speeds run 0.95, 1.0, 1.05, 0.975, 1.025 and
             // repeat.
-            double tune = 1 + (((flanks * 7) % 5) - 2) * 0.025;
+            double tune = 1 + (((stroke * 7) % 5) - 2) * 0.025;
 
             Play(l, r, sleigh, At(t), tune, lead ? 0.34 : 0.15, 0.7);
-            flanks++;
+            stroke++;
         }
 
         Room(l, r);
