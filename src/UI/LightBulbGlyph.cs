@@ -120,8 +120,8 @@ internal static class LightBulbGlyph
                         {
                             // The stripes repeat every 6.5 rows. Intensity stays within 0.24 to
                             // 1.0, so the channels never exceed 196, 168 and 92.
-                            float cosine = (float)Math.Sin((y - SocketBottom) * (Math.PI / 3.25));
-                            float intensity = 0.62f + 0.22f * cosine + 0.16f * (Middle - x) / SocketHalf;
+                            float wave = (float)Math.Sin((y - SocketBottom) * (Math.PI / 3.25));
+                            float intensity = 0.62f + 0.22f * wave + 0.16f * (Middle - x) / SocketHalf;
                             socketCoverage += 1f;
                             sr += 196f * intensity;
                             sg += 168f * intensity;
@@ -161,12 +161,12 @@ internal static class LightBulbGlyph
 
                 float ex = (gx - Middle) / Middle;
                 float ey = (gy - Middle) / Middle;
-                // corner is 1 - r² with r measured in half-cells. Cubed, it falls to 0 on a circle
+                // falloff is 1 - r² with r measured in half-cells. Cubed, it falls to 0 on a circle
                 // that touches the cell's edges.
-                float corner = 1f - (ex * ex + ey * ey);
-                if (corner > 0f)
+                float falloff = 1f - (ex * ex + ey * ey);
+                if (falloff > 0f)
                 {
-                    float fade = corner * corner * corner;
+                    float fade = falloff * falloff * falloff;
                     Put(data, Glow, cx, cy, 255f, 255f, 255f, fade);
                 }
 
