@@ -70,7 +70,7 @@ internal static class HeadPickerPage
         // The row worth scrolling to, so whoever came here to look at the horns does not
         // land at the top of a long list.
         KitScrollRow? current_row = null;
-        void pick(string id)
+        void addRow(string id)
         {
             // row is null when the element builder did not run during AddElementToScrollView. In
             // that case nothing is recorded, and the page opens at the top.
@@ -87,7 +87,7 @@ internal static class HeadPickerPage
             // The section header uses the same small grey as the "(current)" tag, so it reads as a
             // heading rather than as a row that can be picked.
             MenuUiHelpers.AddLabel(page, "<size=75%><color=#6f7d88>" + GroupName(group) + "</color></size>");
-            foreach (string id in pieces) pick(id);
+            foreach (string id in pieces) addRow(id);
         }
 
         // current_row stays null when current matches no listed piece. The list then opens at the
