@@ -131,7 +131,7 @@ internal sealed class KitSlider : KitElement
 		// control is 136, and the track runs from 152 to 240 (88 wide). The arrows are 14 wide,
 		// centred at 143 and 249.
 		const float control = KitRowLayout.Width - 120f;
-		const float caption = control + 14f + 2f;
+		const float barLeft = control + 14f + 2f;
 		const float barWidth = 88f;
 
 		rectTransform.pivot = Vector2.zero;
@@ -148,7 +148,7 @@ internal sealed class KitSlider : KitElement
 			if (strip == null) continue;
 			strip.anchorMin = strip.anchorMax = new Vector2(0f, 0.5f);
 			strip.pivot = new Vector2(0f, 0.5f);
-			strip.anchoredPosition = new Vector2(caption, -1f);
+			strip.anchoredPosition = new Vector2(barLeft, -1f);
 			strip.sizeDelta = new Vector2(barWidth, 13f);
 		}
 
@@ -157,7 +157,7 @@ internal sealed class KitSlider : KitElement
 			var rect = valueText.rectTransform;
 			rect.anchorMin = rect.anchorMax = new Vector2(0f, 0.5f);
 			rect.pivot = new Vector2(0.5f, 0.5f);
-			rect.anchoredPosition = new Vector2(caption + barWidth / 2f, -1f);
+			rect.anchoredPosition = new Vector2(barLeft + barWidth / 2f, -1f);
 			rect.sizeDelta = new Vector2(barWidth, 13f);
 		}
 
