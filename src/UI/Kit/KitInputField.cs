@@ -10,7 +10,7 @@ namespace SharePermissions.UI.Kit;
 /// </summary>
 internal sealed class KitInputField : KitElement
 {
-    private float width = 256f;
+    private float width = KitRowLayout.Width;
 
     public TextMeshProUGUI labelTMP;
     public KitTextInput inputStringSystem;
