@@ -327,11 +327,11 @@ internal sealed class KitScrollView : MonoBehaviour
                 if (wrapper == null || !wrapper.visibility)
                     continue;
                 var rect = wrapper.rectTransform;
-                var rowTop = offsetNow + rect.localPosition.y + rect.rect.yMin;
-                var rowBottom = offsetNow + rect.localPosition.y + rect.rect.yMax;
+                var rowBottom = offsetNow + rect.localPosition.y + rect.rect.yMin;
+                var rowTop = offsetNow + rect.localPosition.y + rect.rect.yMax;
                 // A row is kept when any part of it lies within the mask extended by CullMargin on
                 // both sides.
-                var keep = rowBottom >= -CullMargin && rowTop <= viewTop + CullMargin;
+                var keep = rowTop >= -CullMargin && rowBottom <= viewTop + CullMargin;
                 if (wrapper.gameObject.activeSelf != keep)
                     wrapper.gameObject.SetActive(keep);
             }
