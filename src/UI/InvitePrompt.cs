@@ -139,13 +139,13 @@ namespace SharePermissions.UI
             Stretch(backing.rectTransform, Vector2.zero, Vector2.zero);
             backing.color = new Color(0f, 0f, 0f, 0.75f);
 
-            var topBar = NewImage(rect, "Bar");
-            topBar.rectTransform.anchorMin = new Vector2(0f, 0f);
-            topBar.rectTransform.anchorMax = new Vector2(0f, 1f);
-            topBar.rectTransform.pivot = new Vector2(0f, 0.5f);
-            topBar.rectTransform.sizeDelta = new Vector2(6f, 0f);
-            topBar.rectTransform.anchoredPosition = Vector2.zero;
-            topBar.color = ModStyle.RoleModerator;
+            var sideBar = NewImage(rect, "Bar");
+            sideBar.rectTransform.anchorMin = new Vector2(0f, 0f);
+            sideBar.rectTransform.anchorMax = new Vector2(0f, 1f);
+            sideBar.rectTransform.pivot = new Vector2(0f, 0.5f);
+            sideBar.rectTransform.sizeDelta = new Vector2(6f, 0f);
+            sideBar.rectTransform.anchoredPosition = Vector2.zero;
+            sideBar.color = ModStyle.RoleModerator;
 
             float side = 18f;
             float titleTop = 46f;
@@ -295,7 +295,7 @@ namespace SharePermissions.UI
                     id = Voice1on1Invites.PendingId;
                     from = Voice1on1Invites.Requester;
                     expiresAt = Voice1on1Invites.ExpiresAt;
-                    window = 30f;
+                    window = Voice1on1Invites.InviteSeconds;
                     return true;
                 }
             }
@@ -313,7 +313,7 @@ namespace SharePermissions.UI
                 id = -Voice1on1Local.WaitingOn;
                 from = Voice1on1Local.WaitingOn;
                 expiresAt = Voice1on1Local.WaitingUntil;
-                window = 30f;
+                window = Voice1on1Invites.InviteSeconds;
                 outgoing = true;
                 return true;
             }
