@@ -407,14 +407,14 @@ internal sealed class HandoverBanner : MonoBehaviour
 		KeyCode key = ModConfig.Voice1on1DeclineKey.Value;
 		// The key counts only when no text field, key-rebind row or other prompt is using it, so a
 		// shared key does not cancel by accident.
-		bool held_ = key != KeyCode.None && Input.GetKey(key)
+		bool keyDown = key != KeyCode.None && Input.GetKey(key)
 			&& !InvitePrompt.IsTyping()
 			&& !SettingsPanelController.AnyKeyRowListening
 			&& !InvitePrompt.Active && !HandoverPrompt.Active;
 		// The fill drains three times faster than it fills: 0.6 s of hold drains in 0.2 s.
-		held = held_ ? held + dt : Mathf.Max(0f, held - dt * DrainRate);
+		held = keyDown ? held + dt : Mathf.Max(0f, held - dt * DrainRate);
 		// The key must still be down when the threshold is reached. Draining never cancels.
-		if (held_ && held >= HoldSeconds)
+		if (keyDown && held >= HoldSeconds)
 		{
 			// Reset first, so the bar and cap are back to rest when the banner departs.
 			ResetHold();
