@@ -293,7 +293,7 @@ namespace SharePermissions.UI
                 return 1f;
             }
             // The value is a fraction of 384 rows, so 192 rows gives 0.5.
-            return rows / 384f;
+            return rows / (float)HeadArtInk.TopperRows;
         }
 
         internal static bool TryEnvelopeTopUnits(string id, out float top)
