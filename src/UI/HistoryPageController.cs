@@ -157,17 +157,17 @@ namespace SharePermissions.UI
                 // The slots arrange per view - list or detail. The detail slots share the list
                 // slots' Order, so they land where those widgets sit. The ban button gets its own
                 // Order, so hiding it in the list view does not disturb the other slots.
-                var lobband = BandRow.For(page);
+                var band = BandRow.For(page);
                 // The band Orders reuse PageSize and DetailRows (10 and 20) next to 30 and
                 // BanBandOrder (35), so changing either constant also moves band slots. Prev/Back,
                 // Page/Steam and Next/Copy each share an Order.
-                lobband.Add(prevBtn, PageSize, null);
-                lobband.Add(backBtn, PageSize, null);
-                lobband.Add(pageLabel, DetailRows, Loc.T("Page {0}/{1}", 99, 99));
-                lobband.Add(steamBtn, DetailRows, null);
-                lobband.Add(nextBtn, 30, null);
-                lobband.Add(copyBtn, 30, Loc.T("Copied"));
-                lobband.Add(banBtn, BanBandOrder, null);
+                band.Add(prevBtn, PageSize, null);
+                band.Add(backBtn, PageSize, null);
+                band.Add(pageLabel, DetailRows, Loc.T("Page {0}/{1}", 99, 99));
+                band.Add(steamBtn, DetailRows, null);
+                band.Add(nextBtn, 30, null);
+                band.Add(copyBtn, 30, Loc.T("Copied"));
+                band.Add(banBtn, BanBandOrder, null);
             });
 
             page.AddElementToScrollView(sv =>
@@ -704,12 +704,12 @@ namespace SharePermissions.UI
             if (facetChips == null) return;
             for (int i = 0; i < FacetLabels.Length; i++)
             {
-                string unselected = FacetLabelText(i);
+                string label = FacetLabelText(i);
                 // Only the selected chip carries a count, and that count is ViewCount, after the
                 // initiator and search filters too.
                 string text = i == facetIndex
-                    ? $"<color={FacetColor(i)}>{unselected}</color> <color=#6f7d88>{ViewCount}</color>"
-                    : "<color=#6f7d88>" + unselected + "</color>";
+                    ? $"<color={FacetColor(i)}>{label}</color> <color=#6f7d88>{ViewCount}</color>"
+                    : "<color=#6f7d88>" + label + "</color>";
                 facetChips.SetChip(i, text, true);
             }
             // Chip widths follow the captions, so the row reflows.
