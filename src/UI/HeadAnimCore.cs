@@ -908,7 +908,7 @@ internal static class HeadAnimCore
     /// Whether a track's writes live on the given avatar slot: the topper slots own what writes the topper, the face owns the pupils and the eye and dome frames, and the topper's writes too when it carries the topper.
     internal static bool TrackOwnedBy(Track t, AvatarSlot slot, bool faceCarriesTopper)
     {
-        bool overlay = TargetsTopper(t);
+        bool topper = TargetsTopper(t);
         bool face = t.Kind switch
         {
             AnimKind.PupilOffset or AnimKind.PupilSpring => true,
@@ -917,8 +917,8 @@ internal static class HeadAnimCore
         };
         return slot switch
         {
-            AvatarSlot.Hat or AvatarSlot.Nose or AvatarSlot.Moustache or AvatarSlot.Upper => overlay,
-            AvatarSlot.Face => face || (overlay && faceCarriesTopper),
+            AvatarSlot.Hat or AvatarSlot.Nose or AvatarSlot.Moustache or AvatarSlot.Upper => topper,
+            AvatarSlot.Face => face || (topper && faceCarriesTopper),
             _ => false
         };
     }
@@ -1261,12 +1261,12 @@ internal static class HeadAnimCore
         if (tall)
         {
             float rest = restTop;
-            float floor = Envelope(anim, head, rest);
+            float envelopeTop = Envelope(anim, head, rest);
             // This is an exact float comparison. It holds only because Envelope returns either
             // rest itself or a rounded-up row top that is larger than rest.
-            if (floor != rest)
+            if (envelopeTop != rest)
             {
-                Fail("a tall topper (rest top " + Num(rest) + ") rises to " + Num(floor) + ": it may only move down, move sideways or shrink");
+                Fail("a tall topper (rest top " + Num(rest) + ") rises to " + Num(envelopeTop) + ": it may only move down, move sideways or shrink");
             }
         }
     }
@@ -2017,12 +2017,12 @@ internal static class HeadAnimCore
         // ≈ 7.54.
         float om = (float)(2.0 * Math.PI) * spring.Hz;
         float om2 = om * om;
-        float zetaOm2 = 2f * spring.Zeta * om;
+        float damping = 2f * spring.Zeta * om;
         for (int step = 0; step < steps; step++)
         {
             // Damped spring toward offset 0: velocity += (-k·offset - c·velocity)·h.
-            s.VelX += (-om2 * s.OffX - zetaOm2 * s.VelX) * h;
-            s.VelY += (-om2 * s.OffY - zetaOm2 * s.VelY) * h;
+            s.VelX += (-om2 * s.OffX - damping * s.VelX) * h;
+            s.VelY += (-om2 * s.OffY - damping * s.VelY) * h;
             s.OffX += s.VelX * h;
             s.OffY += s.VelY * h;
             // Keep the raw offset within ClampPx and the offset plus look within RimPx.
@@ -2136,7 +2136,7 @@ internal static class HeadAnimCore
     /// The top edge of a head's topper ink in head units, from its ink row count (a full 384-row sheet when none is listed).
     internal static float RestTopUnits(string id)
     {
-        return id != null && HeadArtInk.TopperInkRows.TryGetValue(id, out int rows) ? RowsTop(rows) : RowsTop(384);
+        return id != null && HeadArtInk.TopperInkRows.TryGetValue(id, out int rows) ? RowsTop(rows) : RowsTop(HeadArtInk.TopperRows);
     }
 
     /// A row count's top edge in head units.
@@ -2145,7 +2145,7 @@ internal static class HeadAnimCore
         // 384 rows span the 150-unit topper box, centred TopperLift above the origin. A full
         // 384-row sheet tops out at 18.75 + 0.5·150 = 93.75 units, 192 rows at 18.75, and about
         // 334 rows reaches TallTopUnits (74).
-        return TopperLift + (rows / 384f - 0.5f) * TopperSize;
+        return TopperLift + (rows / (float)HeadArtInk.TopperRows - 0.5f) * TopperSize;
     }
 
     /// The smallest whole-row top edge covering `top` units.
@@ -2154,7 +2154,7 @@ internal static class HeadAnimCore
         // This inverts RowsTop and rounds up to a whole row. The -0.001 keeps a top that already
         // lies on a row edge from rising one row through float error. The clamp to ±1e6 keeps the
         // int cast defined for extreme tops.
-        double raw = Math.Ceiling(((top - TopperLift) / TopperSize + 0.5) * 384d - 0.001);
+        double raw = Math.Ceiling(((top - TopperLift) / TopperSize + 0.5) * HeadArtInk.TopperRows - 0.001);
         return RowsTop((int)Math.Max(-1e6, Math.Min(1e6, raw)));
     }
 
@@ -2304,11 +2304,11 @@ internal static class HeadAnimCore
     {
         List<TopperPose> poses = new List<TopperPose>();
         Track t = null;
-        foreach (Track loop in tracks)
+        foreach (Track track in tracks)
         {
-            if (loop != null && loop.Kind == AnimKind.Transform)
+            if (track != null && track.Kind == AnimKind.Transform)
             {
-                t = loop;
+                t = track;
                 break;
             }
         }
