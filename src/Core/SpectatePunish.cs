@@ -21,14 +21,14 @@ internal static class SpectatePunish
     private const float StandardSpin = 8f;
 
     /// <summary>Whether <paramref name="watchedActor"/> may be punished by this punisher: the host
-    /// (<paramref name="hostActor"/>) may punish anyone; anyone else not the host, a moderator or a
+    /// (<paramref name="byHost"/>) may punish anyone; anyone else not the host, a moderator or a
     /// protected player.</summary>
-    internal static bool Allowed(PlayerAvatar watched, int watchedActor, bool hostActor, bool moderatorActor, bool protectedActor)
+    internal static bool Allowed(PlayerAvatar watched, int watchedActor, bool byHost, bool targetIsModerator, bool targetIsProtected)
     {
         if (watchedActor <= 0) return false;
-        if (hostActor) return true;
+        if (byHost) return true;
         int master = PhotonNetwork.MasterClient != null ? PhotonNetwork.MasterClient.ActorNumber : -1;
-        return watchedActor != master && !moderatorActor && !protectedActor;
+        return watchedActor != master && !targetIsModerator && !targetIsProtected;
     }
 
     /// <summary>What a punish would meet now: Ok, or why not (NotLevel, NotWatching, Dead, TooHurt).</summary>

@@ -521,9 +521,9 @@ namespace SharePermissions.Net.Commands
             else if (!SpectatePunish.Allowed(
                          spectated,
                          target,
-                         hostActor: false,
-                         moderatorActor: AuthorizedActors.IsModeratorActor(target),
-                         protectedActor: ProtectedPlayers.IsProtectedActor(target)))
+                         byHost: false,
+                         targetIsModerator: AuthorizedActors.IsModeratorActor(target),
+                         targetIsProtected: ProtectedPlayers.IsProtectedActor(target)))
             {
                 outcome = PunishOutcome.Protected;
             }
