@@ -242,13 +242,13 @@ namespace SharePermissions.UI
             {
                 var corners = new Vector3[4];
                 page.maskRectTransform.GetWorldCorners(corners);
-                float maskBottom = page.transform.InverseTransformPoint(corners[1]).y;
-                float maskTop = page.transform.InverseTransformPoint(corners[0]).y;
-                // Bottom padding grows by how far the mask sits below 56: padding 30, maskTop 40
+                float maskTop = page.transform.InverseTransformPoint(corners[1]).y;
+                float maskBottom = page.transform.InverseTransformPoint(corners[0]).y;
+                // Bottom padding grows by how far the mask sits below 56: padding 30, maskBottom 40
                 // gives 30 + 16 = 46; never below 0.
-                float dip = page.maskPadding.bottom + (56f - maskTop);
+                float dip = page.maskPadding.bottom + (56f - maskBottom);
                 page.maskPadding = new KitPadding(0f, topBand, 0f, Mathf.Max(0f, dip));
-                return maskBottom;
+                return maskTop;
             }
             catch (Exception e)
             {
@@ -275,13 +275,13 @@ namespace SharePermissions.UI
                 TMP_TextInfo textInfo = header.textInfo;
                 // With a wrapped title this is the last line's baseline, so the subtitle sits
                 // under all of it.
-                float baselineFirstLine = textInfo != null && textInfo.lineCount > 0
+                float baselineLastLine = textInfo != null && textInfo.lineCount > 0
                     ? textInfo.lineInfo[textInfo.lineCount - 1].baseline
                     : inkBounds.min.y;
 
                 // measured ink first, the rect's bottom when there is none
                 Vector3 baselineWorld = inkBounds.extents.y > 0f
-                    ? header.transform.TransformPoint(new Vector3(inkBounds.center.x, baselineFirstLine, 0f))
+                    ? header.transform.TransformPoint(new Vector3(inkBounds.center.x, baselineLastLine, 0f))
                     : header.rectTransform.TransformPoint(new Vector3(header.rectTransform.rect.center.x,
                         header.rectTransform.rect.yMin, 0f));
 
