@@ -154,15 +154,15 @@ namespace SharePermissions.UI
 
         internal static KitPopupPage CreatePage(string title, Action onClose, bool wide = false)
         {
-            KitPopupPage page = MenuKit.CreateREPOPopupPage(title, true, 4f);
+            KitPopupPage page = MenuKit.CreateREPOPopupPage(title, true, ModStyle.PageSpacing);
             if (wide)
-                page.Widen(118f);
+                page.Widen(ModStyle.WidePageExtra);
             AlignPopupToContentColumn(page);
             WinterDecor.Attach(page);
             // Each created page takes the next index down from -2000 (-2000, -2001, ...), so no
             // two pages get the same one.
             page.menuPage.menuPageIndex = (MenuPageIndex)nextFakePageIndex--;
-            page.scrollView.scrollStep = 60f;
+            page.scrollView.scrollStep = ModStyle.ScrollStepUnits;
 
             MenuModalGatePatch.RegisterModalPage(page.menuPage);
 
@@ -181,9 +181,9 @@ namespace SharePermissions.UI
             page.AddElement(transform =>
             {
                 KitButton close = MenuKit.CreateREPOButton(Loc.T("Close"), () => ClosePage(page, onClose), transform,
-                    new Vector2(page.bandLeft, 20f));
+                    new Vector2(page.bandLeft, ModStyle.BandY));
                 BandRow row = BandRow.For(page);
-                row.Add(close, 50);
+                row.Add(close, ModStyle.BandOrderClose);
                 row.Relayout();
             });
             return page;
@@ -246,7 +246,7 @@ namespace SharePermissions.UI
                 float maskBottom = page.transform.InverseTransformPoint(corners[0]).y;
                 // Bottom padding grows by how far the mask sits below 56: padding 30, maskBottom 40
                 // gives 30 + 16 = 46; never below 0.
-                float dip = page.maskPadding.bottom + (56f - maskBottom);
+                float dip = page.maskPadding.bottom + (ModStyle.MaskBottomY - maskBottom);
                 page.maskPadding = new KitPadding(0f, topBand, 0f, Mathf.Max(0f, dip));
                 return maskTop;
             }
@@ -255,7 +255,7 @@ namespace SharePermissions.UI
                 Plugin.Logger.LogWarning($"[SharePermissions] Mask layout failed, using fallback: {e.Message}");
                 // If the corners can't be read, a fixed 30 bottom padding and a Y of 300 stand in.
                 page.maskPadding = new KitPadding(0f, topBand, 0f, 30f);
-                return 300f;
+                return ModStyle.MaskTopFallbackY;
             }
         }
 
@@ -291,8 +291,8 @@ namespace SharePermissions.UI
                 if (width < 50f)
                     return null;
 
-                float subtitleHeight = 14f;
-                float gap = 2f;
+                float subtitleHeight = ModStyle.SubtitleHeight;
+                float gap = ModStyle.SubtitleGap;
                 // The subtitle's top sits 2 below the baseline and is 14 high: baseline 100 gives
                 // subtitleY 84.
                 float subtitleY = baselineYLocal - gap - subtitleHeight;
@@ -302,7 +302,7 @@ namespace SharePermissions.UI
                 // Rich text off, so a player name in the subtitle shows any tags literally.
                 subtitleTmp.richText = false;
                 subtitleTmp.enableAutoSizing = false;
-                subtitleTmp.fontSize = 11f;
+                subtitleTmp.fontSize = ModStyle.FontSubtitle;
                 subtitleTmp.color = ModStyle.Subtitle;
                 subtitleTmp.raycastTarget = false;
                 subtitleTmp.alignment = TextAlignmentOptions.Midline;
