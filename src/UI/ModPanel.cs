@@ -286,8 +286,8 @@ namespace SharePermissions.UI
             // Labels whose count changes while the panel is open reserve their widest value.
             string Sized(string name) => name + " " + ModStyle.CountBadge(888, "0.12em");
 
-            float maskTop = MenuUiHelpers.LayoutScrollMask(page, 42f);
-            float tabY = maskTop - 34f;
+            float maskTop = MenuUiHelpers.LayoutScrollMask(page, ModStyle.TabBandCarve);
+            float tabY = maskTop - ModStyle.TabRowDrop;
 
             // Team panels (host/moderator) carry the Members tab with its sub-bands.
             var members = team ? new MembersPanelController(page) : null;
@@ -489,11 +489,11 @@ namespace SharePermissions.UI
 
                 float bandLeft = page.bandLeft;
                 float bandRight = page.bandRight;
-                const float gap = 8f;
+                const float gap = ModStyle.TabHitboxGap;
                 // Allocated before BuildTab runs, which fills one entry per tab.
                 paintedWidths = new float[tabs.Length];
                 paintedHeights = new float[tabs.Length];
-                BuildTab(15f);
+                BuildTab(ModStyle.FontHeader);
 
                 // Tabs that together would overrun the band are re-built at a smaller font.
                 float widths = 0f;
@@ -504,7 +504,7 @@ namespace SharePermissions.UI
                 float fit = TabBandLayout.FitScale(widths, bandRight - bandLeft - gap * (tabs.Length - 1));
                 if (fit < 1f)
                 {
-                    BuildTab(15f * fit);
+                    BuildTab(ModStyle.FontHeader * fit);
                 }
                 if (team)
                 {
@@ -998,7 +998,7 @@ namespace SharePermissions.UI
             // The line carries a rich-text color span around the lobby name.
             label.richText = true;
             label.fontStyle = FontStyles.Normal;
-            label.fontSize = 11f;
+            label.fontSize = ModStyle.FontSubtitle;
             label.enableWordWrapping = false;
             label.margin = Vector4.zero;
             label.alignment = TextAlignmentOptions.Midline;
@@ -1008,7 +1008,7 @@ namespace SharePermissions.UI
             rect.pivot = Vector2.zero;
             rect.localPosition = Vector3.zero;
             // A 1 by 14 placeholder; WriteLobbyLine resizes it to its text.
-            MenuUiHelpers.PinButtonSize(button, new Vector2(1f, 14f));
+            MenuUiHelpers.PinButtonSize(button, new Vector2(1f, ModStyle.SubtitleHeight));
             MenuUiHelpers.MakeLink(button);
             return button;
         }
@@ -1066,7 +1066,7 @@ namespace SharePermissions.UI
             float countWidth = countPacked.Length == 0
                 ? 0f
                 : Mathf.Min(available, countLabel.GetPreferredValues(countPacked).x + 1f);
-            var fit = new Vector2(Mathf.Max(1f, countWidth), 14f);
+            var fit = new Vector2(Mathf.Max(1f, countWidth), ModStyle.SubtitleHeight);
             MenuUiHelpers.PinButtonSize(countButton, fit);
             countLabel.rectTransform.sizeDelta = fit;
             countButton.rectTransform.localPosition = new Vector3(left + (available - fit.x) / 2f, y, 0f);
