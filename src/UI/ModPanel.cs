@@ -752,7 +752,7 @@ namespace SharePermissions.UI
                 refresher.OnTick += TickActiveLobbyLine;
             }
             // pageWatch is read at every tick, so a watcher set after this point still runs.
-            refresher.OnTick += (System.Action)TickPageWatch;
+            refresher.OnTick += TickPageWatch;
 
             refresher.OnTick += TickLobbyRole;
             refresher.OnTick += SettleOpenKind;
@@ -827,7 +827,7 @@ namespace SharePermissions.UI
             labelRect.anchorMin = labelRect.anchorMax = Vector2.zero;
             labelRect.pivot = Vector2.zero;
             bool measured = MeasureTitle(page, out float tLeft, out float tRight, out float tFoot,
-                out float tTop, out float tInk);
+                out float tLetters, out float tInk);
             float baseline = 0f;
             float capTop = 0f;
             Vector2 size = default;
@@ -968,9 +968,9 @@ namespace SharePermissions.UI
                 letters = tr.y - bl.y;
                 if (LastLineInk(info, out float baseline, out float top))
                 {
-                    var baseLeft = page.transform.InverseTransformPoint(
+                    var inkTopLeft = page.transform.InverseTransformPoint(
                         label.transform.TransformPoint(new Vector3(bounds.min.x, top, 0f)));
-                    ink = baseLeft.y - bl.y;
+                    ink = inkTopLeft.y - bl.y;
                 }
                 // An ink height of 1 or less, or one taller than the whole text, is replaced by
                 // the full letter height.
