@@ -125,7 +125,7 @@ internal static class ModUi
             // Near the logo's right edge, about halfway up.
             var rect = logo.rect;
             var titleMid = logo.TransformPoint(new Vector3(
-                rect.xMin + rect.width * (488f / 512f), rect.yMin + rect.height * (254f / 512f), 0f));
+                rect.xMin + rect.width * ModStyle.MainMenuLogoInkRight, rect.yMin + rect.height * ModStyle.MainMenuLogoInkCentreY, 0f));
             // Converted into the left side's space, since the button is a child of it.
             var local = side.InverseTransformPoint(titleMid);
             return new Vector2(local.x + ModStyle.ModTitleOffset.x, local.y - half + ModStyle.ModTitleOffset.y);
@@ -230,7 +230,7 @@ internal static class ModUi
         }, page, ModStyle.LobbyModFallback);
         // Rich text lets the red colour tag through.
         made.labelTMP.richText = true;
-        made.labelTMP.fontSize = 12;
+        made.labelTMP.fontSize = ModStyle.JoinPolicySwitchFontSize;
         // Wire repaints and places the switch at once, so it is right before the first Update.
         made.gameObject.AddComponent<JoinPolicySwitch>().Wire(made, mod);
         return made;
