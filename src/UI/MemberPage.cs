@@ -223,7 +223,7 @@ internal sealed partial class MemberPage
         // The host looking at someone not live and not themselves, where a steam id is known.
         var hostOffline = viewerHost && !isMember && !ownRow && steamId.Length > 0;
         // The same situation for a non-host in the room, which is the moderator's absent-ban path.
-        var mayActHost = inRoom && !viewerHost && !isMember && !ownRow && steamId.Length > 0;
+        var guestOffline = inRoom && !viewerHost && !isMember && !ownRow && steamId.Length > 0;
         // Only checked on the host's offline path.
         var knownBanned = hostOffline && ModerationActions.IsKnownBanned(steamId);
         return new MemberPageFacts
@@ -245,7 +245,7 @@ internal sealed partial class MemberPage
                     || Players.HeadStylesCore.SignatureFor(steamId) == null),
             InRecent = steamId.Length > 0 && RecentPlayers.Find(steamId) != null,
             OfflineBanOffered = hostOffline && ModerationActions.CanBanFromHistory(steamId, knownBanned)
-                || mayActHost && ModerationActions.ModeratorMayBanAbsent(steamId),
+                || guestOffline && ModerationActions.ModeratorMayBanAbsent(steamId),
             OfflineLiftOffered = knownBanned,
             HasAwayGrant = hostOffline && ModerationActions.GrantForSteamId(steamId, out _) != null
         };
