@@ -163,7 +163,7 @@ internal sealed partial class MemberPage
         permissions = MenuUiHelpers.Permissions();
         sub.AddElementToScrollView(sv =>
         {
-            grid = ChipGrid.Create(sv, sub.contentWidth, GridColumns, GridCellHeight, 12f,
+            grid = ChipGrid.Create(sv, sub.contentWidth, GridColumns, GridCellHeight, GridFont,
                 permissions.Length, PickPermission);
             PaintGrid();
             return grid.rectTransform;
@@ -180,13 +180,13 @@ internal sealed partial class MemberPage
             tmp.enableWordWrapping = true;
             tmp.overflowMode = TextOverflowModes.Overflow;
             tmp.alignment = TextAlignmentOptions.TopLeft;
-            // This holds a height: it starts at two dim lines and grows to the tallest explanation
-            // or prompt at content width.
-            var width = tmp.GetPreferredValues(Dim("A\nA"), sub.contentWidth, 0f).y;
+            // The height starts at two dim lines and grows to the tallest explanation or prompt at
+            // content width.
+            var height = tmp.GetPreferredValues(Dim("A\nA"), sub.contentWidth, 0f).y;
             foreach (var (_, _, what) in permissions)
-                width = Mathf.Max(width, tmp.GetPreferredValues(GridLine(what), sub.contentWidth, 0f).y);
-            width = Mathf.Max(width, tmp.GetPreferredValues(prompt, sub.contentWidth, 0f).y);
-            label.rectTransform.sizeDelta = tmp.rectTransform.sizeDelta = new(sub.contentWidth, width);
+                height = Mathf.Max(height, tmp.GetPreferredValues(GridLine(what), sub.contentWidth, 0f).y);
+            height = Mathf.Max(height, tmp.GetPreferredValues(prompt, sub.contentWidth, 0f).y);
+            label.rectTransform.sizeDelta = tmp.rectTransform.sizeDelta = new(sub.contentWidth, height);
             gridLine = label;
             // -1 matches the prompt text just set, so TickGrid rewrites nothing until the hover
             // changes.
