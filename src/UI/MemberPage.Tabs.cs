@@ -104,7 +104,7 @@ internal sealed partial class MemberPage
     {
         // Example with maskTopY 200: top 198, head slot 158 to 198, name line at 180, status at
         // 168, steam id at 158, bottom-aligned with the head.
-        var top = maskTopY - 2f;
+        var top = maskTopY - MemberPageRules.TopGap;
         var left = sub.bandLeft;
         var right = sub.bandRight;
         var width = right - left;
@@ -119,16 +119,16 @@ internal sealed partial class MemberPage
         // At least 50 wide.
         var baseWidth = Mathf.Max(50f, width - HeadSlotWidth);
 
-        var nameY = top - 18f;
-        var statusY = nameY - 12f;
-        var steamY = statusY - 10f;
+        var nameY = top - MemberPageRules.NameLineHeight;
+        var statusY = nameY - MemberPageRules.StatusLineHeight;
+        var steamY = statusY - MemberPageRules.SteamLineHeight;
         // The meter returns its left edge; the name and status lines stop HeaderControlGap short
         // of it, while the steam line keeps the full width.
-        var lineWidth = VoiceHoldRow.AddToHeader(parent, member, right, nameY, 18f, statusY, 12f) is { } meterLeft
+        var lineWidth = VoiceHoldRow.AddToHeader(parent, member, right, nameY, MemberPageRules.NameLineHeight, statusY, MemberPageRules.StatusLineHeight) is { } meterLeft
             ? Mathf.Max(50f, meterLeft - HeaderControlGap - textLeft)
             : baseWidth;
 
-        nameLabel = HeaderLine(parent, textLeft, nameY, lineWidth, 18f, NameFont);
+        nameLabel = HeaderLine(parent, textLeft, nameY, lineWidth, MemberPageRules.NameLineHeight, NameFont);
 
         // The glyph toggles sit on the name's line, right after the name, which is cut short
         // enough to leave them room.
@@ -140,10 +140,10 @@ internal sealed partial class MemberPage
             var clamp = Mathf.Max(30f, lineWidth - (glyphs * (StarSide + StarGap)));
             var nameWidth = nameLabel.labelTMP.GetPreferredValues(name).x;
             var shown = Mathf.Min(clamp, nameWidth + 2f);
-            nameLabel.labelTMP.rectTransform.sizeDelta = nameLabel.rectTransform.sizeDelta = new(shown, 18f);
+            nameLabel.labelTMP.rectTransform.sizeDelta = nameLabel.rectTransform.sizeDelta = new(shown, MemberPageRules.NameLineHeight);
             var glyphX = textLeft + shown + StarGap;
             // Centers a 13-high glyph on the 18-high name line: 2.5 above its bottom.
-            var glyphY = nameY + ((18f - StarSide) * 0.5f);
+            var glyphY = nameY + ((MemberPageRules.NameLineHeight - StarSide) * 0.5f);
             if (star)
             {
                 var toggle = GlyphToggleIcon.Create(GlyphToggleIcon.Star, parent, new(glyphX, glyphY),
@@ -157,8 +157,8 @@ internal sealed partial class MemberPage
                     StarSide, IsProtected, PressProtect);
         }
 
-        statusLabel = HeaderLine(parent, textLeft, statusY, lineWidth, 12f, StatusFont);
-        steamLabel = HeaderLine(parent, textLeft, steamY, baseWidth, 10f, SteamFont);
+        statusLabel = HeaderLine(parent, textLeft, statusY, lineWidth, MemberPageRules.StatusLineHeight, StatusFont);
+        steamLabel = HeaderLine(parent, textLeft, steamY, baseWidth, MemberPageRules.SteamLineHeight, SteamFont);
     }
 
     // One header line: a rich-text single-line label positioned bottom-left at (x, y).
@@ -435,8 +435,8 @@ internal sealed partial class MemberPage
         }
 
         // The quick row is 22 high and sits QuickTop below the mask top.
-        var y = maskTopY - MemberPageRules.QuickTop - 22f;
-        BuildButtonRow(parent, new(sub.bandLeft, y), sub.bandRight - sub.bandLeft, 22f, buttons.ToArray());
+        var y = maskTopY - MemberPageRules.QuickTop - MemberPageRules.QuickRowHeight;
+        BuildButtonRow(parent, new(sub.bandLeft, y), sub.bandRight - sub.bandLeft, MemberPageRules.QuickRowHeight, buttons.ToArray());
     }
 
     private bool IsStarred()
@@ -569,7 +569,7 @@ internal sealed partial class MemberPage
         if (tabs.Length == 0) return;
         var captions = new string[tabs.Length];
         for (var i = 0; i < tabs.Length; i++) captions[i] = TabCaption(tabs[i]);
-        tabBand = FlatTabBand.Create(parent, new(sub.bandLeft, y), sub.bandRight - sub.bandLeft, 22f, captions,
+        tabBand = FlatTabBand.Create(parent, new(sub.bandLeft, y), sub.bandRight - sub.bandLeft, MemberPageRules.BandHeight, captions,
             i => Select(tabs[i], true), 6f);
         StyleTabs();
     }

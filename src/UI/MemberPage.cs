@@ -356,7 +356,7 @@ internal sealed partial class MemberPage
             if (quick.Length != 0) BuildQuickActions(t, maskTopY, quick);
             // 22 is the band's height: it sits below the quick row's offset with its bottom edge
             // at this y.
-            if (layout.HasBand) BuildTabBand(t, (maskTopY - MemberPageRules.BandTop(quick.Length != 0)) - 22f);
+            if (layout.HasBand) BuildTabBand(t, (maskTopY - MemberPageRules.BandTop(quick.Length != 0)) - MemberPageRules.BandHeight);
         });
 
         // Hides the other tabs' rows before the header is written.
