@@ -600,8 +600,8 @@ internal sealed class MembersPanelController
     internal static string NumbersText(PlayerTally tally)
     {
         // Value lost counts whole dollars only.
-        var tallyRounded = Mathf.RoundToInt(tally.ValueLost);
-        if (tally.PlayersKilled == 0 && tally.Deaths == 0 && tallyRounded == 0)
+        var lostRounded = Mathf.RoundToInt(tally.ValueLost);
+        if (tally.PlayersKilled == 0 && tally.Deaths == 0 && lostRounded == 0)
         {
             return "";
         }
@@ -613,7 +613,7 @@ internal sealed class MembersPanelController
         // Smaller and muted; kills above zero stand out in their own color.
         return "<size=75%><color=#6f7d88>"
             + killed + "  ·  " + tally.Deaths.ToString(CultureInfo.InvariantCulture)
-            + "  ·  $" + tallyRounded.ToString("N0", CultureInfo.InvariantCulture) + "</color></size>";
+            + "  ·  $" + lostRounded.ToString("N0", CultureInfo.InvariantCulture) + "</color></size>";
     }
 
     // One bare TMP on the button's right edge that takes no raycasts, so clicks still reach the row.
@@ -825,8 +825,8 @@ internal sealed class MembersPanelController
                     RewriteCaption(i);
                 }
             }
-            var people = rowAvatars[i];
-            EscRowHeads.Follow(state, label, people != null ? people : null);
+            var rowAvatar = rowAvatars[i];
+            EscRowHeads.Follow(state, label, rowAvatar != null ? rowAvatar : null);
         }
     }
 
@@ -1078,12 +1078,12 @@ internal sealed class MembersPanelController
         };
         if (ListsAsProtected(player.ActorNumber, role, running))
         {
-            var lock1 = Loc.T("· protected");
+            var protectedTag = Loc.T("· protected");
             if (roleText.Length == 0) // no label - nothing owns this dot
             {
-                lock1 = lock1.TrimStart('·', ' ');
+                protectedTag = protectedTag.TrimStart('·', ' ');
             }
-            roleText += " <color=#6f7d88>" + lock1 + "</color>";
+            roleText += " <color=#6f7d88>" + protectedTag + "</color>";
         }
         else if (running)
         {
