@@ -838,7 +838,7 @@ namespace SharePermissions.UI
             return -1;
         }
 
-        private static void DemoteAndAudit(HashSet<string> steamIds, HashSet<int> actors, IssuedToken? label,
+        private static void DemoteAndAudit(HashSet<string> steamIds, HashSet<int> actors, IssuedToken? formerEntry,
             string auditReason = null, bool rotate = true)
         {
             // A Steam ID stays a moderator while any authorized actor still resolves to it. If two
@@ -868,8 +868,8 @@ namespace SharePermissions.UI
 
                 // The stored grant name is used for its own Steam ID when it has one; other IDs
                 // use the live name.
-                var name = label.HasValue && id == label.Value.SteamId && label.Value.Name.Length > 0
-                    ? label.Value.Name
+                var name = formerEntry.HasValue && id == formerEntry.Value.SteamId && formerEntry.Value.Name.Length > 0
+                    ? formerEntry.Value.Name
                     : SteamName(id);
                 AuditEvents.ModeratorRevoked(name, id, auditReason);
             }
@@ -1519,10 +1519,10 @@ namespace SharePermissions.UI
             {
                 // Hours become seconds: 24 h is 86400 s.
                 if (!SessionGrants.SetRemaining(token, hours * 3600, Time.realtimeSinceStartup)) return false;
-                var holders = new HashSet<string>();
+                var steamIds = new HashSet<string>();
                 var actors = new HashSet<int>();
-                CollectTokenHolders(token, holders, actors);
-                foreach (var id in holders)
+                CollectTokenHolders(token, steamIds, actors);
+                foreach (var id in steamIds)
                     AuditEvents.ModeratorAccessLengthChanged(SteamName(id), id, hours);
                 foreach (var actor in actors) ModeratorSync.SendCapsTo(actor, token);
                 return true;
