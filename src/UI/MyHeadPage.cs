@@ -64,10 +64,10 @@ namespace SharePermissions.UI
         /// </summary>
         private readonly HeadLook[] saved;
         private KitLabel savedLabel;
-        private KitButton[] slotButtons = new KitButton[5];
-        private RectTransform[] slotThumbs = new RectTransform[5];
+        private KitButton[] slotButtons = new KitButton[SavedLooksCore.SlotCount];
+        private RectTransform[] slotThumbs = new RectTransform[SavedLooksCore.SlotCount];
         private KitButton removeButton;
-        private KitLabel[] slotPlus = new KitLabel[5];
+        private KitLabel[] slotPlus = new KitLabel[SavedLooksCore.SlotCount];
         private bool removing;
         private bool savedStale = true;
 
@@ -432,7 +432,7 @@ namespace SharePermissions.UI
 
             // Worked example: slot i sits at x = i × 31, so the last starts at 124 and ends at 124
             // + 26 = 150, SavedColumnWidth.
-            for (var i = 0; i < 5; i++)
+            for (var i = 0; i < SavedLooksCore.SlotCount; i++)
             {
                 var index = i;
                 var button = MenuKit.CreateREPOButton("", () => TapSaved(index), parent,
