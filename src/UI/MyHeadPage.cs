@@ -455,11 +455,11 @@ namespace SharePermissions.UI
                 }
 
                 // The image under a menu button is what the game hit-tests for the pointer.
-                var tabImage = button.GetComponent<Image>();
-                if (tabImage != null)
+                var slotImage = button.GetComponent<Image>();
+                if (slotImage != null)
                 {
                     // Raycasts are forced on, since the game hit-tests this image for the pointer.
-                    tabImage.raycastTarget = true;
+                    slotImage.raycastTarget = true;
                 }
 
                 slotButtons[i] = button;
@@ -1384,8 +1384,7 @@ namespace SharePermissions.UI
             reset.halo.SetActive(false);
             drawerChoices.Add(reset);
 
-            var name = NewHeaderLabel(drawer, DrawerNameFont);
-            drawerName = name;
+            drawerName = NewHeaderLabel(drawer, DrawerNameFont);
         }
 
         private KitButton NewChoiceButton(string hex, RectTransform parent, Vector2 size)
