@@ -65,9 +65,8 @@ internal static class MicGlyph
 	{
 		// Folding about the box's vertical centre lets the mirrored shape be measured on one side
 		// only.
-		float X = MathF.Abs(x - BoxWidth / 2f);
-		float headDist = FoldedDistance(X, y);
-		return headDist;
+		float u = MathF.Abs(x - BoxWidth / 2f);
+		return FoldedDistance(u, y);
 	}
 
 	/// <summary>
@@ -127,7 +126,7 @@ internal static class MicGlyph
 		}
 
 		float texelsPerUnit = FitTexelsPerUnit(width, height);
-		byte[][] rows = new byte[levels][];
+		byte[][] mips = new byte[levels][];
 		for (int level = 0; level < levels; level++)
 		{
 			int w = Math.Max(1, width >> level);
@@ -138,15 +137,15 @@ internal static class MicGlyph
 			float densityY = texelsPerUnit * h / height;
 			// The edge ramp uses the sparser axis so non-square levels do not sharpen along one
 			// axis.
-			rows[level] = Render(w, h, densityX, densityY, MathF.Min(densityX, densityY));
+			mips[level] = Render(w, h, densityX, densityY, MathF.Min(densityX, densityY));
 		}
 
-		return rows;
+		return mips;
 	}
 
 	private static byte[] Render(int width, int height, float densityX, float densityY, float ramp)
 	{
-		byte[] rows = new byte[width * height * 4];
+		byte[] pixels = new byte[width * height * 4];
 		int o = 0;
 		for (int row = 0; row < height; row++)
 		{
@@ -167,17 +166,17 @@ internal static class MicGlyph
 					coverage = 1f;
 				}
 
-				rows[o] = 255;
-				rows[o + 1] = 255;
-				rows[o + 2] = 255;
+				pixels[o] = 255;
+				pixels[o + 1] = 255;
+				pixels[o + 2] = 255;
 				// Adding 0.5 rounds to nearest; coverage is already clamped to 0..1, so the byte
 				// cannot overflow.
-				rows[o + 3] = (byte)(coverage * 255f + 0.5f);
+				pixels[o + 3] = (byte)(coverage * 255f + 0.5f);
 				o += 4;
 			}
 		}
 
-		return rows;
+		return pixels;
 	}
 
 	// The distance field with x folded onto one side of the vertical axis.
