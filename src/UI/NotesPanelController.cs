@@ -90,16 +90,16 @@ namespace SharePermissions.UI
         // scroll row per element so each KitScrollRow.visibility is independently toggleable.
         internal void Build()
         {
-            Vector2 bandPos = new Vector2(ModStyle.BandLeft, 20f);
+            Vector2 bandPos = new Vector2(ModStyle.BandLeft, ModStyle.BandY);
             page.AddElement(t =>
             {
                 prevBtn = MenuKit.CreateREPOButton(Loc.T("< Prev"), Prev, t, bandPos);
                 nextBtn = MenuKit.CreateREPOButton(Loc.T("Next >"), Next, t, bandPos);
                 pageLabel = MenuKit.CreateREPOLabel("", t, bandPos);
                 var band = BandRow.For(page);
-                band.Add(prevBtn, PageSize);
-                band.Add(pageLabel, 20, Loc.T("Page {0}/{1}", 99, 99));
-                band.Add(nextBtn, 30);
+                band.Add(prevBtn, ModStyle.BandOrderLeading);
+                band.Add(pageLabel, ModStyle.BandOrderMiddle, Loc.T("Page {0}/{1}", 99, 99));
+                band.Add(nextBtn, ModStyle.BandOrderTrailing);
             });
 
             page.AddElementToScrollView(sv =>
