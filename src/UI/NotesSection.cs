@@ -448,9 +448,9 @@ internal static class NotesSection
             if (SemiFunc.IsMasterClient()) NotesSync.ForwardNew(new List<PlayerNote> { added }, new List<string>(), -1);
             else NotesSync.SendOneToHost(added);
             string confirm = edited
-                ? (trimmed ? Loc.T("Note saved - shortened to {0} characters", 200)
+                ? (trimmed ? Loc.T("Note saved - shortened to {0} characters", PlayerNotesCore.MaxText)
                            : Loc.T("Note saved"))
-                : (trimmed ? Loc.T("Note added - shortened to {0} characters", 200)
+                : (trimmed ? Loc.T("Note added - shortened to {0} characters", PlayerNotesCore.MaxText)
                            : Loc.T("Note added"));
             NotificationCenter.EnqueueReply(confirm, ModStyle.SevInfo);
             return true;
@@ -458,7 +458,7 @@ internal static class NotesSection
 
         // A dropped note gets a confirm, like every other refusal; the caller clears its draft only on success.
         if (failReason == "target-full")
-            NotificationCenter.EnqueueReply(Loc.T("Note not added - {0} already has {1} notes", playerName, 20), ModStyle.SevInfo);
+            NotificationCenter.EnqueueReply(Loc.T("Note not added - {0} already has {1} notes", playerName, PlayerNotesCore.MaxPerTarget), ModStyle.SevInfo);
         else if (failReason == "empty")
             NotificationCenter.EnqueueReply(edited ? Loc.T("Note not saved - it is empty") : Loc.T("Note not added - it is empty"), ModStyle.SevInfo);
         return false;
@@ -481,9 +481,9 @@ internal static class NotesSection
     {
         int chars = PlayerNotesCore.StoredLength(text);
         // Up to 180 the counter is muted, from 181 to 200 it is amber, and above 200 it is red.
-        string colour = chars > 200 ? "#ef5350"
+        string colour = chars > PlayerNotesCore.MaxText ? "#ef5350"
             : (chars > 180 ? "#ffa726" : "#6f7d88");
-        return $"<size={"75%"}><color={colour}>{chars}/{200}</color></size>";
+        return $"<size={"75%"}><color={colour}>{chars}/{PlayerNotesCore.MaxText}</color></size>";
     }
     private static string Hint(string text) => $"<size={"75%"}><color=#6f7d88>{text}</color></size>";
 }
