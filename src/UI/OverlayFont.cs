@@ -654,7 +654,7 @@ namespace SharePermissions.UI
         {
             // Spaces are ignored; an exact file name wins over the first file whose name contains the wanted one.
             string squashed = wanted.Replace(" ", "");
-            string prefixMatch = null;
+            string containingMatch = null;
             foreach (string path in paths)
             {
                 string file = Path.GetFileNameWithoutExtension(path).Replace(" ", "");
@@ -666,13 +666,13 @@ namespace SharePermissions.UI
 
                 // Only the first substring match is kept, in the order of the paths array. A null
                 // result means the candidate is skipped.
-                if (prefixMatch == null && file.IndexOf(squashed, StringComparison.OrdinalIgnoreCase) >= 0)
+                if (containingMatch == null && file.IndexOf(squashed, StringComparison.OrdinalIgnoreCase) >= 0)
                 {
-                    prefixMatch = path;
+                    containingMatch = path;
                 }
             }
 
-            return prefixMatch;
+            return containingMatch;
         }
     }
 }
