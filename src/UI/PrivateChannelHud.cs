@@ -34,7 +34,7 @@ internal sealed class PrivateChannelHud : MonoBehaviour
     private TMPro.TextMeshProUGUI hint;
     private KeyCode hintKey;
     private Language hintLanguage;
-    private readonly Row[] rows = new Row[8];
+    private readonly Row[] rows = new Row[ModStyle.PrivateHudMaxRows];
     private RectTransform limitLine;
     private TMPro.TextMeshProUGUI limitLabel;
     private int limitShownSeconds = -1;
@@ -49,7 +49,7 @@ internal sealed class PrivateChannelHud : MonoBehaviour
 
     private int fontGeneration = -1;
 
-    private readonly int[] orderBuf = new int[8];
+    private readonly int[] orderBuf = new int[ModStyle.PrivateHudMaxRows];
 
     private static Row diagRow;
     private static int diagFrame;
@@ -68,7 +68,7 @@ internal sealed class PrivateChannelHud : MonoBehaviour
 
         var canvas = host.AddComponent<Canvas>();
         canvas.renderMode = RenderMode.ScreenSpaceOverlay;
-        canvas.sortingOrder = 90;
+        canvas.sortingOrder = ModStyle.PrivateHudSortingOrder;
 
         var scaler = host.AddComponent<CanvasScaler>();
         scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
@@ -88,23 +88,23 @@ internal sealed class PrivateChannelHud : MonoBehaviour
         panel.SetParent(canvasRoot, false);
         // Position is set in Reposition. Width only here: the ellipsized name can never
         // push the panel past its fixed pixel width.
-        panel.sizeDelta = new Vector2(264f, 26f);
+        panel.sizeDelta = new Vector2(ModStyle.PrivateHudWidth, ModStyle.PrivateHudTitleHeight);
 
-        titleLine = MakeLine(panel, 26f, bold: true, out title);
+        titleLine = MakeLine(panel, ModStyle.PrivateHudTitleHeight, bold: true, out title);
         WriteTitle(Loc.Current);
         for (int i = 0; i < rows.Length; i++)
         {
             rows[i] = Row.Build(panel, i);
         }
 
-        overflowLine = MakeLine(panel, 28f, bold: false, out overflowLabel);
+        overflowLine = MakeLine(panel, ModStyle.PrivateHudRowHeight, bold: false, out overflowLabel);
         overflowLine.gameObject.SetActive(false);
-        limitLine = MakeLine(panel, 28f, bold: false, out limitLabel);
+        limitLine = MakeLine(panel, ModStyle.PrivateHudRowHeight, bold: false, out limitLabel);
         limitLine.gameObject.SetActive(false);
-        statusLine = MakeLine(panel, 28f, bold: false, out statusLabel);
+        statusLine = MakeLine(panel, ModStyle.PrivateHudRowHeight, bold: false, out statusLabel);
         statusLine.gameObject.SetActive(false);
-        hintLine = MakeLine(panel, 28f, bold: false, out hint);
-        hintCap = OverlayKeyCap.Build(hintLine, 20f, 14f, 7f, 5f);
+        hintLine = MakeLine(panel, ModStyle.PrivateHudRowHeight, bold: false, out hint);
+        hintCap = OverlayKeyCap.Build(hintLine, ModStyle.PrivateHudCapHeight, ModStyle.PrivateHudCapFontSize, 7f, 5f);
         hintCap.Place(8f, 0f);
         hintLine.gameObject.SetActive(false);
 
@@ -215,13 +215,13 @@ internal sealed class PrivateChannelHud : MonoBehaviour
         // 28-unit row ends at 0. A change in line count therefore settles one frame later.
         float top = p.GrowSign < 0f || lastLines <= 0
             ? (p.GrowSign < 0f ? 0f : 26f)
-            : 53f + (lastLines - 1) * 30f;
+            : 53f + (lastLines - 1) * ModStyle.PrivateHudRowPitch;
         float titleY = top - 13f;
         titleLine.anchoredPosition = new Vector2(0f, titleY);
         float rowY = titleY - 26f;
         for (int i = 0; i < rows.Length; i++)
         {
-            rows[i].SetY(rowY - i * 30f);
+            rows[i].SetY(rowY - i * ModStyle.PrivateHudRowPitch);
         }
 
         rowStartY = rowY;
@@ -280,7 +280,7 @@ internal sealed class PrivateChannelHud : MonoBehaviour
             hint.rectTransform.offsetMin = new Vector2(8f + capWidth + 6f, 0f);
             hint.text = HangUpCaption(kind);
         }
-        hintLine.anchoredPosition = new Vector2(0f, rowStartY + growSign * rowCount * 30f);
+        hintLine.anchoredPosition = new Vector2(0f, rowStartY + growSign * rowCount * ModStyle.PrivateHudRowPitch);
         return 1;
     }
 
@@ -332,7 +332,7 @@ internal sealed class PrivateChannelHud : MonoBehaviour
                 ? "<color=#ef5350>" + Loc.T("failed") + "</color>"
                 : "<color=#e0b84d>" + Loc.T("connecting") + "</color>";
         }
-        statusLine.anchoredPosition = new Vector2(0f, rowStartY + growSign * rowCount * 30f);
+        statusLine.anchoredPosition = new Vector2(0f, rowStartY + growSign * rowCount * ModStyle.PrivateHudRowPitch);
         return 1;
     }
 
@@ -369,7 +369,7 @@ internal sealed class PrivateChannelHud : MonoBehaviour
                 + Loc.T("{0} left", Voice1on1Local.FormatClock(remaining))
                 + "</color>";
         }
-        limitLine.anchoredPosition = new Vector2(0f, rowStartY + growSign * rowCount * 30f);
+        limitLine.anchoredPosition = new Vector2(0f, rowStartY + growSign * rowCount * ModStyle.PrivateHudRowPitch);
         return 1;
     }
 
@@ -401,7 +401,7 @@ internal sealed class PrivateChannelHud : MonoBehaviour
         overflowLine.anchoredPosition = new Vector2(
             0f,
             rowStartY
-                + growSign * rowCount * 30f);
+                + growSign * rowCount * ModStyle.PrivateHudRowPitch);
         return 1;
     }
 
@@ -552,9 +552,9 @@ internal sealed class PrivateChannelHud : MonoBehaviour
         backing.offsetMin = new Vector2(0f, inset);
         backing.offsetMax = new Vector2(0f, -inset);
         var bg = backingGo.AddComponent<RoundedBoxGraphic>();
-        bg.Radius = 5f;
+        bg.Radius = ModStyle.PrivateHudCornerRadius;
         bg.raycastTarget = false;
-        bg.color = new Color(0f, 0f, 0f, 0.6f);
+        bg.color = new Color(0f, 0f, 0f, ModStyle.PrivateHudBackingAlpha);
 
         var labelGo = new GameObject("Label", typeof(RectTransform));
         var rect = (RectTransform)labelGo.transform;
@@ -564,7 +564,7 @@ internal sealed class PrivateChannelHud : MonoBehaviour
         rect.offsetMin = new Vector2(8f, 0f);
         rect.offsetMax = new Vector2(-8f, 0f);
         label = labelGo.AddComponent<TMPro.TextMeshProUGUI>();
-        label.fontSize = 18f;
+        label.fontSize = ModStyle.PrivateHudFontSize;
         label.color = ModStyle.ToastText;
         label.alignment = TMPro.TextAlignmentOptions.MidlineLeft;
         ModStyle.ConfigureSingleLineEllipsis(label);
@@ -624,7 +624,7 @@ internal sealed class PrivateChannelHud : MonoBehaviour
             line.anchorMin = new Vector2(0f, 0.5f);
             line.anchorMax = new Vector2(0f, 0.5f);
             line.pivot = new Vector2(0f, 0.5f);
-            line.sizeDelta = new Vector2(264f, 28f);
+            line.sizeDelta = new Vector2(ModStyle.PrivateHudWidth, ModStyle.PrivateHudRowHeight);
 
             var backingGo = new GameObject("Backing", typeof(RectTransform));
             backingGo.transform.SetParent(line, false);
@@ -634,9 +634,9 @@ internal sealed class PrivateChannelHud : MonoBehaviour
             backing.offsetMin = Vector2.zero;
             backing.offsetMax = Vector2.zero;
             var bg = backingGo.AddComponent<RoundedBoxGraphic>();
-            bg.Radius = 5f;
+            bg.Radius = ModStyle.PrivateHudCornerRadius;
             bg.raycastTarget = false;
-            bg.color = new Color(0f, 0f, 0f, 0.6f);
+            bg.color = new Color(0f, 0f, 0f, ModStyle.PrivateHudBackingAlpha);
 
             var selfGo = new GameObject("SelfMark", typeof(RectTransform), typeof(RoundedBoxGraphic));
             var selfRect = (RectTransform)selfGo.transform;
@@ -646,7 +646,7 @@ internal sealed class PrivateChannelHud : MonoBehaviour
             selfRect.pivot = new Vector2(0f, 0.5f);
             // A 3-unit bar starting at 2.5 fits inside the label's 8-unit left inset.
             selfRect.anchoredPosition = new Vector2(2.5f, 0f);
-            selfRect.sizeDelta = new Vector2(3f, 18f);
+            selfRect.sizeDelta = new Vector2(ModStyle.PrivateHudSelfMarkWidth, 18f);
             var selfBar = selfGo.GetComponent<RoundedBoxGraphic>();
             selfBar.Radius = 1.5f;
             selfBar.raycastTarget = false;
@@ -663,7 +663,7 @@ internal sealed class PrivateChannelHud : MonoBehaviour
             // 64 + 8 + 6 = 78.
             labelRect.offsetMax = new Vector2(-78f, 0f);
             var label = labelGo.AddComponent<TMPro.TextMeshProUGUI>();
-            label.fontSize = 18f;
+            label.fontSize = ModStyle.PrivateHudFontSize;
             label.color = ModStyle.ToastText;
             label.alignment = TMPro.TextAlignmentOptions.MidlineLeft;
             ModStyle.ConfigureSingleLineEllipsis(label);
@@ -676,8 +676,8 @@ internal sealed class PrivateChannelHud : MonoBehaviour
             meterRect.anchorMin = new Vector2(1f, 0.5f);
             meterRect.anchorMax = new Vector2(1f, 0.5f);
             meterRect.pivot = new Vector2(1f, 0.5f);
-            meterRect.anchoredPosition = new Vector2(-8f, 0f);
-            meterRect.sizeDelta = new Vector2(64f, 8f);
+            meterRect.anchoredPosition = new Vector2(-ModStyle.PrivateHudMeterInset, 0f);
+            meterRect.sizeDelta = new Vector2(ModStyle.PrivateHudMeterWidth, ModStyle.PrivateHudMeterHeight);
             var meter = meterGo.AddComponent<RoundedBoxGraphic>();
             meter.Radius = 4f;
             meter.raycastTarget = false;
@@ -758,7 +758,7 @@ internal sealed class PrivateChannelHud : MonoBehaviour
                 displayLevel = 0f;
             }
 
-            backing.color = new Color(0f, 0f, 0f, isSelf ? 0.8f : 0.6f);
+            backing.color = new Color(0f, 0f, 0f, isSelf ? ModStyle.PrivateHudSelfBackingAlpha : ModStyle.PrivateHudBackingAlpha);
             if (selfMark.activeSelf != isSelf)
             {
                 selfMark.SetActive(isSelf);
@@ -766,14 +766,14 @@ internal sealed class PrivateChannelHud : MonoBehaviour
 
             // Muted and offline rows show an empty meter.
             float level = !muted && !offline && amplitude > 0.005f
-                ? Mathf.Sqrt(Mathf.Clamp01(amplitude / 0.18f))
+                ? Mathf.Sqrt(Mathf.Clamp01(amplitude / ModStyle.PrivateHudMeterFullLevel))
                 : 0f;
             // Rises at once and falls at 3 per second, so a full bar takes about a third of a
             // second to empty.
             displayLevel = level >= displayLevel
                 ? level
-                : Mathf.Max(level, displayLevel - 3f * Time.unscaledDeltaTime);
-            float fillWidth = displayLevel * 64f;
+                : Mathf.Max(level, displayLevel - ModStyle.PrivateHudMeterReleasePerSecond * Time.unscaledDeltaTime);
+            float fillWidth = displayLevel * ModStyle.PrivateHudMeterWidth;
             meterFill.sizeDelta = new Vector2(fillWidth, 0f);
             // Fills under one unit wide are hidden rather than drawn as a sliver.
             bool fillActive = fillWidth >= 1f;
