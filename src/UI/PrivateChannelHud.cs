@@ -393,10 +393,10 @@ internal sealed class PrivateChannelHud : MonoBehaviour
             overflowShown = hidden;
             overflowLanguage = lang;
             // The singular has its own key so translations can word it separately.
-            string identifier = hidden == 1
+            string moreText = hidden == 1
                 ? Loc.T("+1 more")
                 : Loc.T("+{0} more", hidden);
-            overflowLabel.text = "<color=#9aa4ad>" + identifier + "</color>";
+            overflowLabel.text = "<color=#9aa4ad>" + moreText + "</color>";
         }
         overflowLine.anchoredPosition = new Vector2(
             0f,
