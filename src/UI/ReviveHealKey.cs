@@ -80,14 +80,14 @@ internal static class ReviveHealKey
             return;
 
         PlayerAvatar? target = ReviveHeal.HeldPlayer(avatar.physGrabber, out bool grabbed);
-        ReviveHealOutcome held = ReviveHeal.Assess(target, grabbed);
+        ReviveHealOutcome verdict = ReviveHeal.Assess(target, grabbed);
         // Every outcome other than None or Healed is a refusal, shown locally.
-        if (held != ReviveHealOutcome.None && held != ReviveHealOutcome.Healed)
+        if (verdict != ReviveHealOutcome.None && verdict != ReviveHealOutcome.Healed)
         {
             // Outside a level, a press with nothing grabbed stays silent.
-            if (held == ReviveHealOutcome.NotLevel && (avatar.physGrabber == null || !avatar.physGrabber.grabbed))
+            if (verdict == ReviveHealOutcome.NotLevel && (avatar.physGrabber == null || !avatar.physGrabber.grabbed))
                 return;
-            ReviveGrabbedResultCommand.Toast(held, target);
+            ReviveGrabbedResultCommand.Toast(verdict, target);
             return;
         }
 
@@ -128,10 +128,10 @@ internal static class ReviveHealKey
         PlayerAvatar? target = ModSpectate.Target;
         int targetActor = ModSpectate.TargetActor;
 
-        ReviveHealOutcome held = ReviveHeal.AssessSpectated(target);
-        if (held != ReviveHealOutcome.None && held != ReviveHealOutcome.Healed)
+        ReviveHealOutcome verdict = ReviveHeal.AssessSpectated(target);
+        if (verdict != ReviveHealOutcome.None && verdict != ReviveHealOutcome.Healed)
         {
-            ReviveGrabbedResultCommand.Toast(held, target);
+            ReviveGrabbedResultCommand.Toast(verdict, target);
             return;
         }
         // The target avatar and the actor are read separately. If they no longer agree, the press
