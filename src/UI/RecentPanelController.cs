@@ -296,18 +296,18 @@ internal sealed class RecentPanelController
     // lobby heads off the look is stock, and a broken colour reads as the default.
     private void RememberedHead(int r, RecentPlayer record)
     {
-        bool verified = SharePermissions.Core.ModConfig.ShowLobbyHeads.Value;
+        bool lobbyHeads = SharePermissions.Core.ModConfig.ShowLobbyHeads.Value;
         string text = record.Look ?? "";
         string top = record.TopHex ?? "";
         string bottom = record.BottomHex ?? "";
         // The lobby-heads setting is part of the key, so toggling it redraws. Newlines keep
         // neighbouring fields from running together into the same key.
-        string key = $"{record.SteamId}\n{text}\n{top}\n{bottom}\n{verified}";
+        string key = $"{record.SteamId}\n{text}\n{top}\n{bottom}\n{lobbyHeads}";
 
         if (key == drawnKey[r]) return;
 
         drawnKey[r] = key;
-        drawnLook[r] = verified ? RecentText.DrawnLook(text, record.SteamId) : HeadLook.Stock;
+        drawnLook[r] = lobbyHeads ? RecentText.DrawnLook(text, record.SteamId) : HeadLook.Stock;
         drawnTop[r] = RecentText.ParseHex(top) ?? EscRowHeads.Neutral;
         // A missing or unparseable colour falls back to the neutral colours rather than failing
         // the row.
@@ -395,11 +395,11 @@ internal sealed class RecentPanelController
 
         // The empty page: an unreadable file, a search with no hits, and the empty list read
         // differently.
-        bool atCapacity = view.Count == 0;
+        bool empty = view.Count == 0;
         // With recording off and nothing ever remembered, only the off hint shows, not also
         // "Nobody yet". An unreadable file always gets its message.
-        bool quiet = atCapacity && all.Count == 0 && !RecentPlayers.FileUnreadable && !enabled;
-        bool show = atCapacity && !quiet;
+        bool quiet = empty && all.Count == 0 && !RecentPlayers.FileUnreadable && !enabled;
+        bool show = empty && !quiet;
 
         if (show)
         {
@@ -438,10 +438,10 @@ internal sealed class RecentPanelController
             ? head.nameShift : 0f;
         // A negative label x counts as 0. With content width 400, a label at x 12 and a head shift
         // of 18 still to come, the name gets 400 - 4 - 12 - 18 = 366.
-        float text = page.contentWidth - 4f - Mathf.Max(0f, label.rectTransform.localPosition.x) - lostHead;
+        float available = page.contentWidth - 4f - Mathf.Max(0f, label.rectTransform.localPosition.x) - lostHead;
 
         // The tail is fitted together with the name, so only the name is shortened to make room.
-        return MenuUiHelpers.FitNameToRow(label, n => n + tail, NameOf(p), text);
+        return MenuUiHelpers.FitNameToRow(label, n => n + tail, NameOf(p), available);
     }
 
     // The lobby's display name while the player is here, what the record stores once they are not.
