@@ -405,8 +405,7 @@ namespace SharePermissions.UI
             KitButton languageRow = null;
             page.AddElementToScrollView(sv =>
             {
-                string text = "";
-                Action call = () =>
+                languageRow = MenuKit.CreateREPOButton("", () =>
                 {
                     LanguagePickerPage.Open(ModConfig.UiLanguage.Value,
                         picked =>
@@ -417,8 +416,7 @@ namespace SharePermissions.UI
                             ModConfig.UiLanguage.Value = picked;
                             ModPanel.Rebuild(3, false);
                         });
-                };
-                languageRow = MenuKit.CreateREPOButton(text, call, sv);
+                }, sv);
                 languageRow.labelTMP.richText = true;
                 languageRow.labelTMP.fontSize = 14f;
                 MenuUiHelpers.PinButtonSize(languageRow, new Vector2(page.contentWidth, 24f));
