@@ -285,7 +285,7 @@ namespace SharePermissions.UI
                 // shown.
                 NotificationCenter.DropPending();
                 // Only ordinary rows on screen are hidden; live replies finish normally.
-                foreach (var dropped in rows) if (dropped.Live && !dropped.Reply) dropped.HideImmediate();
+                foreach (var row in rows) if (row.Live && !row.Reply) row.HideImmediate();
             }
             if (diagRow != null && Time.frameCount >= diagFrame)
             {
