@@ -138,7 +138,7 @@ internal static class ShieldGlyph {
 
     /// <summary>The bitmap the symbol is drawn from: white, with coverage in alpha.</summary>
     internal static byte[] Rgba32(bool filled) {
-        byte[] argb = new byte[TextureSize * TextureSize * 4];
+        byte[] rgba = new byte[TextureSize * TextureSize * 4];
         float centre = TextureSize / 2f;
         int at = 0;
         for (int y = 0; y < TextureSize; y++) {
@@ -166,12 +166,12 @@ internal static class ShieldGlyph {
                     coverage = 1f;
                 }
 
-                argb[at++] = 255;
-                argb[at++] = 255;
-                argb[at++] = 255;
-                argb[at++] = (byte)(coverage * 255f + 0.5f);
+                rgba[at++] = 255;
+                rgba[at++] = 255;
+                rgba[at++] = 255;
+                rgba[at++] = (byte)(coverage * 255f + 0.5f);
             }
         }
-        return argb;
+        return rgba;
     }
 }

@@ -83,7 +83,7 @@ internal static class SnowCapGlyph {
     /// The drawable, RGBA32, with the variants side by side.
     /// </summary>
     internal static byte[] Rgba32() {
-        byte[] argb = new byte[TextureWidth * TextureHeight * 4];
+        byte[] rgba = new byte[TextureWidth * TextureHeight * 4];
         for (int variant = 0; variant < Variants; variant++) {
             for (int y = 0; y < Cell; y++) {
                 for (int x = 0; x < Cell; x++) {
@@ -142,23 +142,23 @@ internal static class SnowCapGlyph {
                     if (hits == 0) {
                         // Straight alpha, so a transparent texel keeps the pale blue rather than
                         // black; zero coverage means it is never drawn.
-                        argb[at] = (byte)LowR;
-                        argb[at + 1] = (byte)LowG;
-                        argb[at + 2] = (byte)LowB;
-                        argb[at + 3] = 0;
+                        rgba[at] = (byte)LowR;
+                        rgba[at + 1] = (byte)LowG;
+                        rgba[at + 2] = (byte)LowB;
+                        rgba[at + 3] = 0;
                         continue;
                     }
                     int samples = Samples * Samples;
                     // Colour is averaged over the samples that hit, while alpha is the fraction of
                     // all 16 samples: 8 hits give alpha 128.
-                    argb[at] = (byte)(r / hits + 0.5f);
-                    argb[at + 1] = (byte)(g / hits + 0.5f);
-                    argb[at + 2] = (byte)(b / hits + 0.5f);
-                    argb[at + 3] = (byte)(hits * 255f / samples + 0.5f);
+                    rgba[at] = (byte)(r / hits + 0.5f);
+                    rgba[at + 1] = (byte)(g / hits + 0.5f);
+                    rgba[at + 2] = (byte)(b / hits + 0.5f);
+                    rgba[at + 3] = (byte)(hits * 255f / samples + 0.5f);
                 }
             }
         }
-        return argb;
+        return rgba;
     }
 
     // Per variant: two phases of the crown's ripple, then the centre, length and width of each of

@@ -82,7 +82,7 @@ internal static class SnowflakeGlyph {
 
     /// <summary>The drawable: white, with the contour in alpha.</summary>
     internal static byte[] Rgba32() {
-        byte[] argb = new byte[TextureSize * TextureSize * 4];
+        byte[] rgba = new byte[TextureSize * TextureSize * 4];
         float center = TextureSize / 2f;
         int at = 0;
         for (int y = 0; y < TextureSize; y++) {
@@ -92,13 +92,13 @@ internal static class SnowflakeGlyph {
             for (int x = 0; x < TextureSize; x++) {
                 float px = (x + 0.5f - center) / TexelsPerUnit + BoxSide / 2f;
                 float coverage = Math.Clamp(0.5f - Distance(px, py) * TexelsPerUnit, 0f, 1f);
-                argb[at++] = 255;
-                argb[at++] = 255;
-                argb[at++] = 255;
-                argb[at++] = (byte)(coverage * 255f + 0.5f);
+                rgba[at++] = 255;
+                rgba[at++] = 255;
+                rgba[at++] = 255;
+                rgba[at++] = (byte)(coverage * 255f + 0.5f);
             }
         }
-        return argb;
+        return rgba;
     }
 }
 
