@@ -36,35 +36,35 @@ internal static class SnowCapGlyph {
 
     /// u runs across the cap from 0 to 1; at both ends the cap closes onto the line.
     internal static float Top(int variant, float u) {
-        float[] block = Shapes[variant];
-        // cos runs from -1 to 1 across the cap, so powered is 0 at both ends and 1 at the middle.
-        float cos = 2 * u - 1;
-        float powered = 1 - cos * cos;
+        float[] shape = Shapes[variant];
+        // across runs from -1 to 1 over the cap, so powered is 0 at both ends and 1 at the middle.
+        float across = 2 * u - 1;
+        float powered = 1 - across * across;
         if (powered <= 0) {
             // Negative under a fractional power, so NaNs back; the edge texel is outside the curve anyway.
             return Line;
         }
         if (variant == PlainVariant) {
             // One held-in swell; the cap's crown is flatter for how square its shoulders hold.
-            return Line + Rise * (float)Math.Pow(1 - cos * cos * cos * cos, 0.48) * (0.94f - 0.06f * cos);
+            return Line + Rise * (float)Math.Pow(1 - across * across * across * across, 0.48) * (0.94f - 0.06f * across);
         }
         float accent = (float)Math.Pow(powered, 0.42);
         // The two ripples keep ride within 1 ± 0.095.
-        float ride = 1.0f + 0.070f * (float)Math.Sin(2 * Math.PI * (1.5 * u + block[0]))
-            + 0.025f * (float)Math.Sin(2 * Math.PI * (3.7 * u + block[1]));
+        float ride = 1.0f + 0.070f * (float)Math.Sin(2 * Math.PI * (1.5 * u + shape[0]))
+            + 0.025f * (float)Math.Sin(2 * Math.PI * (3.7 * u + shape[1]));
         return Line + Rise * accent * ride;
     }
 
     /// A shallow belly under the line, with the variant's drips hanging below it.
     internal static float Bottom(int variant, float u) {
-        float[] block = Shapes[variant];
-        float cos = 2 * u - 1;
-        float powered = 1 - cos * cos;
+        float[] shape = Shapes[variant];
+        float across = 2 * u - 1;
+        float powered = 1 - across * across;
         if (powered <= 0) {
             return Line;
         }
         float belly = 5f * (float)Math.Pow(powered, 0.5);
-        float drop = Drip(u, block[2], block[3], block[4]) + Drip(u, block[5], block[6], block[7]);
+        float drop = Drip(u, shape[2], shape[3], shape[4]) + Drip(u, shape[5], shape[6], shape[7]);
         // The drips fade out towards the cap's ends.
         return Line - belly - drop * Math.Min(1f, powered * 3);
     }
@@ -125,11 +125,11 @@ internal static class SnowCapGlyph {
 
                             // Within 3.2 texels of the underside the colour blends linearly toward
                             // the rim colour, reaching it fully at the underside.
-                            float outside = 1 - (fy - bottom) / EdgePixels;
-                            if (outside > 0) {
-                                rf += (EdgeR - rf) * outside;
-                                gf += (EdgeG - gf) * outside;
-                                bf += (EdgeB - bf) * outside;
+                            float rim = 1 - (fy - bottom) / EdgePixels;
+                            if (rim > 0) {
+                                rf += (EdgeR - rf) * rim;
+                                gf += (EdgeG - gf) * rim;
+                                bf += (EdgeB - bf) * rim;
                             }
 
                             r += rf;
