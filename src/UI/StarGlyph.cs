@@ -48,7 +48,7 @@ internal static class StarGlyph
     /// The top tip is Radius above CentreY and the lower points are Radius × cos 36° below it, a
     /// span of Radius × 1.809017. This puts the middle of that span at y = 6.
     /// </summary>
-    private static readonly float CentreY = 6f - Radius * 1.809017f * 0.5f + Radius * 0.809017f;
+    private static readonly float CentreY = 6f - Radius * 1.809017f * 0.5f + Radius * K1X;
 
     /// <summary>Signed distance to the rounded star, in these coordinates.</summary>
     internal static float Distance(float x, float y) {
@@ -62,8 +62,8 @@ internal static class StarGlyph
         float d = 2f * Math.Max(K1X * px + K1Y * py, 0f);
         px -= d * K1X;
         py -= d * K1Y;
-        d = 2f * Math.Max(-0.809017f * px + K1Y * py, 0f);
-        px -= d * -0.809017f;
+        d = 2f * Math.Max(-K1X * px + K1Y * py, 0f);
+        px -= d * -K1X;
         py -= d * K1Y;
 
         // Distance to one edge segment, up to reflection across the vertical axis.
