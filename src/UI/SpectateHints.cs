@@ -337,8 +337,8 @@ internal sealed class SpectateHints : MonoBehaviour
         // This is the y of the last key line. With three lines it is -95 - 2 × 36 = -167, so the
         // stats sit at -200 and the card is 222 high. With no keys the stats sit at -60 - 33 =
         // -93.
-        float firstKeyY = FirstKeyLineY - Mathf.Max(0, keyLines - 1) * KeyLineStep;
-        float infoY = (keyLines > 0 ? firstKeyY : HealthRowY) - InfoGap;
+        float lastKeyY = FirstKeyLineY - Mathf.Max(0, keyLines - 1) * KeyLineStep;
+        float infoY = (keyLines > 0 ? lastKeyY : HealthRowY) - InfoGap;
 
         info.rectTransform.anchoredPosition = new Vector2(0f, infoY);
         // The card grows downward from its top pivot, so its height is the stats' depth plus the
@@ -512,7 +512,7 @@ internal sealed class SpectateHints : MonoBehaviour
         bool selfDead = ModSpectate.SelfDead;
         int confirm = ModSpectate.PendingRemoval;
 
-        bool trigger = ModSpectate.ReviveOffered;
+        bool reviveOffered = ModSpectate.ReviveOffered;
         bool punishOffered = ModSpectate.PunishOffered;
         bool banishOffered = ModSpectate.BanishOffered;
         bool banished = BanishedActors.Contains(ModSpectate.TargetActor);
@@ -522,7 +522,7 @@ internal sealed class SpectateHints : MonoBehaviour
         // Any change in what is offered, or in the language or target name, rebuilds every chip.
         if (keysBuilt && kickOffered == builtKick && banOffered == builtBan && speaking == builtSpeaking
             && chat == builtDeadChat && confirm == builtConfirm && lang == builtLanguage && name == builtName
-            && trigger == builtRevive && healKey == builtReviveKey && voiceTargetOnly == builtTargetOnly
+            && reviveOffered == builtRevive && healKey == builtReviveKey && voiceTargetOnly == builtTargetOnly
             && punishOffered == builtPunish && banishOffered == builtBanish && banished == builtBanished
             && selfDead == builtSelfDead) return;
         keysBuilt = true;
@@ -532,7 +532,7 @@ internal sealed class SpectateHints : MonoBehaviour
         builtDeadChat = chat;
         builtConfirm = confirm;
         builtSelfDead = selfDead;
-        builtRevive = trigger;
+        builtRevive = reviveOffered;
         builtReviveKey = healKey;
         builtTargetOnly = voiceTargetOnly;
         builtPunish = punishOffered;
@@ -559,7 +559,7 @@ internal sealed class SpectateHints : MonoBehaviour
                 voiceTargetOnly ? ModStyle.RoleModUser : ModStyle.ToastText);
 
             // Revive while the player is in dead chat, Heal otherwise.
-            if (trigger && healKey != KeyCode.None) Write(count++, InvitePrompt.KeyName(healKey),
+            if (reviveOffered && healKey != KeyCode.None) Write(count++, InvitePrompt.KeyName(healKey),
                 chat ? Loc.T("Revive") : Loc.T("Heal"),
                 ModStyle.RoleModUser);
             if (punishOffered && !chat) Write(count++, "5", Loc.T("Punish"), ModStyle.SevFlood);
