@@ -545,16 +545,16 @@ internal sealed class SpectateHints : MonoBehaviour
         int count = 0;
         // While a kick waits for confirmation, only confirm and cancel are shown.
         if (confirm == 1) {
-            Write(count++, "2", Loc.T("Press again to kick {0}", name), ModStyle.DangerHover, danger: true);
+            Write(count++, SpectateHintLayout.KickKey, Loc.T("Press again to kick {0}", name), ModStyle.DangerHover, danger: true);
             Write(count++, "Esc", Loc.T("Cancel"), ModStyle.ToastText);
         } else {
             // No Speak in dead chat or while we are dead ourselves.
-            if (!chat && !selfDead) Write(count++, "1", speaking ? Loc.T("Speaking") : Loc.T("Speak"),
+            if (!chat && !selfDead) Write(count++, SpectateHintLayout.SpeakKey, speaking ? Loc.T("Speaking") : Loc.T("Speak"),
                 speaking ? ModStyle.RoleModUser : ModStyle.ToastText);
-            if (kickOffered) Write(count++, "2", Loc.T("Kick"), ModStyle.DangerHover, danger: true);
-            if (banOffered) Write(count++, "3", Loc.T("Ban"), ModStyle.DangerHover, danger: true);
+            if (kickOffered) Write(count++, SpectateHintLayout.KickKey, Loc.T("Kick"), ModStyle.DangerHover, danger: true);
+            if (banOffered) Write(count++, SpectateHintLayout.BanKey, Loc.T("Ban"), ModStyle.DangerHover, danger: true);
             // Voice scope, whenever we are alive.
-            if (!selfDead) Write(count++, "4",
+            if (!selfDead) Write(count++, SpectateHintLayout.VoiceKey,
                 voiceTargetOnly ? Loc.T("Only they hear you") : Loc.T("Everyone hears you"),
                 voiceTargetOnly ? ModStyle.RoleModUser : ModStyle.ToastText);
 
@@ -562,12 +562,12 @@ internal sealed class SpectateHints : MonoBehaviour
             if (reviveOffered && healKey != KeyCode.None) Write(count++, InvitePrompt.KeyName(healKey),
                 chat ? Loc.T("Revive") : Loc.T("Heal"),
                 ModStyle.RoleModUser);
-            if (punishOffered && !chat) Write(count++, "5", Loc.T("Punish"), ModStyle.SevFlood);
-            if (banishOffered && !chat) Write(count++, "6",
+            if (punishOffered && !chat) Write(count++, SpectateHintLayout.PunishKey, Loc.T("Punish"), ModStyle.SevFlood);
+            if (banishOffered && !chat) Write(count++, SpectateHintLayout.BanishKey,
                 banished ? Loc.T("Unbanish") : Loc.T("Banish"),
                 ModStyle.DangerHover, danger: true);
             // Stop watching last.
-            Write(count++, "Esc", Loc.T("Stop watching"), ModStyle.ToastText);
+            Write(count++, SpectateHintLayout.StopKey, Loc.T("Stop watching"), ModStyle.ToastText);
         }
 
         // Hide the unused chips, then split the used ones into lines.
