@@ -162,10 +162,8 @@ internal sealed class SteamRowHeads
         drawnKey[i] = key;
         // With lobby heads off, the stock look is used whatever was remembered.
         drawnLook[i] = lobby ? RecentText.DrawnLook(look, steamId) : HeadLook.Stock;
-        var t = RecentText.ParseHex(top);
         // A missing or unparsable colour falls back to the neutral pair.
-        drawnTop[i] = t ?? EscRowHeads.Neutral;
-        var b = RecentText.ParseHex(bottom);
-        drawnBottom[i] = b ?? EscRowHeads.NeutralJaw;
+        drawnTop[i] = RecentText.ParseHex(top) ?? EscRowHeads.Neutral;
+        drawnBottom[i] = RecentText.ParseHex(bottom) ?? EscRowHeads.NeutralJaw;
     }
 }
