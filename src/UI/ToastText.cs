@@ -78,11 +78,11 @@ internal static class ToastText
                 if (fm.Success) return Tr("RPC flood - auto-kicked: {0}", lang, fm.Groups["name"].Value.Trim());
                 break;
             case "grant":
-                if (TryTarget(s, out var grName, out var grSid, out var grantedBy))
+                if (TryTarget(s, out var grName, out var grSid, out var grVerb))
                 {
                     // An empty verb plus this prefix marks a permission change. Any other target
                     // match reads as a plain grant.
-                    if (grantedBy.Length == 0
+                    if (grVerb.Length == 0
                         && s.StartsWith("Moderator permissions changed:", StringComparison.Ordinal))
                     {
                         // A Caps delta that is missing or malformed drops the list but keeps the
@@ -95,16 +95,16 @@ internal static class ToastText
                 }
                 break;
             case "revoke":
-                if (TryTarget(s, out var rvName, out var rvSid, out var ender))
+                if (TryTarget(s, out var rvName, out var rvSid, out var rvVerb))
                 {
                     // "revoked from" marks moderator access. Anything else under revoke is a
                     // lifted ban, and expiry is checked before any sender.
-                    if (string.Equals(ender, "revoked from", StringComparison.Ordinal))
+                    if (string.Equals(rvVerb, "revoked from", StringComparison.Ordinal))
                         return Tr("Moderator access revoked: {0} ({1})", lang, rvName, rvSid);
                     if (string.Equals(HistoryPatterns.MetaValue(meta, "Reason"), "expired", StringComparison.Ordinal))
                         return Tr("Ban ran out: {0} ({1})", lang, rvName, rvSid);
-                    var ender2 = TailSender(s, lang);
-                    if (ender2 != null) return Tr("Ban lifted by {2}: {0} ({1})", lang, rvName, rvSid, ender2);
+                    var sender = TailSender(s, lang);
+                    if (sender != null) return Tr("Ban lifted by {2}: {0} ({1})", lang, rvName, rvSid, sender);
                     return Tr("Ban lifted: {0} ({1})", lang, rvName, rvSid);
                 }
                 // The unnamed-access form is tried only when no target pattern matched.
