@@ -341,10 +341,10 @@ namespace SharePermissions.UI
                     protectedHeads.Assign(slot, protectedOn && used ? protectedIds[slot] : null);
                     // The pattern test checks only the reference, while the Unity != null
                     // comparison also catches a destroyed button, so both are needed.
-                    if (used && protectedRows[slot] is { } pApply && pApply != null)
+                    if (used && protectedRows[slot] is { } protectedRow && protectedRow != null)
                     {
                         string sid = protectedIds[slot];
-                        pApply.labelTMP.text = ProtectedCaption(sid, captionsWithHeads);
+                        protectedRow.labelTMP.text = ProtectedCaption(sid, captionsWithHeads);
                         // A name that resolves to the bare id means no name is known yet; asking
                         // for the platform name lets SteamNameWatcher repaint the row later.
                         if (ProtectedName(sid) == sid) KnownNames.RequestSteamName(sid);
@@ -378,8 +378,8 @@ namespace SharePermissions.UI
                 heldHeads.Assign(slot, heldOn && used ? held[slot].HostSteamId : null);
                 // As with the other rows, the pattern test checks the reference and the Unity
                 // comparison also catches a destroyed button.
-                if (used && this.heldRows[slot] is { } rApply && rApply != null)
-                    rApply.labelTMP.text = HeldCaption(
+                if (used && this.heldRows[slot] is { } heldRow && heldRow != null)
+                    heldRow.labelTMP.text = HeldCaption(
                         held[slot], hostSteamId, captionsWithHeads);
                 // The caps line rides under the one grant you hold here, and only once the
                 // host has told your permissions.
@@ -659,11 +659,11 @@ namespace SharePermissions.UI
             {
                 // The grant may have gone while the dialog stood: keeping it reopens the page
                 // only for a grant that still exists.
-                var atRows = sub.scrollView;
+                var scroll = sub.scrollView;
                 // Scroll position and end state are read before the page closes, so a Keep reopens
                 // the page where it was.
-                float offset = atRows != null ? atRows.scrollOffset : 0f;
-                bool atEnd = atRows == null || atRows.atEnd;
+                float offset = scroll != null ? scroll.scrollOffset : 0f;
+                bool atEnd = scroll == null || scroll.atEnd;
                 ClosePage();
                 ConfirmRevoke(grant, unlabeled, name, onKeep: () =>
                 {
