@@ -809,8 +809,7 @@ namespace SharePermissions.UI
                 if (!SemiFunc.IsMasterClient()) return;
                 // Re-read before editing: the grant may have gone while the dialog stood.
                 if (PromotedTokenStore.Find(grant.Token) is null) { Refresh(); return; }
-                string token = grant.Token;
-                ModerationActions.RevokeIssuedToken(token);
+                ModerationActions.RevokeIssuedToken(grant.Token);
                 SetIssuedStatus(unlabeled ? Loc.T("Revoked unnamed access ({0})", Prefix(grant.Token))
                     : Loc.T("Revoked {0}'s access", name));
                 Refresh();
