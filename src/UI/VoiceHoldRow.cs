@@ -219,10 +219,10 @@ namespace SharePermissions.UI
                         var position = Mathf.InverseLerp(StopX(0), StopX(NormalIndex), local);
                         // With NormalIndex 4, a cursor 60% along gives 2.4, so stop 2; points past
                         // either end clamp to the end stops.
-                        var level = Mathf.Clamp(Mathf.RoundToInt(position * NormalIndex), 0, NormalIndex);
-                        if (level != shown)
+                        var index = Mathf.Clamp(Mathf.RoundToInt(position * NormalIndex), 0, NormalIndex);
+                        if (index != shown)
                         {
-                            shown = level;
+                            shown = index;
                             // Ticks once per change of stop, not once per frame.
                             Tick();
                         }
@@ -561,9 +561,9 @@ namespace SharePermissions.UI
 
         private static int LitIndex(Int32 actor)
         {
-            var shown = VoiceHoldList.LevelFor(actor);
+            var level = VoiceHoldList.LevelFor(actor);
             // No hold, or a level not among Levels, shows as Normal.
-            var index = shown < 0 ? NormalIndex : Array.IndexOf(VoiceHoldCore.Levels, shown);
+            var index = level < 0 ? NormalIndex : Array.IndexOf(VoiceHoldCore.Levels, level);
             return index >= 0 ? index : NormalIndex;
         }
 
