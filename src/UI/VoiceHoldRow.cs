@@ -323,9 +323,8 @@ namespace SharePermissions.UI
                     fill.sizeDelta = new Vector2(width, TrackThickness);
                 }
                 // The fill takes the level's colour, kept a little see-through.
-                var lit2 = color;
-                lit2.a = 0.8f;
-                var fillColor = lit2;
+                var fillColor = color;
+                fillColor.a = 0.8f;
                 if (fillBox.color != fillColor)
                 {
                     fillBox.color = fillColor;
