@@ -44,15 +44,15 @@ namespace SharePermissions.UI
         typeof (RectTransform),
         typeof (RawImage)
       });
-      RectTransform component1 = (RectTransform) gameObject.transform;
-      component1.SetParent((Transform) button.rectTransform, false);
-      component1.anchorMin = component1.anchorMax = Vector2.zero;
-      component1.pivot = new Vector2(0.5f, 0.5f);
-      component1.localScale = Vector3.one;
-      RawImage component2 = gameObject.GetComponent<RawImage>();
-      component2.texture = (Texture) texture2D;
-      ((Graphic) component2).raycastTarget = false;
-      voiceTabIcon.image = component2;
+      RectTransform micRect = (RectTransform) gameObject.transform;
+      micRect.SetParent((Transform) button.rectTransform, false);
+      micRect.anchorMin = micRect.anchorMax = Vector2.zero;
+      micRect.pivot = new Vector2(0.5f, 0.5f);
+      micRect.localScale = Vector3.one;
+      RawImage micImage = gameObject.GetComponent<RawImage>();
+      micImage.texture = (Texture) texture2D;
+      ((Graphic) micImage).raycastTarget = false;
+      voiceTabIcon.image = micImage;
       return voiceTabIcon;
     }
 
@@ -60,9 +60,9 @@ namespace SharePermissions.UI
     {
       if ((Object)image == (Object)null)
         return;
-      RectTransform component = image.rectTransform;
-      component.sizeDelta = new Vector2(16f, 16f) * scale;
-      component.anchoredPosition = new Vector2(width / 2f, height / 2f);
+      RectTransform rect = image.rectTransform;
+      rect.sizeDelta = new Vector2(16f, 16f) * scale;
+      rect.anchoredPosition = new Vector2(width / 2f, height / 2f);
       // When scale is between 0 and 1 the bias drops by log2(scale): at 0.5 it is -1.5, so a
       // shrunken icon samples a sharper mip level. At 1 or more it stays -0.5. The texture is
       // shared, so the last call sets the bias for every icon.
@@ -79,14 +79,14 @@ namespace SharePermissions.UI
       Texture2D texture2D = (Texture2D) null;
       try
       {
-        byte[][] numArray = MicGlyph.MipChain(64, 64);
+        byte[][] mips = MicGlyph.MipChain(64, 64);
         texture2D = new Texture2D(64, 64, TextureFormat.RGBA32, true);
         // The glyph supplies every mip level itself, so its count must match Unity's exactly; a
         // mismatch counts as a failure.
-        if (texture2D.mipmapCount != numArray.Length)
-          throw new System.InvalidOperationException($"Unity allocated {texture2D.mipmapCount} mip levels, the glyph has {numArray.Length}");
-        for (int mipLevel = 0; mipLevel < numArray.Length; ++mipLevel)
-          texture2D.SetPixelData<byte>(numArray[mipLevel], mipLevel);
+        if (texture2D.mipmapCount != mips.Length)
+          throw new System.InvalidOperationException($"Unity allocated {texture2D.mipmapCount} mip levels, the glyph has {mips.Length}");
+        for (int mipLevel = 0; mipLevel < mips.Length; ++mipLevel)
+          texture2D.SetPixelData<byte>(mips[mipLevel], mipLevel);
         ((Object) texture2D).name = TextureName;
         ((Texture) texture2D).filterMode = FilterMode.Trilinear;
         ((Texture) texture2D).wrapMode = TextureWrapMode.Clamp;
@@ -113,14 +113,14 @@ namespace SharePermissions.UI
     {
       if ((Object)image == (Object)null)
         return;
-      Color color = (Object)caption != (Object)null ? ((Graphic) caption).color : ModStyle.ControlNormal;
+      Color captionColor = (Object)caption != (Object)null ? ((Graphic) caption).color : ModStyle.ControlNormal;
       // Private voice counts as on when the local player is in it, or when it is active and this
       // client is the master.
-      bool flag = PrivateVoiceChannel.LocalActive || PrivateVoiceChannel.Active && SemiFunc.IsMasterClient();
+      bool privateVoiceOn = PrivateVoiceChannel.LocalActive || PrivateVoiceChannel.Active && SemiFunc.IsMasterClient();
       // An active tab always shows the moderator colour. Otherwise the private-voice colour
       // replaces the caption's colour only while the caption is in its normal colour, so other
       // caption states still show through.
-      Color colour = Active ? ModStyle.RoleModerator : flag && color == ModStyle.ControlNormal ? ModStyle.PrivateHudMeterFill : color;
+      Color colour = Active ? ModStyle.RoleModerator : privateVoiceOn && captionColor == ModStyle.ControlNormal ? ModStyle.PrivateHudMeterFill : captionColor;
       if (colour == applied)
         return;
       applied = colour;
