@@ -127,21 +127,21 @@ namespace SharePermissions.UI
 
     private static void Apply(KitPopupPage page, bool on)
     {
-      RectTransform transform = ((Component) page).transform.Find(PanelPath) as RectTransform;
+      RectTransform panel = ((Component) page).transform.Find(PanelPath) as RectTransform;
       // Snow lives under the panel, while the ornament and title hang directly under the page.
-      Transform child1 = (Object)transform != (Object)null ? ((Transform) transform).Find(SnowName) : (Transform) null;
-      Transform child2 = ((Component) page).transform.Find(OrnamentName);
-      Transform child3 = ((Component) page).transform.Find(TitleName);
+      Transform snow = (Object)panel != (Object)null ? ((Transform) panel).Find(SnowName) : (Transform) null;
+      Transform ornament = ((Component) page).transform.Find(OrnamentName);
+      Transform title = ((Component) page).transform.Find(TitleName);
       if (!on)
       {
-        Remove(child1);
-        Remove(child2);
-        Remove(child3);
+        Remove(snow);
+        Remove(ornament);
+        Remove(title);
         return;
       }
       // The title is built only on pages tagged by MarkTitle, and only when it is missing. Each
       // build has its own try, so one failure leaves the other decorations alone.
-      if ((Object) child3 == (Object) null && (Object) ((Component) page).GetComponent<WinterTitleMark>() != (Object) null)
+      if ((Object) title == (Object) null && (Object) ((Component) page).GetComponent<WinterTitleMark>() != (Object) null)
       {
         try
         {
@@ -152,18 +152,18 @@ namespace SharePermissions.UI
           LogFailure("building the title's snow and lights", ex);
         }
       }
-      if ((Object) child1 == (Object) null && (Object) transform != (Object) null)
+      if ((Object) snow == (Object) null && (Object) panel != (Object) null)
       {
         try
         {
-          BuildSnow(page, transform);
+          BuildSnow(page, panel);
         }
         catch (Exception ex)
         {
           LogFailure("building the snowfall", ex);
         }
       }
-      if (!((Object) child2 == (Object) null))
+      if (!((Object) ornament == (Object) null))
         return;
       try
       {
@@ -197,17 +197,17 @@ namespace SharePermissions.UI
       {
         // Takes the panel's layer so the same camera and canvas draw it.
         go.layer = ((Component) panel).gameObject.layer;
-        RectTransform component = (RectTransform) go.transform;
-        component.SetParent((Transform) panel, false);
-        component.anchorMin = Vector2.zero;
-        component.anchorMax = Vector2.one;
-        component.pivot = new Vector2(0.5f, 0.5f);
+        RectTransform rect = (RectTransform) go.transform;
+        rect.SetParent((Transform) panel, false);
+        rect.anchorMin = Vector2.zero;
+        rect.anchorMax = Vector2.one;
+        rect.pivot = new Vector2(0.5f, 0.5f);
         // Insets the snow by SnowInset on every side: a 200 × 100 panel gets a 194 × 94 snow area.
-        component.offsetMin = new Vector2(3f, 3f);
-        component.offsetMax = new Vector2(-3f, -3f);
-        component.localScale = Vector3.one;
+        rect.offsetMin = new Vector2(3f, 3f);
+        rect.offsetMax = new Vector2(-3f, -3f);
+        rect.localScale = Vector3.one;
         // Last sibling, so the snow draws over the panel's contents.
-        component.SetAsLastSibling();
+        rect.SetAsLastSibling();
         SnowfallGraphic snowfallGraphic = go.AddComponent<SnowfallGraphic>();
         snowfallGraphic.raycastTarget = false;
         ((Graphic) snowfallGraphic).color = ModStyle.WinterSnow;
@@ -273,13 +273,13 @@ namespace SharePermissions.UI
       try
       {
         gameObject.layer = ((Component) page).gameObject.layer;
-        RectTransform transform1 = (RectTransform) gameObject.transform;
-        transform1.SetParent(((Component) page).transform, false);
-        transform1.anchorMin = transform1.anchorMax = Vector2.zero;
-        transform1.pivot = Vector2.zero;
-        transform1.sizeDelta = Vector2.zero;
-        transform1.localScale = Vector3.one;
-        transform1.SetAsLastSibling();
+        RectTransform rect = (RectTransform) gameObject.transform;
+        rect.SetParent(((Component) page).transform, false);
+        rect.anchorMin = rect.anchorMax = Vector2.zero;
+        rect.pivot = Vector2.zero;
+        rect.sizeDelta = Vector2.zero;
+        rect.localScale = Vector3.one;
+        rect.SetAsLastSibling();
         WinterTitleGraphic winterTitleGraphic = gameObject.AddComponent<WinterTitleGraphic>();
         winterTitleGraphic.raycastTarget = false;
         winterTitleGraphic.Bind(page);
@@ -306,18 +306,18 @@ namespace SharePermissions.UI
       try
       {
         go.layer = ((Component) page).gameObject.layer;
-        RectTransform component1 = (RectTransform) go.transform;
-        component1.SetParent(((Component) page).transform, false);
-        component1.anchorMin = component1.anchorMax = Vector2.zero;
-        component1.pivot = new Vector2(0.5f, 0.5f);
-        component1.localScale = Vector3.one;
-        RawImage component2 = go.GetComponent<RawImage>();
-        component2.texture = (Texture) flakeTexture;
-        ((Graphic) component2).color = ModStyle.WinterOrnament;
-        ((Graphic) component2).raycastTarget = false;
-        ((Behaviour) component2).enabled = false;
+        RectTransform rect = (RectTransform) go.transform;
+        rect.SetParent(((Component) page).transform, false);
+        rect.anchorMin = rect.anchorMax = Vector2.zero;
+        rect.pivot = new Vector2(0.5f, 0.5f);
+        rect.localScale = Vector3.one;
+        RawImage image = go.GetComponent<RawImage>();
+        image.texture = (Texture) flakeTexture;
+        ((Graphic) image).color = ModStyle.WinterOrnament;
+        ((Graphic) image).raycastTarget = false;
+        ((Behaviour) image).enabled = false;
         // The image stays disabled until WinterOrnament has found a place for it.
-        go.AddComponent<WinterOrnament>().Bind(page, component2);
+        go.AddComponent<WinterOrnament>().Bind(page, image);
       }
       catch
       {
