@@ -203,8 +203,8 @@ namespace SharePermissions.UI
         rect.anchorMax = Vector2.one;
         rect.pivot = new Vector2(0.5f, 0.5f);
         // Insets the snow by SnowInset on every side: a 200 × 100 panel gets a 194 × 94 snow area.
-        rect.offsetMin = new Vector2(3f, 3f);
-        rect.offsetMax = new Vector2(-3f, -3f);
+        rect.offsetMin = new Vector2(SnowInset, SnowInset);
+        rect.offsetMax = new Vector2(-SnowInset, -SnowInset);
         rect.localScale = Vector3.one;
         // Last sibling, so the snow draws over the panel's contents.
         rect.SetAsLastSibling();
