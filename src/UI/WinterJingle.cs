@@ -35,13 +35,13 @@ namespace SharePermissions.UI
         AudioClip audioClip = Clips[nextTune];
         if ((UnityEngine.Object) audioClip == (UnityEngine.Object) null)
         {
-          (string str, string str2) = Tunes[nextTune];
+          (string name, string recording) = Tunes[nextTune];
           // A tune with no recording is built from the bell and sleigh recordings.
-          float[] numArray = (str2 != null) ? Recording(str2) : JingleTune.Samples(Recording("bell.pcm"), Recording("sleigh.pcm"));
+          float[] samples = (recording != null) ? Recording(recording) : JingleTune.Samples(Recording("bell.pcm"), Recording("sleigh.pcm"));
           // Samples are interleaved stereo at 44.1 kHz, so the frame count is half the sample
           // count: 88,200 samples make one second.
-          audioClip = AudioClip.Create(str, numArray.Length / 2, 2, 44100, false);
-          if (!audioClip.SetData(numArray, 0))
+          audioClip = AudioClip.Create(name, samples.Length / 2, 2, 44100, false);
+          if (!audioClip.SetData(samples, 0))
           {
             // The clip is destroyed, and the failure below silences every later click.
             UnityEngine.Object.Destroy((UnityEngine.Object) audioClip);
@@ -118,11 +118,11 @@ namespace SharePermissions.UI
         MenuManager instance = MenuManager.instance;
         if ((UnityEngine.Object) instance == (UnityEngine.Object) null)
           return (AudioMixerGroup) null;
-        foreach (AudioSource componentsInChild in ((Component) instance).GetComponentsInChildren<AudioSource>(true))
+        foreach (AudioSource childSource in ((Component) instance).GetComponentsInChildren<AudioSource>(true))
         {
           // The first source that has a group wins.
-          if ((UnityEngine.Object) componentsInChild != (UnityEngine.Object) null && (UnityEngine.Object) componentsInChild.outputAudioMixerGroup != (UnityEngine.Object) null)
-            return componentsInChild.outputAudioMixerGroup;
+          if ((UnityEngine.Object) childSource != (UnityEngine.Object) null && (UnityEngine.Object) childSource.outputAudioMixerGroup != (UnityEngine.Object) null)
+            return childSource.outputAudioMixerGroup;
         }
       }
       catch
