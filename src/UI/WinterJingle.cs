@@ -68,7 +68,7 @@ namespace SharePermissions.UI
         // The mixer group is read again on each play. When it is null, the sound goes straight to
         // the listener.
         source.outputAudioMixerGroup = MenuMixerGroup();
-        source.volume = 0.5f;
+        source.volume = Volume;
         source.clip = audioClip;
         source.Play();
         // Advances to the next tune only after a successful play, cycling back to the first.
