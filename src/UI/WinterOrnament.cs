@@ -87,22 +87,22 @@ namespace SharePermissions.UI
         return false;
       // The side is 62% of the title height, clamped to 7–15. For example, a title 20 high gives
       // 12.4, centred 3.8 above titleY; a title 30 high gives 18.6, clamped to 15.
-      float num1 = Mathf.Clamp(titleHeight * 0.62f, 7f, 15f);
-      float num2 = titleY + (titleHeight - num1) * 0.5f;
+      float side = Mathf.Clamp(titleHeight * 0.62f, 7f, 15f);
+      float y = titleY + (titleHeight - side) * 0.5f;
       RectTransform rectTransform = image.rectTransform;
       CollectButtons(page, rectTransform);
       // The order of tries is: right, then left, each flush against the title; then right and left
       // again, allowing up to four hops past blocking buttons.
-      bool flag = TrySide(page, 1, rightReach, num2, num1, 0, out float x) || TrySide(page, -1, leftReach, num2, num1, 0, out x) || TrySide(page, 1, rightReach, num2, num1, 4, out x) || TrySide(page, -1, leftReach, num2, num1, 4, out x);
+      bool found = TrySide(page, 1, rightReach, y, side, 0, out float x) || TrySide(page, -1, leftReach, y, side, 0, out x) || TrySide(page, 1, rightReach, y, side, 4, out x) || TrySide(page, -1, leftReach, y, side, 4, out x);
       // Obstacles is a shared static list and is emptied once the placement is done.
       Obstacles.Clear();
-      if (!flag)
+      if (!found)
         return false;
       // The image is drawn at 14/12 of the side, so the glyph's ink fills the tested square: a
       // side of 12 gives 14.
-      float num3 = num1 * 14f / 12f;
-      rectTransform.sizeDelta = new Vector2(num3, num3);
-      ((Transform) rectTransform).localPosition = new Vector3(x + num1 * 0.5f, num2 + num1 * 0.5f, 0.0f);
+      float drawn = side * 14f / 12f;
+      rectTransform.sizeDelta = new Vector2(drawn, drawn);
+      ((Transform) rectTransform).localPosition = new Vector3(x + side * 0.5f, y + side * 0.5f, 0.0f);
       return true;
     }
 
@@ -140,25 +140,25 @@ namespace SharePermissions.UI
           if (rectTransform != null)
           {
             rectTransform.GetWorldCorners(Corners);
-            float num1 = float.PositiveInfinity;
-            float num2 = float.PositiveInfinity;
-            float num3 = float.NegativeInfinity;
-            float num4 = float.NegativeInfinity;
+            float minX = float.PositiveInfinity;
+            float minY = float.PositiveInfinity;
+            float maxX = float.NegativeInfinity;
+            float maxY = float.NegativeInfinity;
             for (int index1 = 0; index1 < 4; ++index1)
             {
               // Corners are taken into page-local space and boxed, so a rotated or scaled button
               // still gives an axis-aligned rectangle.
-              Vector3 vector3 = transform.InverseTransformPoint(Corners[index1]);
-              if ((double) vector3.x < (double) num1)
-                num1 = vector3.x;
-              if ((double) vector3.x > (double) num3)
-                num3 = vector3.x;
-              if ((double) vector3.y < (double) num2)
-                num2 = vector3.y;
-              if ((double) vector3.y > (double) num4)
-                num4 = vector3.y;
+              Vector3 local = transform.InverseTransformPoint(Corners[index1]);
+              if ((double) local.x < (double) minX)
+                minX = local.x;
+              if ((double) local.x > (double) maxX)
+                maxX = local.x;
+              if ((double) local.y < (double) minY)
+                minY = local.y;
+              if ((double) local.y > (double) maxY)
+                maxY = local.y;
             }
-            Obstacles.Add(Rect.MinMaxRect(num1, num2, num3, num4));
+            Obstacles.Add(Rect.MinMaxRect(minX, minY, maxX, maxY));
           }
         }
       }
