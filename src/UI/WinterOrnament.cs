@@ -62,9 +62,9 @@ namespace SharePermissions.UI
             if (hovered && Input.GetMouseButtonDown(0))
               WinterJingle.Play();
             // Hovering enlarges the snowflake by HoverScale.
-            float num = hovered ? 1.18f : 1f;
-            if ((double) ((Transform) rectTransform).localScale.x != (double) num)
-              ((Transform) rectTransform).localScale = new Vector3(num, num, 1f);
+            float scale = hovered ? 1.18f : 1f;
+            if ((double) ((Transform) rectTransform).localScale.x != (double) scale)
+              ((Transform) rectTransform).localScale = new Vector3(scale, scale, 1f);
             // While a tune plays the snowflake turns 140 degrees a second, clockwise. Once the
             // tune stops it snaps back upright.
             if (WinterJingle.Playing)
