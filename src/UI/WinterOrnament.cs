@@ -62,13 +62,13 @@ namespace SharePermissions.UI
             if (hovered && Input.GetMouseButtonDown(0))
               WinterJingle.Play();
             // Hovering enlarges the snowflake by HoverScale.
-            float scale = hovered ? 1.18f : 1f;
+            float scale = hovered ? HoverScale : 1f;
             if ((double) ((Transform) rectTransform).localScale.x != (double) scale)
               ((Transform) rectTransform).localScale = new Vector3(scale, scale, 1f);
             // While a tune plays the snowflake turns 140 degrees a second, clockwise. Once the
             // tune stops it snaps back upright.
             if (WinterJingle.Playing)
-              ((Transform) rectTransform).Rotate(0.0f, 0.0f, -140f * Time.unscaledDeltaTime);
+              ((Transform) rectTransform).Rotate(0.0f, 0.0f, -TurnPerSecond * Time.unscaledDeltaTime);
             else if (((Transform) rectTransform).localRotation != Quaternion.identity)
               ((Transform) rectTransform).localRotation = Quaternion.identity;
           }
@@ -87,13 +87,13 @@ namespace SharePermissions.UI
         return false;
       // The side is 62% of the title height, clamped to 7–15. For example, a title 20 high gives
       // 12.4, centred 3.8 above titleY; a title 30 high gives 18.6, clamped to 15.
-      float side = Mathf.Clamp(titleHeight * 0.62f, 7f, 15f);
+      float side = Mathf.Clamp(titleHeight * InkShare, MinSide, MaxSide);
       float y = titleY + (titleHeight - side) * 0.5f;
       RectTransform rectTransform = image.rectTransform;
       CollectButtons(page, rectTransform);
       // The order of tries is: right, then left, each flush against the title; then right and left
       // again, allowing up to four hops past blocking buttons.
-      bool found = TrySide(page, 1, rightReach, y, side, 0, out float x) || TrySide(page, -1, leftReach, y, side, 0, out x) || TrySide(page, 1, rightReach, y, side, 4, out x) || TrySide(page, -1, leftReach, y, side, 4, out x);
+      bool found = TrySide(page, 1, rightReach, y, side, 0, out float x) || TrySide(page, -1, leftReach, y, side, 0, out x) || TrySide(page, 1, rightReach, y, side, MaxHops, out x) || TrySide(page, -1, leftReach, y, side, MaxHops, out x);
       // Obstacles is a shared static list and is emptied once the placement is done.
       Obstacles.Clear();
       if (!found)
@@ -110,7 +110,7 @@ namespace SharePermissions.UI
     {
       // Sits Gap away from the title's edge. On the left side the side length is subtracted as
       // well, so the flake's right edge ends 5 short of the edge.
-      x = direction > 0 ? edge + 5f : edge - 5f - side;
+      x = direction > 0 ? edge + Gap : edge - Gap - side;
       for (int index = 0; index <= hops; ++index)
       {
         // Leaving the page's band ends this side's attempt.
@@ -120,7 +120,7 @@ namespace SharePermissions.UI
           return true;
         // Hops past the far edge of the blocking button plus Gap. With hops 0 only one spot is
         // tested; with 4, up to five.
-        x = direction > 0 ? by.xMax + 5f : by.xMin - 5f - side;
+        x = direction > 0 ? by.xMax + Gap : by.xMin - Gap - side;
       }
       return false;
     }
@@ -172,7 +172,7 @@ namespace SharePermissions.UI
         rect = obstacle;
         // Keeps Clearance on every side. The comparisons are strict, so a gap of exactly 2 counts
         // as free.
-        if ((double) x - 2.0 < rect.xMax && (double) x + (double) side + 2.0 > rect.xMin && (double) y - 2.0 < rect.yMax && (double) y + (double) side + 2.0 > rect.yMin)
+        if ((double) x - Clearance < rect.xMax && (double) x + (double) side + Clearance > rect.xMin && (double) y - Clearance < rect.yMax && (double) y + (double) side + Clearance > rect.yMin)
         {
           by = rect;
           return true;
