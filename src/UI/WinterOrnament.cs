@@ -100,7 +100,7 @@ namespace SharePermissions.UI
         return false;
       // The image is drawn at 14/12 of the side, so the glyph's ink fills the tested square: a
       // side of 12 gives 14.
-      float drawn = side * 14f / 12f;
+      float drawn = side * SnowflakeGlyph.RectSide / SnowflakeGlyph.BoxSide;
       rectTransform.sizeDelta = new Vector2(drawn, drawn);
       ((Transform) rectTransform).localPosition = new Vector3(x + side * 0.5f, y + side * 0.5f, 0.0f);
       return true;
