@@ -125,9 +125,9 @@ namespace SharePermissions.UI
             if (!ModPanel.MeasureTitle(owner, out float originX, out float endX,
                                         out float ascenderY, out _,
                                         out float ink)) return false;
-            var owned = owner.headerTMP;
-            if (owned == null) return false;
-            var info = owned.textInfo;
+            var header = owner.headerTMP;
+            if (header == null) return false;
+            var info = header.textInfo;
             if (info == null) return false;
 
             // Snow height follows the ink size: ink 20 gives snow 2.3.
@@ -162,7 +162,7 @@ namespace SharePermissions.UI
             rect.localPosition = new Vector3(left, bottom, 0f);
 
             var ownerTransform = owner.transform;
-            var titleTransform = owned.transform;
+            var titleTransform = header.transform;
             int measuredCrowns = 0;
             // characterInfo can be longer than characterCount, and the Min also covers a missing
             // array.
@@ -294,9 +294,9 @@ namespace SharePermissions.UI
                 float fv = (baseline + top + 0.5f) / atlas.height;
                 float a = (fu - baseUv.x) / du;
                 float b = (fv - baseUv.y) / dv;
-                Vector3 atlasPoint = bl.position + a * (br.position - bl.position)
+                Vector3 quadPoint = bl.position + a * (br.position - bl.position)
                                                   + b * (tl.position - bl.position);
-                Vector3 point = title.TransformPoint(atlasPoint);
+                Vector3 point = title.TransformPoint(quadPoint);
                 run.Add((Vector2)root.InverseTransformPoint(point) - origin);
             }
             if (run.Count >= 2) crowns.Add(run.ToArray());
@@ -378,8 +378,8 @@ namespace SharePermissions.UI
                     // crowns are drawn mirrored.
                     float progress = (point.x - left + before) / span;
                     if ((c & 1) != 0) progress = 1f - progress;
-                    float screen = 6f + 116f * progress;
-                    float u = (variant + screen / 128f) / 4f;
+                    float texel = 6f + 116f * progress;
+                    float u = (variant + texel / 128f) / 4f;
                     // The mound sinks partly into the outline it rests on.
                     float baseline = point.y - 46f * h;
                     vh.AddVert(new Vector3(point.x, baseline),
@@ -443,9 +443,9 @@ namespace SharePermissions.UI
             // A fixed hash of the index gives each bulb a phase jitter of 0 to 0.18 of a cycle.
             uint h = unchecked((uint)((index + 1) * -1640531535));
             float phase = (index & 1) * 0.5f + (((h >> 8) & 255u) / 255f) * 0.18f;
-            float saw = 0.5f + 0.5f * Mathf.Sin((clock / TwinkleSeconds + phase) * 6.2831855f);
+            float wave = 0.5f + 0.5f * Mathf.Sin((clock / TwinkleSeconds + phase) * 6.2831855f);
             // Smoothstep of the sine keeps brightness within 0 to 1, with a 2.4-second period.
-            return saw * saw * (3f - 2f * saw);
+            return wave * wave * (3f - 2f * wave);
         }
 
         void DrawBulbs(VertexHelper vh)
@@ -470,11 +470,11 @@ namespace SharePermissions.UI
 
                 // Glow centres sit 62 cell texels below the hang point.
                 float glowY = hang - 62f * unit;
-                var ray = BulbColors[i % BulbColors.Length];
-                ray.a = GlowAlpha * lit;
+                var glowColor = BulbColors[i % BulbColors.Length];
+                glowColor.a = GlowAlpha * lit;
                 Quad(vh, x - glow * 0.5f, glowY - glow * 0.5f,
                      x + glow * 0.5f, glowY + glow * 0.5f,
-                     gu0, gv0, gu1, gv1, ray);
+                     gu0, gv0, gu1, gv1, glowColor);
             }
 
             for (int i = 0; i < bulbs; i++)
@@ -487,11 +487,11 @@ namespace SharePermissions.UI
                 // the wire.
                 float top = hang + unit * 8f, bottom = top - spread;
 
-                var mine = BulbColors[i % BulbColors.Length];
+                var bulbColor = BulbColors[i % BulbColors.Length];
                 // Dark bulbs keep 34% of their colour; fully lit ones are lifted 28% towards
                 // white.
-                var tint = Color.Lerp(mine * DimShare,
-                                      Color.Lerp(mine, Color.white, 0.28f), lit);
+                var tint = Color.Lerp(bulbColor * DimShare,
+                                      Color.Lerp(bulbColor, Color.white, 0.28f), lit);
                 // Multiplying a Color by a float scales its alpha too, so alpha is reset here.
                 tint.a = 1f;
                 Quad(vh, left, bottom, right, top,
