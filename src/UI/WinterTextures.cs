@@ -13,12 +13,12 @@ namespace SharePermissions.UI
         // Bulb, glow and wire cells for the garland.
         internal static Texture2D Lights()
             => Shared(ref lights, ref lightsFailed, "SP Winter Lights",
-                512, 256, LightBulbGlyph.Rgba32);
+                LightBulbGlyph.TextureWidth, LightBulbGlyph.TextureHeight, LightBulbGlyph.Rgba32);
 
         // The snow cap strip, four variants side by side.
         internal static Texture2D Caps()
             => Shared(ref caps, ref capsFailed, "SP Snow Caps",
-                512, 128, SnowCapGlyph.Rgba32);
+                SnowCapGlyph.TextureWidth, SnowCapGlyph.TextureHeight, SnowCapGlyph.Rgba32);
 
         /// <summary>
         /// Builds a texture on first use and caches it. After one failure it returns null from then
