@@ -358,11 +358,11 @@ namespace SharePermissions.UI
                 float span = width + before + after;
                 // The strip is 128h tall and sunk 46h into the outline. Snow 2.3 gives h ≈ 0.040,
                 // a strip about 5.1 high.
-                float h = Mathf.Min(snow, span * 0.52f) / 58f;
+                float h = Mathf.Min(snow, span * 0.52f) / SnowCapGlyph.Rise;
 
                 // Thin strokes always take the fourth variant; the others
                 // cycle through the first three.
-                int variant = width < ink * 0.25f ? 3 : c % 3;
+                int variant = width < ink * 0.25f ? SnowCapGlyph.PlainVariant : c % 3;
                 int starting = vh.currentVertCount;
 
                 // Two extra points, k = -1 and k = cap.Length, reuse the end points pushed
@@ -378,14 +378,14 @@ namespace SharePermissions.UI
                     // crowns are drawn mirrored.
                     float progress = (point.x - left + before) / span;
                     if ((c & 1) != 0) progress = 1f - progress;
-                    float texel = 6f + 116f * progress;
-                    float u = (variant + texel / 128f) / 4f;
+                    float texel = SnowCapGlyph.Margin + SnowCapGlyph.Span * progress;
+                    float u = (variant + texel / SnowCapGlyph.Cell) / SnowCapGlyph.Variants;
                     // The mound sinks partly into the outline it rests on.
-                    float baseline = point.y - 46f * h;
+                    float baseline = point.y - SnowCapGlyph.Line * h;
                     vh.AddVert(new Vector3(point.x, baseline),
                                White, new Vector4(u, 0f, 0f, 0f));
                     vh.AddVert(new Vector3(point.x, baseline
-                                                     + 128f * h),
+                                                     + SnowCapGlyph.TextureHeight * h),
                                White, new Vector4(u, 1f, 0f, 0f));
                     // Triangles start once a previous pair exists; row is this point's pair and
                     // row - 2 the one before.
