@@ -415,7 +415,7 @@ namespace SharePermissions.UI
             // The ribbon is 1.6 thick, sampled 8 times per scallop, and textured from the middle
             // column of cell 4.
             float half = 0.8f;
-            Cell(4, out float u0, out float v0, out float u1, out float v1);
+            Cell(LightBulbGlyph.Band, out float u0, out float v0, out float u1, out float v1);
             float u = (u0 + u1) * 0.5f;
 
             int samples = scallops * ScallopSegments;
@@ -455,10 +455,10 @@ namespace SharePermissions.UI
             float spread = unit * 128f;
             float glow = spread * GlowSize;
 
-            Cell(3, out float gu0, out float gv0, out float gu1, out float gv1);
-            Cell(0, out float bu0, out float bv0, out float bu1, out float bv1);
-            Cell(2, out float cu0, out float cv0, out float cu1, out float cv1);
-            Cell(1, out float wu0, out float wv0, out float wu1, out float wv1);
+            Cell(LightBulbGlyph.Glow, out float gu0, out float gv0, out float gu1, out float gv1);
+            Cell(LightBulbGlyph.Glass, out float bu0, out float bv0, out float bu1, out float bv1);
+            Cell(LightBulbGlyph.Socket, out float cu0, out float cv0, out float cu1, out float cv1);
+            Cell(LightBulbGlyph.Glint, out float wu0, out float wv0, out float wu1, out float wv1);
 
             // All glows are drawn before any bulb, so every bulb sits above every glow. Nearly
             // dark glows are skipped; bulbs are always drawn.
