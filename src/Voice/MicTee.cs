@@ -6,7 +6,7 @@ namespace SharePermissions.Voice;
 [HarmonyPatch(typeof(MicWrapper), "Read")]
 internal static class MicTee
 {
-	internal static readonly MicRing Ring = new MicRing(48000);
+	internal static readonly MicRing Ring = new MicRing(RingCapacity);
 
 	private const int RingCapacity = 48000;
 
