@@ -13,13 +13,13 @@ internal sealed class PeakLimiter
 	/// One-pole release with a 0.25 s time constant; at 48 kHz that is about 1/12000 ≈ 0.0000833
 	/// per frame.
 	/// </summary>
-	private float releaseCoefficient = 1f - (float)Math.Exp(-1.0 / (0.25 * 48000.0));
+	private float releaseCoefficient = 1f - (float)Math.Exp(-1.0 / (ReleaseSeconds * 48000.0));
 
 	internal void Configure(int sampleRate)
 	{
 		if (sampleRate > 0)
 		{
-			releaseCoefficient = 1f - (float)Math.Exp(-1.0 / (0.25 * (double)sampleRate));
+			releaseCoefficient = 1f - (float)Math.Exp(-1.0 / (ReleaseSeconds * (double)sampleRate));
 		}
 	}
 
@@ -57,7 +57,7 @@ internal sealed class PeakLimiter
 				}
 			}
 			// Instant attack: a peak of 1.782 gives target 0.891 / 1.782 = 0.5.
-			float target = ((peak > 0.891f) ? (0.891f / peak) : 1f);
+			float target = ((peak > Ceiling) ? (Ceiling / peak) : 1f);
 			if (target < currentReduction)
 			{
 				currentReduction = target;
