@@ -110,13 +110,13 @@ internal static class PrivateVoiceDriver
         if (client.PrivateRecorder == null)
         {
             client.Provision(wanted);
-            bool voiceOutOfRoom = client.ChannelLive(wanted);
+            bool joined = client.ChannelLive(wanted);
             // Flushing on the rising edge of a join drops audio buffered while not connected, so
             // stale speech is not sent.
-            if (!lastVoiceJoined && voiceOutOfRoom)
+            if (!lastVoiceJoined && joined)
                 MicTee.Flush();
-            lastVoiceJoined = voiceOutOfRoom;
-            State = voiceOutOfRoom ? Health.Listening : Health.Provisioning;
+            lastVoiceJoined = joined;
+            State = joined ? Health.Listening : Health.Provisioning;
             return;
         }
 
