@@ -337,8 +337,8 @@ internal sealed class SpectateHints : MonoBehaviour
         // This is the y of the last key line. With three lines it is -95 - 2 × 36 = -167, so the
         // stats sit at -200 and the card is 222 high. With no keys the stats sit at -60 - 33 =
         // -93.
-        float firstKeyY = FirstKeyLineY - Mathf.Max(0, keyLines - 1) * KeyLineStep;
-        float infoY = (keyLines > 0 ? firstKeyY : HealthRowY) - InfoGap;
+        float lastKeyY = FirstKeyLineY - Mathf.Max(0, keyLines - 1) * KeyLineStep;
+        float infoY = (keyLines > 0 ? lastKeyY : HealthRowY) - InfoGap;
 
         info.rectTransform.anchoredPosition = new Vector2(0f, infoY);
         // The card grows downward from its top pivot, so its height is the stats' depth plus the
@@ -512,7 +512,7 @@ internal sealed class SpectateHints : MonoBehaviour
         bool selfDead = ModSpectate.SelfDead;
         int confirm = ModSpectate.PendingRemoval;
 
-        bool trigger = ModSpectate.ReviveOffered;
+        bool reviveOffered = ModSpectate.ReviveOffered;
         bool punishOffered = ModSpectate.PunishOffered;
         bool banishOffered = ModSpectate.BanishOffered;
         bool banished = BanishedActors.Contains(ModSpectate.TargetActor);
@@ -522,7 +522,7 @@ internal sealed class SpectateHints : MonoBehaviour
         // Any change in what is offered, or in the language or target name, rebuilds every chip.
         if (keysBuilt && kickOffered == builtKick && banOffered == builtBan && speaking == builtSpeaking
             && chat == builtDeadChat && confirm == builtConfirm && lang == builtLanguage && name == builtName
-            && trigger == builtRevive && healKey == builtReviveKey && voiceTargetOnly == builtTargetOnly
+            && reviveOffered == builtRevive && healKey == builtReviveKey && voiceTargetOnly == builtTargetOnly
             && punishOffered == builtPunish && banishOffered == builtBanish && banished == builtBanished
             && selfDead == builtSelfDead) return;
         keysBuilt = true;
@@ -532,7 +532,7 @@ internal sealed class SpectateHints : MonoBehaviour
         builtDeadChat = chat;
         builtConfirm = confirm;
         builtSelfDead = selfDead;
-        builtRevive = trigger;
+        builtRevive = reviveOffered;
         builtReviveKey = healKey;
         builtTargetOnly = voiceTargetOnly;
         builtPunish = punishOffered;
@@ -545,29 +545,29 @@ internal sealed class SpectateHints : MonoBehaviour
         int count = 0;
         // While a kick waits for confirmation, only confirm and cancel are shown.
         if (confirm == 1) {
-            Write(count++, "2", Loc.T("Press again to kick {0}", name), ModStyle.DangerHover, danger: true);
+            Write(count++, SpectateHintLayout.KickKey, Loc.T("Press again to kick {0}", name), ModStyle.DangerHover, danger: true);
             Write(count++, "Esc", Loc.T("Cancel"), ModStyle.ToastText);
         } else {
             // No Speak in dead chat or while we are dead ourselves.
-            if (!chat && !selfDead) Write(count++, "1", speaking ? Loc.T("Speaking") : Loc.T("Speak"),
+            if (!chat && !selfDead) Write(count++, SpectateHintLayout.SpeakKey, speaking ? Loc.T("Speaking") : Loc.T("Speak"),
                 speaking ? ModStyle.RoleModUser : ModStyle.ToastText);
-            if (kickOffered) Write(count++, "2", Loc.T("Kick"), ModStyle.DangerHover, danger: true);
-            if (banOffered) Write(count++, "3", Loc.T("Ban"), ModStyle.DangerHover, danger: true);
+            if (kickOffered) Write(count++, SpectateHintLayout.KickKey, Loc.T("Kick"), ModStyle.DangerHover, danger: true);
+            if (banOffered) Write(count++, SpectateHintLayout.BanKey, Loc.T("Ban"), ModStyle.DangerHover, danger: true);
             // Voice scope, whenever we are alive.
-            if (!selfDead) Write(count++, "4",
+            if (!selfDead) Write(count++, SpectateHintLayout.VoiceKey,
                 voiceTargetOnly ? Loc.T("Only they hear you") : Loc.T("Everyone hears you"),
                 voiceTargetOnly ? ModStyle.RoleModUser : ModStyle.ToastText);
 
             // Revive while the player is in dead chat, Heal otherwise.
-            if (trigger && healKey != KeyCode.None) Write(count++, InvitePrompt.KeyName(healKey),
+            if (reviveOffered && healKey != KeyCode.None) Write(count++, InvitePrompt.KeyName(healKey),
                 chat ? Loc.T("Revive") : Loc.T("Heal"),
                 ModStyle.RoleModUser);
-            if (punishOffered && !chat) Write(count++, "5", Loc.T("Punish"), ModStyle.SevFlood);
-            if (banishOffered && !chat) Write(count++, "6",
+            if (punishOffered && !chat) Write(count++, SpectateHintLayout.PunishKey, Loc.T("Punish"), ModStyle.SevFlood);
+            if (banishOffered && !chat) Write(count++, SpectateHintLayout.BanishKey,
                 banished ? Loc.T("Unbanish") : Loc.T("Banish"),
                 ModStyle.DangerHover, danger: true);
             // Stop watching last.
-            Write(count++, "Esc", Loc.T("Stop watching"), ModStyle.ToastText);
+            Write(count++, SpectateHintLayout.StopKey, Loc.T("Stop watching"), ModStyle.ToastText);
         }
 
         // Hide the unused chips, then split the used ones into lines.

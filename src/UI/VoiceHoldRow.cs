@@ -219,10 +219,10 @@ namespace SharePermissions.UI
                         var position = Mathf.InverseLerp(StopX(0), StopX(NormalIndex), local);
                         // With NormalIndex 4, a cursor 60% along gives 2.4, so stop 2; points past
                         // either end clamp to the end stops.
-                        var level = Mathf.Clamp(Mathf.RoundToInt(position * NormalIndex), 0, NormalIndex);
-                        if (level != shown)
+                        var index = Mathf.Clamp(Mathf.RoundToInt(position * NormalIndex), 0, NormalIndex);
+                        if (index != shown)
                         {
-                            shown = level;
+                            shown = index;
                             // Ticks once per change of stop, not once per frame.
                             Tick();
                         }
@@ -323,9 +323,8 @@ namespace SharePermissions.UI
                     fill.sizeDelta = new Vector2(width, TrackThickness);
                 }
                 // The fill takes the level's colour, kept a little see-through.
-                var lit2 = color;
-                lit2.a = 0.8f;
-                var fillColor = lit2;
+                var fillColor = color;
+                fillColor.a = 0.8f;
                 if (fillBox.color != fillColor)
                 {
                     fillBox.color = fillColor;
@@ -561,9 +560,9 @@ namespace SharePermissions.UI
 
         private static int LitIndex(Int32 actor)
         {
-            var shown = VoiceHoldList.LevelFor(actor);
+            var level = VoiceHoldList.LevelFor(actor);
             // No hold, or a level not among Levels, shows as Normal.
-            var index = shown < 0 ? NormalIndex : Array.IndexOf(VoiceHoldCore.Levels, shown);
+            var index = level < 0 ? NormalIndex : Array.IndexOf(VoiceHoldCore.Levels, level);
             return index >= 0 ? index : NormalIndex;
         }
 

@@ -125,9 +125,9 @@ namespace SharePermissions.UI
             if (!ModPanel.MeasureTitle(owner, out float originX, out float endX,
                                         out float ascenderY, out _,
                                         out float ink)) return false;
-            var owned = owner.headerTMP;
-            if (owned == null) return false;
-            var info = owned.textInfo;
+            var header = owner.headerTMP;
+            if (header == null) return false;
+            var info = header.textInfo;
             if (info == null) return false;
 
             // Snow height follows the ink size: ink 20 gives snow 2.3.
@@ -162,7 +162,7 @@ namespace SharePermissions.UI
             rect.localPosition = new Vector3(left, bottom, 0f);
 
             var ownerTransform = owner.transform;
-            var titleTransform = owned.transform;
+            var titleTransform = header.transform;
             int measuredCrowns = 0;
             // characterInfo can be longer than characterCount, and the Min also covers a missing
             // array.
@@ -294,9 +294,9 @@ namespace SharePermissions.UI
                 float fv = (baseline + top + 0.5f) / atlas.height;
                 float a = (fu - baseUv.x) / du;
                 float b = (fv - baseUv.y) / dv;
-                Vector3 atlasPoint = bl.position + a * (br.position - bl.position)
+                Vector3 quadPoint = bl.position + a * (br.position - bl.position)
                                                   + b * (tl.position - bl.position);
-                Vector3 point = title.TransformPoint(atlasPoint);
+                Vector3 point = title.TransformPoint(quadPoint);
                 run.Add((Vector2)root.InverseTransformPoint(point) - origin);
             }
             if (run.Count >= 2) crowns.Add(run.ToArray());
@@ -358,11 +358,11 @@ namespace SharePermissions.UI
                 float span = width + before + after;
                 // The strip is 128h tall and sunk 46h into the outline. Snow 2.3 gives h ≈ 0.040,
                 // a strip about 5.1 high.
-                float h = Mathf.Min(snow, span * 0.52f) / 58f;
+                float h = Mathf.Min(snow, span * 0.52f) / SnowCapGlyph.Rise;
 
                 // Thin strokes always take the fourth variant; the others
                 // cycle through the first three.
-                int variant = width < ink * 0.25f ? 3 : c % 3;
+                int variant = width < ink * 0.25f ? SnowCapGlyph.PlainVariant : c % 3;
                 int starting = vh.currentVertCount;
 
                 // Two extra points, k = -1 and k = cap.Length, reuse the end points pushed
@@ -378,14 +378,14 @@ namespace SharePermissions.UI
                     // crowns are drawn mirrored.
                     float progress = (point.x - left + before) / span;
                     if ((c & 1) != 0) progress = 1f - progress;
-                    float screen = 6f + 116f * progress;
-                    float u = (variant + screen / 128f) / 4f;
+                    float texel = SnowCapGlyph.Margin + SnowCapGlyph.Span * progress;
+                    float u = (variant + texel / SnowCapGlyph.Cell) / SnowCapGlyph.Variants;
                     // The mound sinks partly into the outline it rests on.
-                    float baseline = point.y - 46f * h;
+                    float baseline = point.y - SnowCapGlyph.Line * h;
                     vh.AddVert(new Vector3(point.x, baseline),
                                White, new Vector4(u, 0f, 0f, 0f));
                     vh.AddVert(new Vector3(point.x, baseline
-                                                     + 128f * h),
+                                                     + SnowCapGlyph.TextureHeight * h),
                                White, new Vector4(u, 1f, 0f, 0f));
                     // Triangles start once a previous pair exists; row is this point's pair and
                     // row - 2 the one before.
@@ -415,7 +415,7 @@ namespace SharePermissions.UI
             // The ribbon is 1.6 thick, sampled 8 times per scallop, and textured from the middle
             // column of cell 4.
             float half = 0.8f;
-            Cell(4, out float u0, out float v0, out float u1, out float v1);
+            Cell(LightBulbGlyph.Band, out float u0, out float v0, out float u1, out float v1);
             float u = (u0 + u1) * 0.5f;
 
             int samples = scallops * ScallopSegments;
@@ -443,9 +443,9 @@ namespace SharePermissions.UI
             // A fixed hash of the index gives each bulb a phase jitter of 0 to 0.18 of a cycle.
             uint h = unchecked((uint)((index + 1) * -1640531535));
             float phase = (index & 1) * 0.5f + (((h >> 8) & 255u) / 255f) * 0.18f;
-            float saw = 0.5f + 0.5f * Mathf.Sin((clock / TwinkleSeconds + phase) * 6.2831855f);
+            float wave = 0.5f + 0.5f * Mathf.Sin((clock / TwinkleSeconds + phase) * 6.2831855f);
             // Smoothstep of the sine keeps brightness within 0 to 1, with a 2.4-second period.
-            return saw * saw * (3f - 2f * saw);
+            return wave * wave * (3f - 2f * wave);
         }
 
         void DrawBulbs(VertexHelper vh)
@@ -455,10 +455,10 @@ namespace SharePermissions.UI
             float spread = unit * 128f;
             float glow = spread * GlowSize;
 
-            Cell(3, out float gu0, out float gv0, out float gu1, out float gv1);
-            Cell(0, out float bu0, out float bv0, out float bu1, out float bv1);
-            Cell(2, out float cu0, out float cv0, out float cu1, out float cv1);
-            Cell(1, out float wu0, out float wv0, out float wu1, out float wv1);
+            Cell(LightBulbGlyph.Glow, out float gu0, out float gv0, out float gu1, out float gv1);
+            Cell(LightBulbGlyph.Glass, out float bu0, out float bv0, out float bu1, out float bv1);
+            Cell(LightBulbGlyph.Socket, out float cu0, out float cv0, out float cu1, out float cv1);
+            Cell(LightBulbGlyph.Glint, out float wu0, out float wv0, out float wu1, out float wv1);
 
             // All glows are drawn before any bulb, so every bulb sits above every glow. Nearly
             // dark glows are skipped; bulbs are always drawn.
@@ -470,11 +470,11 @@ namespace SharePermissions.UI
 
                 // Glow centres sit 62 cell texels below the hang point.
                 float glowY = hang - 62f * unit;
-                var ray = BulbColors[i % BulbColors.Length];
-                ray.a = GlowAlpha * lit;
+                var glowColor = BulbColors[i % BulbColors.Length];
+                glowColor.a = GlowAlpha * lit;
                 Quad(vh, x - glow * 0.5f, glowY - glow * 0.5f,
                      x + glow * 0.5f, glowY + glow * 0.5f,
-                     gu0, gv0, gu1, gv1, ray);
+                     gu0, gv0, gu1, gv1, glowColor);
             }
 
             for (int i = 0; i < bulbs; i++)
@@ -487,11 +487,11 @@ namespace SharePermissions.UI
                 // the wire.
                 float top = hang + unit * 8f, bottom = top - spread;
 
-                var mine = BulbColors[i % BulbColors.Length];
+                var bulbColor = BulbColors[i % BulbColors.Length];
                 // Dark bulbs keep 34% of their colour; fully lit ones are lifted 28% towards
                 // white.
-                var tint = Color.Lerp(mine * DimShare,
-                                      Color.Lerp(mine, Color.white, 0.28f), lit);
+                var tint = Color.Lerp(bulbColor * DimShare,
+                                      Color.Lerp(bulbColor, Color.white, 0.28f), lit);
                 // Multiplying a Color by a float scales its alpha too, so alpha is reset here.
                 tint.a = 1f;
                 Quad(vh, left, bottom, right, top,
