@@ -223,16 +223,16 @@ internal sealed partial class MemberPage
         var look = record?.Look ?? "";
         var top = record?.TopHex ?? "";
         var bottom = record?.BottomHex ?? "";
-        var follows = ModConfig.ShowLobbyHeads.Value;
-        if (look == drawnLookText && top == drawnTopHex && bottom == drawnBottomHex && follows == drawnHeadsOn) return;
+        var headsOn = ModConfig.ShowLobbyHeads.Value;
+        if (look == drawnLookText && top == drawnTopHex && bottom == drawnBottomHex && headsOn == drawnHeadsOn) return;
 
         drawnLookText = look;
         drawnTopHex = top;
         drawnBottomHex = bottom;
-        drawnHeadsOn = follows;
+        drawnHeadsOn = headsOn;
 
         // With lobby heads off, the remembered picture is the stock head.
-        drawnLook = follows ? RecentText.DrawnLook(look, steamId) : HeadLook.Stock;
+        drawnLook = headsOn ? RecentText.DrawnLook(look, steamId) : HeadLook.Stock;
         // An empty or unparsable stored hex falls back to the neutral colors.
         drawnTop = RecentText.ParseHex(top) is { } topPicked ? topPicked : EscRowHeads.Neutral;
         drawnBottom = RecentText.ParseHex(bottom) is { } bottomPicked ? bottomPicked : EscRowHeads.NeutralJaw;
