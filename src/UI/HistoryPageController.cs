@@ -158,15 +158,14 @@ namespace SharePermissions.UI
                 // slots' Order, so they land where those widgets sit. The ban button gets its own
                 // Order, so hiding it in the list view does not disturb the other slots.
                 var band = BandRow.For(page);
-                // The band Orders reuse PageSize and DetailRows (10 and 20) next to 30 and
-                // BanBandOrder (35), so changing either constant also moves band slots. Prev/Back,
-                // Page/Steam and Next/Copy each share an Order.
-                band.Add(prevBtn, PageSize, null);
-                band.Add(backBtn, PageSize, null);
-                band.Add(pageLabel, DetailRows, Loc.T("Page {0}/{1}", 99, 99));
-                band.Add(steamBtn, DetailRows, null);
-                band.Add(nextBtn, 30, null);
-                band.Add(copyBtn, 30, Loc.T("Copied"));
+                // Prev/Back, Page/Steam and Next/Copy each share an Order; BanBandOrder (35) sits
+                // between the trailing ones and the lobby's.
+                band.Add(prevBtn, ModStyle.BandOrderLeading, null);
+                band.Add(backBtn, ModStyle.BandOrderLeading, null);
+                band.Add(pageLabel, ModStyle.BandOrderMiddle, Loc.T("Page {0}/{1}", 99, 99));
+                band.Add(steamBtn, ModStyle.BandOrderMiddle, null);
+                band.Add(nextBtn, ModStyle.BandOrderTrailing, null);
+                band.Add(copyBtn, ModStyle.BandOrderTrailing, Loc.T("Copied"));
                 band.Add(banBtn, BanBandOrder, null);
             });
 

@@ -136,10 +136,10 @@ internal sealed class RecentPanelController
             // Fixed bricks for the buttons plus the counter's widest fill.
             var band = BandRow.For(page);
 
-            band.Add(prevBtn, PageSize);
+            band.Add(prevBtn, ModStyle.BandOrderLeading);
             // Sized for the widest counter, so the band does not shift as the page numbers change.
-            band.Add(pageLabel, 20, Loc.T("Page {0}/{1}", 99, 99));
-            band.Add(nextBtn, 30);
+            band.Add(pageLabel, ModStyle.BandOrderMiddle, Loc.T("Page {0}/{1}", 99, 99));
+            band.Add(nextBtn, ModStyle.BandOrderTrailing);
         });
 
         offElem = ElemOf(AddLabel(Hint(Loc.T("Not recording: Remember who I play with is off in Settings > Alerts."))));
