@@ -28,9 +28,9 @@ namespace SharePermissions.UI
 
     internal static VoiceTabIcon Attach(KitButton button)
     {
-      VoiceTabIcon voiceTabIcon = ((Component)button).gameObject.AddComponent<VoiceTabIcon>();
+      VoiceTabIcon voiceTabIcon = button.gameObject.AddComponent<VoiceTabIcon>();
       voiceTabIcon.caption = button.labelTMP;
-      if ((Object)button.menuButton != (Object)null)
+      if (button.menuButton != null)
       {
         button.menuButton.resizeButton = false;
         button.menuButton.buttonTextString = "BUTTON";
@@ -38,27 +38,27 @@ namespace SharePermissions.UI
       Texture2D texture2D = MicTexture();
       // Without a texture the component is still attached but has no image, so Layout and
       // LateUpdate do nothing.
-      if ((Object)texture2D == (Object)null)
+      if (texture2D == null)
         return voiceTabIcon;
       GameObject gameObject = new GameObject("VoiceTabMic", new System.Type[2] {
         typeof (RectTransform),
         typeof (RawImage)
       });
       RectTransform micRect = (RectTransform) gameObject.transform;
-      micRect.SetParent((Transform) button.rectTransform, false);
+      micRect.SetParent(button.rectTransform, false);
       micRect.anchorMin = micRect.anchorMax = Vector2.zero;
       micRect.pivot = new Vector2(0.5f, 0.5f);
       micRect.localScale = Vector3.one;
       RawImage micImage = gameObject.GetComponent<RawImage>();
-      micImage.texture = (Texture) texture2D;
-      ((Graphic) micImage).raycastTarget = false;
+      micImage.texture = texture2D;
+      micImage.raycastTarget = false;
       voiceTabIcon.image = micImage;
       return voiceTabIcon;
     }
 
     internal void Layout(float width, float height, float scale)
     {
-      if ((Object)image == (Object)null)
+      if (image == null)
         return;
       RectTransform rect = image.rectTransform;
       rect.sizeDelta = new Vector2(16f, 16f) * scale;
@@ -66,17 +66,17 @@ namespace SharePermissions.UI
       // When scale is between 0 and 1 the bias drops by log2(scale): at 0.5 it is -1.5, so a
       // shrunken icon samples a sharper mip level. At 1 or more it stays -0.5. The texture is
       // shared, so the last call sets the bias for every icon.
-      if ((Object)image.texture != (Object)null)
+      if (image.texture != null)
         image.texture.mipMapBias = (double) scale > 0.0 && (double) scale < 1.0 ? -0.5f + Mathf.Log(scale, 2f) : -0.5f;
     }
 
     internal static Texture2D MicTexture()
     {
-      if ((Object)micTexture != (Object)null)
+      if (micTexture != null)
         return micTexture;
       if (micTextureFailed)
-        return (Texture2D) null;
-      Texture2D texture2D = (Texture2D) null;
+        return null;
+      Texture2D texture2D = null;
       try
       {
         byte[][] mips = MicGlyph.MipChain(64, 64);
@@ -87,11 +87,11 @@ namespace SharePermissions.UI
           throw new System.InvalidOperationException($"Unity allocated {texture2D.mipmapCount} mip levels, the glyph has {mips.Length}");
         for (int mipLevel = 0; mipLevel < mips.Length; ++mipLevel)
           texture2D.SetPixelData<byte>(mips[mipLevel], mipLevel);
-        ((Object) texture2D).name = TextureName;
-        ((Texture) texture2D).filterMode = FilterMode.Trilinear;
-        ((Texture) texture2D).wrapMode = TextureWrapMode.Clamp;
-        ((Texture) texture2D).mipMapBias = -0.5f;
-        ((Object) texture2D).hideFlags = HideFlags.HideAndDontSave;
+        texture2D.name = TextureName;
+        texture2D.filterMode = FilterMode.Trilinear;
+        texture2D.wrapMode = TextureWrapMode.Clamp;
+        texture2D.mipMapBias = -0.5f;
+        texture2D.hideFlags = HideFlags.HideAndDontSave;
         // Mipmaps are not regenerated here, since that would overwrite the supplied levels. The
         // texture is also made unreadable, dropping its CPU copy.
         texture2D.Apply(false, true);
@@ -102,18 +102,18 @@ namespace SharePermissions.UI
       {
         // The failure is remembered, so later calls return null without retrying or logging again.
         micTextureFailed = true;
-        if ((Object)texture2D != (Object)null)
-          Object.Destroy((Object) texture2D);
-        Plugin.Logger.LogError((object) ("Voice tab: could not build the microphone icon, so the tab shows none: " + ex.Message));
-        return (Texture2D) null;
+        if (texture2D != null)
+          Object.Destroy(texture2D);
+        Plugin.Logger.LogError("Voice tab: could not build the microphone icon, so the tab shows none: " + ex.Message);
+        return null;
       }
     }
 
     private void LateUpdate()
     {
-      if ((Object)image == (Object)null)
+      if (image == null)
         return;
-      Color captionColor = (Object)caption != (Object)null ? ((Graphic) caption).color : ModStyle.ControlNormal;
+      Color captionColor = caption != null ? caption.color : ModStyle.ControlNormal;
       // Private voice counts as on when the local player is in it, or when it is active and this
       // client is the master.
       bool privateVoiceOn = PrivateVoiceChannel.LocalActive || PrivateVoiceChannel.Active && SemiFunc.IsMasterClient();
@@ -124,7 +124,7 @@ namespace SharePermissions.UI
       if (colour == applied)
         return;
       applied = colour;
-      ((Graphic) image).color = colour;
+      image.color = colour;
     }
   }
 }
