@@ -40,6 +40,6 @@ internal static class MicTee
 	internal static void Flush()
 	{
 		Ring.Reset();
-		Plugin.Logger.LogDebug((object)"Private voice: mic tee flushed");
+		Plugin.Logger.LogDebug("Private voice: mic tee flushed");
 	}
 }
