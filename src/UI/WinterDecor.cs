@@ -63,7 +63,7 @@ namespace SharePermissions.UI
         {
           // Pages that Unity has destroyed but that are still listed compare equal to null and are
           // skipped.
-          if ((Object)page == (Object)null)
+          if (page == null)
             continue;
           // Each page gets its own try, so one failing page does not stop the rest.
           try
@@ -118,7 +118,7 @@ namespace SharePermissions.UI
       // A failure while logging is swallowed, so it never reaches the caller.
       try
       {
-        Plugin.Logger.LogWarning((object) ("[SharePermissions] Winter look: " + what + " failed, so that decoration is left off (logged once): " + ex.Message));
+        Plugin.Logger.LogWarning("[SharePermissions] Winter look: " + what + " failed, so that decoration is left off (logged once): " + ex.Message);
       }
       catch
       {
@@ -127,11 +127,11 @@ namespace SharePermissions.UI
 
     private static void Apply(KitPopupPage page, bool on)
     {
-      RectTransform panel = ((Component) page).transform.Find(PanelPath) as RectTransform;
+      RectTransform panel = page.transform.Find(PanelPath) as RectTransform;
       // Snow lives under the panel, while the ornament and title hang directly under the page.
-      Transform snow = (Object)panel != (Object)null ? ((Transform) panel).Find(SnowName) : (Transform) null;
-      Transform ornament = ((Component) page).transform.Find(OrnamentName);
-      Transform title = ((Component) page).transform.Find(TitleName);
+      Transform snow = panel != null ? panel.Find(SnowName) : null;
+      Transform ornament = page.transform.Find(OrnamentName);
+      Transform title = page.transform.Find(TitleName);
       if (!on)
       {
         Remove(snow);
@@ -141,7 +141,7 @@ namespace SharePermissions.UI
       }
       // The title is built only on pages tagged by MarkTitle, and only when it is missing. Each
       // build has its own try, so one failure leaves the other decorations alone.
-      if ((Object) title == (Object) null && (Object) ((Component) page).GetComponent<WinterTitleMark>() != (Object) null)
+      if (title == null && page.GetComponent<WinterTitleMark>() != null)
       {
         try
         {
@@ -152,7 +152,7 @@ namespace SharePermissions.UI
           LogFailure("building the title's snow and lights", ex);
         }
       }
-      if ((Object) snow == (Object) null && (Object) panel != (Object) null)
+      if (snow == null && panel != null)
       {
         try
         {
@@ -163,7 +163,7 @@ namespace SharePermissions.UI
           LogFailure("building the snowfall", ex);
         }
       }
-      if (!((Object) ornament == (Object) null))
+      if (!(ornament == null))
         return;
       try
       {
@@ -180,11 +180,11 @@ namespace SharePermissions.UI
       // Null means that decoration was never built. Otherwise it is renamed and hidden at once,
       // because Destroy only takes effect at the end of the frame and Apply may look it up again
       // before then.
-      if ((Object) decoration == (Object) null)
+      if (decoration == null)
         return;
-      ((Object) decoration).name = GoneName;
-      ((Component) decoration).gameObject.SetActive(false);
-      Object.Destroy((Object) ((Component) decoration).gameObject);
+      decoration.name = GoneName;
+      decoration.gameObject.SetActive(false);
+      Object.Destroy(decoration.gameObject);
     }
 
     private static void BuildSnow(KitPopupPage page, RectTransform panel)
@@ -196,9 +196,9 @@ namespace SharePermissions.UI
       try
       {
         // Takes the panel's layer so the same camera and canvas draw it.
-        go.layer = ((Component) panel).gameObject.layer;
+        go.layer = panel.gameObject.layer;
         RectTransform rect = (RectTransform) go.transform;
-        rect.SetParent((Transform) panel, false);
+        rect.SetParent(panel, false);
         rect.anchorMin = Vector2.zero;
         rect.anchorMax = Vector2.one;
         rect.pivot = new Vector2(0.5f, 0.5f);
@@ -210,17 +210,17 @@ namespace SharePermissions.UI
         rect.SetAsLastSibling();
         SnowfallGraphic snowfallGraphic = go.AddComponent<SnowfallGraphic>();
         snowfallGraphic.raycastTarget = false;
-        ((Graphic) snowfallGraphic).color = ModStyle.WinterSnow;
+        snowfallGraphic.color = ModStyle.WinterSnow;
         // The counter goes up before use, so two pages decorated in the same tick get seeds 40503
         // apart. The uint arithmetic wraps rather than throwing.
         uint seed = (uint) (Environment.TickCount * -1640531535) + (pagesDecorated = pagesDecorated + 1U) * 40503U;
-        snowfallGraphic.Bind(((Component) page).GetComponent<CanvasGroup>(), seed);
+        snowfallGraphic.Bind(page.GetComponent<CanvasGroup>(), seed);
       }
       catch
       {
         // The half-built object is destroyed and the exception rethrown, so Apply logs it and
         // nothing partial stays behind.
-        Object.Destroy((Object) go);
+        Object.Destroy(go);
         throw;
       }
     }
@@ -230,8 +230,8 @@ namespace SharePermissions.UI
     {
       try
       {
-        if ((Object) ((Component) page).GetComponent<WinterTitleMark>() == (Object) null)
-          ((Component) page).gameObject.AddComponent<WinterTitleMark>();
+        if (page.GetComponent<WinterTitleMark>() == null)
+          page.gameObject.AddComponent<WinterTitleMark>();
         Apply(page, Wanted());
       }
       catch (Exception ex)
@@ -245,8 +245,8 @@ namespace SharePermissions.UI
     {
       try
       {
-        WinterTitleMark winterTitleMark = ((Component) page).GetComponent<WinterTitleMark>();
-        if ((Object) winterTitleMark == (Object) null)
+        WinterTitleMark winterTitleMark = page.GetComponent<WinterTitleMark>();
+        if (winterTitleMark == null)
           return;
         winterTitleMark.HasLights = true;
         winterTitleMark.LightsY = y;
@@ -254,7 +254,7 @@ namespace SharePermissions.UI
         winterTitleMark.LightsRight = right;
         // The old title decoration is removed first, and its rename makes Apply's lookup miss it,
         // so Apply builds a fresh one with the new lights.
-        Remove(((Component) page).transform.Find(TitleName));
+        Remove(page.transform.Find(TitleName));
         Apply(page, Wanted());
       }
       catch (Exception ex)
@@ -272,9 +272,9 @@ namespace SharePermissions.UI
       });
       try
       {
-        gameObject.layer = ((Component) page).gameObject.layer;
+        gameObject.layer = page.gameObject.layer;
         RectTransform rect = (RectTransform) gameObject.transform;
-        rect.SetParent(((Component) page).transform, false);
+        rect.SetParent(page.transform, false);
         rect.anchorMin = rect.anchorMax = Vector2.zero;
         rect.pivot = Vector2.zero;
         rect.sizeDelta = Vector2.zero;
@@ -286,7 +286,7 @@ namespace SharePermissions.UI
       }
       catch
       {
-        Object.Destroy((Object) gameObject);
+        Object.Destroy(gameObject);
         throw;
       }
     }
@@ -296,7 +296,7 @@ namespace SharePermissions.UI
       Texture2D flakeTexture = FlakeTexture();
       // With no texture there is no ornament. Apply asks again on later calls, but FlakeTexture
       // returns null at once after a failure.
-      if ((Object) flakeTexture == (Object) null)
+      if (flakeTexture == null)
         return;
       GameObject go = new GameObject(OrnamentName, new System.Type[2]
       {
@@ -305,45 +305,45 @@ namespace SharePermissions.UI
       });
       try
       {
-        go.layer = ((Component) page).gameObject.layer;
+        go.layer = page.gameObject.layer;
         RectTransform rect = (RectTransform) go.transform;
-        rect.SetParent(((Component) page).transform, false);
+        rect.SetParent(page.transform, false);
         rect.anchorMin = rect.anchorMax = Vector2.zero;
         rect.pivot = new Vector2(0.5f, 0.5f);
         rect.localScale = Vector3.one;
         RawImage image = go.GetComponent<RawImage>();
-        image.texture = (Texture) flakeTexture;
-        ((Graphic) image).color = ModStyle.WinterOrnament;
-        ((Graphic) image).raycastTarget = false;
-        ((Behaviour) image).enabled = false;
+        image.texture = flakeTexture;
+        image.color = ModStyle.WinterOrnament;
+        image.raycastTarget = false;
+        image.enabled = false;
         // The image stays disabled until WinterOrnament has found a place for it.
         go.AddComponent<WinterOrnament>().Bind(page, image);
       }
       catch
       {
-        Object.Destroy((Object) go);
+        Object.Destroy(go);
         throw;
       }
     }
 
     private static Texture2D FlakeTexture()
     {
-      if ((Object) flakeTexture != (Object) null)
+      if (flakeTexture != null)
         return flakeTexture;
       if (flakeTextureFailed)
-        return (Texture2D) null;
-      Texture2D texture2D = (Texture2D) null;
+        return null;
+      Texture2D texture2D = null;
       try
       {
         texture2D = new Texture2D(64, 64, TextureFormat.RGBA32, true);
         // Only level 0 is supplied here. Apply(true, …) below generates the other mip levels,
         // unlike the microphone texture.
         texture2D.SetPixelData<byte>(SnowflakeGlyph.Rgba32(), 0);
-        ((Object) texture2D).name = "SP Snowflake";
-        ((Texture) texture2D).filterMode = FilterMode.Trilinear;
-        ((Texture) texture2D).wrapMode = TextureWrapMode.Clamp;
-        ((Texture) texture2D).mipMapBias = -0.5f;
-        ((Object) texture2D).hideFlags = HideFlags.HideAndDontSave;
+        texture2D.name = "SP Snowflake";
+        texture2D.filterMode = FilterMode.Trilinear;
+        texture2D.wrapMode = TextureWrapMode.Clamp;
+        texture2D.mipMapBias = -0.5f;
+        texture2D.hideFlags = HideFlags.HideAndDontSave;
         texture2D.Apply(true, true);
         flakeTexture = texture2D;
         return texture2D;
@@ -352,10 +352,10 @@ namespace SharePermissions.UI
       {
         // The failure is remembered, so no page retries the texture.
         flakeTextureFailed = true;
-        if ((Object)texture2D != (Object)null)
-          Object.Destroy((Object) texture2D);
+        if (texture2D != null)
+          Object.Destroy(texture2D);
         LogFailure("building the snowflake's texture", ex);
-        return (Texture2D) null;
+        return null;
       }
     }
   }
