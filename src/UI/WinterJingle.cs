@@ -33,7 +33,7 @@ namespace SharePermissions.UI
         if (!ModConfig.ModSounds.Value || Playing)
           return;
         AudioClip audioClip = Clips[nextTune];
-        if ((UnityEngine.Object) audioClip == (UnityEngine.Object) null)
+        if (audioClip == null)
         {
           (string name, string recording) = Tunes[nextTune];
           // A tune with no recording is built from the bell and sleigh recordings.
@@ -44,20 +44,20 @@ namespace SharePermissions.UI
           if (!audioClip.SetData(samples, 0))
           {
             // The clip is destroyed, and the failure below silences every later click.
-            UnityEngine.Object.Destroy((UnityEngine.Object) audioClip);
+            UnityEngine.Object.Destroy(audioClip);
             throw new InvalidOperationException("Could not load the snowflake audio");
           }
-          ((UnityEngine.Object) audioClip).hideFlags = HideFlags.HideAndDontSave;
+          audioClip.hideFlags = HideFlags.HideAndDontSave;
           Clips[nextTune] = audioClip;
         }
-        if ((UnityEngine.Object) source == (UnityEngine.Object) null)
+        if (source == null)
         {
           GameObject gameObject = new GameObject("SP Winter Jingle")
           {
             hideFlags = HideFlags.HideAndDontSave
           };
           // The source is created once and survives scene loads.
-          UnityEngine.Object.DontDestroyOnLoad((UnityEngine.Object) gameObject);
+          UnityEngine.Object.DontDestroyOnLoad(gameObject);
           source = gameObject.AddComponent<AudioSource>();
           source.playOnAwake = false;
           source.loop = false;
@@ -86,7 +86,7 @@ namespace SharePermissions.UI
     {
       get
       {
-        return (UnityEngine.Object) source != (UnityEngine.Object) null && source.isPlaying;
+        return source != null && source.isPlaying;
       }
     }
 
@@ -116,19 +116,19 @@ namespace SharePermissions.UI
       try
       {
         MenuManager instance = MenuManager.instance;
-        if ((UnityEngine.Object) instance == (UnityEngine.Object) null)
-          return (AudioMixerGroup) null;
-        foreach (AudioSource childSource in ((Component) instance).GetComponentsInChildren<AudioSource>(true))
+        if (instance == null)
+          return null;
+        foreach (AudioSource childSource in instance.GetComponentsInChildren<AudioSource>(true))
         {
           // The first source that has a group wins.
-          if ((UnityEngine.Object) childSource != (UnityEngine.Object) null && (UnityEngine.Object) childSource.outputAudioMixerGroup != (UnityEngine.Object) null)
+          if (childSource != null && childSource.outputAudioMixerGroup != null)
             return childSource.outputAudioMixerGroup;
         }
       }
       catch
       {
       }
-      return (AudioMixerGroup) null;
+      return null;
     }
   }
 }
