@@ -26,19 +26,19 @@ namespace SharePermissions.UI
     {
       page = owner;
       image = raw;
-      pageGroup = ((Component) owner).GetComponent<CanvasGroup>();
+      pageGroup = owner.GetComponent<CanvasGroup>();
     }
 
     private void LateUpdate()
     {
-      if ((Object) page == (Object) null || (Object) image == (Object) null || failed)
+      if (page == null || image == null || failed)
       {
-        ((Behaviour) this).enabled = false;
+        enabled = false;
       }
       else
       {
         // While the page is faded out, nothing is placed, hovered or clicked.
-        if ((Object) pageGroup != (Object) null && (double) pageGroup.alpha <= 0.0)
+        if (pageGroup != null && (double) pageGroup.alpha <= 0.0)
           return;
         try
         {
@@ -49,28 +49,28 @@ namespace SharePermissions.UI
             tried = true;
             placed = Place(page, image);
             if (placed)
-              ((Behaviour) image).enabled = true;
+              image.enabled = true;
           }
           if (!placed)
           {
-            ((Behaviour) this).enabled = false;
+            enabled = false;
           }
           else
           {
             RectTransform rectTransform = image.rectTransform;
-            bool hovered = (Object) page.menuPage != (Object) null && SemiFunc.UIMouseHover(page.menuPage, rectTransform, (string) null, HoverPad, HoverPad, (MenuScrollBox) null, (ScrollRect) null);
+            bool hovered = page.menuPage != null && SemiFunc.UIMouseHover(page.menuPage, rectTransform, null, HoverPad, HoverPad, null, null);
             if (hovered && Input.GetMouseButtonDown(0))
               WinterJingle.Play();
             // Hovering enlarges the snowflake by HoverScale.
             float scale = hovered ? HoverScale : 1f;
-            if ((double) ((Transform) rectTransform).localScale.x != (double) scale)
-              ((Transform) rectTransform).localScale = new Vector3(scale, scale, 1f);
+            if ((double) rectTransform.localScale.x != (double) scale)
+              rectTransform.localScale = new Vector3(scale, scale, 1f);
             // While a tune plays the snowflake turns 140 degrees a second, clockwise. Once the
             // tune stops it snaps back upright.
             if (WinterJingle.Playing)
-              ((Transform) rectTransform).Rotate(0.0f, 0.0f, -TurnPerSecond * Time.unscaledDeltaTime);
-            else if (((Transform) rectTransform).localRotation != Quaternion.identity)
-              ((Transform) rectTransform).localRotation = Quaternion.identity;
+              rectTransform.Rotate(0.0f, 0.0f, -TurnPerSecond * Time.unscaledDeltaTime);
+            else if (rectTransform.localRotation != Quaternion.identity)
+              rectTransform.localRotation = Quaternion.identity;
           }
         }
         catch (System.Exception ex)
@@ -102,7 +102,7 @@ namespace SharePermissions.UI
       // side of 12 gives 14.
       float drawn = side * SnowflakeGlyph.RectSide / SnowflakeGlyph.BoxSide;
       rectTransform.sizeDelta = new Vector2(drawn, drawn);
-      ((Transform) rectTransform).localPosition = new Vector3(x + side * 0.5f, y + side * 0.5f, 0.0f);
+      rectTransform.localPosition = new Vector3(x + side * 0.5f, y + side * 0.5f, 0.0f);
       return true;
     }
 
@@ -128,13 +128,13 @@ namespace SharePermissions.UI
     private static void CollectButtons(KitPopupPage page, RectTransform self)
     {
       Obstacles.Clear();
-      Transform transform = ((Component) page).transform;
+      Transform transform = page.transform;
       for (int index = 0; index < transform.childCount; ++index)
       {
         Transform child = transform.GetChild(index);
         // Only active KitButton children directly under the page count, and the ornament itself
         // never does.
-        if (!((Object) child == (Object) self) && ((Component) child).gameObject.activeInHierarchy && !((Object) ((Component) child).GetComponent<KitButton>() == (Object) null))
+        if (!(child == self) && child.gameObject.activeInHierarchy && !(child.GetComponent<KitButton>() == null))
         {
           RectTransform rectTransform = child as RectTransform;
           if (rectTransform != null)
