@@ -40,12 +40,12 @@ internal static class PrivateSpeakers
 		int actor = ((userData is int claimed) ? claimed : 0);
 		if (actor <= 0)
 		{
-			Plugin.Logger.LogWarning((object)$"Private voice: stream {playerId} carried no usable actor claim - refusing");
+			Plugin.Logger.LogWarning($"Private voice: stream {playerId} carried no usable actor claim - refusing");
 			return null;
 		}
 		if (!PrivateVoiceChannel.IsMemberActor(actor))
 		{
-			Plugin.Logger.LogWarning((object)$"Private voice: stream from non-member actor {actor} - refusing to play");
+			Plugin.Logger.LogWarning($"Private voice: stream from non-member actor {actor} - refusing to play");
 			return null;
 		}
 		// Only one stream may hold each actor; a second stream claiming it gets no speaker.
@@ -53,7 +53,7 @@ internal static class PrivateSpeakers
 		{
 			if (item.Key != playerId && item.Value.Actor == actor)
 			{
-				Plugin.Logger.LogWarning((object)$"Private voice: actor {actor} already claimed by another stream - refusing");
+				Plugin.Logger.LogWarning($"Private voice: actor {actor} already claimed by another stream - refusing");
 				return null;
 			}
 		}
@@ -94,18 +94,18 @@ internal static class PrivateSpeakers
 			// Entry and amplitude flag are dropped before the object is destroyed.
 			ByPlayerId.Remove(playerId);
 			AmplitudeAttached.Remove(speaker);
-			if ((Object)s != (Object)null && (Object)((Component)s).gameObject != (Object)null)
+			if (s != null && s.gameObject != null)
 			{
-				Object.Destroy(((Component)s).gameObject);
+				Object.Destroy(s.gameObject);
 			}
 		};
-		Plugin.Logger.LogInfo((object)$"Private voice: speaker for actor {actor}");
+		Plugin.Logger.LogInfo($"Private voice: speaker for actor {actor}");
 		return speaker;
 	}
 
 	internal static void AttachAmplitude(Speaker speaker)
 	{
-		if ((Object)speaker == (Object)null)
+		if (speaker == null)
 		{
 			return;
 		}
@@ -149,13 +149,13 @@ internal static class PrivateSpeakers
 		foreach (KeyValuePair<int, Entry> item in ByPlayerId)
 		{
 			Entry value = item.Value;
-			if ((Object)value.Speaker != (Object)null)
+			if (value.Speaker != null)
 			{
 				// Callback cleared first so it cannot change ByPlayerId while this loop enumerates
 				// it.
 				value.Speaker.OnRemoteVoiceRemoveAction = null;
 			}
-			if ((Object)value.Go != (Object)null)
+			if (value.Go != null)
 			{
 				Object.Destroy(value.Go);
 			}
@@ -211,11 +211,11 @@ internal static class PrivateSpeakers
 	/// </summary>
 	private static void Apply(Entry entry, float value)
 	{
-		if ((Object)entry.Source != (Object)null)
+		if (entry.Source != null)
 		{
 			entry.Source.volume = ((value > 1f) ? 1f : value);
 		}
-		if ((Object)entry.Gain != (Object)null)
+		if (entry.Gain != null)
 		{
 			entry.Gain.Gain = ((value > 1f) ? value : 1f);
 		}
