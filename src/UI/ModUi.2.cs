@@ -95,30 +95,30 @@ namespace SharePermissions.UI
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static void AlignToTitleRaw(Transform page, KitButton button)
         {
-            MenuPage component = page.GetComponent<MenuPage>();
-            if (component == null || component.menuHeader == null)
+            MenuPage menuPage = page.GetComponent<MenuPage>();
+            if (menuPage == null || menuPage.menuHeader == null)
             {
                 return;
             }
-            TextMeshProUGUI menuHeader = component.menuHeader;
-            ((TMP_Text)menuHeader).ForceMeshUpdate();
-            Vector3 vector;
+            TextMeshProUGUI header = menuPage.menuHeader;
+            header.ForceMeshUpdate();
+            Vector3 titleRight;
             // Zero extents mean the header has no rendered text yet, so the edge of the header
             // rect is used instead of the end of the text.
-            if (((TMP_Text)menuHeader).textBounds.extents.x > 0f)
+            if (header.textBounds.extents.x > 0f)
             {
-                vector = ((TMP_Text)menuHeader).transform.TransformPoint(new Vector3(((TMP_Text)menuHeader).textBounds.max.x, ((TMP_Text)menuHeader).textBounds.center.y));
+                titleRight = header.transform.TransformPoint(new Vector3(header.textBounds.max.x, header.textBounds.center.y));
             }
             else
             {
-                Rect rect = ((TMP_Text)menuHeader).rectTransform.rect;
-                vector = ((TMP_Text)menuHeader).rectTransform.TransformPoint(new Vector3(rect.xMax, rect.center.y));
+                Rect rect = header.rectTransform.rect;
+                titleRight = header.rectTransform.TransformPoint(new Vector3(rect.xMax, rect.center.y));
             }
             // The point is moved into page space because the button's localPosition is relative to
             // the page. The button's vertical centre is set to the title's centre line.
-            Vector3 vector2 = page.InverseTransformPoint(vector);
+            Vector3 title = page.InverseTransformPoint(titleRight);
             Vector2 labelSize = button.GetLabelSize();
-            button.rectTransform.localPosition = new Vector3(vector2.x + ModStyle.ModTitleOffset.x, vector2.y - labelSize.y / 2f + ModStyle.ModTitleOffset.y);
+            button.rectTransform.localPosition = new Vector3(title.x + ModStyle.ModTitleOffset.x, title.y - labelSize.y / 2f + ModStyle.ModTitleOffset.y);
         }
 
         private static KitButton BuildJoinPolicySwitch(Transform page, KitButton mod)
@@ -235,53 +235,51 @@ namespace SharePermissions.UI
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static (GameObject go, CanvasGroup cg, TMP_Text tmp) BuildCountdownSlotRaw(GameObject nativeStart)
         {
-            RectTransform component = (RectTransform)nativeStart.transform;
-            GameObject gameObject = new GameObject("SharePermissions Countdown", typeof(RectTransform), typeof(CanvasGroup));
-            RectTransform rectTransform = (RectTransform)gameObject.transform;
+            RectTransform native = (RectTransform)nativeStart.transform;
+            GameObject slot = new GameObject("SharePermissions Countdown", typeof(RectTransform), typeof(CanvasGroup));
+            RectTransform rect = (RectTransform)slot.transform;
             // The slot copies the Start button's rect exactly, so the countdown sits in the same
             // place within the same parent.
-            rectTransform.SetParent(component.parent, worldPositionStays: false);
-            rectTransform.anchorMin = component.anchorMin;
-            rectTransform.anchorMax = component.anchorMax;
-            rectTransform.pivot = component.pivot;
-            rectTransform.anchoredPosition = component.anchoredPosition;
-            rectTransform.sizeDelta = component.sizeDelta;
-            rectTransform.localScale = component.localScale;
-            rectTransform.localRotation = component.localRotation;
-            TextMeshProUGUI componentInChildren = nativeStart.GetComponentInChildren<TextMeshProUGUI>(includeInactive: true);
-            if (componentInChildren == null)
+            rect.SetParent(native.parent, worldPositionStays: false);
+            rect.anchorMin = native.anchorMin;
+            rect.anchorMax = native.anchorMax;
+            rect.pivot = native.pivot;
+            rect.anchoredPosition = native.anchoredPosition;
+            rect.sizeDelta = native.sizeDelta;
+            rect.localScale = native.localScale;
+            rect.localRotation = native.localRotation;
+            TextMeshProUGUI source = nativeStart.GetComponentInChildren<TextMeshProUGUI>(includeInactive: true);
+            if (source == null)
             {
                 throw new InvalidOperationException("native Start button has no label");
             }
-            GameObject obj = UnityEngine.Object.Instantiate(componentInChildren.gameObject, rectTransform);
-            obj.name = "Countdown Label";
+            GameObject label = UnityEngine.Object.Instantiate(source.gameObject, rect);
+            label.name = "Countdown Label";
             // Clearing the localized asset keeps a language change from putting the Start caption
             // back over the countdown text.
-            LocalizationChangedEvent[] componentsInChildren = obj.GetComponentsInChildren<LocalizationChangedEvent>(includeInactive: true);
-            foreach (LocalizationChangedEvent obj2 in componentsInChildren)
+            foreach (LocalizationChangedEvent changed in label.GetComponentsInChildren<LocalizationChangedEvent>(includeInactive: true))
             {
-                obj2.localizedAsset = null;
+                changed.localizedAsset = null;
             }
-            Component[] components = obj.GetComponents<Component>();
-            foreach (Component component2 in components)
+            foreach (Component component in label.GetComponents<Component>())
             {
                 // Strips everything except what draws the text, so the cloned label carries none
                 // of the Start button's other behaviour.
-                if (!(component2 is RectTransform) && !(component2 is CanvasRenderer) && !(component2 is TMP_Text))
+                if (!(component is RectTransform) && !(component is CanvasRenderer) && !(component is TMP_Text))
                 {
-                    UnityEngine.Object.Destroy(component2);
+                    UnityEngine.Object.Destroy(component);
                 }
             }
-            foreach (Transform item in obj.transform)
+            foreach (Transform child in label.transform)
             {
                 // Destroy is deferred to the end of the frame, so deleting children while
                 // iterating the transform does not disturb the loop.
-                UnityEngine.Object.Destroy(item.gameObject);
+                UnityEngine.Object.Destroy(child.gameObject);
             }
-            TextMeshProUGUI component3 = obj.GetComponent<TextMeshProUGUI>();
-            component3.text = Loc.T("Starts in {0}", 5);
-            component3.color = ModStyle.NativeAccent;
-            return (go: gameObject, cg: gameObject.GetComponent<CanvasGroup>(), tmp: component3);
+            TextMeshProUGUI text = label.GetComponent<TextMeshProUGUI>();
+            text.text = Loc.T("Starts in {0}", 5);
+            text.color = ModStyle.NativeAccent;
+            return (go: slot, cg: slot.GetComponent<CanvasGroup>(), tmp: text);
         }
 
         private static GameObject NativeStartGo(Transform page)
@@ -466,11 +464,11 @@ namespace SharePermissions.UI
 
             private static string HeaderText(MenuPage menuPage)
             {
-                if (!(menuPage != null) || !(menuPage.menuHeader != null))
+                if (menuPage == null || menuPage.menuHeader == null)
                 {
                     return "";
                 }
-                return ((TMP_Text)menuPage.menuHeader).text;
+                return menuPage.menuHeader.text;
             }
 
             private void Update()
