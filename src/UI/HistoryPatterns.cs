@@ -65,8 +65,8 @@ namespace SharePermissions.UI
 
         internal static string EventKind(string strippedEntry)
         {
-            int b2 = strippedEntry.IndexOf("] ", StringComparison.Ordinal);
-            string afterTs = b2 >= 0 ? strippedEntry.Substring(b2 + 2) : strippedEntry;
+            int tsEnd = strippedEntry.IndexOf("] ", StringComparison.Ordinal);
+            string afterTs = tsEnd >= 0 ? strippedEntry.Substring(tsEnd + 2) : strippedEntry;
             // Cutting at ':' or '(' rather than at spaces keeps multi-word verbs whole, so
             // "Moderator permissions changed: X (sid)" yields "Moderator permissions changed".
             int cut = afterTs.IndexOfAny(KindCutChars);
