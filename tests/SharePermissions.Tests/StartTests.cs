@@ -1,4 +1,4 @@
-// Issue 8's start, run through stubs/Host: Alice starts her game and hosts a lobby, Bob starts his
+// The start, run through stubs/Host: Alice starts her game and hosts a lobby, Bob starts his
 // and joins; a few seconds later both logs show the mod loaded with no patch class and no startup
 // step failing, Alice's lobby page shows the mod's "Mod" button, which opens the panel with the
 // host's tabs, and Bob's mod hello has reached Alice.
