@@ -21,7 +21,7 @@ namespace SharePermissions.UI { internal sealed class BandRow:MonoBehaviour { pr
             // This reports the left edge and caption middle of the leftmost active slot. It
             // returns false when no slot is active.
             foreach(Slot s in slots) { if(s.Rect==null||s.Label==null||!s.Rect.gameObject.activeInHierarchy)continue; float edge=s.Rect.localPosition.x+s.Rect.rect.xMin; if(edge>=left)continue; left=edge;
-                RectTransform text=((TMP_Text)s.Label).rectTransform; middle=s.Rect.localPosition.y+text.localPosition.y+text.rect.center.y; any=true; }
+                RectTransform text=s.Label.rectTransform; middle=s.Rect.localPosition.y+text.localPosition.y+text.rect.center.y; any=true; }
             return any; }
         /// <summary>
         /// Apply runs now and on the next two LateUpdates, so captions that finish laying out later
@@ -63,20 +63,20 @@ namespace SharePermissions.UI { internal sealed class BandRow:MonoBehaviour { pr
             for(int i=0;i<live.Count;i++) { float push=target-centres[i]; if(Mathf.Abs(push)<0.01f)continue;
                 RectTransform rect=live[i].Rect; rect.localPosition=new Vector3(rect.localPosition.x,rect.localPosition.y+push,rect.localPosition.z); } }
         // Where one caption's first line sits, in the popup's own space.
-        private static float CaptionCentre(Slot s) { TextMeshProUGUI text=s.Label; RectTransform box=((TMP_Text)text).rectTransform; ((TMP_Text)text).ForceMeshUpdate(false,false);
-            float inRow; TMP_TextInfo info=((TMP_Text)text).textInfo;
+        private static float CaptionCentre(Slot s) { TextMeshProUGUI text=s.Label; RectTransform box=text.rectTransform; text.ForceMeshUpdate(false,false);
+            float inRow; TMP_TextInfo info=text.textInfo;
             // The baseline of the first line is used. When nothing is laid out, it falls back to
             // the text bounds centre, then to the box centre.
             if(info!=null&&info.lineCount>0)inRow=info.lineInfo[0].baseline;
-            else if(((TMP_Text)text).textBounds.extents.y>0f)inRow=((TMP_Text)text).textBounds.center.y;
+            else if(text.textBounds.extents.y>0f)inRow=text.textBounds.center.y;
             else inRow=box.rect.center.y;
             return s.Rect.localPosition.y+box.localPosition.y+inRow; }
         private static float MeasureAll(List<Slot> live,float fontSize,Vector2[] sizes) { float total=0f;
             // Auto-sizing is turned off and the text aligned left, so the preferred size reflects
             // the requested font size.
-            for(int i=0;i<live.Count;i++) { Slot s=live[i]; ((TMP_Text)s.Label).enableAutoSizing=false; ((TMP_Text)s.Label).alignment=TextAlignmentOptions.Left; ((TMP_Text)s.Label).fontSize=fontSize; ((TMP_Text)s.Label).ForceMeshUpdate();
+            for(int i=0;i<live.Count;i++) { Slot s=live[i]; s.Label.enableAutoSizing=false; s.Label.alignment=TextAlignmentOptions.Left; s.Label.fontSize=fontSize; s.Label.ForceMeshUpdate();
                 // A Reserve string sets the width, so the slot keeps its size when the caption
                 // changes.
-                sizes[i]=((TMP_Text)s.Label).GetPreferredValues(s.Reserve??((TMP_Text)s.Label).text); total+=sizes[i].x; }
+                sizes[i]=s.Label.GetPreferredValues(s.Reserve??s.Label.text); total+=sizes[i].x; }
             return total; }
         private sealed class Slot { internal RectTransform Rect; internal TextMeshProUGUI Label; internal KitButton Button; internal int Order; internal string Reserve; } } }
