@@ -252,18 +252,18 @@ return true;
 				}
 
 				// Centre the visible ink, not the full layout box.
-				((TMP_Text)heading).ForceMeshUpdate();
-				Bounds ink = ((TMP_Text)heading).textBounds;
+				heading.ForceMeshUpdate();
+				Bounds ink = heading.textBounds;
 				// Empty text has zero-width ink bounds, so the rect's centre is used instead.
 				Vector3 inkCentre = ink.extents.x > 0f
-					? ((TMP_Text)heading).transform.TransformPoint(ink.center)
-					: ((TMP_Text)heading).rectTransform.TransformPoint(((TMP_Text)heading).rectTransform.rect.center);
+					? heading.transform.TransformPoint(ink.center)
+					: heading.rectTransform.TransformPoint(heading.rectTransform.rect.center);
 				float header = popup.InverseTransformPoint(inkCentre).x;
 				float target = (left + right) / 2f;
-				Vector3 headerNow = ((TMP_Text)heading).rectTransform.localPosition;
+				Vector3 headerNow = heading.rectTransform.localPosition;
 				// Only x moves; the heading keeps its height.
 				headerNow.x += target - header;
-				((TMP_Text)heading).rectTransform.localPosition = headerNow;
+				heading.rectTransform.localPosition = headerNow;
 			}
 			catch (Exception e)
 			{
@@ -407,12 +407,12 @@ return true;
 	internal static void SizeWrappedLabel(KitLabel label, string text, float width)
 	{
 		TextMeshProUGUI tmp = label.labelTMP;
-		((TMP_Text)tmp).enableWordWrapping = true;
-		((TMP_Text)tmp).ForceMeshUpdate();
+		tmp.enableWordWrapping = true;
+		tmp.ForceMeshUpdate();
 		// Height is measured with the final text and width, so the box matches the wrapped lines.
-		float height = ((TMP_Text)tmp).GetPreferredValues(text, width, 0f).y;
+		float height = tmp.GetPreferredValues(text, width, 0f).y;
 		label.rectTransform.sizeDelta = new Vector2(width, height);
-		((TMP_Text)tmp).rectTransform.sizeDelta = new Vector2(width, height);
+		tmp.rectTransform.sizeDelta = new Vector2(width, height);
 	}
 
 	/// <summary>The composed caption, with the name shortened until it draws within
@@ -428,23 +428,23 @@ return true;
 	internal static void SizeWrappedButton(KitButton button, string text, float width)
 	{
 		TextMeshProUGUI tmp = button.labelTMP;
-		RectTransform rect = ((TMP_Text)tmp).rectTransform;
+		RectTransform rect = tmp.rectTransform;
 		Vector3 pos = rect.localPosition;
 		rect.anchorMin = rect.anchorMax = Vector2.zero;
 		rect.pivot = Vector2.zero;
 		// Changing anchors and pivot moves the rect, so the saved position is restored afterwards.
 		rect.localPosition = pos;
-		((TMP_Text)tmp).enableAutoSizing = false;
-		((TMP_Text)tmp).enableWordWrapping = true;
-		((TMP_Text)tmp).overflowMode = TextOverflowModes.Overflow;
-		((TMP_Text)tmp).margin = Vector4.zero;
-		((TMP_Text)tmp).alignment = TextAlignmentOptions.BottomLeft;
+		tmp.enableAutoSizing = false;
+		tmp.enableWordWrapping = true;
+		tmp.overflowMode = TextOverflowModes.Overflow;
+		tmp.margin = Vector4.zero;
+		tmp.alignment = TextAlignmentOptions.BottomLeft;
 
 		// Room left of the label's x offset is taken off the wrap width; a label at x 10 in a 250
 		// button wraps at 240.
 		float innerWidth = width - Mathf.Max(0f, pos.x);
-		((TMP_Text)tmp).ForceMeshUpdate();
-		float height = ((TMP_Text)tmp).GetPreferredValues(text, innerWidth, 0f).y;
+		tmp.ForceMeshUpdate();
+		float height = tmp.GetPreferredValues(text, innerWidth, 0f).y;
 		rect.sizeDelta = new Vector2(innerWidth, height);
 
 		// The button spans the full width and adds the label's y offset to the text height.
