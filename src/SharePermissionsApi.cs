@@ -134,6 +134,6 @@ public static class SharePermissionsApi
 	[MethodImpl(MethodImplOptions.NoInlining)]
 	private static void LogFailure(Member member, Exception ex)
 	{
-		Plugin.Logger.LogWarning((object)$"[SharePermissions] SharePermissionsApi.{member} failed and answered its fallback (logged once): {ex.GetType().Name}: {ex.Message}");
+		Plugin.Logger.LogWarning($"[SharePermissions] SharePermissionsApi.{member} failed and answered its fallback (logged once): {ex.GetType().Name}: {ex.Message}");
 	}
 }

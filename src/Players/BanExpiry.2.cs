@@ -196,7 +196,7 @@ namespace SharePermissions.Players
                     {
                         if (verdict == BanExpiryVerdict.Drop)
                         {
-                            Plugin.Logger.LogInfo((object)string.Format("Timed ban of {0}: no longer this mod's to lift (lifted by hand, or banned again since) - expiry dropped", entry.SteamId));
+                            Plugin.Logger.LogInfo(string.Format("Timed ban of {0}: no longer this mod's to lift (lifted by hand, or banned again since) - expiry dropped", entry.SteamId));
                             pending.Remove(entry.SteamId);
                             changed = true;
                         }
@@ -257,7 +257,7 @@ namespace SharePermissions.Players
             // the change is kept in memory only.
             if (fileUnreadable && !MergeFromDisk(file.Read()))
             {
-                Plugin.Logger.LogWarning((object)"SharePermissions.BanExpiry.dat is unreadable - timed ban change not saved");
+                Plugin.Logger.LogWarning("SharePermissions.BanExpiry.dat is unreadable - timed ban change not saved");
                 return;
             }
             file.Write(BanExpiryCore.Serialize(entries.Values));
@@ -405,7 +405,7 @@ namespace SharePermissions.Players
             if (superseded.Count == 0 || fileUnreadable) return;       // an unreadable file is left for its user to fix, as expiry's is
             foreach (ulong entryId in superseded)
                 e.Remove(entryId);
-            Plugin.Logger.LogInfo((object)($"Ban reasons: {superseded.Count} entr{(superseded.Count == 1 ? "y" : "ies")} dropped - the ban was lifted or made again outside this mod"));
+            Plugin.Logger.LogInfo($"Ban reasons: {superseded.Count} entr{(superseded.Count == 1 ? "y" : "ies")} dropped - the ban was lifted or made again outside this mod");
             Save();
         }
 
@@ -427,7 +427,7 @@ namespace SharePermissions.Players
             if (entries == null) return;
             if (fileUnreadable && !MergeFromDisk(file.Read()))
             {
-                Plugin.Logger.LogWarning((object)"SharePermissions.BanReasons.dat is unreadable - ban reason change not saved");
+                Plugin.Logger.LogWarning("SharePermissions.BanReasons.dat is unreadable - ban reason change not saved");
                 return;
             }
             file.Write(RemovalReasons.SerializeStore(entries.Values));
