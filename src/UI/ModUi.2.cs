@@ -387,14 +387,14 @@ namespace SharePermissions.UI
             private void Refresh()
             {
                 // Does nothing until Wire has run, and stops once either button is destroyed.
-                if (!(button == null) && !(mod == null))
+                if (button != null && mod != null)
                 {
                     JoinPolicy value = ModConfig.WhoCanJoin.Value;
                     Language current = Loc.Current;
                     // The nullable compare is never equal on the first call, so the text is always
                     // written once.
-                    bool flag = (!(shown == value) || shownIn != current);
-                    if (flag)
+                    bool textChanged = shown != value || shownIn != current;
+                    if (textChanged)
                     {
                         shown = value;
                         shownIn = current;
@@ -405,7 +405,7 @@ namespace SharePermissions.UI
                     // The switch is moved again when its own text changed, because its label width
                     // sets its horizontal offset. It also moves when the mod button's position or
                     // caption changed.
-                    if (!flag && placedUnder == localPosition && placedUnderCaption == text)
+                    if (!textChanged && placedUnder == localPosition && placedUnderCaption == text)
                     {
                         return;
                     }
@@ -475,31 +475,31 @@ namespace SharePermissions.UI
             {
                 for (int i = 0; i < buttons.Count; i++)
                 {
-                    var (gameObject, func) = buttons[i];
+                    var (go, shows) = buttons[i];
                     // Entries whose object was destroyed are skipped but stay in the list.
-                    if (!(gameObject == null))
+                    if (go != null)
                     {
-                        bool show = func();
+                        bool show = shows();
                         // Checks activeSelf first so an unchanged button is not activated again
                         // every frame.
-                        if (gameObject.activeSelf != show)
+                        if (go.activeSelf != show)
                         {
-                            gameObject.SetActive(show);
+                            go.SetActive(show);
                         }
                     }
                 }
                 for (int i = 0; i < anchors.Count; i++)
                 {
-                    var (transform, button, menuPage, title) = anchors[i];
-                    if (!(transform == null) && !(button == null))
+                    var (page, button, menuPage, title) = anchors[i];
+                    if (page != null && button != null)
                     {
                         string text = HeaderText(menuPage);
-                        if (!(text == title))
+                        if (text != title)
                         {
                             // The stored title is updated before aligning, so an alignment that
                             // fails is not retried every frame.
-                            anchors[i] = (transform, button, menuPage, text);
-                            ModUi.AlignModButtonToTitle(transform, button);
+                            anchors[i] = (page, button, menuPage, text);
+                            ModUi.AlignModButtonToTitle(page, button);
                         }
                     }
                 }
@@ -514,14 +514,14 @@ namespace SharePermissions.UI
                 Language current = Loc.Current;
                 for (int i = 0; i < captions.Count; i++)
                 {
-                    var (transform, button, modKey, lang) = captions[i];
-                    if (!(transform == null) && !(button == null) && (modKey != key || lang != current))
+                    var (page, button, modKey, lang) = captions[i];
+                    if (page != null && button != null && (modKey != key || lang != current))
                     {
-                        captions[i] = (transform, button, key, current);
+                        captions[i] = (page, button, key, current);
                         ModUi.StyleModButton(button, key);
                         // Re-aligns after a caption change because the button's vertical placement
                         // depends on its label size.
-                        ModUi.AlignModButtonToTitle(transform, button);
+                        ModUi.AlignModButtonToTitle(page, button);
                     }
                 }
             }
