@@ -163,7 +163,7 @@ namespace SharePermissions.UI
           LogFailure("building the snowfall", ex);
         }
       }
-      if (!(ornament == null))
+      if (ornament != null)
         return;
       try
       {

@@ -134,7 +134,7 @@ namespace SharePermissions.UI
         Transform child = transform.GetChild(index);
         // Only active KitButton children directly under the page count, and the ornament itself
         // never does.
-        if (!(child == self) && child.gameObject.activeInHierarchy && !(child.GetComponent<KitButton>() == null))
+        if (child != self && child.gameObject.activeInHierarchy && child.GetComponent<KitButton>() != null)
         {
           RectTransform rectTransform = child as RectTransform;
           if (rectTransform != null)

@@ -39,10 +39,10 @@ internal static class BanishVoice
 					continue;
 				}
 				PlayerAvatar playerAvatar = PlayerRegistry.Instance.AvatarForActor(actor);
-				if (!(playerAvatar == null) && !playerAvatar.isDisabled && playerAvatar.voiceChatFetched)
+				if (playerAvatar != null && !playerAvatar.isDisabled && playerAvatar.voiceChatFetched)
 				{
 					PlayerVoiceChat voiceChat = playerAvatar.voiceChat;
-					if (!(voiceChat == null))
+					if (voiceChat != null)
 					{
 						voiceChat.overridePosition = position;
 						// Refreshed on every Tick, and only for actors this client banished.

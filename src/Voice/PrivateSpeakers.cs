@@ -196,7 +196,7 @@ internal static class PrivateSpeakers
 		{
 			value = max;
 		}
-		if (!(value == volume))
+		if (value != volume)
 		{
 			volume = value;
 			foreach (KeyValuePair<int, Entry> item in ByPlayerId)
